@@ -1,0 +1,77 @@
+using System;
+using System.Windows.Controls;
+
+namespace garmeTo
+{
+    using System.Windows;
+    using System.Windows.Threading;
+    public class ClassFortschritt
+    {
+        private System.Windows.Window actWindow;
+        private System.Windows.Controls.Label actInfoLbl;
+        private System.Windows.Controls.ProgressBar actProgbar;
+
+        public delegate void FortschrittInfoUpdatedEventHandler(string infol);
+        public delegate void FortschrittUpdatedEventHandler(long pos, long anahl);
+
+        public bool actAbbruch = false;
+
+        public FortschrittInfoUpdatedEventHandler FortschrittInfoUpdated;
+        public FortschrittUpdatedEventHandler FortschrittPositionUpdated;
+
+        public ClassFortschritt(System.Windows.Window win, Label lbl, ProgressBar progpar)
+        {
+            actWindow = win;
+            actInfoLbl = lbl;
+            actProgbar = progpar;
+        }
+
+        public void reset()
+        {
+            updateInfo("");
+            updateProgbar(0, 0);
+        }
+        public void update(long pos, long anzahl, String info)
+        {
+            updateInfo(info);
+            updateProgbar(anzahl, pos);
+        }
+
+        public void updateInfo(String info)
+        {
+            if (actInfoLbl == null) { return; }
+            actWindow.Dispatcher.Invoke(new Action<String>(doUpdateInfo),
+              System.Windows.Threading.DispatcherPriority.Background,
+              new object[] { info });
+            FortschrittInfoUpdated?.Invoke(info);
+        }
+        private void doUpdateInfo(String info)
+        {
+            actInfoLbl.Content = info;
+        }
+        public void updateProgbar(long anzahl, long pos)
+        {
+            if (actProgbar == null) { return; }
+            actWindow.Dispatcher.Invoke(new Action<long,long>(doUpdateProgbar),
+              System.Windows.Threading.DispatcherPriority.Background,
+              new object[] { anzahl, pos });
+            FortschrittPositionUpdated?.Invoke(pos, anzahl);
+        }
+        private void doUpdateProgbar(long anzahl, long pos)
+        {
+            if (actProgbar.Maximum != anzahl)
+            {
+                actProgbar.Maximum = anzahl;
+            }
+            if (actProgbar.Value != pos)
+            {
+                actProgbar.Value = pos;
+            }
+        }
+
+        public void setAbbruch(bool abbruch)
+        {
+            actAbbruch = abbruch;
+        }
+    }
+}

@@ -1,0 +1,43 @@
+using System.Reflection;
+using System.Runtime.CompilerServices;
+using System.Runtime.InteropServices;
+
+namespace IWshRuntimeLibrary
+{
+
+    [ComImport]
+    [Guid("F935DC23-1CF0-11D0-ADB9-00C04FD58A0B")]
+    [TypeIdentifier]
+    [DefaultMember("FullName")]
+    public interface IWshShortcut
+    {
+        [DispId(0)]
+        string FullName
+        {
+            [MethodImpl(MethodImplOptions.InternalCall)]
+            [DispId(0)]
+            [return: MarshalAs(UnmanagedType.BStr)]
+            get;
+        }
+
+        [DispId(1005)]
+        string TargetPath
+        {
+            [MethodImpl(MethodImplOptions.InternalCall)]
+            [DispId(1005)]
+            [param: In]
+            [param: MarshalAs(UnmanagedType.BStr)]
+            set;
+
+            [MethodImpl(MethodImplOptions.InternalCall)]
+            [DispId(1005)]
+            [return: MarshalAs(UnmanagedType.BStr)]
+            get;
+        }
+
+        [MethodImpl(MethodImplOptions.InternalCall)]
+        [DispId(2001)]
+        void Save();
+    }
+
+}
