@@ -11,7 +11,6 @@ using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using WebPush;
 using System.Linq;
-using static selnoTec.ModulServerInterfaceHtml;
 
 namespace garmeTo {
 	//hier wird versucht, ganz strikt die Ein- und Ausgabeparameter der Methoden zu überprüfen, somit kann auch NULL nicht an Methoden weitergegeben werden
@@ -610,7 +609,7 @@ namespace garmeTo {
 
 				fileName = "userdata\\" + fileName;
 
-				string webTouchOrdner = selnoTec.ModulServerInterfaceHtml.getWebTouchOrdner(ModulServiceEx.actService.actIsDebug);
+				string webTouchOrdner = ModulServerInterfaceHtml.getWebTouchOrdner(ModulServiceEx.actService.actIsDebug);
 				string filePath = webTouchOrdner + "\\" + fileName;
 				checkPfadInOrdner(webTouchOrdner + "\\userdata", filePath);
 

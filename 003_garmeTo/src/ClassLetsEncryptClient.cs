@@ -8,9 +8,9 @@ using Certes;
 using Certes.Acme;
 using Certes.Acme.Resource;
 using Certes.Pkcs;
-using static ModulDatei;
-using static ModulMsg;
-using static ModulZertifikate;
+using static garmeTo.ModulDatei;
+using static garmeTo.ModulMsg;
+using static garmeTo.ModulZertifikate;
 
 namespace garmeTo
 {

@@ -257,6 +257,15 @@ namespace garmeTo
             execute(sql, true);
         }
 
+        public override Boolean dropPKConstraints(string tabelle, string spalte)
+        {
+            throw new NotImplementedException();
+        }
+        public override void createPrimaryKey(string tabelle, string spalte)
+        {
+            throw new NotImplementedException();
+        }
+
         public override void changeColumn(string tabelle, string spalte, string datentyp, Boolean notNull)
         {
             string sql = "ALTER TABLE [" + tabelle + "] ALTER COLUMN [" + spalte + "] " + datentyp;

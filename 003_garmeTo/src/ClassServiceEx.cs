@@ -1,4 +1,3 @@
-using garmeTo.Valranor.Nutzungsdaten;
 using Certes;
 using System;
 using System.Collections.Generic;
@@ -9,7 +8,6 @@ using System.Security.Cryptography.X509Certificates;
 using System.ServiceModel;
 using System.Threading.Tasks;
 using System.Timers;
-using static garmeTo.ClassCustomWebsocketBehavior;
 
 namespace garmeTo {
     public class ClassServiceEx : ClassService {

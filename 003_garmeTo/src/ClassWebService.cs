@@ -7,7 +7,6 @@ using System.ServiceModel.Description;
 using System.ServiceModel.Dispatcher;
 using System.ServiceModel.Web;
 using System.Net;
-using garmeTo.Protokoll;
 using garmeTo;
 using Newtonsoft.Json.Linq;
 

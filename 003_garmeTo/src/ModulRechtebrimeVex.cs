@@ -1,4 +1,3 @@
-using garmeTo.dalviRio.Main;
 using System;
 using System.Collections.Generic;
 

@@ -1,4 +1,3 @@
-using garmeTo.dalviRio.Main;
 using System;
 
 namespace garmeTo

@@ -1,0 +1,8 @@
+using System;
+
+namespace garmeTo
+{
+    public static class ModulNetzwerk
+    {
+    }
+}
