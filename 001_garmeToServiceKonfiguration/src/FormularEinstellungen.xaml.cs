@@ -321,12 +321,12 @@ namespace garmeToServiceKonfiguration
 
 
             // jetzt Datenbank-Anmeldung zusammenstellen und in den Service-Einstellungen umspeichern
-            var dbNeu = new ClassDbAnmeldung(txtDatenordner.Text, ClassDbAnmeldung.typAnmeldung.AccessOledb);
+            var dbNeu = new ClassDbAnmeldung(txtDatenordner.Text, ClassDbAnmeldung.typAnmeldung.unbekannt);
             // The existing entry's ID is kept so saveDb replaces the current data folder entry
             // rather than adding a second one. With no data folder yet, the ID is "default".
             var dbAlt = actSettings.getDatenbank();
             dbNeu.ID = (dbAlt == null) ? "default" : dbAlt.ID;
-            actSettings.saveDb(dbNeu);
+            actSettings.saveDb(dbNeu, true);
 
 
             // The SMTP port was already validated above, so int.Parse does not throw here.
@@ -367,7 +367,7 @@ namespace garmeToServiceKonfiguration
 
             // The restart hint depends on the settings object's own restart level, not on which
             // fields were edited in this dialog.
-            if (actSettings.getCurrentNeustartLevel() != ServiceNeustartLevel.keiner)
+            if (actSettings.getCurrentNeustartLevel() != ServiceNeustartLevel.KeinNeustart)
                 msg += " Der Dienst muss neu gestartet werden.";
 
             ModulGUI.showPopupMeldung(msg, this.btnOk, PlacementMode.Top, -6, 0);
@@ -527,7 +527,7 @@ namespace garmeToServiceKonfiguration
                     string tmp = ModulImport.getLetztenDatenordnerAusRegistry();
 
                     if (!string.IsNullOrEmpty(tmp) && ModulImport.istDorbenexDatenordner(tmp))
-                        dbAnmeldung = new ClassDbAnmeldung(tmp, ClassDbAnmeldung.typAnmeldung.AccessOledb);
+                        dbAnmeldung = new ClassDbAnmeldung(tmp, ClassDbAnmeldung.typAnmeldung.unbekannt);
                 }
 
             updateDbGui(dbAnmeldung);
@@ -543,7 +543,7 @@ namespace garmeToServiceKonfiguration
         private void updateZertifikatGui()
         {
             // vorhandenes Zertifikat anzeigen
-            X509Certificate2 cert = ModulZertifikate.getAktuellesZertifikat(getHttpsPort(), getDomain(), out bool thumbprint, out bool binding, out bool domain);
+            X509Certificate2 cert = ModulZertifikate.getAktuellesZertifikat(getHttpsPort(), getDomain(), out bool thumbprint, out bool binding, out bool domain, false);
 
             if (cert == null)
             {
@@ -690,7 +690,7 @@ namespace garmeToServiceKonfiguration
 
                 // Choosing a folder only updates the display. Nothing is saved until OK is
                 // clicked.
-                var anmeldung = new ClassDbAnmeldung(dlg.SelectedPath, ClassDbAnmeldung.typAnmeldung.AccessOledb);
+                var anmeldung = new ClassDbAnmeldung(dlg.SelectedPath, ClassDbAnmeldung.typAnmeldung.unbekannt);
                 updateDbGui(anmeldung);
             }
             catch (Exception ex)
@@ -742,7 +742,7 @@ namespace garmeToServiceKonfiguration
                 if (!beginBusy(MethodInfo.GetCurrentMethod().Name)) return;
 
                 // Anmeldung zusammenstellen und testen
-                using (var test = ModulDatenbank.getDatenbank(new ClassDbAnmeldung(txtDatenordner.Text, ClassDbAnmeldung.typAnmeldung.AccessOledb)))
+                using (var test = ModulDatenbank.getDatenbank(new ClassDbAnmeldung(txtDatenordner.Text, ClassDbAnmeldung.typAnmeldung.unbekannt)))
                 {
                     test.open();
                     test.checkConnection();
@@ -918,7 +918,7 @@ namespace garmeToServiceKonfiguration
                     this.getDomain(),
                     out bool thumbb, 
                     out bool bind, 
-                    out bool dom);
+                    out bool dom, false);
 
                 if (cert == null)
                     return;
@@ -973,7 +973,7 @@ namespace garmeToServiceKonfiguration
                     this.getDomain(),
                     out bool thumbb,
                     out bool bind,
-                    out bool dom);
+                    out bool dom, false);
 
                 // The certificate is looked up for the stored port and domain, while binding uses
                 // the port typed in the box.
@@ -1066,7 +1066,7 @@ namespace garmeToServiceKonfiguration
 
             // Datenbank-Anmeldung anlegen
             var dbInit = ModulDatenordner.getInitDatenbank(ModulSystem.InstallPfad());
-            var dbNeu = new ClassDbAnmeldung(txtDatenordner.Text, ClassDbAnmeldung.typAnmeldung.AccessOledb);
+            var dbNeu = new ClassDbAnmeldung(txtDatenordner.Text, ClassDbAnmeldung.typAnmeldung.unbekannt);
 
             // Dienst evtl anhalten
             if (dienstLäuft)
@@ -1358,7 +1358,7 @@ namespace garmeToServiceKonfiguration
                 // does. Nothing is saved.
                 if(e.Key == Key.Return)
                 {
-                    ClassDbAnmeldung anmeldung = new ClassDbAnmeldung(txtDatenordner.Text, ClassDbAnmeldung.typAnmeldung.AccessOledb);
+                    ClassDbAnmeldung anmeldung = new ClassDbAnmeldung(txtDatenordner.Text, ClassDbAnmeldung.typAnmeldung.unbekannt);
                     updateDbGui(anmeldung);
                 }
             }

@@ -348,7 +348,7 @@ namespace garmeToServiceKonfiguration
 
         private string getDienstNameAusConfig()
         {
-            return config.getPreference("dienstname");
+            return (string)config.getPreference("dienstname");
         }
 
 
@@ -413,7 +413,7 @@ namespace garmeToServiceKonfiguration
 
             // After the dialog, the service is restarted if any change requires it. The change
             // state is then reset so the next dialog starts clean.
-            if (config.getCurrentNeustartLevel() != ServiceNeustartLevel.None)
+            if (config.getCurrentNeustartLevel() != ServiceNeustartLevel.KeinNeustart)
                 startStopAsync(true);
             config.resetÄnderungsStatus();
         }
@@ -596,7 +596,7 @@ namespace garmeToServiceKonfiguration
                 channel = null;
 
             if (channelFactory == null)
-                channelFactory = ModulService.getNamedPipesClientFactory<InterfaceApiAdmin>(config.getPreference("admin_pipename"));
+                channelFactory = ModulService.getNamedPipesClientFactory<InterfaceApiAdmin>((string)config.getPreference("admin_pipename"));
             if (channel == null || ((IClientChannel)channel).State != CommunicationState.Opened)
             {
 

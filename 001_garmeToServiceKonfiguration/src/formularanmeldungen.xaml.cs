@@ -35,7 +35,7 @@ namespace garmeToServiceKonfiguration
             {
                 // An empty argument is passed to getSitzungen; the reply is JSON text parsed
                 // below.
-                js = cf.CreateChannel().getSitzungen("");
+                js = (string)cf.CreateChannel().getSitzungen("");
                 try
                 {
                     rl = ModulDatenbank.jsonToRecords(js);

@@ -28,7 +28,34 @@ namespace garmeTo
     {
       try
       {
-        return null;
+        beginProc(IDSitzung, "createDatabase");
+
+        // Die Adress-ID ist Ordnername und ID des neuen Datenordners
+        if (string.IsNullOrEmpty(IDAdresse) || Regex.IsMatch(IDAdresse, "[^a-zA-Z0-9\\-]"))
+        {
+          throw new MiteRia("Ungültige Adress-ID.", HttpStatusCode.BadRequest);
+        }
+
+        // Datenordner als Kopie der Init-Datenbank anlegen und in den Einstellungen des Services registrieren
+        var pfad = Path.Combine(ModulSystem.InstallPfad(), "Datenordner", IDAdresse);
+        ModulDatenordner.datenordnerAnlegen(pfad, Path.Combine(ModulSystem.InstallPfad(), ModulDatenordner.InitDatenbank), "", ModulSystem.newGUID());
+        ModulServiceEx.actService.actSystemPreferences.saveDb(new ClassDbAnmeldung(pfad, ClassDbAnmeldung.typAnmeldung.sqlite, IDAdresse), false);
+
+        using (var zugriff = ModulServiceEx.actService.getDatenordnerZugriff(IDAdresse))
+        {
+          // Tabellen aller Objekte anlegen
+          ModulDatenordner.updateObjects(zugriff.actDatenordner, null, false);
+
+          // Administrator des Datenordners; das Kennwort kommt bereits als sha512-Hash (wie bei der Registrierung)
+          var benutzer = ModulGroups.createGroupUserEx(EMail, EMail, "", null, false, true, ModulGroups.adminsGroup);
+          benutzer.setValue("password", passwordHash);
+          benutzer.setValue("status", ModulDatenordner.typUserStatus.freigeschaltet);
+          benutzer.setValue("statusDate", DateTime.Now);
+          benutzer.setValue("touchVollversion", true);
+          ModulData.saveRecordIntern(zugriff.actDatenordner.actDb, "APIGroups", benutzer, true);
+        }
+
+        return IDAdresse;
       }
       catch (Exception e)
       {

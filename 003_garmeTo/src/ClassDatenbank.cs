@@ -58,7 +58,7 @@ namespace garmeTo
         /// <param name="sql">Der auszuführende SQL-String</param>
         /// <param name="createErlaubt">Gibt an, ob "create..." ausgeführt werden darf</param>
         /// <param name="timeoutSekunden">optional expliziter Timeoutwert, meist bei Datenmanipulation groß setzen.</param>
-        public abstract void execute(string sql, bool createErlaubt, int timeoutSekunden = 0);
+        public abstract void execute(string sql, bool createErlaubt = false, int timeoutSekunden = 0);
 
         /// <summary>
         /// Korrigiert das Datum gemäß der internationalen Anforderungen der DB
@@ -427,7 +427,7 @@ namespace garmeTo
         /// <param name="tabelle"></param>
         /// <param name="feld"></param>
         /// <returns></returns>
-        public DataTable getColumnSchemaData(string tabelle, string feld)
+        public DataTable getColumnSchemaData(string tabelle, string feld = null)
         {
             // Restrictions are catalog, schema, table, column; a null column returns all columns
             // of the table.
@@ -496,7 +496,7 @@ namespace garmeTo
         /// <param name="sortierung">Sortierung (ohne ORDER BY), zum Beispiel id DESC (wenn leer dann ohne Sortierung)</param>
         /// <param name="maxDatensätze">Maximale Datensätze die geladen werden sollen</param>
         /// <returns>Liste der geladenen Datensätze</returns>
-        public ClassDbRecordList loadRecords(string tabelle, string sel, string felder, string sortierung = "", int maxDatensätze = 0)
+        public ClassDbRecordList loadRecords(string tabelle, string sel, string felder = "*", string sortierung = "", int maxDatensätze = 0)
         {
             return this.loadRecords(getSQL(tabelle, sel, felder, sortierung, maxDatensätze));
         }
@@ -681,7 +681,7 @@ namespace garmeTo
         /// <param name="felder">Felder die geladen werden sollen</param>
         /// <param name="sortierung">Wenn mehrere Datensätze gefunden werden sollten, die sortierung die durch dieses Merkmal angegeben wird</param>
         /// <returns>Geladener Datensatz oder null, wenn nicht gefunden</returns>
-        public ClassDbRecord loadRecordSel(string tabelle, string sel, string felder, string sortierung = "")
+        public ClassDbRecord loadRecordSel(string tabelle, string sel, string felder = "*", string sortierung = "")
         {
             // Passes a limit of 1 so the database returns at most one row.
             var recList = loadRecords(tabelle, sel, felder, sortierung, 1);
@@ -701,7 +701,7 @@ namespace garmeTo
         /// <param name="defaultValue">Standardwert wenn kein Datensatz gefunden bzw. kein Wert vorhanden.</param>
         /// <param name="IDFeld">Spaltenname, der in der Datentabelle die ID enthält</param>
         /// <returns>Liefert den Wert des angegebenen Feldes, oder wenn der Datensatz nicht gefunden wurde den angegebenen defaultValue</returns>
-        public object dLookup(string tabelle, string feld, string ID, object defaultValue, string IDFeld = "system_id")
+        public object dLookup(string tabelle, string feld, string ID, object defaultValue = null, string IDFeld = "system_id")
         {
             // The value is read through the alias Ergebnis, so feld can also be an SQL expression.
             var rec = loadRecord(tabelle, ID, feld + " AS Ergebnis", IDFeld);
@@ -722,7 +722,7 @@ namespace garmeTo
         /// <param name="defaultValue">Standardwert wenn kein Datensatz gefunden bzw. kein Wert vorhanden.</param>
         /// <param name="sortierung">Sortierung mehrere eventuell bestehende Datensätze</param>
         /// <returns>Liefert den Wert des angegebenen Feldes aus dem ersten gefundenen Datensatz. Wenn kein Datensatz gefunden dann defaultValue</returns>
-        public object dLookupSel(string tabelle, string feld, string sel, object defaultValue, string sortierung = "")
+        public object dLookupSel(string tabelle, string feld, string sel = "", object defaultValue = null, string sortierung = "")
         {
             ClassDbRecord rec;
 

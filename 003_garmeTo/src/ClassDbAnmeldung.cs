@@ -26,7 +26,11 @@ namespace garmeTo
             /// <summary>
             /// Datenbanktyp unbekannt
             /// </summary>
-            unbekannt = 10
+            unbekannt = 10,
+            /// <summary>
+            /// normaler Datenordner: Typ wird aus dem Ordner bestimmt
+            /// </summary>
+            normal = unbekannt
         }
 
         /// <summary>

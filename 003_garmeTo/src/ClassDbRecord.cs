@@ -12,6 +12,9 @@ namespace garmeTo
     /// </summary>
     public class ClassDbRecord : ISerializable
     {
+        public const string feldBez_id = ModulDatenbank.systemID;
+        public const string feldBez_systemRecordTyp = ModulDatenbank.systemRecordTyp;
+        public const string feldBez_deleteAt = ModulDatenbank.systemDeleteAt;
 
         /// <summary>
         /// Enthält alle Feldwerte eines Datensatzes, da der Spaltenname hier in Kleinbuchstaben vorliegen muss, erfolgen alle Getter/Setter-Operation
@@ -127,7 +130,7 @@ namespace garmeTo
         /// <param name="db"></param>
         /// <param name="tabelle"></param>
         /// <param name="neu"></param>
-        public virtual void save(ClassDatenbank db, string tabelle, bool neu)
+        public virtual void save(ClassDatenbank db, string tabelle, bool neu = false)
         {
             db.update(tabelle, "system_id", this, neu);
         }

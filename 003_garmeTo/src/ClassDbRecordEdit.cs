@@ -70,7 +70,7 @@ namespace garmeTo
         /// <param name="db"></param>
         /// <param name="tabelle"></param>
         /// <param name="neu"></param>
-        public override void save(ClassDatenbank db, string tabelle, bool neu)
+        public override void save(ClassDatenbank db, string tabelle, bool neu = false)
         {
             ClassDbRecord rec;
 

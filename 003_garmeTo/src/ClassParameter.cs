@@ -96,7 +96,7 @@ namespace garmeTo
             }
         }
 
-        public object getPara(String abschnitt, String feld, ModulDatentypen.dbFeldTyp typ, object standard, bool ommitTypeErrors = false)
+        public object getPara(String abschnitt, String feld, ModulDatentypen.dbFeldTyp typ, object standard = null, bool ommitTypeErrors = false)
         {
             string Key = getKey(abschnitt, feld);
             if (!actParameter.ContainsKey(Key))

@@ -32,6 +32,14 @@ namespace garmeTo
             /// Systembezogene Preferences (nicht verwendet)
             /// </summary>
             system = 3,
+            /// <summary>
+            /// Anwendungsbezogene Preferences (ohne Sitzung lesbar, Änderung nur für Admins)
+            /// </summary>
+            application = 4,
+            /// <summary>
+            /// Eigenschaftsbeschreibungen (Änderung nur für Admins)
+            /// </summary>
+            propertyDescription = 5,
         }
 
         /// <summary>

@@ -204,7 +204,7 @@ namespace garmeTo
         #endregion
 
 
-        public override string getSQLDatentyp(ModulDatentypen.dbFeldTyp datentyp, int feldlänge)
+        public override string getSQLDatentyp(ModulDatentypen.dbFeldTyp datentyp, int feldlänge = 0)
         {
             if (datentyp == ModulDatentypen.dbFeldTyp.typMemo)
             {
@@ -259,11 +259,14 @@ namespace garmeTo
 
         public override Boolean dropPKConstraints(string tabelle, string spalte)
         {
-            throw new NotImplementedException();
+            // SQLite kann einen Primary Key nicht nachträglich ändern (und die Spalte nicht mit ALTER COLUMN umstellen):
+            // false, der Schlüssel der Tabelle bleibt wie er ist (Längen prüft SQLite ohnehin nicht).
+            return false;
         }
         public override void createPrimaryKey(string tabelle, string spalte)
         {
-            throw new NotImplementedException();
+            // Ohne ALTER TABLE ... ADD PRIMARY KEY: eindeutiger Index, Name wie der Constraint bei SQL Server.
+            createIndex(tabelle, spalte, "PK_" + tabelle, true, true);
         }
 
         public override void changeColumn(string tabelle, string spalte, string datentyp, Boolean notNull)
@@ -278,7 +281,7 @@ namespace garmeTo
         }
         //Lesen/Schreiben
 
-        public override void addColumn(string tabelle, string spalte, string datentyp, Boolean notNull, string standardwert)
+        public override void addColumn(string tabelle, string spalte, string datentyp, Boolean notNull = false, string standardwert = "")
         {
             string sql = "ALTER TABLE [" + tabelle + "] ADD COLUMN [" + spalte + "] " + datentyp;
             if (notNull)

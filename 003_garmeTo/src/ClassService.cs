@@ -555,8 +555,8 @@ namespace garmeTo
          ClassDatenordnerZugriff datenordnerZugriff,
          ClassUser benutzer,
          string IDDevice,
-         bool immerSchreibschutz,
-         string schreibschutzInfo)
+         bool immerSchreibschutz = false,
+         string schreibschutzInfo = "")
       {
          ClassSitzung sitzung;
 
@@ -568,7 +568,7 @@ namespace garmeTo
 
 
          // Without a licence, no session is created at all, not even a read-only one.
-         if (actTypTouch == ModulDatenordner.typTouch.ohneLizenz)
+         if (actTypTouch == ModulDatenordner.typTouch.keineLizenz)
             throw new MiteRia("Der Service verfügt über keine gültige Lizenz", System.Net.HttpStatusCode.ServiceUnavailable, "");
 
 
@@ -1130,7 +1130,7 @@ namespace garmeTo
             System.ServiceModel.Channels.RemoteEndpointMessageProperty endpoint =
                props[System.ServiceModel.Channels.RemoteEndpointMessageProperty.Name] as System.ServiceModel.Channels.RemoteEndpointMessageProperty;
 
-            return endpoint.Address;
+            return endpoint?.Address ?? ModulService.getClientIPAddress();
          }
       }
 

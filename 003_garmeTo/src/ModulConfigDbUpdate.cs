@@ -36,7 +36,7 @@ namespace garmeTo
 
             // The using block disposes the connection even if a step throws. The INI import is the
             // only step that swallows its own errors.
-            using (ClassSQLiteDatenbank configDb = new ClassSQLiteDatenbank(120, 6000, configDateiPfad, "DMSUsers63181109"))
+            using (ClassSQLiteDatenbank configDb = new ClassSQLiteDatenbank(120, 6000, configDateiPfad, "<config-db-password>"))
             {
                 configDb.open(10);
                 // This must run before the import and the migrations, because both write to the
@@ -281,7 +281,7 @@ namespace garmeTo
             // written before the failure stay in place, and startup continues with the migrations.
             try
             {
-                // The file is loaded with the same key string that the config database uses.
+                // The file is loaded with the key string of the former ini settings.
                 ClassParameter para = new ClassParameter(ModulDatei.loadText(iniPfad, "DMSUsers63181109"));
                 ClassPreferences prefObj = new ClassPreferences(config, "preferences", true);
 

@@ -268,7 +268,7 @@ public static class ModulDatei
     /// maxBytes is an int, so the first check never fires. The file length check protects the int
     /// cast below. The default limit is 10 MiB.
     /// </summary>
-    public static byte[] loadBytes(string pfad, Encoding encoding, int maxBytes = 10240 * 1024)
+    public static byte[] loadBytes(string pfad, Encoding encoding = null, int maxBytes = 10240 * 1024)
         {
         if (maxBytes > int.MaxValue)
             throw new ArgumentOutOfRangeException("maxBytes", $"Die Maximalgröße der Datei darf nicht größer als {int.MaxValue} (int.MaxValue) sein.");
@@ -278,7 +278,7 @@ public static class ModulDatei
             {
             if (fileInput.Length > maxBytes)
                 throw new ArgumentOutOfRangeException("pfad", $"Die Datei '{pfad}' ist größer als im Parameter '{nameof(maxBytes)}' erlaubt ({maxBytes} Byte).");
-            using (BinaryReader binaryReader = new BinaryReader(fileInput, encoding))
+            using (BinaryReader binaryReader = new BinaryReader(fileInput, encoding ?? Encoding.Default))
                 {
                 // Int Cast sicher, wegen oberer Prüfung
                 int bytes = (int)fileInput.Length;

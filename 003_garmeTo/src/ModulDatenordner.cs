@@ -78,6 +78,13 @@ namespace garmeTo
             ///  modul: Kundenportal (premium) - zusätzlich: es können Dokumente / Bilder hochgeladen werden
             /// </summary>
             kundenportalPremium = 13,
+
+            /// <summary>
+            /// Kundenportal-Lizenzen (ClassService): Admin = light (nur Lesen), nicht = standard, lösch = premium
+            /// </summary>
+            kuponurloginbestellenAdmin = kundenportalLight,
+            kuponurloginbestellennicht = kundenportalStandard,
+            kuponurloginbestellenlösch = kundenportalPremium,
         }
 
         /// <summary>
@@ -520,7 +527,7 @@ namespace garmeTo
         /// <summary>
         /// initialisiert einen bestehenden brimeVex Datenordner neu (Systemtabellen, Benutzer und Objekte aus der Init-Datenbank)
         /// </summary>
-        public static void datenordnerReinitialisieren(ClassDbAnmeldung anmeldung, ClassDbAnmeldung initDatenbank, ClassFortschritt fortschritt)
+        public static void datenordnerReinitialisieren(ClassDbAnmeldung anmeldung, ClassDbAnmeldung initDatenbank, ClassFortschritt fortschritt = null)
         {
             string datenordnerPfad = anmeldung.datapathEffektiv("");
             if (!anmeldung.istDorbenexDatenordner)

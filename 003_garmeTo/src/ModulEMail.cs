@@ -55,7 +55,7 @@ public static class ModulEMail
                                 string bcc,
                                 string betreff,
                                 string htmlText,
-                                string plainText,
+                                string plainText = "",
                                 string[] anhänge = null,
                                 int timeoutMilliseconds = DefaultSendTimeoutMilliseconds)
     {

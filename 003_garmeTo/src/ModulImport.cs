@@ -95,7 +95,7 @@ namespace garmeTo
         /// meaning rows whose last change is null or older than datum. Rows of other record types
         /// stay.
         /// </summary>
-        public static void delOldRecords(ClassDatenbank db, string tabelle, DateTime datum, ModulDatenbank.RecordTyp recordTyp, string zusatzSel)
+        public static void delOldRecords(ClassDatenbank db, string tabelle, DateTime datum, ModulDatenbank.RecordTyp recordTyp, string zusatzSel = "")
         {
             string sel = string.Format("({0} is null or {1}<{2}) AND {3}={4:D}",
                                         "system_last_change_at",

@@ -20,6 +20,9 @@ namespace garmeTo
             }
             connection = new SQLiteConnection(getVerbindungSQLite(actTimeout, actDatenbank, actKennwort));
             connection.Open();
+            // SQLite kennt kein getdate() (SQL Server), die SQL-Texte der Anwendung verwenden es: Ortszeit im Format von sqlDateTime.
+            connection.BindFunction(new SQLiteFunctionAttribute("getdate", 0, FunctionType.Scalar),
+                new SQLiteInvokeDelegate((name, args) => DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss.fff", System.Globalization.CultureInfo.InvariantCulture)), null);
             return connection;
         }
 

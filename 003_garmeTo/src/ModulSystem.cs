@@ -114,7 +114,8 @@ namespace garmeTo
             string mInstallPfad = null;
 
 
-            mInstallPfad = Path.GetDirectoryName(Process.GetCurrentProcess().MainModule.FileName);
+            // Ordner der eigenen Programmdateien (unter mono-service ist MainModule das mono-Programm)
+            mInstallPfad = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
             // The trailing backslash is removed, for example for a drive root "C:\" which becomes
             // "C:", so callers can always append "\" themselves.
             if (mInstallPfad.Substring(mInstallPfad.Length - 1).Equals(@"\", StringComparison.OrdinalIgnoreCase))
@@ -754,7 +755,7 @@ namespace garmeTo
                         out bool gebunden,
                         out bool domainPasst,
 
-                        bool bevorzugePassendeDomain,
+                        bool bevorzugePassendeDomain = true,
                         X509Store store = null
             )
         {

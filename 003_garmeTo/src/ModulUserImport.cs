@@ -317,7 +317,7 @@ namespace garmeTo
             }
         }
 
-        public static bool syncUser(ClassDatenbank actDb, ClassFortschritt fortschritt, bool immerAlle)
+        public static bool syncUser(ClassDatenbank actDb, ClassFortschritt fortschritt = null, bool immerAlle = false)
         {
             const string requestFieldName = "apiImportBenutzer";
             // The request field in info row 1 is optional; without it only immerAlle triggers an

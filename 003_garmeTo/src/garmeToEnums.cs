@@ -9,7 +9,16 @@ namespace garmeTo
         AdminKanäleNeustart = 8,
         AutoUpdaterNeustart = 16,
         LetsEncryptNeustart = 32,
-        DynDnsNeustart = 64
+        DynDnsNeustart = 64,
+
+        // Stufen (aufsteigend), wie sie ClassService.reinit behandelt: Kanäle < Dienst < Neuinstallation
+        lvl1 = TouchKanäleNeustart | AdminKanäleNeustart,
+        lvl2 = ServiceNeustart,
+        lvl3 = DienstNeuInstallation,
+        websocket = lvl1,
+        webserver = lvl2,
+        letsEncrypt = LetsEncryptNeustart,
+        DynDNSerheben = DynDnsNeustart
     }
 
     public enum archivAuswahl

@@ -196,7 +196,7 @@ namespace garmeTo
         }
 
 
-        public string getSelektion(ClassUser benutzer, bool inclObjFilter)
+        public string getSelektion(ClassUser benutzer, bool inclObjFilter = false)
         {
             string selektion;
             if (actSelectionProp == null)

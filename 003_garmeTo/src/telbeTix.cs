@@ -43,7 +43,7 @@ namespace garmeTo {
 		public object AfterReceiveRequest(ref System.ServiceModel.Channels.Message request, IClientChannel channel, InstanceContext instanceContext) {
 			var endpoint = request.Properties[RemoteEndpointMessageProperty.Name] as RemoteEndpointMessageProperty;
 			// Parse throws if the remote address is not an IP literal.
-			IPAddress requestIp = IPAddress.Parse(endpoint.Address);
+			IPAddress requestIp = IPAddress.Parse(endpoint?.Address ?? ModulService.getClientIPAddress());
 
 			if (ModulNetzwerk.isLocalAdress(requestIp)) {
                 // Local callers get null state, so their reply is left unchanged.

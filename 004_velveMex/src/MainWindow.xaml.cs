@@ -149,7 +149,7 @@ namespace velveMex
             if (installer.CancellationPending) { e.Cancel = true; return; }
             ModulDatenordner.getLizenzInfos(new ClassParameter(ModulDatei.loadText(lizenzDatei, "<LIZENZ-SCHLUESSEL>")), out zugriff, out lizenz);
             // typTouch.keine means the licence file holds no usable licence for these numbers.
-            if (lizenz == ModulDatenordner.typTouch.keine)
+            if (lizenz == ModulDatenordner.typTouch.keineLizenz)
             {
                 throw new Exception("Es wurde keine gültige Lizenz für Kundennummer '" + kundennummer + "' und Seriennummer '" + seriennummer + "' gefunden.");
             }
