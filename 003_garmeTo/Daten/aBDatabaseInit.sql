@@ -6,18 +6,19 @@
 -- (Gruppen, Rechte, Vorlagen). Ein neuer Datenordner ist eine Kopie dieser Datenbank
 -- (ModulDatenordner.datenordnerAnlegen).
 --
--- Hier angelegt werden nur die Tabellen, die vorab Datensätze brauchen; alle übrigen Tabellen legt
--- ClassDbUpdate.updateTabelle beim ersten Laden des Objekts an (version_database ist leer).
--- Spalten wie von ClassDbUpdate erzeugt: Text nvarchar(field_size), Memo nvarchar, Ganzzahl int,
--- Dezimalzahl float, Datum datetime, Ja/Nein bit NOT NULL DEFAULT ((0)).
+-- Die Tabellen sind so angelegt, wie ClassDbUpdate.updateTabelle sie aus den Eigenschaften erzeugt (Text
+-- nvarchar(field_size), Memo nvarchar, Ganzzahl int, Dezimalzahl float, Datum datetime, Ja/Nein bit NOT NULL
+-- DEFAULT ((0))), damit ein kopierter Datenordner sofort vollständig ist. version_database ist leer: beim ersten
+-- Laden eines Objekts gleicht ClassDbUpdate die Tabelle mit den Eigenschaften ab und legt die Indizes an.
 --
 -- Datentypen (ModulDatentypen.dbFeldTyp): 1 Text, 2 Ganzzahl, 3 Dezimalzahl, 4 Datum, 5 Ja/Nein,
 -- 6 Memo, 9 Datum/Uhrzeit.  Datensatztypen (ModulDatenbank.RecordTyp): 1 System, 3 Initial.
 
--- Info: Version der Metadaten (garmeToVersion), id_data und idapplication setzt datenordnerAnlegen
-CREATE TABLE info(id nvarchar(50) NOT NULL, id_data nvarchar(50), idapplication nvarchar(50),
+-- Info: Version der Metadaten (garmeToVersion), id_data und idapplication setzt datenordnerAnlegen;
+-- die Zeile wird über id gelesen, von ModulImport.getApiVersion über system_id
+CREATE TABLE info(id nvarchar(50) NOT NULL, system_id nvarchar(50), id_data nvarchar(50), idapplication nvarchar(50),
   master_database bit NOT NULL DEFAULT ((0)), garmeToVersion datetime, PRIMARY KEY ([id] ASC));
-INSERT INTO info(id, master_database, garmeToVersion) VALUES ('1', 1, '2025-01-01 00:00:00');
+INSERT INTO info(id, system_id, master_database, garmeToVersion) VALUES ('1', '1', 1, '2025-01-01 00:00:00');
 
 -- Objekte (Objekt "objects")
 CREATE TABLE apiobjects(system_id nvarchar(50) NOT NULL, system_changes nvarchar,
@@ -75,6 +76,72 @@ CREATE TABLE apivorlagen(system_id nvarchar(50) NOT NULL, system_changes nvarcha
   system_last_change_at datetime, system_last_change_IDUser nvarchar(50), system_delete_at datetime,
   system_ArchivDatum datetime, system_recordTyp int,
   name nvarchar(255), text nvarchar,
+  PRIMARY KEY ([system_id] ASC));
+
+-- Einstellungen (Objekte "preferencesGlobal", "preferencesUsers", "preferencesAdmins", "preferencesSystem")
+CREATE TABLE apipreferences(system_id nvarchar(50) NOT NULL, system_changes nvarchar,
+  system_idobject nvarchar(50), system_created_at datetime, system_created_iduser nvarchar(50),
+  system_last_change_at datetime, system_last_change_IDUser nvarchar(50), system_delete_at datetime,
+  system_ArchivDatum datetime,
+  propID nvarchar(255), value nvarchar, datatype int, IDAgentur nvarchar(50), IDUser nvarchar(50),
+  PRIMARY KEY ([system_id] ASC));
+
+-- Gruppenmitglieder (Objekt "groupMembers")
+CREATE TABLE apigroupmembers(system_id nvarchar(50) NOT NULL, system_changes nvarchar,
+  system_idobject nvarchar(50), system_created_at datetime, system_created_iduser nvarchar(50),
+  system_last_change_at datetime, system_last_change_IDUser nvarchar(50), system_delete_at datetime,
+  system_ArchivDatum datetime, system_recordTyp int,
+  IDGroup nvarchar(50), IDMember nvarchar(50),
+  PRIMARY KEY ([system_id] ASC));
+
+-- Geräte (Objekt "devices")
+CREATE TABLE apidevices(system_id nvarchar(50) NOT NULL, system_changes nvarchar,
+  system_idobject nvarchar(50), system_created_at datetime, system_created_iduser nvarchar(50),
+  system_last_change_at datetime, system_last_change_IDUser nvarchar(50), system_delete_at datetime,
+  system_ArchivDatum datetime,
+  IDUser nvarchar(50), IDDevice nvarchar(255), info nvarchar(255), countLogins int, lastLogin datetime,
+  IPAdress nvarchar(50), istVerifiziert bit NOT NULL DEFAULT ((0)), subscription nvarchar,
+  PRIMARY KEY ([system_id] ASC));
+
+-- Objektrechte (Objekt "objectRights")
+CREATE TABLE apiobjectrights(system_id nvarchar(50) NOT NULL, system_changes nvarchar,
+  system_idobject nvarchar(50), system_created_at datetime, system_created_iduser nvarchar(50),
+  system_last_change_at datetime, system_last_change_IDUser nvarchar(50), system_delete_at datetime,
+  system_ArchivDatum datetime, system_recordTyp int,
+  idGroup nvarchar(50), idObject nvarchar(50), rightRead int, rightWrite int, rightDelete int, selection nvarchar,
+  selectionField nvarchar(255), selectionComparer int, selectionValues nvarchar, info nvarchar(255),
+  PRIMARY KEY ([system_id] ASC));
+
+-- Anmeldungen an der WebApp (Objekt "5bac8c1a-4169-4fbd-add2-918dfde8e802")
+CREATE TABLE user_logins(system_id nvarchar(50) NOT NULL, system_changes nvarchar,
+  system_idobject nvarchar(50), system_created_at datetime, system_created_iduser nvarchar(50),
+  system_last_change_at datetime, system_last_change_IDUser nvarchar(50), system_delete_at datetime,
+  system_ArchivDatum datetime,
+  IDBenutzer nvarchar(50), Datum datetime, WebApp bit NOT NULL DEFAULT ((0)), vonUhrzeit datetime, bisUhrzeit datetime,
+  PRIMARY KEY ([system_id] ASC));
+
+-- Adressen (Objekt "-6" mit Agenturen, Mitarbeitern, Kunden und Interessenten)
+CREATE TABLE data_adressen(system_id nvarchar(50) NOT NULL, system_changes nvarchar,
+  system_idobject nvarchar(50), system_created_at datetime, system_created_iduser nvarchar(50),
+  system_last_change_at datetime, system_last_change_IDUser nvarchar(50), system_delete_at datetime,
+  system_ArchivDatum datetime,
+  anrede nvarchar(50), vorname nvarchar(255), name nvarchar(255), zusatz1 nvarchar(255), straße nvarchar(255),
+  plz nvarchar(50), ort nvarchar(255), land nvarchar(255), telefon1 nvarchar(255), eMail nvarchar(255),
+  emailfirma nvarchar(255), ansprechpartner nvarchar(255), briefanrede nvarchar(255), Kundennummer nvarchar(50),
+  IDAgentur nvarchar(50), IDHauptadresse nvarchar(50), showInParentPortal bit NOT NULL DEFAULT ((0)),
+  webUser nvarchar(255), webNachrichtenErlaubt bit NOT NULL DEFAULT ((0)), touchstandard bit NOT NULL DEFAULT ((0)),
+  KontaktDurch nvarchar(255), ErstkontaktAm datetime, hostingAdminPassword nvarchar(255),
+  system_portalGesperrtAm datetime, system_last_change_info nvarchar(255),
+  PRIMARY KEY ([system_id] ASC));
+
+-- Dokumente (Objekt "-8")
+CREATE TABLE data_dokumente(system_id nvarchar(50) NOT NULL, system_changes nvarchar,
+  system_idobject nvarchar(50), system_created_at datetime, system_created_iduser nvarchar(50),
+  system_last_change_at datetime, system_last_change_IDUser nvarchar(50), system_delete_at datetime,
+  system_ArchivDatum datetime,
+  datum datetime, info nvarchar(255), typ nvarchar(50), IDAdresse nvarchar(50), bezugIDObjekt nvarchar(50),
+  bezugIDInstanz nvarchar(50), statusDatum datetime, orgFilename nvarchar(255), DateiGröße float, dx int, dy int,
+  orientation int, KundenportalGelesenAm datetime, datenInfo nvarchar(255), password nvarchar(50),
   PRIMARY KEY ([system_id] ASC));
 
 -- ---------------------------------------------------------------------------------------------

@@ -37,15 +37,12 @@ namespace garmeTo
         }
 
         // Datenordner als Kopie der Init-Datenbank anlegen und in den Einstellungen des Services registrieren
-        var pfad = Path.Combine(ModulSystem.InstallPfad(), "Datenordner", IDAdresse);
-        ModulDatenordner.datenordnerAnlegen(pfad, Path.Combine(ModulSystem.InstallPfad(), ModulDatenordner.InitDatenbank), "", ModulSystem.newGUID());
+        var pfad = ModulSystem.InstallPfad() + @"\Datenordner\" + IDAdresse;
+        ModulDatenordner.datenordnerAnlegen(pfad, ModulSystem.InstallPfad() + @"\" + ModulDatenordner.InitDatenbank, "", ModulSystem.newGUID());
         ModulServiceEx.actService.actSystemPreferences.saveDb(new ClassDbAnmeldung(pfad, ClassDbAnmeldung.typAnmeldung.sqlite, IDAdresse), false);
 
         using (var zugriff = ModulServiceEx.actService.getDatenordnerZugriff(IDAdresse))
         {
-          // Tabellen aller Objekte anlegen
-          ModulDatenordner.updateObjects(zugriff.actDatenordner, null, false);
-
           // Administrator des Datenordners; das Kennwort kommt bereits als sha512-Hash (wie bei der Registrierung)
           var benutzer = ModulGroups.createGroupUserEx(EMail, EMail, "", null, false, true, ModulGroups.adminsGroup);
           benutzer.setValue("password", passwordHash);

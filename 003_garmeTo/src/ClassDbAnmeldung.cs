@@ -202,7 +202,7 @@ namespace garmeTo
 
                 case typAnmeldung.sqlite:
                     this.database = StandardDbNameSQLite;
-                    this.password = "<SQLITE_PASSWORD>";
+                    this.password = "SQLITE_PASSWORD_PLACEHOLDER";   // wie ModulDatenordner.sqlitePasswort: der Datenordner ist eine Kopie der Init-Datenbank
                     break;
             }
             this.typ = typ;
@@ -228,7 +228,7 @@ namespace garmeTo
             if (this.typ == typAnmeldung.sqlite)
             {
                 this.database = StandardDbNameSQLite;
-                this.password = "<SQLITE_PASSWORD>";
+                this.password = "SQLITE_PASSWORD_PLACEHOLDER";   // wie ModulDatenordner.sqlitePasswort: der Datenordner ist eine Kopie der Init-Datenbank
             }
             this.load(para, abschnitt);
             // Loaded last, so an options file in the data folder overrides the values from the

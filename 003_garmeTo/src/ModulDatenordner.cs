@@ -520,6 +520,7 @@ namespace garmeTo
 
             using (ClassSQLiteDatenbank db = new ClassSQLiteDatenbank(120, 6000, datenbank, sqlitePasswort))
             {
+                db.open(10);
                 db.update("info", "id_data=" + ModulDatenbank.sqlStringKonstEx(idData) + ", idapplication=" + ModulDatenbank.sqlStringKonstEx(idApplikation), "id=1");
             }
         }

@@ -1117,7 +1117,8 @@ namespace Briderix.CalriTo.Zip
 			// This placeholder matches no real file name, so nothing is skipped unless an exclude
 			// pattern returns files.
 			string[] excluded_files = new string[]{""};
-			if (excludePattern != null)
+			// An empty pattern is skipped: Mono's GetFiles rejects it where .NET returns no files.
+			if (excludePattern != null && excludePattern.Length > 0)
 			{
 				excluded_files = System.IO.Directory.GetFiles(filePath, excludePattern);
 			}

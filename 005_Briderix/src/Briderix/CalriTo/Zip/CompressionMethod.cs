@@ -86,7 +86,17 @@ namespace Briderix.CalriTo.Zip
         /// AES maximum encryption
         /// </summary>
         [System.ComponentModel.Description("AES maximum encryption")] Aes256Bit
-            = 4
+            = 4,
+
+        /// <summary>
+        /// AES strong encryption, the same as Aes192Bit
+        /// </summary>
+        Strong = Aes192Bit,
+
+        /// <summary>
+        /// AES maximum encryption, the same as Aes256Bit; the last value of the range
+        /// </summary>
+        AES256 = Aes256Bit
     }
 
     /// <summary>
