@@ -7,9 +7,10 @@ namespace garmeTo
     using System.Windows.Threading;
     public class ClassFortschritt
     {
-        private System.Windows.Window actWindow;
-        private System.Windows.Controls.Label actInfoLbl;
-        private System.Windows.Controls.ProgressBar actProgbar;
+        // Die Felder sind ohne WPF-Typen deklariert, damit die Klasse auch dort geladen werden kann, wo es kein WPF gibt (Mono).
+        private DispatcherObject actWindow;
+        private object actInfoLbl;
+        private object actProgbar;
 
         public delegate void FortschrittInfoUpdatedEventHandler(string infol);
         public delegate void FortschrittUpdatedEventHandler(long pos, long anahl);
@@ -47,7 +48,7 @@ namespace garmeTo
         }
         private void doUpdateInfo(String info)
         {
-            actInfoLbl.Content = info;
+            ((Label)actInfoLbl).Content = info;
         }
         public void updateProgbar(long anzahl, long pos)
         {
@@ -59,6 +60,7 @@ namespace garmeTo
         }
         private void doUpdateProgbar(long anzahl, long pos)
         {
+            ProgressBar actProgbar = (ProgressBar)this.actProgbar;
             if (actProgbar.Maximum != anzahl)
             {
                 actProgbar.Maximum = anzahl;
