@@ -383,7 +383,7 @@ namespace garmeTo
         }
         fileName = Path.Combine(ModulSystem.getTempOrdnerSystem(), "welvevel", fileName);
 
-        ModulDatei.createOrdner(ModulDatei.cutName(fileName));
+        ModulDatei.createOrdner(Path.GetDirectoryName(fileName));
         ModulDatei.saveStream(fileName, fileByteStream);
 
         var password = httpRequest.Headers["pfxPassword"];

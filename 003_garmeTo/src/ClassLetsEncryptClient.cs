@@ -485,7 +485,7 @@ namespace garmeTo
                 // The file name is the current date in the culture's short format plus the domain.
                 // A second certificate on the same day overwrites the first, because
                 // FileMode.Create truncates an existing file.
-                using (var file = new FileStream(Path.Combine(certDirectory, DateTime.Today.ToShortDateString() + "_" + domain + ".p12"), FileMode.Create))
+                using (var file = new FileStream(Path.Combine(certDirectory, DateTime.Today.ToString("yyyy-MM-dd") + "_" + domain + ".p12"), FileMode.Create))
                 {
                     file.Write(pfx, 0, pfx.Length);
                 }

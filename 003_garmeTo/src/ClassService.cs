@@ -1193,6 +1193,8 @@ namespace garmeTo
          {
             // Administratorkennwort ungültig setzen
             actSystemPreferences.setPreference("admin_kennwort", "");
+            // Das Leeren des Kennworts setzt den Zähler zurück (abhängige Einstellung): er wird erneut gesetzt, damit die Sperre erkannt wird.
+            actSystemPreferences.setPreference("failedlogincount", failed);
             kennwortFalschMessage += " (Das Administratorkonto wurde gesperrt)";
 
             try

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using System.ServiceModel;
 using System.ServiceModel.Channels;
@@ -182,6 +183,58 @@ namespace garmeTo
         {
             return WebContentFormat.Raw;
         }
+    }
+
+    /// <summary>
+    /// WebHttpBinding, die unter Mono eine POST-Anfrage ohne Content-Type als application/octet-stream an den Web-Encoder gibt:
+    /// Monos WebMessageEncoder wirft sonst im Kanal eine ArgumentNullException, die den Prozess beendet
+    /// </summary>
+    internal class ClassWebHttpBinding : WebHttpBinding
+    {
+        public ClassWebHttpBinding(WebHttpSecurityMode securityMode) : base(securityMode) { }
+
+        public override BindingElementCollection CreateBindingElements()
+        {
+            BindingElementCollection elemente = base.CreateBindingElements();
+            if (NewtonsoftJsonBehavior.istMono)
+            {
+                int i = elemente.IndexOf(elemente.Find<WebMessageEncodingBindingElement>());
+                elemente[i] = new OhneContentTypeEncodingBindingElement((MessageEncodingBindingElement)elemente[i]);
+            }
+            return elemente;
+        }
+    }
+
+    internal class OhneContentTypeEncodingBindingElement : MessageEncodingBindingElement
+    {
+        private MessageEncodingBindingElement inner;
+        public OhneContentTypeEncodingBindingElement(MessageEncodingBindingElement inner) { this.inner = inner; }
+        public override MessageVersion MessageVersion { get { return inner.MessageVersion; } set { inner.MessageVersion = value; } }
+        public override BindingElement Clone() { return new OhneContentTypeEncodingBindingElement(inner); }
+        public override T GetProperty<T>(BindingContext context) { return inner.GetProperty<T>(context); }
+        public override MessageEncoderFactory CreateMessageEncoderFactory() { return new OhneContentTypeEncoderFactory(new OhneContentTypeEncoder(inner.CreateMessageEncoderFactory().Encoder)); }
+    }
+
+    internal class OhneContentTypeEncoderFactory : MessageEncoderFactory
+    {
+        private MessageEncoder encoder;
+        public OhneContentTypeEncoderFactory(MessageEncoder encoder) { this.encoder = encoder; }
+        public override MessageEncoder Encoder { get { return encoder; } }
+        public override MessageVersion MessageVersion { get { return encoder.MessageVersion; } }
+    }
+
+    internal class OhneContentTypeEncoder : MessageEncoder
+    {
+        private MessageEncoder inner;
+        public OhneContentTypeEncoder(MessageEncoder inner) { this.inner = inner; }
+        public override string ContentType { get { return inner.ContentType; } }
+        public override string MediaType { get { return inner.MediaType; } }
+        public override MessageVersion MessageVersion { get { return inner.MessageVersion; } }
+        public override bool IsContentTypeSupported(string contentType) { return inner.IsContentTypeSupported(contentType ?? "application/octet-stream"); }
+        public override Message ReadMessage(Stream stream, int maxSizeOfHeaders, string contentType) { return inner.ReadMessage(stream, maxSizeOfHeaders, contentType ?? "application/octet-stream"); }
+        public override Message ReadMessage(ArraySegment<byte> buffer, BufferManager bufferManager, string contentType) { return inner.ReadMessage(buffer, bufferManager, contentType ?? "application/octet-stream"); }
+        public override void WriteMessage(Message message, Stream stream) { inner.WriteMessage(message, stream); }
+        public override ArraySegment<byte> WriteMessage(Message message, int maxMessageSize, BufferManager bufferManager, int messageOffset) { return inner.WriteMessage(message, maxMessageSize, bufferManager, messageOffset); }
     }
 
 }

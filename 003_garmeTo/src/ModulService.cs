@@ -19,7 +19,7 @@ namespace garmeTo
         public static ServiceHost startWebServer(int port, bool https, Type serviceType, Type interfaceType, string basePath, string host, bool cors)
         {
             string adresse = $"{(https ? "https" : "http")}://{host}:{port}/{basePath}";
-            WebHttpBinding binding = new WebHttpBinding(https ? WebHttpSecurityMode.Transport : WebHttpSecurityMode.None)
+            WebHttpBinding binding = new ClassWebHttpBinding(https ? WebHttpSecurityMode.Transport : WebHttpSecurityMode.None)
             {
                 MaxReceivedMessageSize = int.MaxValue,
                 MaxBufferSize = int.MaxValue,

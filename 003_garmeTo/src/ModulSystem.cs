@@ -971,6 +971,17 @@ namespace garmeTo
                 }
 
                 store.Add(zertifikat);
+
+                // Mono legt mit store.Add nur das Zertifikat ab und liest den privaten Schlüssel beim Öffnen des
+                // Speichers aus seinem Schlüsselspeicher, unter dem Hash des Zertifikats: dort wird er abgelegt.
+                var monoZertifikat = Type.GetType("Mono.Security.X509.X509Certificate, Mono.Security");
+                if (monoZertifikat != null && zertifikat.HasPrivateKey && zertifikat.PublicKey.Oid.FriendlyName == "RSA")
+                {
+                    var hash = (byte[])monoZertifikat.GetProperty("Hash").GetValue(Activator.CreateInstance(monoZertifikat, zertifikat.RawData));
+                    var schlüssel = new RSACryptoServiceProvider(new CspParameters { KeyContainerName = BitConverter.ToString(hash).Replace("-", ""), Flags = CspProviderFlags.UseMachineKeyStore });
+                    schlüssel.ImportParameters(zertifikat.GetRSAPrivateKey().ExportParameters(true));
+                    schlüssel.PersistKeyInCsp = true;
+                }
             }
             finally
             {

@@ -1,17 +1,26 @@
 using System;
-using System.Collections.Concurrent;
+using System.Globalization;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
-using System.Security.Cryptography.X509Certificates;
-using System.Text;
+using System.Threading;
 using System.Threading.Tasks;
 using Xunit;
 
 namespace garmeTo.Tests
 {
+    // Let's Encrypt gegen die lokale Zertifizierungsstelle des Certes-Ersatzes (schreibt LetsEncrypt.cfg und Zertifikate\ im InstallPfad)
+    [Collection("Service")]
     public class ClassLetsEncryptClientTests
     {
+        private readonly ServiceFixture s;
+        private static readonly string konfiguration = Path.Combine(ModulSystem.InstallPfad(), "LetsEncrypt.cfg");
+
+        public ClassLetsEncryptClientTests(ServiceFixture fixture)
+        {
+            s = fixture;
+        }
+
         static int freierPort()
         {
             var frei = new TcpListener(IPAddress.Loopback, 0);
@@ -29,65 +38,54 @@ namespace garmeTo.Tests
             string challenge = null, fehler = null;
             client.NewAcmeChallenge += (pfad, inhalt) => challenge = pfad;
             client.ZertifikatAbrufFailed += meldung => fehler = meldung;
-            await client.updateCertificateAsync();
+            try
+            {
+                await client.updateCertificateAsync();
+            }
+            finally
+            {
+                File.Delete(konfiguration);
+            }
             Assert.StartsWith(".well-known/acme-challenge/", challenge);
             Assert.Contains("konnte die geforderte Ressource nicht von Ihrem Server laden", fehler);
         }
 
         [Fact]
-        public async Task updateCertificate_holtZertifikatUeberHttp01()
+        public void leAktiv_holtZertifikatUeberDenChallengeKanalDesService()
         {
-            // der Webserver liefert die Challenge-Dateien aus, die der Client ankündigt
-            int port = freierPort();
-            string domain = "127.0.0.1:" + port;
-            var dateien = new ConcurrentDictionary<string, string>();
-            var listener = new HttpListener();
-            listener.Prefixes.Add("http://" + domain + "/.well-known/acme-challenge/");
-            listener.Start();
-            var server = Task.Run(() =>
-            {
-                while (listener.IsListening)
-                {
-                    var c = listener.GetContext();
-                    dateien.TryGetValue(c.Request.Url.AbsolutePath.TrimStart('/'), out string inhalt);
-                    var bytes = Encoding.ASCII.GetBytes(inhalt ?? "");
-                    c.Response.StatusCode = inhalt == null ? 404 : 200;
-                    c.Response.OutputStream.Write(bytes, 0, bytes.Length);
-                    c.Response.Close();
-                }
-            });
-            var client = new ClassLetsEncryptClient("admin@service.example", "pw", domain, DateTime.Now, false, freierPort(), Path.GetTempPath(), true);
-            client.NewAcmeChallenge += (pfad, inhalt) => dateien[pfad] = inhalt;
-            string fehler = null;
-            client.ZertifikatAbrufFailed += meldung => fehler = meldung;
-            var kultur = System.Globalization.CultureInfo.CurrentCulture;
-            // der Dateiname des Zertifikats enthält das kurze Datum der Kultur; die deutsche hat keine '/'
-            System.Globalization.CultureInfo.CurrentCulture = new System.Globalization.CultureInfo("de-DE");
+            // die Zertifizierungsstelle lädt die Challenge-Datei vom Kanal .well-known/acme-challenge des Service (le_port = porthttp)
+            string domain = "127.0.0.1:" + s.port;
+            string log = Path.Combine(ModulSystem.InstallPfad(), ClassLetsEncryptClient.logFile);
+            string ordner = Path.Combine(ModulSystem.InstallPfad(), "Zertifikate");
+            var einstellungen = s.service.actSystemPreferences;
+            File.Delete(log);
             try
             {
-                await Assert.ThrowsAnyAsync<Exception>(() => client.updateCertificateAsync());
-            }
-            finally
-            {
-                System.Globalization.CultureInfo.CurrentCulture = kultur;
-                listener.Close();
-            }
-            Assert.Equal(2, dateien.Count);   // Testlauf gegen Staging, dann Produktion
+                einstellungen.setPreference("le_domain", domain);
+                einstellungen.setPreference("le_email", "admin@service.example");
+                einstellungen.setPreference("le_tos", true);
+                einstellungen.setPreference("le_aktiv", true);
+                s.service.reinit();
 
-            var datei = Directory.GetFiles(Path.Combine(ModulSystem.InstallPfad(), "Zertifikate"), "*_" + domain + ".p12");
-            var zertifikat = new X509Certificate2(Assert.Single(datei), "pw");
-            try
-            {
-                Assert.True(zertifikat.HasPrivateKey);
-                Assert.Equal("CN=" + domain, zertifikat.Subject);
+                for (int i = 0; i < 300 && !(File.Exists(log) && File.ReadAllText(log).Contains("Nächste Zertifikats-Prüfung")); i++)
+                    Thread.Sleep(200);
+                string protokoll = File.ReadAllText(log);
+                Assert.Contains("Testumgebung: Validierung abgeschlossen. Zertifikat erhalten", protokoll);
+                Assert.Contains("Importiere Zertifikat", protokoll);
+                Assert.Single(Directory.GetFiles(ordner, DateTime.Today.ToString("yyyy-MM-dd") + "_" + domain + ".p12"));
+                var zertifikat = ModulZertifikate.findeAktuellesZertifikat(domain, false, false);
                 Assert.StartsWith("CN=Local ACME CA", zertifikat.Issuer);
-                // Monos HttpListener liefert nur RSA-Schlüssel (.pvk) aus, der Client beantragt ES256: das Binden scheitert
-                Assert.Contains("has no RSA private key", fehler);
+                // Monos HttpListener liest nur RSA-Schlüssel (.pvk), der Client beantragt ES256: das Binden scheitert
+                Assert.Contains("has no RSA private key", protokoll);
             }
             finally
             {
-                ModulZertifikate.zertifikatEntfernen(zertifikat.SerialNumber);
-                File.Delete(datei[0]);
+                einstellungen.setPreference("le_aktiv", false);
+                s.service.reinit();
+                ModulZertifikate.zertifikatEntfernen(ModulZertifikate.findeAktuellesZertifikat(domain, false, false)?.SerialNumber);
+                if (Directory.Exists(ordner))
+                    Directory.Delete(ordner, true);
+                File.Delete(konfiguration);
             }
         }
     }

@@ -1,10 +1,10 @@
 using System;
 using System.IO;
 using System.Net;
-using System.Net.Sockets;
+using System.Net.Http;
+using System.Net.Http.Headers;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
-using System.Threading.Tasks;
 using Org.BouncyCastle.Asn1.X509;
 using Org.BouncyCastle.Crypto;
 using Org.BouncyCastle.Crypto.Generators;
@@ -15,74 +15,122 @@ using Xunit;
 
 namespace garmeTo.Tests
 {
+    // Zertifikate des HTTPS-Kanals am laufenden Service (Monos Speicher und httplistener-Dateien werden aufgeräumt)
+    [Collection("Service")]
     public class ModulZertifikateTests
     {
-        [Fact]
-        public void zertifikatBinden_httpsPortLiefertDasZertifikat()
+        private readonly ServiceFixture s;
+        private int portHttps => (int)s.service.actSystemPreferences.getPreference("porthttps");
+
+        public ModulZertifikateTests(ServiceFixture fixture)
         {
-            // selbst signiertes RSA-Zertifikat mit Schlüssel (Legacy-PFX, das Mono importiert)
+            s = fixture;
+        }
+
+        // selbst signiertes RSA-Zertifikat mit Schlüssel als Legacy-PFX (3DES/SHA1), das Mono importiert
+        public static byte[] legacyPfx(string domain, int tage, string kennwort)
+        {
             var erzeuger = new RsaKeyPairGenerator();
             erzeuger.Init(new KeyGenerationParameters(new SecureRandom(), 2048));
             AsymmetricCipherKeyPair paar = erzeuger.GenerateKeyPair();
             var gen = new Org.BouncyCastle.X509.X509V3CertificateGenerator();
             gen.SetSerialNumber(Org.BouncyCastle.Math.BigInteger.ValueOf(DateTime.Now.Ticks));
-            gen.SetIssuerDN(new X509Name("CN=localhost"));
-            gen.SetSubjectDN(new X509Name("CN=localhost"));
+            gen.SetIssuerDN(new X509Name("CN=" + domain));
+            gen.SetSubjectDN(new X509Name("CN=" + domain));
             gen.SetNotBefore(DateTime.UtcNow.AddDays(-1));
-            gen.SetNotAfter(DateTime.UtcNow.AddDays(30));
+            gen.SetNotAfter(DateTime.UtcNow.AddDays(tage));
             gen.SetPublicKey(paar.Public);
-            var bc = gen.Generate(new Asn1SignatureFactory("SHA256WITHRSA", paar.Private));
             var pkcs12 = new Pkcs12StoreBuilder().Build();
-            pkcs12.SetKeyEntry("test", new AsymmetricKeyEntry(paar.Private), new[] { new X509CertificateEntry(bc) });
+            pkcs12.SetKeyEntry(domain, new AsymmetricKeyEntry(paar.Private),
+                new[] { new X509CertificateEntry(gen.Generate(new Asn1SignatureFactory("SHA256WITHRSA", paar.Private))) });
             var pfx = new MemoryStream();
-            pkcs12.Save(pfx, "pw".ToCharArray(), new SecureRandom());
-            var cert = new X509Certificate2(pfx.ToArray(), "pw", X509KeyStorageFlags.MachineKeySet | X509KeyStorageFlags.PersistKeySet | X509KeyStorageFlags.Exportable);
+            pkcs12.Save(pfx, kennwort.ToCharArray(), new SecureRandom());
+            return pfx.ToArray();
+        }
 
-            // Monos Zertifikatspeicher hält nur das Zertifikat; den Schlüssel liest er aus seinem Schlüsselspeicher
-            // unter dem Hash des Zertifikats (so legt ihn certmgr ab)
+        // entfernt das Zertifikat aus dem Speicher und seinen Schlüssel aus Monos Schlüsselspeicher (Name: SHA-256 des TBS)
+        public static void entfernen(X509Certificate2 zertifikat)
+        {
+            ModulZertifikate.zertifikatEntfernen(zertifikat.SerialNumber);
+            var tbs = new Org.BouncyCastle.X509.X509CertificateParser().ReadCertificate(zertifikat.RawData).GetTbsCertificate();
             var schlüssel = new RSACryptoServiceProvider(new CspParameters
             {
-                KeyContainerName = BitConverter.ToString(SHA256.Create().ComputeHash(bc.GetTbsCertificate())).Replace("-", ""),
+                KeyContainerName = BitConverter.ToString(SHA256.Create().ComputeHash(tbs)).Replace("-", ""),
                 Flags = CspProviderFlags.UseMachineKeyStore
             });
-            schlüssel.ImportParameters(((RSA)cert.PrivateKey).ExportParameters(true));
-            schlüssel.PersistKeyInCsp = true;
+            schlüssel.PersistKeyInCsp = false;
+            schlüssel.Clear();
+        }
 
-            var frei = new TcpListener(IPAddress.Loopback, 0);
-            frei.Start();
-            int port = ((IPEndPoint)frei.LocalEndpoint).Port;
-            frei.Stop();
+        // Fingerabdruck des Zertifikats, mit dem der HTTPS-Kanal antwortet
+        private string httpsZertifikat()
+        {
+            string gesehen = null;
+            var anfrage = (HttpWebRequest)WebRequest.Create($"https://127.0.0.1:{portHttps}/index.html");
+            anfrage.KeepAlive = false;
+            anfrage.ServerCertificateValidationCallback = (o, z, k, f) => { gesehen = new X509Certificate2(z).Thumbprint; return true; };
+            using (var antwort = (HttpWebResponse)anfrage.GetResponse())
+                Assert.Equal(HttpStatusCode.OK, antwort.StatusCode);
+            return gesehen;
+        }
+
+        // Monos Listener liest das Zertifikat des Ports beim Öffnen: Neustart wie restartService
+        private void neustart()
+        {
+            s.service.close();
+            s.service.start();
+        }
+
+        [Fact]
+        public void importCertificate_httpsKanalAntwortetMitDemZertifikat()
+        {
+            byte[] pfx = legacyPfx("import.example", 30, "pfx-Kennwort");
+            var zertifikat = new X509Certificate2(pfx, "pfx-Kennwort");
+            var inhalt = new ByteArrayContent(pfx);
+            inhalt.Headers.ContentType = new MediaTypeHeaderValue("application/octet-stream");
+            inhalt.Headers.ContentDisposition = new ContentDispositionHeaderValue("attachment") { FileName = "\"import.p12\"" };
+            var anfrage = new HttpRequestMessage(HttpMethod.Post, "administration/importCertificate") { Content = inhalt };
+            anfrage.Headers.Add("IDSitzung", s.adminSitzung());
+            anfrage.Headers.Add("pfxPassword", "pfx-Kennwort");
             try
             {
-                ModulZertifikate.zertifikatImportieren(cert);
-                ModulZertifikate.zertifikatBinden(cert.Thumbprint, port);
-                Assert.Equal(cert.Thumbprint, ModulZertifikate.zertifikatBindungAbrufen(port));
-                var gefunden = ModulZertifikate.getAktuellesZertifikat(port, "", out _, out bool gebunden, out _, false);
-                Assert.Equal(cert.Thumbprint, gefunden.Thumbprint);
-                Assert.True(gebunden);
+                var antwort = s.client.SendAsync(anfrage).Result;
+                Assert.Equal(HttpStatusCode.OK, antwort.StatusCode);
+                Assert.Equal(zertifikat.Thumbprint, ModulZertifikate.zertifikatBindungAbrufen(portHttps));
+                Assert.Equal("pfx-Kennwort", s.service.actSystemPreferences.getPreference("le_p12password"));
 
-                // Monos HttpListener liest die Bindung beim Öffnen des Ports
-                var listener = new HttpListener();
-                listener.Prefixes.Add("https://*:" + port + "/");
-                listener.Start();
-                Task.Run(() => { var c = listener.GetContext(); c.Response.StatusCode = 204; c.Response.Close(); });
-                string gesehen = null;
-                var anfrage = (HttpWebRequest)WebRequest.Create("https://127.0.0.1:" + port + "/");
-                anfrage.ServerCertificateValidationCallback = (s, c, k, f) => { gesehen = new X509Certificate2(c).Thumbprint; return true; };
-                using (var antwort = (HttpWebResponse)anfrage.GetResponse())
-                    Assert.Equal(HttpStatusCode.NoContent, antwort.StatusCode);
-                listener.Close();
-                Assert.Equal(cert.Thumbprint, gesehen);
-
-                ModulZertifikate.zertifikatBindungLöschen(port);
-                Assert.Null(ModulZertifikate.zertifikatBindungAbrufen(port));
+                neustart();
+                Assert.Equal(zertifikat.Thumbprint, httpsZertifikat());
             }
             finally
             {
-                ModulZertifikate.zertifikatBindungLöschen(port);
-                ModulZertifikate.zertifikatEntfernen(cert.SerialNumber);
-                schlüssel.PersistKeyInCsp = false;
-                schlüssel.Clear();
+                ModulZertifikate.zertifikatBindungLöschen(portHttps);
+                entfernen(zertifikat);
+                File.Delete(Path.Combine(ModulSystem.getTempOrdnerSystem(), "welvevel", "import.p12"));
+            }
+        }
+
+        [Fact]
+        public void checkCertificate_startBindetDasLaengstGueltigeZertifikatDerDomain()
+        {
+            var kurz = new X509Certificate2(legacyPfx("start.example", 20, "pw"), "pw", X509KeyStorageFlags.MachineKeySet | X509KeyStorageFlags.PersistKeySet);
+            var lang = new X509Certificate2(legacyPfx("start.example", 60, "pw"), "pw", X509KeyStorageFlags.MachineKeySet | X509KeyStorageFlags.PersistKeySet);
+            try
+            {
+                ModulZertifikate.zertifikatImportieren(lang);
+                ModulZertifikate.zertifikatImportieren(kurz);
+                s.service.actSystemPreferences.setPreference("domainextern", "start.example");
+                neustart();
+
+                Assert.Equal(lang.Thumbprint, ModulZertifikate.zertifikatBindungAbrufen(portHttps));
+                Assert.Equal(lang.Thumbprint, httpsZertifikat());
+            }
+            finally
+            {
+                s.service.actSystemPreferences.setPreference("domainextern", null);
+                ModulZertifikate.zertifikatBindungLöschen(portHttps);
+                entfernen(kurz);
+                entfernen(lang);
             }
         }
 
