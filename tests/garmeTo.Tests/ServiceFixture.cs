@@ -6,6 +6,7 @@ using System.Net.Http;
 using System.Net.Sockets;
 using System.Text;
 using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
 using Xunit;
 
 namespace garmeTo.Tests
@@ -88,12 +89,43 @@ namespace garmeTo.Tests
             return JsonConvert.DeserializeObject<string>(text(antwort));
         }
 
+        public const string Datenordner = "Testkunde", BenutzerEMail = "chef@kunde.example", BenutzerKennwort = "Benutzer-Kennwort-1";
+        private bool datenordnerAngelegt;
+
+        // legt den Datenordner Testkunde einmal über createDatabase an (mit dem Benutzer BenutzerEMail) und gibt seine ID zurück
+        public string datenordner()
+        {
+            lock (this)
+            {
+                if (!datenordnerAngelegt)
+                {
+                    var antwort = get($"administration/createDatabase?IDSitzung={adminSitzung()}&IDAdresse={Datenordner}&EMail={BenutzerEMail}&passwordHash={ModulString.sha512HashBerechnen(BenutzerKennwort)}");
+                    Assert.True(antwort.StatusCode == HttpStatusCode.OK, fehler(antwort));
+                    datenordnerAngelegt = true;
+                }
+            }
+            return Datenordner;
+        }
+
+        public HttpResponseMessage benutzerLogin(string eMail = BenutzerEMail, string kennwort = BenutzerKennwort, string geraet = "Testgeraet") =>
+            get($"login?IDDatabase={datenordner()}&eMail={Uri.EscapeDataString(eMail)}&password={Uri.EscapeDataString(kennwort)}&IDDevice={geraet}");
+
+        // meldet den Benutzer des Datenordners an und gibt die Sitzungs-ID zurück
+        public string benutzerSitzung()
+        {
+            var antwort = benutzerLogin();
+            Assert.True(antwort.StatusCode == HttpStatusCode.OK, fehler(antwort));
+            return (string)JObject.Parse(text(antwort))["idsitzung"];
+        }
+
         public void Dispose()
         {
             client.Dispose();
             ModulServiceEx.actService.close();
             ModulServiceEx.actService = null;
             File.Delete(Path.Combine(ModulSystem.InstallPfad(), "config.db"));
+            if (Directory.Exists(Path.Combine(ModulSystem.InstallPfad(), "Datenordner")))
+                Directory.Delete(Path.Combine(ModulSystem.InstallPfad(), "Datenordner"), true);
             foreach (string datei in webAppDateien.Keys)
                 File.Delete(webAppOrdner + @"\" + datei);
             Directory.Delete(webAppOrdner, true);
