@@ -78,7 +78,7 @@ CREATE TABLE apivorlagen(system_id nvarchar(50) NOT NULL, system_changes nvarcha
   name nvarchar(255), text nvarchar,
   PRIMARY KEY ([system_id] ASC));
 
--- Einstellungen (Objekte "preferencesGlobal", "preferencesUsers", "preferencesAdmins", "preferencesSystem")
+-- Einstellungen (Objekte "preferencesGlobal", "preferencesUsers", "preferencesAdmins", "preferencesSystem", "preferencesApplication", "preferencesPropertyDescription")
 CREATE TABLE apipreferences(system_id nvarchar(50) NOT NULL, system_changes nvarchar,
   system_idobject nvarchar(50), system_created_at datetime, system_created_iduser nvarchar(50),
   system_last_change_at datetime, system_last_change_IDUser nvarchar(50), system_delete_at datetime,
@@ -144,6 +144,9 @@ CREATE TABLE data_dokumente(system_id nvarchar(50) NOT NULL, system_changes nvar
   orientation int, KundenportalGelesenAm datetime, datenInfo nvarchar(255), password nvarchar(50),
   PRIMARY KEY ([system_id] ASC));
 
+-- Optionen (ModulImport.getOption, z.B. System\documentsInArchiveMonths beim Speichern eines Dokuments)
+CREATE TABLE preferences(id nvarchar(255) NOT NULL, value nvarchar, PRIMARY KEY ([id] ASC));
+
 -- ---------------------------------------------------------------------------------------------
 -- Objekte: Basisobjekte mit Tabelle, Ableitungen mit basicIDobject (gleiche Tabelle)
 INSERT INTO apiobjects(system_id, name, table_name, basicIDobject, is_group, groupRead, groupWrite, order_by, address_field) VALUES
@@ -154,6 +157,8 @@ INSERT INTO apiobjects(system_id, name, table_name, basicIDobject, is_group, gro
   ('preferencesUsers', 'Benutzer-Einstellungen', 'apipreferences', 'preferencesBasis', 0, 'admins', 'admins', NULL, NULL),
   ('preferencesAdmins', 'Administrator-Einstellungen', 'apipreferences', 'preferencesBasis', 0, 'admins', 'admins', NULL, NULL),
   ('preferencesSystem', 'System-Einstellungen', 'apipreferences', 'preferencesBasis', 0, 'admins', 'admins', NULL, NULL),
+  ('preferencesApplication', 'Anwendungs-Einstellungen', 'apipreferences', 'preferencesBasis', 0, 'admins', 'admins', NULL, NULL),
+  ('preferencesPropertyDescription', 'Eigenschaftsbeschreibungen', 'apipreferences', 'preferencesBasis', 0, 'admins', 'admins', NULL, NULL),
   ('usersGroups', 'Benutzer und Gruppen', 'apigroups', NULL, 1, 'admins', 'admins', 'name', NULL),
   ('users', 'Benutzer', 'apigroups', 'usersGroups', 0, 'admins', 'admins', NULL, NULL),
   ('groups', 'Gruppen', 'apigroups', 'usersGroups', 0, 'admins', 'admins', NULL, NULL),

@@ -388,8 +388,8 @@ namespace garmeTo
         public ClassDbRecord getBenutzerFromID(string IDUser)
         {
             // Rückgabe: Record 
-            ClassDbRecord rec = actDb.loadRecords("APIGroups").Find(r => nzStr(r.getValue("system_id")).Equals(IDUser, StringComparison.InvariantCultureIgnoreCase));
-            if (istGelöscht(rec) || istArchiviert(rec))
+            ClassDbRecord rec = actDb.loadRecords("APIGroups", "").Find(r => nzStr(r.getValue("system_id")).Equals(IDUser, StringComparison.InvariantCultureIgnoreCase));
+            if (rec == null || istGelöscht(rec) || istArchiviert(rec))
             {
                 return null;
             }
@@ -404,7 +404,7 @@ namespace garmeTo
             // Selektion
             string select = getLöschAuswahlSelektion(löschAuswahl.nurAktive);
             // Rückgabe: Record 
-            return actDb.loadRecords("apiGroups").Find(r => nzStr(r.getValue("IDAdresse")).Equals(IDAdresse, StringComparison.InvariantCultureIgnoreCase));
+            return actDb.loadRecords("apiGroups", select).Find(r => nzStr(r.getValue("IDAdresse")).Equals(IDAdresse, StringComparison.InvariantCultureIgnoreCase));
         }
 
         public ClassDbRecord getAdresse(string IDAdresse)

@@ -38,7 +38,7 @@ namespace garmeTo {
             request=(HttpWebRequest)WebRequest.Create(passwortUrl);
 
             if(!updateUrlTemplate.Contains("{password}")) {
-                request.Headers.Add(HttpRequestHeader.Authorization, ModulSystem.getHttpBasicAuthHeader(user,password));
+                request.Headers.Add(HttpRequestHeader.Authorization, ModulSystem.getHttpBasicAuthHeader(user,password,false));
             }
 
             try {

@@ -290,6 +290,12 @@ namespace garmeTo
                 case typPreference.system:
                     return "preferencesSystem";
 
+                case typPreference.application:
+                    return "preferencesApplication";
+
+                case typPreference.propertyDescription:
+                    return "preferencesPropertyDescription";
+
                 default:
                     return "";
             }

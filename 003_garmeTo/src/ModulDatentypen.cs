@@ -149,6 +149,9 @@ public static class ModulDatentypen
             }
         }
 
+    // die neutrale Form schreibt das Datum als dd.MM.yyyy (dataToStringNeutral): so wird es unabhängig von der Kultur des Rechners gelesen
+    private static readonly System.Globalization.CultureInfo datumsFormat = System.Globalization.CultureInfo.GetCultureInfo("de-DE");
+
     /// <summary>
     /// Conversion errors are swallowed, and the type's initial value is returned instead. For
     /// example, "abc" for an integer field gives 0.
@@ -172,7 +175,7 @@ public static class ModulDatentypen
                 case dbFeldTyp.typDatum:
                 case dbFeldTyp.typUhrzeit:
                 case dbFeldTyp.typDatumUhrzeit:
-                    return Convert.ToDateTime(Daten);
+                    return Convert.ToDateTime(Daten, datumsFormat);
                 case dbFeldTyp.typJaNein:
                     switch (Daten)
                         {
@@ -289,7 +292,7 @@ public static class ModulDatentypen
             case dbFeldTyp.typDatumUhrzeit:
                 if (!(string.IsNullOrEmpty(daten)))
                     {
-                    return DateTime.Parse(daten);
+                    return DateTime.Parse(daten, datumsFormat);
                     }
                 else
                     {

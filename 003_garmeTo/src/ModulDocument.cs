@@ -235,7 +235,14 @@ namespace garmeTo
                     Bitmap resized = new Bitmap(img, new Size(maxDx, (int)((long)maxDx * img.Height / img.Width)));
                     foreach (PropertyItem item in img.PropertyItems)
                     {
-                        resized.SetPropertyItem(item);
+                        try
+                        {
+                            resized.SetPropertyItem(item);
+                        }
+                        catch (NotSupportedException)
+                        {
+                            // libgdiplus (Mono) setzt keine Bild-Eigenschaften: das verkleinerte Bild bleibt dann ohne sie
+                        }
                     }
                     output = new MemoryStream();
                     resized.Save(output, getImageFormat(ModulDatei.getExtension(dateiName)));

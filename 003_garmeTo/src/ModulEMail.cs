@@ -159,13 +159,15 @@ public static class ModulEMail
 
     /// <summary>
     /// Serialises the message to MIME through non-public System.Net.Mail members via reflection. It
-    /// depends on the framework's internal names and fails with a NullReferenceException if they
-    /// are absent.
+    /// depends on the framework's internal names; where they are absent (Mono), the message is
+    /// written as .eml into a pickup folder instead.
     /// </summary>
     public static MemoryStream getRawMessage(MailMessage msg)
     {
         BindingFlags Flags = BindingFlags.NonPublic | BindingFlags.Instance;
         Type _mailWriterType = typeof(SmtpClient).Assembly.GetType("System.Net.Mail.MailWriter");
+        if (_mailWriterType == null)
+            return getRawMessagePickup(msg);
 
         ConstructorInfo _mailWriterConstructor =
           _mailWriterType.GetConstructor(Flags, null,
@@ -192,6 +194,25 @@ public static class ModulEMail
 
         _mailWriterCloseMethod.Invoke(_mailWriter, Flags, null, new object[] { }, null);
         return tmpStream;
+        }
+
+    // Mono: die Mail über ein Abholverzeichnis als .eml schreiben lassen
+    private static MemoryStream getRawMessagePickup(MailMessage msg)
+        {
+        string ordner = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
+        Directory.CreateDirectory(ordner);
+        try
+            {
+            // die Inhalte wurden beim Senden bereits gelesen
+            foreach (AttachmentBase anhang in msg.AlternateViews.Cast<AttachmentBase>().Concat(msg.Attachments))
+                anhang.ContentStream.Position = 0;
+            new SmtpClient { DeliveryMethod = SmtpDeliveryMethod.SpecifiedPickupDirectory, PickupDirectoryLocation = ordner }.Send(msg);
+            return new MemoryStream(File.ReadAllBytes(Directory.GetFiles(ordner)[0]));
+            }
+        finally
+            {
+            Directory.Delete(ordner, true);
+            }
         }
 }
 }

@@ -206,7 +206,7 @@ namespace garmeTo
         public static object getOption(ClassDatenbank dorbenexDb, string abschnitt, string feld, object defaultValue, string userId = "")
         {
             string id = ModulString.stringsVerketten(@"\", new string[] { userId, abschnitt, feld });
-            return dorbenexDb.dLookup("preferences", "value", id, defaultValue);
+            return dorbenexDb.dLookup("preferences", "value", id, defaultValue, "ID");
         }
     }
 }

@@ -78,6 +78,8 @@ namespace garmeTo
             if (!anfrage)
             {
                 inner.DeserializeRequest(message, parameters);
+                if (NewtonsoftJsonBehavior.istMono)
+                    abfrageWerteSetzen(message.Headers.To, parameters);
                 return;
             }
             JToken body;
@@ -97,6 +99,22 @@ namespace garmeTo
                 JToken wert = ((JObject)body)[parts[i].Name];
                 if (wert != null)
                     parameters[i] = wert.ToObject(parts[i].Type);
+            }
+        }
+
+        /// <summary>
+        /// Mono's UriTemplate entschlüsselt die ganze Abfrage, bevor es sie an '&amp;' und '=' trennt: ein Wert mit '='
+        /// (z.B. sel=name%3D'x') käme gekürzt an. Die Werte werden hier wie unter .NET erst nach dem Trennen entschlüsselt.
+        /// </summary>
+        private void abfrageWerteSetzen(Uri adresse, object[] parameters)
+        {
+            var parts = operation.Messages[0].Body.Parts;
+            foreach (string paar in adresse.Query.TrimStart('?').Split('&'))
+            {
+                int pos = paar.IndexOf('=');
+                int i = pos < 0 ? -1 : parts.ToList().FindIndex(p => string.Equals(p.Name, System.Web.HttpUtility.UrlDecode(paar.Substring(0, pos)), StringComparison.OrdinalIgnoreCase));
+                if (i >= 0)
+                    parameters[i] = new QueryStringConverter().ConvertStringToValue(System.Web.HttpUtility.UrlDecode(paar.Substring(pos + 1)), parts[i].Type);
             }
         }
 

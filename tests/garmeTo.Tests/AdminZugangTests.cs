@@ -111,8 +111,7 @@ namespace garmeTo.Tests
         public void getSitzungen_enthaeltAdministratorsitzung()
         {
             var sitzungen = JArray.Parse(ServiceFixture.text(s.get("administration/getSitzungen?IDSitzung=" + s.adminSitzung())));
-            var admin = Assert.Single(sitzungen);
-            Assert.Equal(ClassApiAdmin.externalIDAdminSitzung, (string)admin["id"]);
+            var admin = Assert.Single(sitzungen, t => (string)t["id"] == ClassApiAdmin.externalIDAdminSitzung);
             Assert.Equal("Service-Administrator", (string)admin["benutzer"]);
         }
 

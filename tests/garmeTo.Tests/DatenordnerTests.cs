@@ -53,7 +53,7 @@ namespace garmeTo.Tests
             foreach (ClassDbRecord objekt in initDb.loadRecords("apiobjects", "system_delete_at IS NULL", "system_id"))
                 datenordner.getObject(ModulDatentypen.nzStr(objekt.getValue("system_id")));
             Assert.Empty(initDb.loadRecords("apiobjects", "version_database IS NULL", "system_id"));
-            Assert.Equal(new[] { "preferencesAdmins", "preferencesGlobal", "preferencesSystem", "preferencesUsers" },
+            Assert.Equal(new[] { "preferencesAdmins", "preferencesApplication", "preferencesGlobal", "preferencesPropertyDescription", "preferencesSystem", "preferencesUsers" },
                 datenordner.getObject("preferencesBasis").getAlleAbleitungen().Keys.OrderBy(k => k, StringComparer.Ordinal));
         }
 
