@@ -17,20 +17,26 @@ namespace garmeTo.Tests
     {
         static string base64Url(byte[] daten) => Convert.ToBase64String(daten).TrimEnd('=').Replace('+', '-').Replace('/', '_');
 
-        [Fact]
-        public void sendNotification_gehtVerschluesseltAnDenEndpunkt()
+        // Abonnement eines Browsers für den Endpunkt: P-256-Schlüssel und Auth-Geheimnis
+        internal static string abonnement(string endpunkt)
         {
-            // Abonnement eines Browsers: P-256-Schlüssel und Auth-Geheimnis, Endpunkt ist ein Listener auf 127.0.0.1
             var erzeuger = new ECKeyPairGenerator("ECDH");
             erzeuger.Init(new ECKeyGenerationParameters(SecObjectIdentifiers.SecP256r1, new SecureRandom()));
             var p256dh = ((ECPublicKeyParameters)erzeuger.GenerateKeyPair().Public).Q.GetEncoded(false);
             var auth = new byte[16];
             new SecureRandom().NextBytes(auth);
+            return JsonConvert.SerializeObject(new { endpoint = endpunkt, keys = new { p256dh = base64Url(p256dh), auth = base64Url(auth) } });
+        }
+
+        [Fact]
+        public void sendNotification_gehtVerschluesseltAnDenEndpunkt()
+        {
+            // Endpunkt ist ein Listener auf 127.0.0.1
             var frei = new TcpListener(IPAddress.Loopback, 0);
             frei.Start();
             string endpunkt = "http://127.0.0.1:" + ((IPEndPoint)frei.LocalEndpoint).Port + "/push/geraet1";
             frei.Stop();
-            string subscription = JsonConvert.SerializeObject(new { endpoint = endpunkt, keys = new { p256dh = base64Url(p256dh), auth = base64Url(auth) } });
+            string subscription = abonnement(endpunkt);
 
             var listener = new HttpListener();
             listener.Prefixes.Add(endpunkt + "/");
