@@ -67,7 +67,7 @@ namespace garmeTo.Tests
                 einstellungen.setPreference("le_aktiv", true);
                 s.service.reinit();
 
-                for (int i = 0; i < 300 && !(File.Exists(log) && File.ReadAllText(log).Contains("Nächste Zertifikats-Prüfung")); i++)
+                for (int i = 0; i < 300 && !(File.Exists(log) && File.ReadAllText(log).Contains("has no RSA private key")); i++)
                     Thread.Sleep(200);
                 string protokoll = File.ReadAllText(log);
                 Assert.Contains("Testumgebung: Validierung abgeschlossen. Zertifikat erhalten", protokoll);
