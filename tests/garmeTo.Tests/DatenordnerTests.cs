@@ -15,7 +15,7 @@ namespace garmeTo.Tests
         {
             // mit einer Kopie arbeiten: ClassDbUpdate schreibt beim Laden der Objekte in die Datenbank
             Directory.CreateDirectory(ordner);
-            File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, ModulDatenordner.InitDatenbank), Path.Combine(ordner, ModulDatenordner.InitDatenbank));
+            File.Copy(Path.Combine(ModulSystem.InstallPfad(), ModulDatenordner.InitDatenbank), Path.Combine(ordner, ModulDatenordner.InitDatenbank));
             initDb = ModulDatenbank.getDatenbank(ModulDatenordner.getInitDatenbank(ordner), 120);
             initDb.open(10);
         }

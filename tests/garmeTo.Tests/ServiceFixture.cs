@@ -27,12 +27,14 @@ namespace garmeTo.Tests
 
         public readonly int port;
         public readonly HttpClient client;
-        private readonly string webAppOrdner = ModulServerInterfaceHtml.getWebTouchOrdner(true);
+        private readonly string webAppOrdner;
 
         public ClassService service => ModulServiceEx.actService;
 
         public ServiceFixture()
         {
+            Environment.CurrentDirectory = ModulSystem.InstallPfad();
+            webAppOrdner = ModulServerInterfaceHtml.getWebTouchOrdner(true);
             // ohne /developerFolder im Testprozess: relativer Ordner aBWebApp im aktuellen Verzeichnis. Die Dateien liegen unter
             // dem Pfad, den doProvideFile bildet (Ordner + '\' + Datei): File.Exists setzt unter Mono das '\' eines relativen
             // Pfads nicht um, es sucht den Namen wörtlich; File.Move legt ihn so an (unter Windows: die Datei im Ordner)
