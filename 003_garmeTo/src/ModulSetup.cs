@@ -51,7 +51,7 @@ namespace garmeTo
             args += " /logfile=" + Path.Combine(ModulSystem.InstallPfad(), LogFile);
 
             // 1. Zuerst alles in den Temporären Ordner downloaden
-            string destination = Path.Combine(Environment.ExpandEnvironmentVariables("%temp%"), SetupDatei);
+            string destination = Path.Combine(Path.GetTempPath(), SetupDatei);
             ModulNetzwerkEx.downloadFile(SetupUrlOrdner + SetupDatei, destination, !quiet);
 
             // 1.1 Dann die Datei in einen temporären Ordner entpacken

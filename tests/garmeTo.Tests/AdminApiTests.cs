@@ -128,9 +128,10 @@ namespace garmeTo.Tests
         }
 
         [Fact]
-        public void dynDnsUrlUpdater_ruftAnbieterUrlAufUndMeldetAbweisung()
+        public void testSettingDynDns_meldetExterneIpDemAnbieter()
         {
-            // testSettingDynDns holt vorher die externe IP bei einem festen äußeren Dienst: hier doUpdate mit gegebener IP
+            // die externe IP kommt vom festen Dienst im Code (hier WebAbfang); der Anbieter ist ein HttpListener auf 127.0.0.1
+            WebAbfang.antwortet("https://api.ipify.org", HttpStatusCode.OK, "203.0.113.7\n");
             var frei = new System.Net.Sockets.TcpListener(IPAddress.Loopback, 0);
             frei.Start();
             string url = $"http://127.0.0.1:{((IPEndPoint)frei.LocalEndpoint).Port}/nic/";
@@ -153,17 +154,17 @@ namespace garmeTo.Tests
                         kontext.Response.Close();
                     }
                 });
-                var doUpdate = typeof(ClassDynDnsUrlUpdater).GetMethod("doUpdate", Privat);
-                var parameter = new object[] { "203.0.113.7", null };   // IP, Meldung des Anbieters
-                var updater = new ClassDynDnsUrlUpdater(url + "update?hostname={domain}&myip={ipaddr}", "nutzer", "geheim", "touch.kunde.example");
-                Assert.True((bool)doUpdate.Invoke(updater, parameter) && (string)parameter[1] == "good 203.0.113.7");
-                Assert.Equal("?hostname=touch.kunde.example&myip=203.0.113.7", anfrage);
+                // Domain localhost: Dns.GetHostEntry löst sie ohne Netz auf
+                string sitzung = s.adminSitzung();
+                var einstellungen = new JObject { ["dyndns_domain"] = "localhost", ["dyndns_user"] = "nutzer", ["dyndns_password_sec"] = "geheim",
+                    ["dyndns_url"] = url + "update?hostname={domain}&myip={ipaddr}" };
+                Assert.Equal("\"203.0.113.7\"", ServiceFixture.text(post("testSettingDynDns", sitzung, einstellungen)));
+                Assert.Equal("?hostname=localhost&myip=203.0.113.7", anfrage);
                 Assert.Equal("Basic " + Convert.ToBase64String(Encoding.UTF8.GetBytes("nutzer:geheim")), anmeldung);
 
-                // Kennwort in der URL: 401 wird als Anmeldefehler gemeldet, das Protokoll nennt die URL ohne Kennwort
-                updater = new ClassDynDnsUrlUpdater(url + "update?u={user}&p={password}", "nutzer", "geheim", "touch.kunde.example");
-                var fehler = Assert.Throws<TargetInvocationException>(() => doUpdate.Invoke(updater, parameter)).InnerException;
-                Assert.Contains("Benutzer oder Kennwort ungültig", (string)fehler.Data["zusatzinfo"]);
+                // Kennwort in der URL: der Anbieter weist ab (401), das Protokoll nennt die URL ohne Kennwort
+                einstellungen["dyndns_url"] = url + "update?u={user}&p={password}";
+                Assert.Contains("(401) Unauthorized", ServiceFixture.fehler(post("testSettingDynDns", sitzung, einstellungen)));
                 Assert.True(anbieter.Wait(5000));
                 Assert.Contains("update?u=nutzer&p=******", File.ReadAllText(logDatei(ClassDynDNS.logFile)));
             }
@@ -171,6 +172,55 @@ namespace garmeTo.Tests
             {
                 listener.Close();
             }
+        }
+
+        private const string UpdateServer = "https://downloads.example/touch_setup/";
+
+        [Fact]
+        public void currentUpdateVersion_liestDieVersionsdateiDesUpdateServers()
+        {
+            string sitzung = s.adminSitzung();
+            var server = WebAbfang.antwortet(UpdateServer, HttpStatusCode.OK, "3.2.1.17\r\n");
+            Assert.Equal("\"3.2.1.17\"", ServiceFixture.text(admin("currentUpdateVersion?IDSitzung=" + sitzung)));
+            Assert.Equal(UpdateServer + "version", server.anfrage.AbsoluteUri);
+            // ohne Versionsdatei (404) ist die Version leer
+            WebAbfang.antwortet(UpdateServer, HttpStatusCode.NotFound);
+            Assert.Equal("\"\"", ServiceFixture.text(admin("currentUpdateVersion?IDSitzung=" + sitzung)));
+        }
+
+        [Fact]
+        public void doOnlineUpdate_laedtDasSetupUndScheitertVorVelveMexAmZipbaustein()
+        {
+            string pfad = "doOnlineUpdate?delaySecs=0&IDSitzung=" + s.adminSitzung(), setup = Path.Combine(Path.GetTempPath(), "abtouch_setup.exe");
+            WebAbfang.antwortet(UpdateServer, HttpStatusCode.NotFound);
+            Assert.Contains("(404) NotFound", ServiceFixture.fehler(admin(pfad)));
+            try
+            {
+                // das Setup wird geladen; das Entpacken vor dem Start von velveMex.exe prüft die Lizenz des ZIP-Bausteins
+                var server = WebAbfang.antwortet(UpdateServer, HttpStatusCode.OK, "Setup");
+                Assert.Contains("'Briderix.CalriTo.Zip.Archive, Briderix.CalriTo.Zip'", ServiceFixture.fehler(admin(pfad)));
+                Assert.Equal(UpdateServer + "abtouch_setup.exe", server.anfrage.AbsoluteUri);
+                Assert.Equal("Setup", File.ReadAllText(setup));
+            }
+            finally
+            {
+                File.Delete(setup);
+            }
+        }
+
+        [Fact]
+        public void setServiceSettings_neueLizenzScheitertAmLizenzserverOhneZuSpeichern()
+        {
+            // ein Lizenzserver im Test weist immer ab
+            var server = WebAbfang.antwortet("https://downloads.example/programm/lizenzen/", HttpStatusCode.NotFound);
+            var prefs = s.service.actSystemPreferences;
+            object absender = prefs.getPreference("email_absender");
+            var antwort = post("setServiceSettings", s.adminSitzung(),
+                new JObject { ["lizenz_kundennummer"] = "4712", ["lizenz_seriennummer"] = "TEST-0002", ["email_absender"] = "lizenz@service.example" });
+            Assert.Contains("(404) NotFound", ServiceFixture.fehler(antwort));
+            Assert.Equal("https://downloads.example/programm/lizenzen/Liz2/4712_TEST-0002.liz", server.anfrage.AbsoluteUri);
+            Assert.Equal(absender, prefs.getPreference("email_absender"));
+            Assert.Equal("4711", s.service.getLizenzKundennummer());
         }
 
         [Fact]

@@ -233,20 +233,13 @@ namespace garmeTo.Tests
             s.get("logout?IDSitzung=" + sitzung["idsitzung"]);
         });
 
-        // fängt die Anfrage an das Herstellerportal ab, bevor eine Verbindung aufgebaut wird
-        private class PortalAbfang : IWebRequestCreate
-        {
-            public static Uri anfrage;
-            public WebRequest Create(Uri uri) => throw new WebException("Das Herstellerportal ist im Test nicht erreichbar: " + (anfrage = uri));
-        }
-
         [Fact]
         public void sendSupportRequest_fragtDasHerstellerportalMitDenLizenzdaten()
         {
             // die Adresse des Portals steht fest im Code: kein Aufruf nach außen, nur bis zur Anfrage
-            WebRequest.RegisterPrefix("https://portal.vendor.example/", new PortalAbfang());
-            fehler("Das Herstellerportal ist im Test nicht erreichbar", s.get("sendSupportRequest?IDSitzung=" + anmelden()));
-            Assert.Equal("https://portal.vendor.example/createSupportIDSitzung?IDDatabase=&email=&KDNR_SeriennummerHash=" + lizenzHash, PortalAbfang.anfrage.AbsoluteUri);
+            var portal = WebAbfang.antwortet("https://portal.vendor.example/", 0);
+            fehler("portal.vendor.example ist im Test nicht erreichbar", s.get("sendSupportRequest?IDSitzung=" + anmelden()));
+            Assert.Equal("https://portal.vendor.example/createSupportIDSitzung?IDDatabase=&email=&KDNR_SeriennummerHash=" + lizenzHash, portal.anfrage.AbsoluteUri);
         }
     }
 }
