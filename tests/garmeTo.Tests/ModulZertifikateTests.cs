@@ -95,7 +95,7 @@ namespace garmeTo.Tests
             try
             {
                 var antwort = s.client.SendAsync(anfrage).Result;
-                Assert.Equal(HttpStatusCode.OK, antwort.StatusCode);
+                Assert.True(antwort.StatusCode == HttpStatusCode.OK, ServiceFixture.fehler(antwort));
                 Assert.Equal(zertifikat.Thumbprint, ModulZertifikate.zertifikatBindungAbrufen(portHttps));
                 Assert.Equal("pfx-Kennwort", s.service.actSystemPreferences.getPreference("le_p12password"));
 
