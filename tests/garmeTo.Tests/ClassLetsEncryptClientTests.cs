@@ -70,7 +70,7 @@ namespace garmeTo.Tests
                     Thread.Sleep(200);
                 string protokoll = File.ReadAllText(log);
                 Assert.Contains("Testumgebung: Validierung abgeschlossen. Zertifikat erhalten", protokoll);
-                Assert.Contains("Importiere Zertifikat", protokoll);
+                Assert.True(protokoll.Contains("Importiere Zertifikat"), protokoll);
                 Assert.Single(Directory.GetFiles(ordner, DateTime.Today.ToString("yyyy-MM-dd") + "_" + domain + ".p12"));
                 var zertifikat = ModulZertifikate.findeAktuellesZertifikat(domain, false, false);
                 Assert.StartsWith("CN=Local ACME CA", zertifikat.Issuer);
