@@ -137,6 +137,8 @@ namespace garmeTo
 
             if(actCacheEnabled)
             {
+                // im Cache steht der Wert im Typ, den das Lesen aus der Datenbank liefert (z.B. Int64 aus JSON als int)
+                wert = stringToDataNeutral(dataToStringNeutral(wert, datatype), datatype);
                 lock(actPreferences)
                 {
                     object cacheValue;

@@ -124,6 +124,21 @@ namespace garmeTo.Tests
 
                 einstellungen["smtp_testEmpfaenger"] = "kein-empfaenger";
                 Assert.Contains("Ungültige E-Mail Adresse", ServiceFixture.fehler(post("testSettingSmtp", sitzung, einstellungen)));
+
+                // mit setServiceSettings gespeichert (die Zahl kommt aus JSON als Int64): der Test liest die Einstellungen des Service
+                var prefs = s.service.actSystemPreferences;
+                var alt = new[] { "email_smtpserver", "email_smtpport", "email_smtpssl", "email_absender" }.ToDictionary(k => k, k => prefs.getPreference(k));
+                try
+                {
+                    einstellungen.Remove("smtp_testEmpfaenger");
+                    s.service.reinit();   // offene Änderungen anderer Tests übernehmen
+                    Assert.Equal(HttpStatusCode.OK, post("setServiceSettings", sitzung, einstellungen).StatusCode);
+                    warteAufService();
+                    var antwort = post("testSettingSmtp", sitzung, new JObject { ["smtp_testEmpfaenger"] = "bert@kunde.example" });
+                    Assert.True(antwort.StatusCode == HttpStatusCode.OK, ServiceFixture.fehler(antwort));
+                    Assert.Contains("To: bert@kunde.example", smtp.warteAufMail(2));
+                }
+                finally { foreach (var e in alt) prefs.setPreference(e.Key, e.Value); }
             }
         }
 
