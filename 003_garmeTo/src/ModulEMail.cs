@@ -142,10 +142,14 @@ public static class ModulEMail
 
         smtp.Timeout = timeoutMilliseconds;
 
-        smtp.Send(msg);
         // The raw message is rebuilt after sending, so attachment streams must still be readable
-        // at this point.
-        return getRawMessage(msg);
+        // at this point; afterwards the files of the attachments are released (Mono's
+        // MailMessage.Dispose leaves them open).
+        using (msg.Attachments)
+        {
+            smtp.Send(msg);
+            return getRawMessage(msg);
+        }
     }
 
     //prüft E-Mail Adresse mit RegEx auf gültigkeit

@@ -104,5 +104,27 @@ namespace garmeTo.Tests
                 File.Delete(datei);
             }
         }
+
+        [Fact]
+        public void sendMail_gibtDieAngehaengteLogDateiWiederFrei()
+        {
+            string datei = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".log");
+            try
+            {
+                ModulMsg.insertLog("vor dem Versand", datei);
+                using (var smtp = new SmtpEmpfaenger())
+                {
+                    var einstellungen = new ClassEMailEinstellungen { actEMailAbsender = "service@service.example", actSMTPHost = "127.0.0.1", actSMTPPort = smtp.port, actSMTPSSL = false };
+                    ModulEMail.sendMail(einstellungen, "admin@kunde.example", "", "", "Systemnachricht", "", "Log im Anhang", new[] { datei });
+                    Assert.Contains("filename=" + Path.GetFileName(datei), smtp.warteAufMail());
+                }
+                ModulMsg.insertLog("nach dem Versand", datei);   // wie ClassLetsEncryptClient.log nach der Systemnachricht
+                Assert.Contains("nach dem Versand", File.ReadAllText(datei));
+            }
+            finally
+            {
+                File.Delete(datei);
+            }
+        }
     }
 }
