@@ -624,8 +624,9 @@ namespace garmeTo {
 		}
 
 		private void checkPfadInOrdner(string ordner, string pfad) {
-			string basis = Path.GetFullPath(ordner).TrimEnd('\\', '/') + "\\";
-			string voll = Path.GetFullPath(pfad);
+			// Mono (MONO_IOMAP) liefert je nach Pfad '/' oder '\': beide Seiten mit '\' vergleichen
+			string basis = Path.GetFullPath(ordner).Replace('/', '\\').TrimEnd('\\') + "\\";
+			string voll = Path.GetFullPath(pfad).Replace('/', '\\');
 			if (!voll.StartsWith(basis, StringComparison.OrdinalIgnoreCase) || voll.Length <= basis.Length) {
 				throw new MiteRia("Ungültiger Dateiname.", HttpStatusCode.BadRequest);
 			}

@@ -63,7 +63,8 @@ namespace garmeTo.Tests
                     db.deleteRecords("apigroups", "system_id LIKE 'dpp%' OR IDAdresse LIKE 'dpp%' OR system_id='supportUser'");
                     foreach (string tabelle in new[] { "data_adressen", "data_dokumente", "apidevices" })
                         db.deleteRecords(tabelle, "system_id LIKE 'dpp%'");
-                    if (Directory.Exists(archiv)) Directory.Delete(archiv, true);
+                    Directory.Delete(archiv, true);
+                    Directory.CreateDirectory(archiv);   // leer, wie createDatabase es anlegt
                 }
             }
         }
@@ -88,23 +89,24 @@ namespace garmeTo.Tests
         [Fact]
         public void uploadFile_speichertInUserdataUndLehntPfadAusserhalbAb()
         {
-            string id = anmelden(), ziel = Path.Combine(ModulServerInterfaceHtml.getWebTouchOrdner(true), "userdata");
+            // ein absoluter Web-Ordner wie mit /developerFolder: ohne /appDebug der Ordner neben dem Programm
+            string id = anmelden(), ziel = Path.Combine(ModulServerInterfaceHtml.getWebTouchOrdner(false), "userdata");
             Directory.CreateDirectory(ziel);   // legt das Setup an (velveMex)
+            s.service.actIsDebug = false;
             try
             {
                 Assert.Equal("\"userdata\\\\dpp.txt\"", ok(hochladen("uploadFile", id, "dpp.txt", new byte[] { 1, 2, 3 })));
                 Assert.Equal(new byte[] { 1, 2, 3 }, File.ReadAllBytes(Path.Combine(ziel, "dpp.txt")));
                 fehler("Ungültiger Dateiname.", hochladen("uploadFile", id, "../dpp.txt", new byte[] { 1 }), HttpStatusCode.BadRequest);
             }
-            finally { File.Delete(Path.Combine(ziel, "dpp.txt")); }
+            finally { s.service.actIsDebug = true; File.Delete(Path.Combine(ziel, "dpp.txt")); }
         }
 
         [Fact]
         public void saveDocu_gehtBisZurLizenzpruefungDesZipBausteins() => mitDatenordner(dn =>
         {
             string id = anmelden();
-            Directory.CreateDirectory(archiv);
-            // das Dokument wird als ZIP abgelegt: new Archive() prüft die Lizenz des Bausteins
+            // das Dokument wird als ZIP im Archiv abgelegt, das createDatabase angelegt hat: new Archive() prüft die Lizenz des Bausteins
             fehler(Zipbaustein, hochladen("saveDocu", id, "Angebot.txt", new byte[] { 65 }));
             Assert.Equal(0, dn.actDb.loadRecords("data_dokumente", "orgFilename='Angebot.txt'").Count);
             fehler("exe-Dateien dürfen nicht hochgeladen werden", hochladen("saveDocu", id, "setup.exe", new byte[] { 65 }), HttpStatusCode.Forbidden);
@@ -114,7 +116,6 @@ namespace garmeTo.Tests
         public void getDocument_verkleinertBildUndOeffnetZipNurMitLizenz() => mitDatenordner(dn =>
         {
             string id = anmelden();
-            Directory.CreateDirectory(archiv);
             using (var bild = new System.Drawing.Bitmap(40, 20))
                 bild.Save(Path.Combine(archiv, "dpp.png"), System.Drawing.Imaging.ImageFormat.Png);
             // ältere Einträge liegen ohne ZIP im Archiv (datenInfo ist dann die Datei selbst)
@@ -185,8 +186,6 @@ namespace garmeTo.Tests
         {
             string id = anmelden();
             anlegen(dn, "data_adressen", "system_id", "dppKunde2", "system_idobject", "96357322", "name", "Muster", "vorname", "Erika", "webUser", "erika@dpp.example");
-            // außer in Applikation 3745 prüft kupoTempLogin Leserechte auf brimeVex-Objekte, die der Testordner nicht hat
-            dn.actIDApplikation = "3745";
             var sitzung = JObject.Parse(ok($"kupoTempLogin?IDSitzung={id}&IDAdresse=dppKunde2"));
             Assert.Equal("kupo_dppKunde2 Erika Muster True Kundenportal-Simulation", $"{sitzung["iduser"]} {sitzung["name"]} {sitzung["schreibschutz"]} {sitzung["schreibschutzinfo"]}");
             s.get("logout?IDSitzung=" + sitzung["idsitzung"]);
