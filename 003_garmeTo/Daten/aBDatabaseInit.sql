@@ -173,7 +173,14 @@ INSERT INTO apiobjects(system_id, name, table_name, basicIDobject, is_group, gro
   ('253453361', 'Mitarbeiter', 'data_adressen', '-6', 0, 'standard', 'standard', NULL, NULL),
   ('96357322', 'Kunden', 'data_adressen', '-6', 0, 'standard', 'standard', NULL, NULL),
   ('1067356201', 'Interessenten', 'data_adressen', '-6', 0, 'standard', 'standard', NULL, NULL),
-  ('-8', 'Dokumente', 'data_dokumente', NULL, 0, 'standard', 'standard', 'datum DESC', 'IDAdresse');
+  ('1067934670', 'Weitere Personen', 'data_adressen', '-6', 0, 'standard', 'standard', NULL, NULL),
+  ('-8', 'Dokumente', 'data_dokumente', NULL, 0, 'standard', 'standard', 'datum DESC', 'IDAdresse'),
+  -- ohne Tabelle: kupoTempLogin prüft die Leserechte darauf
+  ('-54346245', 'Verträge aktive', NULL, NULL, 0, 'standard', 'standard', NULL, NULL),
+  ('-57', 'Schäden', NULL, NULL, 0, 'standard', 'standard', NULL, NULL),
+  ('-7', '-7', NULL, NULL, 0, 'standard', 'standard', NULL, NULL),
+  ('1548325768', '1548325768', NULL, NULL, 0, 'standard', 'standard', NULL, NULL),
+  ('1067417396', '1067417396', NULL, NULL, 0, 'standard', 'standard', NULL, NULL);
 UPDATE apiobjects SET system_idobject='objects', system_recordTyp=1, version_object='2025-01-01 00:00:00';
 
 -- Eigenschaften: Systemfelder jedes Basisobjekts (Kürzel für die ID der Eigenschaft)

@@ -43,13 +43,23 @@ namespace garmeTo
 
         using (var zugriff = ModulServiceEx.actService.getDatenordnerZugriff(IDAdresse))
         {
+          // Adresse des Administrators (Mitarbeiter) mit der Adress-ID; Registrierung, Kennwort und Geräte schreiben an ihre E-Mail
+          var adresse = new ClassDbRecord();
+          adresse.setValue("system_id", IDAdresse);
+          adresse.setValue("system_idobject", ModulData.IDObjektAktiveMitarbeiter);
+          adresse.setValue("email", EMail);
+          ModulData.saveRecordIntern(zugriff.actDatenordner.actDb, "data_adressen", adresse, true);
+
           // Administrator des Datenordners; das Kennwort kommt bereits als sha512-Hash (wie bei der Registrierung)
-          var benutzer = ModulGroups.createGroupUserEx(EMail, EMail, "", null, false, true, ModulGroups.adminsGroup);
+          var benutzer = ModulGroups.createGroupUserEx(EMail, EMail, "", IDAdresse, false, true, ModulGroups.adminsGroup);
           benutzer.setValue("password", passwordHash);
           benutzer.setValue("status", ModulDatenordner.typUserStatus.freigeschaltet);
           benutzer.setValue("statusDate", DateTime.Now);
           benutzer.setValue("touchVollversion", true);
           ModulData.saveRecordIntern(zugriff.actDatenordner.actDb, "APIGroups", benutzer, true);
+
+          // Archiv der Dokumente (saveDocu, sendEMail mit Adresse)
+          ModulDatei.createOrdner(zugriff.actDatenordner.actDokuOrdner);
         }
 
         return IDAdresse;

@@ -16,7 +16,7 @@ namespace garmeTo.Tests
     [Collection("Service")]
     public class BenutzerApiTests : IDisposable
     {
-        private const string Db = "BenutzerApi", Agentur = "887209845", Kennwort = "Mitarbeiter-1";
+        private const string Db = "BenutzerApi", Agentur = "887209845", Kennwort = "Mitarbeiter-1", Admin = "admin@benutzerapi.example";
         private static ServiceFixture angelegtFuer;
         private readonly ServiceFixture s;
 
@@ -26,7 +26,7 @@ namespace garmeTo.Tests
             lock (typeof(BenutzerApiTests))
             {
                 if (angelegtFuer == s) return;
-                var antwort = s.get($"administration/createDatabase?IDSitzung={s.adminSitzung()}&IDAdresse={Db}&EMail=admin@benutzerapi.example&passwordHash={ModulString.sha512HashBerechnen(Kennwort)}");
+                var antwort = s.get($"administration/createDatabase?IDSitzung={s.adminSitzung()}&IDAdresse={Db}&EMail={Admin}&passwordHash={ModulString.sha512HashBerechnen(Kennwort)}");
                 Assert.True(antwort.StatusCode == OK, fehler(antwort));
                 // die Agentur-ID, die startRegistrationEx einträgt
                 speichern("data_adressen", "system_id", Agentur, "system_idobject", "366304453", "name", "Agentur Süd", "touchstandard", true);
@@ -166,27 +166,28 @@ namespace garmeTo.Tests
         [Fact]
         public void geraetRegistrieren_linkAusDerMailVerifiziertDasGeraet()
         {
-            string eMail = benutzer(), an = $"IDDatabase={Db}&eMail={eMail}&password={Kennwort}&IDDevice=Handy1";
+            // der Benutzer des Fixture-Datenordners mit der Adresse, die createDatabase angelegt hat
+            string db = s.datenordner(), eMail = BenutzerEMail, an = $"IDDatabase={db}&eMail={eMail}&password={BenutzerKennwort}&IDDevice=Handy1";
             // außerhalb von WCF ist das Protokoll nicht "http": die Geräteprüfung greift wie über HTTPS
             var api = new ClassAPI();
-            Assert.Equal(false, api.checkDevice(Db, eMail, Kennwort, "Handy1"));
-            Assert.Equal("Zugriff von unbekanntem Gerät entdeckt. Das Gerät muss erst am Service registriert werden.", api.login(Db, eMail, Kennwort, "Handy1"));
+            Assert.Equal(false, api.checkDevice(db, eMail, BenutzerKennwort, "Handy1"));
+            Assert.Equal("Zugriff von unbekanntem Gerät entdeckt. Das Gerät muss erst am Service registriert werden.", api.login(db, eMail, BenutzerKennwort, "Handy1"));
             Assert.Equal("true", text(s.get("checkDevice?" + an)));   // über HTTP gilt jedes Gerät als geprüft
             mitSmtp(smtp =>
             {
                 var antwort = s.get("startRegisterDevice?" + an + "&info=Handy");
                 Assert.True(antwort.StatusCode == OK, fehler(antwort));
                 string mail = mailText(smtp.warteAufMail());
-                Assert.Contains("<p>Sehr geehrter Herr Muster,</p>", mail);
+                Assert.Contains("To: " + eMail, mail);
                 string link = Regex.Match(mail, "href=\"([^\"]*)\"").Groups[1].Value;
-                Assert.StartsWith(s.service.getExternURL() + "/endRegisterDevice?IDDatabase=" + Db + "&IDUser=", link);
+                Assert.StartsWith(s.service.getExternURL() + "/endRegisterDevice?IDDatabase=" + db + "&IDUser=", link);
                 string pfad = link.Substring(link.IndexOf("endRegisterDevice"));
                 Assert.Equal(Unauthorized, s.get(Regex.Replace(pfad, "key=\\w+", "key=falsch")).StatusCode);   // ein Fehlversuch
                 antwort = s.get(pfad);
                 Assert.Equal("text/html", antwort.Content.Headers.ContentType.MediaType);
                 Assert.Contains("Das Gerät wurde erfolgreich registriert.", text(antwort));
             });
-            Assert.Equal(true, api.checkDevice(Db, eMail, Kennwort, "Handy1"));
+            Assert.Equal(true, api.checkDevice(db, eMail, BenutzerKennwort, "Handy1"));
         }
 
         [Fact]
@@ -196,7 +197,7 @@ namespace garmeTo.Tests
             Assert.Equal(Unauthorized, antwort.StatusCode);
             Assert.Contains("Funktion wird für diese Datenbank nicht unterstützt.", fehler(antwort));
 
-            string eMail = benutzer(), kunde = Guid.NewGuid().ToString("N").Substring(0, 10) + "@kunde.example";
+            string eMail = Admin, kunde = Guid.NewGuid().ToString("N").Substring(0, 10) + "@kunde.example";
             mitSmtp(smtp =>
             {
                 Assert.Equal(OK, s.get($"startChangePassword?IDDatabase={Db}&eMail={eMail}").StatusCode);
@@ -232,22 +233,16 @@ namespace garmeTo.Tests
 
             HttpResponseMessage senden(string an, string idAdresse) => s.client.PostAsync("sendEMail", new StringContent(new JObject { ["IDSitzung"] = id, ["EMail"] = an,
                 ["betreff"] = "Angebot", ["data"] = "<p>Hallo</p>", ["idAdresse"] = idAdresse }.ToString(), Encoding.UTF8, "application/json")).Result;
-            string archiv = Path.Combine(ModulSystem.InstallPfad(), "Datenordner", Db, "archiv");
             mitSmtp(smtp =>
             {
                 var antwort = senden("kunde@kunde.example", "");
                 Assert.True(antwort.StatusCode == OK, fehler(antwort));
                 Assert.Contains("Subject: Angebot", smtp.warteAufMail());
                 Assert.Equal(BadRequest, senden("kein-empfaenger", "").StatusCode);
-                // mit Adresse: die .eml wird als Dokument ins Archiv gezippt, über die Zip-Komponente und ihre Lizenzprüfung
-                Directory.CreateDirectory(archiv);
-                try
-                {
-                    antwort = senden("kunde@kunde.example", Agentur);
-                    Assert.Contains("Subject: Angebot", smtp.warteAufMail(2));
-                    Assert.Contains("This product has not been added to the Project's licenses.licx file.", fehler(antwort));   // LicenseManager.Validate
-                }
-                finally { Directory.Delete(archiv, true); }
+                // mit Adresse: die .eml wird als Dokument ins Archiv (von createDatabase) gezippt, über die Zip-Komponente und ihre Lizenzprüfung
+                antwort = senden("kunde@kunde.example", Agentur);
+                Assert.Contains("Subject: Angebot", smtp.warteAufMail(2));
+                Assert.Contains("This product has not been added to the Project's licenses.licx file.", fehler(antwort));   // LicenseManager.Validate
             });
         }
     }

@@ -98,7 +98,7 @@ namespace garmeTo.Tests
         public void metadaten_beziehungenAbleitungenUndUnbekanntesObjekt()
         {
             string sitzung = benutzerSitzung();
-            Assert.Equal(new[] { "1067356201", "253453361", "366304453", "96357322" },
+            Assert.Equal(new[] { "1067356201", "1067934670", "253453361", "366304453", "96357322" },
                 lies($"getAbleitungen?IDSitzung={sitzung}&IDObject=-6&alle=true").Select(t => (string)t).OrderBy(t => t, StringComparer.Ordinal));
             Assert.Contains(lies($"getRelations?IDSitzung={sitzung}&IDObject=-6"), r => (string)r["idsubobject"] == "-8" && (string)r["relationfield"] == "idadresse");
 

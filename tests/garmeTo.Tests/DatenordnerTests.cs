@@ -48,11 +48,11 @@ namespace garmeTo.Tests
         public void initDatenbank_tabellenPassenZuDenEigenschaften()
         {
             Assert.NotNull(ModulImport.getApiVersion(initDb));
-            // jedes Objekt laden: ClassDbUpdate gleicht die Tabelle mit den Eigenschaften ab (ALTER COLUMN bei Abweichung scheitert unter SQLite)
+            // jedes Objekt laden: ClassDbUpdate gleicht die Tabelle mit den Eigenschaften ab (ALTER COLUMN bei Abweichung scheitert unter SQLite); Objekte ohne Tabelle bleiben ohne Version
             var datenordner = new ClassDatenordner("", initDb, ClassDbAnmeldung.typAnmeldung.sqlite, ordner, false);
             foreach (ClassDbRecord objekt in initDb.loadRecords("apiobjects", "system_delete_at IS NULL", "system_id"))
                 datenordner.getObject(ModulDatentypen.nzStr(objekt.getValue("system_id")));
-            Assert.Empty(initDb.loadRecords("apiobjects", "version_database IS NULL", "system_id"));
+            Assert.Empty(initDb.loadRecords("apiobjects", "version_database IS NULL AND table_name IS NOT NULL", "system_id"));
             Assert.Equal(new[] { "preferencesAdmins", "preferencesApplication", "preferencesGlobal", "preferencesPropertyDescription", "preferencesSystem", "preferencesUsers" },
                 datenordner.getObject("preferencesBasis").getAlleAbleitungen().Keys.OrderBy(k => k, StringComparer.Ordinal));
         }
