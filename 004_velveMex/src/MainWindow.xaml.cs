@@ -83,7 +83,7 @@ namespace velveMex
             }
 
             fortschritt = new ClassFortschritt(this, lblStatusbar, progressbar);
-            installer = new BackgroundWorker();
+            installer = new BackgroundWorker() { WorkerSupportsCancellation = true };
             installer.DoWork += Installer_DoWork;
             // Exceptions thrown in Installer_DoWork do not reach the UI directly. They arrive as
             // e.Error in Installer_RunWorkerCompleted.
@@ -237,6 +237,12 @@ namespace velveMex
                 if (e.Error != null) //#33 keine Exception wenn Benutzer abbricht
                 {
                     handleException(e.Error);
+                    // Ein für das Update beendeter Dienst wird auch nach einem Fehler wieder gestartet.
+                    if (istUpdate && dienstWiederStarten)
+                    {
+                        fortschritt.updateInfo("Dienst starten...");
+                        ModulWindowsDienst.dienstStarten(dienstname);
+                    }
                 }
                 else
                 {
