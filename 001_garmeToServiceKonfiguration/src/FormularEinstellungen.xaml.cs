@@ -1225,7 +1225,14 @@ namespace garmeToServiceKonfiguration
 
         private async void getLeTosUriAsync()
         {
-            this.lnkLeTos.NavigateUri = await ClassLetsEncryptClient.getTosUri();
+            try
+            {
+                this.lnkLeTos.NavigateUri = await ClassLetsEncryptClient.getTosUri();
+            }
+            catch (Exception ex)
+            {
+                ModulMain.handleException(ex);
+            }
         }
 
 

@@ -25,6 +25,7 @@ namespace garmeToServiceKonfiguration
 
 
         private Thread dienstSteuerung;
+        private Task installation;
 
         System.Windows.Controls.Primitives.Popup meldungPopup;
 
@@ -250,8 +251,8 @@ namespace garmeToServiceKonfiguration
 
         /// <summary>
         /// Can be called from any thread because the work is marshalled through Dispatcher.Invoke.
-        /// An empty status hides the label and also closes any open popup. The progress bar is
-        /// always shown or hidden together with the label.
+        /// An empty status hides the label; a new status also closes any open popup. The progress
+        /// bar is always shown or hidden together with the label.
         /// </summary>
         private void setStatus(string status)
         {
@@ -262,13 +263,15 @@ namespace garmeToServiceKonfiguration
 
                 if (string.IsNullOrEmpty(status))
                 {
-                    if (meldungPopup?.IsOpen == true)
-                        meldungPopup.IsOpen = false;
                     lblStatus.Visibility = Visibility.Collapsed;
 
                 }
                 else
+                {
+                    if (meldungPopup?.IsOpen == true)
+                        meldungPopup.IsOpen = false;
                     lblStatus.Visibility = Visibility.Visible;
+                }
                 progress.Visibility = lblStatus.Visibility;
             });
         }
@@ -318,7 +321,7 @@ namespace garmeToServiceKonfiguration
             if (!checkBusy())
                 return;
 
-            await Task.Run(() =>
+            await (installation = Task.Run(() =>
             {
                 try
                 {
@@ -342,7 +345,7 @@ namespace garmeToServiceKonfiguration
                 {
                     setStatus("");
                 }
-            });
+            }));
         }
 
 
@@ -502,7 +505,7 @@ namespace garmeToServiceKonfiguration
 
         private bool checkBusy()
         {
-            if (dienstSteuerung?.IsAlive == true)
+            if (dienstSteuerung?.IsAlive == true || installation?.IsCompleted == false)
             {
                 if (meldungPopup?.IsOpen == true)
                     meldungPopup.IsOpen = false;
@@ -514,7 +517,7 @@ namespace garmeToServiceKonfiguration
 
         private void Window_Closing(object sender, CancelEventArgs e)
         {
-            // Closing is cancelled while a start/stop thread is still running.
+            // Closing is cancelled while a start/stop thread or an installation is still running.
             e.Cancel = !checkBusy();
         }
 

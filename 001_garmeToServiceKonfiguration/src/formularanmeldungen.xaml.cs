@@ -48,9 +48,9 @@ namespace garmeToServiceKonfiguration
                 }
             }
 
-            // Built on the worker thread and only read by the completed handler, which runs on the
-            // UI thread after DoWork returns.
-            anmeldungen = new List<ClassListenEintrag>();
+            // Built on the worker thread and only handed to the field once complete; the completed
+            // handler reads it on the UI thread after DoWork returns.
+            var liste = new List<ClassListenEintrag>();
 
             foreach(ClassDbRecord r in rl)
             {
@@ -64,8 +64,9 @@ namespace garmeToServiceKonfiguration
                 le.LetzterZugriff = Convert.ToDateTime(r.getValue("letzterZugriff"));
                 le.adresse = r.getValue("adresse").nzStr();
 
-                anmeldungen.Add(le);
+                liste.Add(le);
             }
+            anmeldungen = liste;
 
         }
 
