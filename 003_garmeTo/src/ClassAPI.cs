@@ -623,7 +623,7 @@ namespace garmeTo {
 			}
 		}
 
-		private void checkPfadInOrdner(string ordner, string pfad) {
+		internal static void checkPfadInOrdner(string ordner, string pfad) {
 			// Mono (MONO_IOMAP) liefert je nach Pfad '/' oder '\': beide Seiten mit '\' vergleichen
 			string basis = Path.GetFullPath(ordner).Replace('/', '\\').TrimEnd('\\') + "\\";
 			string voll = Path.GetFullPath(pfad).Replace('/', '\\');

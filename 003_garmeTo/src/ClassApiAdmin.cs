@@ -384,7 +384,7 @@ namespace garmeTo
           var filenameMatch = Regex.Match(httpRequest.Headers["Content-Disposition"], "filename\\s*=\\s*\"(.+)\"");
           if (filenameMatch.Success)
           {
-            fileName = filenameMatch.Groups[1].Value;
+            fileName = Path.GetFileName(filenameMatch.Groups[1].Value);
           }
         }
         if (fileName == "")

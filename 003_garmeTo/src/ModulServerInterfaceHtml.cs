@@ -15,6 +15,7 @@ namespace garmeTo {
         public static byte[] doProvideFile(string datei, bool isDebug) {
 
 			datei = getWebTouchOrdner(isDebug) + @"\" + datei;
+			ClassAPI.checkPfadInOrdner(getWebTouchOrdner(isDebug), datei);
 
             //Datei gar nicht vorhanden?
             if (!ModulDatei.existDatei(datei)) {
@@ -29,6 +30,7 @@ namespace garmeTo {
         public static System.IO.Stream doProvideFileStream(string datei, bool isDebug) {
 
 			datei = getWebTouchOrdner(isDebug) + @"\" + datei;
+			ClassAPI.checkPfadInOrdner(getWebTouchOrdner(isDebug), datei);
 
 			//Datei gar nicht vorhanden?
 			if (!ModulDatei.existDatei(datei)) {
