@@ -44,7 +44,7 @@ namespace garmeTo
         {
           fileRequest = fileRequest.Substring(baseRelPath.Length + 1);
         }
-        if (fileRequest.Substring(0, 1) == "/")
+        if (fileRequest.StartsWith("/"))
         {
           fileRequest = fileRequest.Substring(1);
         }

@@ -848,11 +848,11 @@ namespace garmeTo
                   bytes = actWebAppZip.unzipToBytes(ref datei);
                }
 
-               // Add throws if the changed name is already in the cache.
+               // The changed name can already be in the cache; its entry is then replaced.
                if (cacheEnabled && bytes != null)
                {
                   info = new ClassProvideFile(bytes);
-                  actProvideFiles.Add(datei, info);
+                  setCachFile(datei, info);
                }
             }
 
@@ -919,7 +919,7 @@ namespace garmeTo
                // getHTMLFile checks the option "noHTMLCache", which is a different spelling from
                // the one behind cacheEnabled.
                if (ModulString.getOption(ModulSystem.getCmdLine(), "noHTMLCache") != "true")
-                  actHTMLFiles.Add(datei, rT);
+                  actHTMLFiles[datei] = rT;
             }
          }
 
