@@ -579,6 +579,7 @@ namespace garmeTo {
 						if (propItem.Id == 0x0112) // EXIFTag-Orientierung
 							orientation = propItem.Value[0];
 					}
+					bild.Dispose();
 					bytes.Position = 0; //MemoryStream-Position muss anschließend am Anfang sein
 				}
 				

@@ -244,9 +244,12 @@ namespace garmeTo
                             // libgdiplus (Mono) setzt keine Bild-Eigenschaften: das verkleinerte Bild bleibt dann ohne sie
                         }
                     }
+                    output.Dispose();
                     output = new MemoryStream();
                     resized.Save(output, getImageFormat(ModulDatei.getExtension(dateiName)));
+                    resized.Dispose();
                 }
+                img.Dispose();
                 output.Position = 0;
             }
 

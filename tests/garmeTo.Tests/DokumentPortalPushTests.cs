@@ -127,6 +127,8 @@ namespace garmeTo.Tests
             Assert.Equal("image/png", antwort.Content.Headers.ContentType.MediaType);
             using (var bild = System.Drawing.Image.FromStream(antwort.Content.ReadAsStreamAsync().Result))
                 Assert.Equal(new System.Drawing.Size(10, 5), bild.Size);
+            // die Bilddatei ist nach dem Verkleinern wieder frei
+            using (File.Open(Path.Combine(archiv, "dpp.png"), FileMode.Open, FileAccess.ReadWrite, FileShare.None)) { }
             fehler(Zipbaustein, s.get($"getDocument?IDSitzung={id}&IDDocument=dppZip&maxDx=0"));
             Assert.Equal(HttpStatusCode.Gone, s.get("getDocument?IDSitzung=unbekannt&IDDocument=dppBild&maxDx=0").StatusCode);
         });
