@@ -201,11 +201,11 @@ public static class ModulDatei
 
     /// <summary>
     /// A dot that lies in a folder name rather than the file name yields "". For example,
-    /// C:\x.y\file gives "" and C:\a\b.txt gives .txt.
+    /// C:\x.y\file gives "" and C:\a\b.txt gives txt.
     /// </summary>
     public static string getExtension(string file)
         {
-        //gibt die Dateierweiterung zurück (inkl Punkt)
+        //gibt die Dateierweiterung zurück (ohne Punkt)
         int index = ModulString.lastInStr(file, ".");
         if (index == 0)
             {
@@ -423,9 +423,9 @@ public static class ModulDatei
 
 
         /// <summary>
-        /// Files are moved one by one, then the source folder is deleted at the end. That deletion
-        /// also removes files that did not match searchPattern, and subfolders when
-        /// inklUnterverzeichnisse is false.
+        /// Files are moved one by one, then the source folder is deleted at the end, but only when
+        /// nothing is left in it: files that did not match searchPattern, subfolders when
+        /// inklUnterverzeichnisse is false, and files left by a cancel stay where they are.
         /// </summary>
         public static void moveOrdner(string von, string nach, string searchPattern, bool inklUnterverzeichnisse, ClassFortschritt fortschritt = null)
         {
@@ -472,8 +472,11 @@ public static class ModulDatei
                 }
             }
 
-            // der Ursprungsordner wird anschließend gelöscht
-            deleteOrdner(von);
+            // der Ursprungsordner wird anschließend gelöscht, wenn nichts mehr darin liegt
+            if (Directory.GetFileSystemEntries(von).Length == 0)
+            {
+                deleteOrdner(von);
+            }
         }
 
 

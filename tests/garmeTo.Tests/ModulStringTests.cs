@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Runtime.Serialization;
 using System.Text;
 using Xunit;
 
@@ -75,6 +76,34 @@ namespace garmeTo.Tests
             Assert.Equal(@"C:\a", ModulDatei.cutName(@"C:\a\b.txt"));
             Assert.Equal("txt", ModulDatei.getExtension(@"C:\a\b.txt"));
             Assert.Equal(@"System\MaxHistorie", ModulString.stringsVerketten(@"\", new[] { "", "System", "MaxHistorie" }));
+        }
+
+        [Fact]
+        public void moveOrdner_loeschtNurWasVerschobenWurde()
+        {
+            string von = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N")), nach = von + "_ziel";
+            try
+            {
+                Directory.CreateDirectory(Path.Combine(von, "unter"));
+                File.WriteAllText(Path.Combine(von, "a.txt"), "a");
+                File.WriteAllText(Path.Combine(von, "b.log"), "b");
+                File.WriteAllText(Path.Combine(von, "unter", "c.txt"), "c");
+                // nur *.txt, ohne Unterordner: b.log und unter bleiben im Ursprungsordner
+                ModulDatei.moveOrdner(von, nach, "*.txt", false);
+                Assert.True(File.Exists(Path.Combine(nach, "a.txt")));
+                Assert.Equal("b", File.ReadAllText(Path.Combine(von, "b.log")));
+                Assert.Equal("c", File.ReadAllText(Path.Combine(von, "unter", "c.txt")));
+                // abgebrochen, bevor der Unterordner verschoben war: seine Datei bleibt (Fortschritt ohne den Konstruktor mit WPF-Typen)
+                var abbruch = (ClassFortschritt)FormatterServices.GetUninitializedObject(typeof(ClassFortschritt));
+                abbruch.actAbbruch = true;
+                ModulDatei.moveOrdner(von, nach, "*.txt", true, abbruch);
+                Assert.Equal("c", File.ReadAllText(Path.Combine(von, "unter", "c.txt")));
+            }
+            finally
+            {
+                foreach (string ordner in new[] { von, nach })
+                    if (Directory.Exists(ordner)) Directory.Delete(ordner, true);
+            }
         }
 
         [Fact]
