@@ -104,6 +104,7 @@ public class ClassWebClient : System.Net.WebClient
                             t => (object)((Newtonsoft.Json.Linq.JProperty)t).Value);
                     }
                     valuesDB = new ClassDbRecord();
+                    int anzahlGesamt = anzahl;
                     if (dbValues == null)
                     {
                         IDInstanz = "";
@@ -114,9 +115,9 @@ public class ClassWebClient : System.Net.WebClient
                     else
                     {
                         IDInstanz = ModulDatentypen.nzStr(dbValues["system_id"]);
-                        anzahl += ModulDatentypen.nzInt(dbValues["daten4"]);
+                        anzahlGesamt += ModulDatentypen.nzInt(dbValues["daten4"]);
                     }
-                    valuesDB.setValue("daten4", anzahl);
+                    valuesDB.setValue("daten4", anzahlGesamt);
                     anfrageDB = new ClassDbRecord();
                     anfrageDB.setValue("idsitzung", actIDSitzung);
                     anfrageDB.setValue("idobject", IDObject);

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net.Http;
@@ -118,6 +119,34 @@ namespace garmeTo.Tests
             // die Anmeldemeldung an den Kundenportal-Server des Herstellers (ClassServiceEx, im Hintergrund, Fehler verschluckt)
             // endet ohne KundenportalBenutzer in der Lizenz (Testlizenz) im Konstruktor des Clients
             Assert.Equal("Kein KundenportalBenutzer in der Lizenz enthalten", Assert.Throws<Exception>(() => new ClassValranorClient(s.service)).Message);
+        }
+
+        [Fact]
+        public void logAnmeldung_zaehltNachEinemFehlgeschlagenenSpeichernNurEinmal()
+        {
+            var lizenz = s.service.actLizenz;
+            lizenz.setPara("Lizenzdaten", "KundenportalBenutzer", ModulDatentypen.dbFeldTyp.typText, "portal@lizenz.example");
+            ClassValranorClient client;
+            try { client = new ClassValranorClient(s.service); }
+            finally { lizenz.setPara("Lizenzdaten", "KundenportalBenutzer", ModulDatentypen.dbFeldTyp.typText, ""); }
+            // das Portal kennt heute 5 Anmeldungen; das erste saveRecord scheitert am Netz, das zweite wird gespeichert
+            var gespeichert = new List<string>();
+            int saveRecords = 0;
+            WebAbfang.antwortet("https://kundenportal.example:443/", OK).antwortJeAnfrage = (uri, inhalt) =>
+            {
+                switch (uri.AbsolutePath)
+                {
+                    case "/createSupportIDSitzung": return "{\"idsitzung\":\"s1\",\"groups\":\"\",\"idadresse\":\"a1\"}";
+                    case "/loadRecords": return "[{\"system_id\":\"r1\",\"daten4\":5}]";
+                    case "/saveRecord":
+                        if (saveRecords++ == 0) return null;
+                        gespeichert.Add(inhalt);
+                        return "{}";
+                    default: return "{}";   // getSitzungsRecord
+                }
+            };
+            client.logAnmeldung(false, 1);
+            Assert.Equal(6, (int)JObject.Parse((string)JObject.Parse(gespeichert.Single())["changes"])["daten4"]);
         }
 
         [Fact]

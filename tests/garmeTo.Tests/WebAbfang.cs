@@ -16,6 +16,7 @@ namespace garmeTo.Tests
         private HttpStatusCode status;   // 0: Server nicht erreichbar
         private byte[] inhalt;
         public Uri anfrage;              // die letzte Anfrage an den Server
+        public Func<Uri, string, string> antwortJeAnfrage;   // wenn gesetzt: Text je Anfrage (Adresse, gesendeter Inhalt), null: nicht erreichbar
 
         public static WebAbfang antwortet(string adresse, HttpStatusCode status, string text = "")
         {
@@ -23,6 +24,7 @@ namespace garmeTo.Tests
             s.status = status;
             s.inhalt = Encoding.UTF8.GetBytes(text);
             s.anfrage = null;
+            s.antwortJeAnfrage = null;
             return s;
         }
 
@@ -36,13 +38,18 @@ namespace garmeTo.Tests
             public override string Method { get; set; } = "GET";
             public override WebHeaderCollection Headers { get; set; } = new WebHeaderCollection();
             public override IWebProxy Proxy { get; set; }
+            public override int Timeout { get; set; }
+            public override long ContentLength { get; set; }
+            private readonly MemoryStream gesendet = new MemoryStream();
+            public override Stream GetRequestStream() => gesendet;
 
             public override WebResponse GetResponse()
             {
-                if (server.status == 0) throw new WebException(uri.Host + " ist im Test nicht erreichbar: " + uri, WebExceptionStatus.NameResolutionFailure);
+                string text = server.antwortJeAnfrage?.Invoke(uri, Encoding.UTF8.GetString(gesendet.ToArray()));
+                if (server.status == 0 || (server.antwortJeAnfrage != null && text == null)) throw new WebException(uri.Host + " ist im Test nicht erreichbar: " + uri, WebExceptionStatus.NameResolutionFailure);
                 var antwort = (Antwort)FormatterServices.GetUninitializedObject(typeof(Antwort));
                 antwort.status = server.status;
-                antwort.inhalt = server.inhalt;
+                antwort.inhalt = text == null ? server.inhalt : Encoding.UTF8.GetBytes(text);
                 antwort.uri = uri;
                 if ((int)server.status >= 400)
                     throw new WebException($"The remote server returned an error: ({(int)server.status}) {server.status}.", null, WebExceptionStatus.ProtocolError, antwort);
