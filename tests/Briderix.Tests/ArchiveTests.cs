@@ -8,6 +8,7 @@ using System.Reflection;
 using System.Runtime.Serialization;
 using System.Text;
 using System.Threading;
+using AesSupport;
 using Briderix.CalriTo.Zip;
 using Xunit;
 
@@ -352,6 +353,37 @@ namespace Briderix.Tests
             }
             Assert.Equal(daten(60000), File.ReadAllBytes(Path.Combine(ziel, "eins.bin")));
             Assert.Equal("zwei", File.ReadAllText(Path.Combine(ziel, "zwei.txt")));
+        }
+
+        [Fact]
+        public void spanArchiveStream_hältDenOffsetDesPuffers()
+        {
+            string zip = Path.Combine(ordner, "span.zip");
+            using (Archive archiv = neuesArchiv())
+            {
+                archiv.SpanConfiguration.partSize = 65536;
+                SpanArchiveStream schreiben = new SpanArchiveStream(archiv.SpanConfiguration, archiv, zip);
+                schreiben.Write(Encoding.ASCII.GetBytes("--abc--"), 2, 3);
+                schreiben.Flush();
+                schreiben.Close();
+            }
+            Assert.Equal("abc", Encoding.ASCII.GetString(File.ReadAllBytes(zip), 4, 3));
+
+            zip = Path.Combine(ordner, "daten.zip");
+            using (Archive archiv = neuesArchiv())
+            {
+                archiv.SpanConfiguration.partSize = 65536;
+                archiv.Add(new MemoryStream(daten(100000)));
+                archiv.Zip(zip);
+            }
+            using (Archive archiv = neuesArchiv())
+            {
+                SpanArchiveStream lesen = new SpanArchiveStream(new FileStream(zip, FileMode.Open, FileAccess.Read), zip, archiv);
+                byte[] puffer = new byte[6];
+                Assert.Equal(4, lesen.Read(puffer, 2, 4));
+                lesen.Close();
+                Assert.Equal("\0\0PK00", Encoding.ASCII.GetString(puffer));   // die Kennung eines Volumes
+            }
         }
     }
 }

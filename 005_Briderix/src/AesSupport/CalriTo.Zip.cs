@@ -510,7 +510,7 @@ namespace AesSupport
 				}
 				else
 				{
-					spanConfig.zb(ref innerStream, ref currentVolume, cdBuffer, (int)cdSize);
+					spanConfig.zb(ref innerStream, ref currentVolume, cdBuffer, 0, (int)cdSize);
 				}
 
 				cdStream.Write(cdBuffer, 0, (int)cdSize);
@@ -608,7 +608,7 @@ namespace AesSupport
 		{
 			if (spanning)
 			{
-				return spanConfig.zb(ref innerStream, ref currentVolume, buffer, count);
+				return spanConfig.zb(ref innerStream, ref currentVolume, buffer, offset, count);
 			}
 			else
 			{
@@ -620,7 +620,7 @@ namespace AesSupport
 		{
 			// internally handle writing creating extra volumes for a spanning archive
 
-			SpanConfiguration.ul(ref innerStream, ref currentVolume, buffer, count);
+			SpanConfiguration.ul(ref innerStream, ref currentVolume, buffer, offset, count);
 		}
 
 		public override void Flush()

@@ -102,11 +102,10 @@ namespace Briderix.CalriTo.Zip
         }
 
         /// <summary>
-        /// Writes count bytes of buffer, going on in a new volume when the current one is full.
+        /// Writes count bytes of buffer from offset, going on in a new volume when the current one is full.
         /// </summary>
-        internal void ul(ref Stream inner, ref int currentVolume, byte[] buffer, int count)
+        internal void ul(ref Stream inner, ref int currentVolume, byte[] buffer, int offset, int count)
         {
-            int offset = 0;
             while (count > 0)
             {
                 long left = ul(inner, currentVolume);
@@ -163,14 +162,14 @@ namespace Briderix.CalriTo.Zip
         }
 
         /// <summary>
-        /// Reads up to count bytes into buffer, going on in the next volume at the end of one.
+        /// Reads up to count bytes into buffer from offset, going on in the next volume at the end of one.
         /// </summary>
-        internal int zb(ref Stream inner, ref int currentVolume, byte[] buffer, int count)
+        internal int zb(ref Stream inner, ref int currentVolume, byte[] buffer, int offset, int count)
         {
             int done = 0;
             while (done < count)
             {
-                int read = inner.Read(buffer, done, count - done);
+                int read = inner.Read(buffer, offset + done, count - done);
                 if (read > 0)
                 {
                     done += read;
