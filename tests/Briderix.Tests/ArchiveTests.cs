@@ -356,6 +356,26 @@ namespace Briderix.Tests
         }
 
         [Fact]
+        public void zip_unixRechteFolgenDemSchreibschutz()
+        {
+            string zip = Path.Combine(ordner, "rechte.zip");
+            using (Archive archiv = neuesArchiv())
+            {
+                archiv.Add(new MemoryStream(Encoding.ASCII.GetBytes("fest")));
+                archiv[0].Name = "fest.txt";
+                archiv[0].Attributes = FileAttributes.ReadOnly;
+                archiv.Add(new MemoryStream(Encoding.ASCII.GetBytes("frei")));
+                archiv[1].Name = "frei.txt";
+                archiv.Zip(zip);
+            }
+            using (ZipArchive rahmen = new ZipArchive(File.OpenRead(zip)))
+            {
+                Assert.Equal(Convert.ToInt32("444", 8), (rahmen.Entries[0].ExternalAttributes >> 16) & 0x1FF);
+                Assert.Equal(Convert.ToInt32("666", 8), (rahmen.Entries[1].ExternalAttributes >> 16) & 0x1FF);
+            }
+        }
+
+        [Fact]
         public void spanArchiveStream_hältDenOffsetDesPuffers()
         {
             string zip = Path.Combine(ordner, "span.zip");
@@ -384,6 +404,32 @@ namespace Briderix.Tests
                 lesen.Close();
                 Assert.Equal("\0\0PK00", Encoding.ASCII.GetString(puffer));   // die Kennung eines Volumes
             }
+        }
+
+        [Fact]
+        public void zipHeader_endRecordUngeladen_kommentarNull_unicodeNameImLokalenKopf()
+        {
+            string zip = zippen(a => { }, eintrag("€uro.txt", Encoding.ASCII.GetBytes("Euro")));
+            Encoding cp437 = Encoding.GetEncoding(437);
+            using (FileStream datei = File.OpenRead(zip))
+            {
+                Assert.False(new ZipHeader(cp437).IsSpannedArchive(datei));
+
+                // der lokale Kopf ohne Eintrag des Verzeichnisses
+                datei.Position = 0;
+                ZipHeader lokal = new ZipHeader(cp437);
+                lokal.HeaderType = HeaderType.Local;
+                Assert.True(lokal.Load(datei));
+                Assert.Equal("€uro.txt", lokal.Name);
+            }
+
+            ZipHeader eintragKopf = new ZipHeader(cp437);
+            eintragKopf.HeaderType = HeaderType.CentralDirEntry;
+            eintragKopf.gc = "a.txt";
+            eintragKopf.ItemComment = null;
+            MemoryStream kopf = new MemoryStream();
+            eintragKopf.Build(kopf);
+            Assert.Equal(eintragKopf.HeaderSize, kopf.Length);
         }
     }
 }

@@ -446,7 +446,7 @@ namespace AesSupport
 					extraLength += zip64Length + 4;
 				}
 				ByteHelpers.ve(buffer, ref offset, extraLength);
-				ByteHelpers.ve(buffer, ref offset, Comment.Length);
+				ByteHelpers.ve(buffer, ref offset, (Comment != null) ? Comment.Length : 0);
 				ByteHelpers.ve(buffer, ref offset, CentralEntry.eq);
 				ByteHelpers.ve(buffer, ref offset, 0);
 				int dosAttributes = 0;
@@ -454,11 +454,11 @@ namespace AesSupport
 				if ((FileAttribute & FileAttributes.ReadOnly) == FileAttributes.ReadOnly)
 				{
 					dosAttributes++;
-					unixMode += 182;
+					unixMode += 36;
 				}
 				else
 				{
-					unixMode += 36;
+					unixMode += 182;
 				}
 				if ((FileAttribute & FileAttributes.Hidden) == FileAttributes.Hidden)
 				{
@@ -1005,10 +1005,9 @@ namespace AesSupport
 						{
 							fieldOffset++;
 							long nameCrc = ByteHelpers.zc(field, ref fieldOffset);
-							byte[] nameBytes = TextEncoding.GetBytes(CentralEntry.es);
 							MemoryStream memoryStream = new MemoryStream();
 							UtilityStream utilityStream = new UtilityStream(memoryStream, true, 0L);
-							utilityStream.Write(nameBytes, 0, nameBytes.Length);
+							utilityStream.Write(buffer, 0, LocalHeader.fd);
 							if (nameCrc == utilityStream.Crc)
 							{
 								LocalHeader.ff = Encoding.UTF8.GetString(field, fieldOffset, fieldLength - 5);
@@ -1098,7 +1097,7 @@ namespace AesSupport
 			long position = stream.Position;
 			if (EndRecord == null)
 			{
-				CurrentHeaderType = HeaderType.CentralDirEndRecord;
+				HeaderType = HeaderType.CentralDirEndRecord;
 				Load(stream);
 			}
 			int diskNumber = EndRecord.fh;

@@ -453,7 +453,7 @@ namespace Briderix.CalriTo.Zip
                 }
                 if (have == need)
                 {
-                    StartPush(bytes);
+                    StartPush();
                     break;
                 }
                 if (count == 0)
@@ -795,13 +795,9 @@ namespace Briderix.CalriTo.Zip
         /// <summary>
         /// Reads the local header collected by Archive.Write and prepares the unzipping of the data.
         /// </summary>
-        private void StartPush(byte[] bytes)
+        private void StartPush()
         {
             ZipHeader local = new ZipHeader(parentArchive.Encoding);
-            // ZipHeader.Load compares the Unicode path field with the name of the central directory
-            // entry, so one is given with the raw name.
-            local.HeaderType = HeaderType.CentralDirEntry;
-            local.CurrCDEntry.es = parentArchive.Encoding.GetString(bytes, 30, bytes[26] | (bytes[27] << 8));
             local.HeaderType = HeaderType.Local;
             pushHeader.Position = 0;
             local.Load(pushHeader);
