@@ -431,5 +431,53 @@ namespace Briderix.Tests
             eintragKopf.Build(kopf);
             Assert.Equal(eintragKopf.HeaderSize, kopf.Length);
         }
+
+        /// <summary>
+        /// Der AES-Stream hinter der Lizenzprüfung: die übrigen Schritte seines Konstruktors.
+        /// </summary>
+        private static AesEncryptingStream aesStream(Stream ziel, string kennwort)
+        {
+            AesEncryptingStream stream = (AesEncryptingStream)FormatterServices.GetUninitializedObject(typeof(AesEncryptingStream));
+            byte[] salt = new byte[16];
+            byte[] prüfwert = new byte[2];
+            AesEncryptor verschlüsseler = new AesEncryptor(kennwort, prüfwert, ref salt, true, Encryption.Aes256Bit);
+            MemoryStream saltStream = new MemoryStream(salt.Length + prüfwert.Length);
+            saltStream.Write(salt, 0, salt.Length);
+            saltStream.Write(prüfwert, 0, prüfwert.Length);
+            saltStream.Position = 0;
+            typeof(BaseStream).GetField("m_innerStream", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(stream, ziel);
+            typeof(AesEncryptingStream).GetField("m_encrypter", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(stream, verschlüsseler);
+            typeof(AesEncryptingStream).GetField("m_saltStream", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(stream, saltStream);
+            return stream;
+        }
+
+        [Theory]
+        [InlineData(true)]
+        [InlineData(false)]
+        public void aesEncryptingStream_authentifizierungscodeEinmalAmEnde(bool flushZwischendurch)
+        {
+            byte[] inhalt = daten(5000);
+            MemoryStream ziel = new MemoryStream();
+            using (AesEncryptingStream aes = aesStream(ziel, "geheim"))
+            {
+                aes.Write((byte[])inhalt.Clone(), 0, 3000);
+                if (flushZwischendurch)
+                    aes.Flush();
+                aes.Write(inhalt.Skip(3000).ToArray(), 0, 2000);
+                if (flushZwischendurch)
+                    aes.Flush();
+            }
+            byte[] verschlüsselt = ziel.ToArray();
+            Assert.Equal(18 + 5000 + 10, verschlüsselt.Length);
+
+            // die Gegenseite liest es wie bisher
+            AesDecryptingStream lesen = (AesDecryptingStream)FormatterServices.GetUninitializedObject(typeof(AesDecryptingStream));
+            typeof(BaseStream).GetField("m_innerStream", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(lesen, new MemoryStream(verschlüsselt));
+            typeof(AesDecryptingStream).GetField("m_password", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(lesen, "geheim");
+            typeof(AesDecryptingStream).GetField("m_encryption", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(lesen, Encryption.Aes256Bit);
+            MemoryStream gelesen = new MemoryStream();
+            lesen.CopyTo(gelesen);
+            Assert.Equal(inhalt, gelesen.ToArray());
+        }
     }
 }

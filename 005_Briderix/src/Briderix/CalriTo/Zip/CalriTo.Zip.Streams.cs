@@ -128,6 +128,7 @@ namespace Briderix.CalriTo.Zip
 		MemoryStream m_saltStream;
 		MemoryStream m_authenticationStream;
 		AesSupport.AesEncryptor m_encrypter;
+		bool m_authenticationPending;
 		#endregion
 		#region Constructor
 		/// <summary>
@@ -235,6 +236,7 @@ namespace Briderix.CalriTo.Zip
 				byte[] salt = m_saltStream.GetBuffer();
 				InnerStream.Write(salt, 0, salt.Length);
 				m_saltStream = null;
+				m_authenticationPending = true;
 			}
 
 			// The stream support compress/encrypt simutaneously
@@ -244,7 +246,7 @@ namespace Briderix.CalriTo.Zip
 		#endregion
 		#region flush
 		/// <summary>
-		/// Clear buffers of the wrapped stream and write authorization code.
+		/// Clear buffers of the wrapped stream.
 		/// </summary>
 		public override void Flush()
 		{
@@ -254,13 +256,26 @@ namespace Briderix.CalriTo.Zip
 				byte[] salt = m_saltStream.GetBuffer();
 				InnerStream.Write(salt, 0, salt.Length);
 				m_saltStream = null;
+				m_authenticationPending = true;
 			}
 
-			byte[] authCodeBuffer = new byte[10];
-			m_encrypter.VerifyAuthCode(authCodeBuffer);
-			InnerStream.Write(authCodeBuffer, 0, 10);
-
 			base.Flush();
+		}
+
+		/// <summary>
+		/// Write the authorization code once, after all data written, and close the wrapped stream.
+		/// </summary>
+		public override void Close()
+		{
+			if (m_authenticationPending)
+			{
+				m_authenticationPending = false;
+				byte[] authCodeBuffer = new byte[10];
+				m_encrypter.VerifyAuthCode(authCodeBuffer);
+				InnerStream.Write(authCodeBuffer, 0, 10);
+			}
+
+			base.Close();
 		}
 	}
 	#endregion
