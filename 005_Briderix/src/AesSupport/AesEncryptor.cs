@@ -187,24 +187,29 @@ namespace AesSupport
                 try
                 {
                     Assembly assembly = Assembly.GetExecutingAssembly();
-                    Stream manifestResourceStream =
-                        assembly.GetManifestResourceStream(AesResourceName);
-                    // The resource is copied in 8 KB chunks until Read returns 0.
-                    byte[] buffer = new byte[8192];
-                    FileStream fileStream =
-                        new FileStream(AesFileName,
-                            FileMode.Create, FileAccess.Write);
-
-                    int num = manifestResourceStream.Read(buffer, 0,
-                        buffer.Length);
-                    for (; num > 0; num = manifestResourceStream.Read(buffer, 0, buffer.Length))
+                    using (Stream manifestResourceStream =
+                        assembly.GetManifestResourceStream(AesResourceName))
                     {
-                        fileStream.Write(buffer, 0, num);
+                        // The resource is copied in 8 KB chunks until Read returns 0.
+                        byte[] buffer = new byte[8192];
+                        using (FileStream fileStream =
+                            new FileStream(AesFileName,
+                                FileMode.Create, FileAccess.Write))
+                        {
+                            int num = manifestResourceStream.Read(buffer, 0,
+                                buffer.Length);
+                            for (; num > 0; num = manifestResourceStream.Read(buffer, 0, buffer.Length))
+                            {
+                                fileStream.Write(buffer, 0, num);
+                            }
+                        }
                     }
-                    fileStream.Close();
                 }
                 catch (Exception)
                 {
+                    // A part written before the failure is removed, so that the next call extracts
+                    // the helper again instead of loading it.
+                    File.Delete(AesFileName);
                     // Any failure while extracting the helper becomes this single ZipException.
                     throw new ZipException(ErrorCode.AESEncryptionDllNotCreated);
                 }
