@@ -356,6 +356,65 @@ namespace Briderix.Tests
         }
 
         [Fact]
+        public void write_stückEndetMitDemEintrag_imWiederverwendetenPuffer()
+        {
+            MemoryStream eins = new MemoryStream();
+            MemoryStream zwei = new MemoryStream();
+            using (Archive archiv = neuesArchiv())
+            {
+                archiv.DefaultCompressionMethod = CompressionMethod.Store;
+                archiv.Add(new MemoryStream(Encoding.ASCII.GetBytes("eins")));
+                archiv[0].Name = "eins.txt";
+                archiv.Zip(eins);
+                archiv.Add(new MemoryStream(Encoding.ASCII.GetBytes("zwei")));
+                archiv[1].Name = "zwei.txt";
+                archiv.Zip(zwei);
+            }
+            byte[] ersteDatei = eins.ToArray();
+            byte[] zweiteDatei = zwei.ToArray();
+            int ersterEintrag = Encoding.ASCII.GetString(ersteDatei).IndexOf("PK\u0001\u0002");
+
+            // ein Puffer für beide Archive; das erste Stück des zweiten endet genau mit dessen erstem Eintrag
+            byte[] puffer = new byte[4096];
+            string ziel = Path.Combine(ordner, "ziel");
+            using (Archive archiv = neuesArchiv())
+            {
+                archiv.DestinationDirectory = ziel;
+                Array.Copy(ersteDatei, puffer, ersteDatei.Length);
+                archiv.Write(puffer, 0, ersteDatei.Length);
+            }
+            using (Archive archiv = neuesArchiv())
+            {
+                archiv.DestinationDirectory = ziel;
+                Array.Copy(zweiteDatei, puffer, ersterEintrag);
+                archiv.Write(puffer, 0, ersterEintrag);
+                Array.Copy(zweiteDatei, ersterEintrag, puffer, 0, zweiteDatei.Length - ersterEintrag);
+                archiv.Write(puffer, 0, zweiteDatei.Length - ersterEintrag);
+                Assert.Equal(2, archiv.Count);
+            }
+            Assert.Equal("zwei", File.ReadAllText(Path.Combine(ziel, "zwei.txt")));
+        }
+
+        [Fact]
+        public void zip_zweiterAufruf_meldetSeinenFehler_undVolumeLabelNurEinmal()
+        {
+            string eins = Path.Combine(ordner, "eins.zip");
+            string zwei = Path.Combine(ordner, "zwei.zip");
+            using (Archive archiv = neuesArchiv())
+            {
+                archiv.VolumeLabel = "DISK1";
+                archiv.Add(new MemoryStream(Encoding.ASCII.GetBytes("eins")));
+                archiv[0].Name = "eins.txt";
+                archiv.Zip(eins);
+                Assert.Equal(ErrorCode.DestinationEmpty, Assert.Throws<ZipException>(() => archiv.Zip("")).ErrorCode);
+                archiv.Zip(zwei);
+                Assert.Equal(1, archiv.Count);
+            }
+            using (ZipArchive rahmen = new ZipArchive(File.OpenRead(zwei)))
+                Assert.Equal(new[] { "eins.txt", "DISK1" }, rahmen.Entries.Select(e => e.FullName));
+        }
+
+        [Fact]
         public void zip_unixRechteFolgenDemSchreibschutz()
         {
             string zip = Path.Combine(ordner, "rechte.zip");
@@ -373,6 +432,25 @@ namespace Briderix.Tests
                 Assert.Equal(Convert.ToInt32("444", 8), (rahmen.Entries[0].ExternalAttributes >> 16) & 0x1FF);
                 Assert.Equal(Convert.ToInt32("666", 8), (rahmen.Entries[1].ExternalAttributes >> 16) & 0x1FF);
             }
+        }
+
+        [Fact]
+        public void spanning_nachAbbruchNeuerVersuch()
+        {
+            string zip = Path.Combine(ordner, "span.zip");
+            using (Archive archiv = neuesArchiv())
+            {
+                archiv.SpanConfiguration.partSize = 65536;
+                archiv.ProgressSize = 8;
+                archiv.Add(new MemoryStream(daten(200000)));
+                archiv[0].Name = "daten.bin";
+                bool abbrechen = true;
+                archiv.Progress += (s, e) => { if (abbrechen) archiv.Abort(); };
+                Assert.Equal(ErrorCode.Abort, Assert.Throws<ZipException>(() => archiv.Zip(zip)).ErrorCode);
+                abbrechen = false;
+                archiv.Zip(zip);
+            }
+            Assert.Equal(daten(200000), entpacken(zip, 0, ""));
         }
 
         [Fact]

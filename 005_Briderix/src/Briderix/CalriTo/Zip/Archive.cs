@@ -372,7 +372,7 @@ namespace Briderix.CalriTo.Zip
         private int readItemIndex;
         private int readPosition;
         private MemoryStream readBuffer;
-        private ArrayList readHeaders;
+        private ArrayList readHeaders = new ArrayList();
 
         /// <summary>
         /// Reads a number of bytes from the Archive object.
@@ -492,10 +492,10 @@ namespace Briderix.CalriTo.Zip
                 if(item.ow(buffer, ref offset, ref count))
                 {
                     int test_offset = offset;
-                    // The next four bytes are only peeked at, using a copy of the offset. The
-                    // value 0x02014B50 is the ZIP central directory header signature, and seeing
-                    // it means all entries have been received.
-                    archiveEnded = ByteHelpers.vf(buffer, ref test_offset) == CentralDirSignature;
+                    // The next four bytes are only peeked at, using a copy of the offset, when
+                    // this call holds them. The value 0x02014B50 is the ZIP central directory header
+                    // signature, and seeing it means all entries have been received.
+                    archiveEnded = count >= 4 && ByteHelpers.vf(buffer, ref test_offset) == CentralDirSignature;
 
                     if (archiveEnded && this.Count > 0)
                     {
@@ -1435,6 +1435,7 @@ namespace Briderix.CalriTo.Zip
         private void ZipItems(string destination, string header, Stream destStream)
         {
             Stream work = null;
+            ArchiveItem volEntry = null;
 
             try
             {
@@ -1522,8 +1523,9 @@ namespace Briderix.CalriTo.Zip
                 if (this.volumeLabel.Length > 0)
                 {
                     // The label entry is appended after the existing items, is stored
-                    // uncompressed, and carries the DOS volume-label attribute (0x08).
-                    ArchiveItem volEntry = new ArchiveItem(this);
+                    // uncompressed, and carries the DOS volume-label attribute (0x08). The
+                    // finally block takes it out of the collection again.
+                    volEntry = new ArchiveItem(this);
                     volEntry.Attributes = FileAttributes.Archive | VolumeLabelAttribute;
                     volEntry.Name = this.volumeLabel;
                     volEntry.CompressionMethod = CompressionMethod.Store;
@@ -1746,10 +1748,24 @@ namespace Briderix.CalriTo.Zip
                     this.Clear();
                 }
 
+                if (volEntry != null)
+                {
+                    this.itemList.Remove(volEntry);
+                }
+
                 // It's thread safe to set this here since this is the only other place that uses memory stream, and archive is busy.
-                this.scratchStream.Close();
+                if (this.scratchStream != null)
+                {
+                    this.scratchStream.Close();
+                }
                 this.scratchStream = null;
                 this.changed = false;
+
+                // The span stream is closed also when zipping failed, so its last volume is released.
+                if (work is SpanArchiveStream)
+                {
+                    work.Close();
+                }
 
                 //if we created a temp file...
                 if (work != null && destStream == null && work is FileStream)
