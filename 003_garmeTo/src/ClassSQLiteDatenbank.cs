@@ -42,14 +42,14 @@ namespace garmeTo
         public override string sqlDateTime(DateTime datum)
         {
             // Zero-padded ISO form so values compare correctly as text. Example: 3 Feb 2024
-            // 14:05:09.7 gives '2024-02-03 14:05:09.7'.
+            // 14:05:09 and 7 ms gives '2024-02-03 14:05:09.007'.
             return "'" + (datum.Year.ToString().PadLeft(4, '0')) +
                     "-" + (datum.Month.ToString().PadLeft(2, '0')) +
                     "-" + (datum.Day.ToString().PadLeft(2, '0')) + " " +
                     (datum.Hour.ToString().PadLeft(2, '0')) + ":" +
                     (datum.Minute.ToString().PadLeft(2, '0')) + ":" +
                     (datum.Second.ToString().PadLeft(2, '0'))
-                    + "." + datum.Millisecond.ToString() + "'";
+                    + "." + (datum.Millisecond.ToString().PadLeft(3, '0')) + "'";
         }
 
         public override void open(int connectTimeoutSec = 10)
@@ -158,6 +158,7 @@ namespace garmeTo
             {
                 case "bigint":
                 case "int":
+                case "integer":
                 case "smallint":
                 case "mediumint":
                 case "unsigned big int":
@@ -271,13 +272,20 @@ namespace garmeTo
 
         public override void changeColumn(string tabelle, string spalte, string datentyp, Boolean notNull)
         {
-            string sql = "ALTER TABLE [" + tabelle + "] ALTER COLUMN [" + spalte + "] " + datentyp;
+            // SQLite kennt kein ALTER COLUMN: die Spalte wird umbenannt, mit dem neuen Datentyp neu angelegt, die Werte
+            // übernommen und die alte Spalte gelöscht (ein Index auf der Spalte verhindert das Löschen; ClassDbUpdate legt ihn neu an).
+            dropIndex(tabelle, spalte);
+            execute("ALTER TABLE [" + tabelle + "] RENAME COLUMN [" + spalte + "] TO [" + spalte + "_alt]", true, actTimeoutSekundenWartung);
+            string sql = "ALTER TABLE [" + tabelle + "] ADD COLUMN [" + spalte + "] " + datentyp;
             if (notNull)
             {
-                sql += " NOT NULL";
+                // NOT NULL geht bei ADD COLUMN nur mit Standardwert; die Werte kommen gleich aus der alten Spalte
+                sql += " NOT NULL DEFAULT 0";
             }
 
             execute(sql, true, actTimeoutSekundenWartung);
+            execute("UPDATE [" + tabelle + "] SET [" + spalte + "]=[" + spalte + "_alt]", false, actTimeoutSekundenWartung);
+            execute("ALTER TABLE [" + tabelle + "] DROP COLUMN [" + spalte + "_alt]", true, actTimeoutSekundenWartung);
         }
         //Lesen/Schreiben
 

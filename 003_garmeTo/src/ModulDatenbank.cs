@@ -125,14 +125,13 @@ namespace garmeTo
 				str = string.Empty;
 			}
 
-			// 'Temp\' muss zu 'Temp' + Char(92) + ''
-			str = str.Replace("\\" + Environment.NewLine, "' + Char(92) + '"+Environment.NewLine); //17.SEP21: zuerst \Newline für Textfelder ersetzen, sonst ist newline kein \newline mehr
-
 			str = strChar + str.Replace (strChar, strChar + strChar) + strChar;
 
 
 			if (nVarChar) {
-				str = "N" + str;
+				// SQL Server liest \Newline in einer Textkonstante als Fortsetzungszeile: 'Temp\' muss zu 'Temp' + Char(92) + N''
+				// (nach dem Verdoppeln der Begrenzungszeichen; SQLite liest den Text, wie er ist)
+				str = "N" + str.Replace("\\" + Environment.NewLine, strChar + " + Char(92) + N" + strChar + Environment.NewLine);
 			}
 
 			return str;

@@ -49,6 +49,47 @@ namespace garmeTo.Tests
         }
 
         [Fact]
+        public void sqlDateTime_millisekundenSortierenWieDieZeit()
+        {
+            db.createTable("zeiten", "system_id");
+            db.addColumn("zeiten", "Zeitpunkt", db.getSQLDatentyp(ModulDatentypen.dbFeldTyp.typDatumUhrzeit));
+            DateTime basis = new DateTime(2024, 2, 3, 14, 5, 9);
+            foreach (var (id, ms) in new[] { ("spaeter", 500), ("frueher", 7) })
+                db.insert("zeiten", "system_id,Zeitpunkt", "'" + id + "'," + db.sqlDateTime(basis.AddMilliseconds(ms)));
+            var ids = db.loadRecords("zeiten", "", "system_id", "Zeitpunkt").Select(r => ModulDatentypen.nzStr(r.getValue("system_id")));
+            Assert.Equal(new[] { "frueher", "spaeter" }, ids);
+        }
+
+        [Fact]
+        public void changeColumn_stelltDenDatentypUmUndBehaeltDieWerte()
+        {
+            db.execute("CREATE TABLE spalten (system_id nvarchar(50) NOT NULL, anzahl integer, aktiv bit NOT NULL DEFAULT ((0)), PRIMARY KEY (system_id))", true);
+            db.insert("spalten", "system_id,anzahl,aktiv", "'a',3,1");
+            Assert.Equal(ModulDatentypen.dbFeldTyp.typGanzeZahl, db.getFeldDatentyp(db.getColumnSchemaData("spalten", "anzahl")));
+
+            // ClassDbUpdate: Ja/Nein nach ganzer Zahl, NOT NULL bleibt
+            db.changeColumn("spalten", "aktiv", db.getSQLDatentyp(ModulDatentypen.dbFeldTyp.typGanzeZahl), true);
+            Assert.Equal(ModulDatentypen.dbFeldTyp.typGanzeZahl, db.getFeldDatentyp(db.getColumnSchemaData("spalten", "aktiv")));
+            Assert.Equal(1, ModulDatentypen.nzInt(db.dLookupSel("spalten", "aktiv", "system_id='a'")));
+            db.update("spalten", "aktiv=5", "system_id='a'");
+            Assert.Equal(5, ModulDatentypen.nzInt(db.dLookupSel("spalten", "aktiv", "system_id='a'")));
+            Assert.Equal(3, ModulDatentypen.nzInt(db.dLookupSel("spalten", "anzahl", "system_id='a'")));
+        }
+
+        [Fact]
+        public void update_textMitBackslashVorZeilenumbruchBleibtGleich()
+        {
+            db.createTable("notizen", "system_id");
+            db.addColumn("notizen", "text", db.getSQLDatentyp(ModulDatentypen.dbFeldTyp.typMemo));
+            string text = "Ordner C:\\Temp\\" + Environment.NewLine + "Datei 'a.txt'";
+            var rec = new ClassDbRecord();
+            rec.setValue("system_id", "n1");
+            rec.setValue("text", text);
+            db.update("notizen", "system_id", rec, true);
+            Assert.Equal(text, db.dLookupSel("notizen", "text", "system_id='n1'"));
+        }
+
+        [Fact]
         public void primaryKey_bleibtUnveraendertUndWirdAlsEindeutigerIndexAngelegt()
         {
             // ClassDbUpdate ändert system_id nur, wenn dropPKConstraints true liefert; SQLite kann den Schlüssel nicht ändern
