@@ -61,9 +61,9 @@ namespace garmeTo
         public override string sqlDateTime(DateTime datum)
         {
             // Month.Day.Year matches style 101 of CONVERT, so the literal parses the same
-            // regardless of server language settings. Example: 3 Feb 2024 14:05:09.7 gives
-            // '2.3.2024 14:5:9.7'.
-            string zeitstempel = datum.Month.ToString() + "." + datum.Day + "." + datum.Year + " " + datum.Hour + ":" + datum.Minute + ":" + datum.Second + "." + datum.Millisecond;
+            // regardless of server language settings. Example: 3 Feb 2024 14:05:09 and 7 ms gives
+            // '2.3.2024 14:5:9.007'; the milliseconds take three digits, as a fraction of a second.
+            string zeitstempel = datum.Month.ToString() + "." + datum.Day + "." + datum.Year + " " + datum.Hour + ":" + datum.Minute + ":" + datum.Second + "." + datum.Millisecond.ToString("000");
             return "CONVERT(DATETIME, '" + zeitstempel + "', 101)";
         }
 

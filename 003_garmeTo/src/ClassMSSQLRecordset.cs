@@ -24,15 +24,16 @@ namespace garmeTo
             ClassMSSQLDatenbank db = (ClassMSSQLDatenbank)actDatenbank;
             lock (db)
             {
-                var da = new SqlDataAdapter(actSQL, db.actCnnSql);
-                // Runs inside the connection's transaction, if any, so uncommitted changes are
-                // visible.
-                da.SelectCommand.CommandTimeout = db.actTimeoutSekunden;
-                da.SelectCommand.Transaction = db.actTransaction;
-                actDt = new DataTable();
-                da.Fill(actDt);
-                // The adapter is freed right away; the data lives on in actDt.
-                da.Dispose();
+                // The adapter is freed right away, also when Fill fails; the data lives on in actDt.
+                using (var da = new SqlDataAdapter(actSQL, db.actCnnSql))
+                {
+                    // Runs inside the connection's transaction, if any, so uncommitted changes are
+                    // visible.
+                    da.SelectCommand.CommandTimeout = db.actTimeoutSekunden;
+                    da.SelectCommand.Transaction = db.actTransaction;
+                    actDt = new DataTable();
+                    da.Fill(actDt);
+                }
             }
 
         }
