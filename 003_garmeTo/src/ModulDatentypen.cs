@@ -449,8 +449,7 @@ public static class ModulDatentypen
         }
 
     /// <summary>
-    /// TimeSpan maps to date and time, although Convert.ToDateTime cannot convert a TimeSpan later.
-    /// Unknown types fall back to text.
+    /// TimeSpan maps to text (Convert.ToDateTime cannot convert a TimeSpan), as do unknown types.
     /// </summary>
     public static dbFeldTyp getObjektTyp(Type typ)
         {
@@ -462,10 +461,10 @@ public static class ModulDatentypen
 
             case "System.Char":
             case "System.String":
+            case "System.TimeSpan":
                 return dbFeldTyp.typText;
 
             case "System.DateTime":
-            case "System.TimeSpan":
                 return dbFeldTyp.typDatumUhrzeit;
 
             case "System.Byte":
