@@ -235,10 +235,9 @@ namespace garmeTo
 
         public void saveDb(ClassDbAnmeldung db, bool standardDb)
         {
-            // New databases get a random id from 0 to 99; it can equal an existing id, in which
-            // case saveDb updates that record.
+            // New databases get a new GUID as id, so no registered database is overwritten.
             if (string.IsNullOrEmpty(db.ID))
-                db.ID = new Random().Next(100).ToString();
+                db.ID = ModulSystem.newGUID();
 
             // The flag is sticky: once a database changed it stays set until resetÄnderungsStatus.
             actDatenbankGeändert = actDbSettings.saveDb(db) || actDatenbankGeändert;

@@ -253,9 +253,9 @@ namespace garmeTo
             ClassPreferencesDb prefsDb = new ClassPreferencesDb(config);
             ClassPreferences prefObj = new ClassPreferences(config, "preferences", true);
 
-            // ID mit zufälliger Zahl überschreiben, wenn ID gleich NULL ODER leer ist -> .ID ist NOT NULL
-            config.update("databases", "system_id='" + new Random().Next(1000) + "'", "system_id is null");
-            config.update("databases", "system_id='" + new Random().Next(1000) + "'", "system_id = ''");
+            // ID mit neuer GUID überschreiben, wenn ID gleich NULL ODER leer ist -> .ID ist NOT NULL
+            config.update("databases", "system_id='" + ModulSystem.newGUID() + "'", "system_id is null");
+            config.update("databases", "system_id='" + ModulSystem.newGUID() + "'", "system_id = ''");
 
             // The empty string is passed as the default, so a missing preference reads as empty
             // and is handled by the IsNullOrEmpty branch below.

@@ -91,6 +91,18 @@ namespace garmeTo.Tests
         }
 
         [Fact]
+        public void saveDb_ohneIdUeberschreibtKeinenEingetragenenDatenordner()
+        {
+            using (var einstellungen = ClassServiceEinstellungen.getEinstellungen(ordner))
+            {
+                // mehr Datenordner ohne ID, als es Zufallszahlen von 0 bis 99 gibt
+                for (int i = 0; i < 101; i++)
+                    einstellungen.saveDb(new ClassDbAnmeldung(ordner + @"\ordner" + i, ClassDbAnmeldung.typAnmeldung.sqlite, null), false);
+                Assert.Equal(101, einstellungen.getDbCount());
+            }
+        }
+
+        [Fact]
         public void datenordner_fehlendeTabelleLegtClassDbUpdateAusDenEigenschaftenAn()
         {
             var liste = datenordnerAnlegen("kunde2", out var einstellungen);
