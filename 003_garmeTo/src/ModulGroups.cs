@@ -57,7 +57,7 @@ namespace garmeTo
         /// </summary>
         /// <param name="name">Benutzername (muss eindeutig sein)</param>
         /// <param name="eMail">die zu hinterlegende E-Mail - Adresse</param>
-        /// <param name="kennwort">wird als sha512-Hash hinterlegt (leer: kein Kennwort)</param>
+        /// <param name="kennwort">wird als Hash mit Salt hinterlegt (leer: kein Kennwort)</param>
         /// <param name="idadresse">kann null sein, ansonten ist es die Verknüfung zu einer Adresse (Agentur / anderer Mitarbeiter / Provisionsempfänger)</param>
         /// <param name="IDMitgliedVon">die übergeordnete Benutzergruppe</param>
         public static ClassDbRecord createGroupUserEx(string name, string eMail, string kennwort, string idadresse, bool useAdressFilter, bool keinBenutzerFilter, string IDMitgliedVon)
@@ -69,7 +69,11 @@ namespace garmeTo
             record.setValue("name", name);
             record.setValue("email", eMail);
             if (!String.IsNullOrEmpty(kennwort))
-                record.setValue("password", ModulString.sha512HashBerechnen(kennwort));    // das Kennwort wird immer nur als sha512-Hash gespeichert
+            {
+                string salt = "";
+                record.setValue("password", ModulString.rfc2898HashBerechnen(kennwort, ref salt, false));    // das Kennwort wird nur als Hash mit Salt gespeichert (wie bei der Kennwort-Zurücksetzung)
+                record.setValue("salt", salt);
+            }
             record.setValue("IDparent_user_group", IDMitgliedVon);
             record.setValue("IDAdresse", idadresse);
             record.setValue("useAdressFilter", useAdressFilter);

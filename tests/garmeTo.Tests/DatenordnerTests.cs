@@ -68,6 +68,8 @@ namespace garmeTo.Tests
                 Assert.Equal("id-data-kunde1", datenordner.actIDData);
                 benutzerAnlegen(datenordner, "chef@example.org", ModulGroups.adminsGroup);
                 benutzerAnlegen(datenordner, "kunde@example.org", ModulGroups.kundenportalGroup);
+                // das Kennwort liegt als Hash mit Salt vor (wie nach der Kennwort-Zurücksetzung), die Anmeldung liest es
+                Assert.NotEqual("", ModulDatentypen.nzStr(datenordner.actDb.dLookupSel("APIGroups", "salt", "email='chef@example.org'")));
 
                 var chef = datenordner.getUserAndCheckPassword("CHEF@example.org", "geheim");
                 Assert.True(chef.istAdmin());
