@@ -817,6 +817,11 @@ namespace garmeTo
                         else
                         {
                             certByDoamin = findeAktuellesZertifikat(domain, true, false, store);
+                            // Ein ungültiges Zertifikat der Domain ersetzt unten das gebundene: isValid gilt dann für dieses
+                            if (certByDoamin != null)
+                            {
+                                isValid = false;
+                            }
                         }
 
                         // A domain certificate found here replaces the bound one. gebunden then
@@ -1097,11 +1102,13 @@ namespace garmeTo
             {
                 // Each "key=value" pair of the issuer string becomes one entry, with the key in
                 // lower case. For example, "CN=Test CA, O=Org" gives cn → "Test CA" and o → "Org".
-                // A repeated key such as two OU parts makes Dictionary.Add throw
-                // ArgumentException.
+                // A repeated key such as two OU parts keeps its first value.
                 foreach (System.Text.RegularExpressions.Match m in System.Text.RegularExpressions.Regex.Matches(certIssuer, @"([^,\s=]+)\s*=\s*([^,=]+)"))
                 {
-                    issuerName.Add(m.Groups[1].Value.ToLower(), m.Groups[2].Value);
+                    if (!issuerName.ContainsKey(m.Groups[1].Value.ToLower()))
+                    {
+                        issuerName.Add(m.Groups[1].Value.ToLower(), m.Groups[2].Value);
+                    }
                 }
             }
             return issuerName;
@@ -1153,10 +1160,11 @@ namespace garmeTo
                 {
                     System.Text.RegularExpressions.MatchCollection matches;
                     // The extension is formatted multi-line so that alternative names appear as
-                    // "DNS Name=..." or "IP Address=...". Group 4 holds the value after "=".
+                    // "DNS Name=..." or "IP Address=..." (German Windows: "DNS-Name=..." or
+                    // "IP-Adresse=..."). Group 4 holds the value after "=".
                     matches = System.Text.RegularExpressions.Regex.Matches(
                                 new AsnEncodedData(xtension.Oid, xtension.RawData).Format(true),
-                                @"((dns-name)|(ip))\s*?=\s*?([^\s=]+)",
+                                @"((dns[- ]name)|(ip[- ]ad{1,2}resse?))\s*?=\s*?([^\s=]+)",
                                 System.Text.RegularExpressions.RegexOptions.IgnoreCase);
                     if (matches == null)
                     {
@@ -1216,7 +1224,8 @@ namespace garmeTo
                 }
             }
 
-            return true;
+            // All labels of the domain match: the certificate name must not have more labels.
+            return certDomainParts.Count() == tempDomainParts.Count();
         }
     }
 }

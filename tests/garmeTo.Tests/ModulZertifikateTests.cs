@@ -28,7 +28,7 @@ namespace garmeTo.Tests
         }
 
         // selbst signiertes RSA-Zertifikat mit Schlüssel als Legacy-PFX (3DES/SHA1), das Mono importiert
-        public static byte[] legacyPfx(string domain, int tage, string kennwort)
+        public static byte[] legacyPfx(string domain, int tage, string kennwort, string alternativName = null)
         {
             var erzeuger = new RsaKeyPairGenerator();
             erzeuger.Init(new KeyGenerationParameters(new SecureRandom(), 2048));
@@ -40,6 +40,8 @@ namespace garmeTo.Tests
             gen.SetNotBefore(DateTime.UtcNow.AddDays(-1));
             gen.SetNotAfter(DateTime.UtcNow.AddDays(tage));
             gen.SetPublicKey(paar.Public);
+            if (alternativName != null)
+                gen.AddExtension(X509Extensions.SubjectAlternativeName, false, new GeneralNames(new GeneralName(GeneralName.DnsName, alternativName)));
             var pkcs12 = new Pkcs12StoreBuilder().Build();
             pkcs12.SetKeyEntry(domain, new AsymmetricKeyEntry(paar.Private),
                 new[] { new X509CertificateEntry(gen.Generate(new Asn1SignatureFactory("SHA256WITHRSA", paar.Private))) });
@@ -132,6 +134,24 @@ namespace garmeTo.Tests
                 entfernen(kurz);
                 entfernen(lang);
             }
+        }
+
+        [Fact]
+        public void giltFuerDomain_alternativeNamenJaDomainDarueberNein()
+        {
+            var zertifikat = new X509Certificate2(legacyPfx("www.haupt.example", 30, "pw", "alt.example"), "pw");
+            Assert.True(ModulZertifikate.giltFürDomain(zertifikat, "www.haupt.example"));
+            Assert.True(ModulZertifikate.giltFürDomain(zertifikat, "alt.example"));     // nur als alternativer Name eingetragen
+            Assert.False(ModulZertifikate.giltFürDomain(zertifikat, "haupt.example"));  // die Domain über dem Namen des Zertifikats
+        }
+
+        [Fact]
+        public void getIssuerParts_wiederholteTeileBehaltenDenErsten()
+        {
+            var teile = ModulZertifikate.getIssuerParts("CN=Firmen CA, OU=Technik, OU=IT, DC=firma, DC=example, C=DE");
+            Assert.Equal("Firmen CA", teile["cn"]);
+            Assert.Equal("Technik", teile["ou"]);
+            Assert.Equal("DE", teile["c"]);
         }
 
         [Fact]
