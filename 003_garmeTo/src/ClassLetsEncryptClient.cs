@@ -83,7 +83,7 @@ namespace garmeTo
 
             refreshTimer = new System.Timers.Timer();
             // No automatic repetition is used. The handler computes the next interval after each
-            // run and restarts the timer, so runs never overlap.
+            // run and restarts the timer while the client runs, so runs never overlap.
             refreshTimer.AutoReset = false;
             refreshTimer.Elapsed += RefreshTimer_Elapsed;
         }
@@ -222,6 +222,11 @@ namespace garmeTo
             {
                 log(ex);
             }
+
+            // Nach stop() oder close() während der Prüfung wird der Timer nicht neu gestellt (auch das Setzen
+            // von Interval würde ihn nach seinem Ablauf erneut auslösen).
+            if (!running)
+                return;
 
             // A pending retry delay takes precedence over the daily schedule for exactly one
             // cycle. The reset to 0 makes the following cycle fall back to the configured time of
@@ -465,7 +470,7 @@ namespace garmeTo
                     // muss das Zertifikat umgebaut werden, wobei das entsprechende Issuer-Zertifikat angepasst werden muss
                     int certIndex = 0;
                     var issuerToAdd = new CertificateChain(Properties.Resources.letsencrypt_stg_root_x1);
-                    File.WriteAllBytes(@"D:\temp\certs\cert" + (certIndex++) + ".crt",
+                    File.WriteAllBytes(Path.Combine(certDirectory, "cert" + (certIndex++) + ".crt"),
                         issuerToAdd.Certificate.ToDer());
                     builder.AddIssuer(issuerToAdd.Certificate.ToDer());
 
@@ -473,7 +478,7 @@ namespace garmeTo
                     foreach (var issuer in cert.Issuers)
                     {
                         builder.AddIssuers(issuer.ToDer());
-                        File.WriteAllBytes(@"D:\temp\certs\cert" + (certIndex++) + ".crt", issuer.ToDer());
+                        File.WriteAllBytes(Path.Combine(certDirectory, "cert" + (certIndex++) + ".crt"), issuer.ToDer());
                     }
                 }
 

@@ -50,6 +50,26 @@ namespace garmeTo.Tests
         }
 
         [Fact]
+        public async Task stop_waehrendDerPruefungStelltDenTimerNichtNeu()
+        {
+            // die tägliche Prüfzeit liegt wenige Sekunden nach dem Start: ein neu gestellter Timer prüft im Test ein zweites Mal
+            var client = new ClassLetsEncryptClient("admin@service.example", "pw", "127.0.0.1:" + freierPort(), DateTime.Now.AddSeconds(5), false, freierPort(), Path.GetTempPath(), true);
+            int pruefungen = 0;
+            client.NewAcmeChallenge += (pfad, inhalt) => { pruefungen++; client.stop(); };
+            try
+            {
+                client.start();
+                await Task.Delay(8000);
+            }
+            finally
+            {
+                client.close();
+                File.Delete(konfiguration);
+            }
+            Assert.Equal(1, pruefungen);
+        }
+
+        [Fact]
         public void leAktiv_holtZertifikatUeberDenChallengeKanalDesService()
         {
             // die Zertifizierungsstelle lädt die Challenge-Datei vom Kanal .well-known/acme-challenge des Service (le_port = porthttp)
