@@ -25,6 +25,7 @@ namespace garmeTo
             }
         }
         private Timer updateTimer;
+        private bool geschlossen;
 
         public delegate void UpdateStartMeldungHandler(String meldung, String meldungKurz, Boolean? erfolg);
         public event UpdateStartMeldungHandler UpdateStartMeldung;
@@ -57,6 +58,7 @@ namespace garmeTo
                 String text = "Das automatische Update für brimeVex touch / Kundenportal auf " + Environment.MachineName + " konnte nicht gestartet werden: " + err.Message;
                 UpdateStartMeldung?.Invoke(text, titel, false);
                 ModulMsg.insertLog(text, "velveMex.log", false);
+                start();
             }
         }
 
@@ -117,8 +119,8 @@ namespace garmeTo
 
         public void start()
         {
-            // neuen countdown stellen - nur, wenn nicht schon einer läuft
-            if (updateTimer.Enabled)
+            // neuen countdown stellen - nur, wenn nicht schon einer läuft und der Updater nicht geschlossen ist
+            if (updateTimer.Enabled || geschlossen)
             {
                 return;
             }
@@ -140,6 +142,7 @@ namespace garmeTo
 
         public void close()
         {
+            geschlossen = true;
             stop();
             updateTimer.Close();
         }

@@ -277,11 +277,11 @@ namespace garmeTo {
         private void ActDorbenexSyncTimer_Elapsed(object sender, ElapsedEventArgs e) {
             try {
                 dorbenexSync(null);
-                // Restart happens only after a successful sync; if dorbenexSync throws, the timer is
-                // not restarted and periodic syncing stops until the next service start.
-                actDorbenexSyncTimer?.Start();
             } catch (Exception ex) {
                 handleException(ex);
+            } finally {
+                // Restart happens after every sync, also a failed one; after close the timer is null.
+                actDorbenexSyncTimer?.Start();
             }
         }
 

@@ -299,15 +299,18 @@ namespace garmeTo.Tests
                     smtp.einstellen(prefs);
                     prefs.setPreference("email_systemempfaenger", "admin@kunde.example");
                     update.kundennummer = "";   // installiereLizenz bricht ohne Kundennummer vor dem Lizenzserver ab
+                    update.stop();   // wie nach dem Ablauf des Timers (ohne AutoReset)
                     typeof(ClassAutoUpdate).GetMethod("UpdateTimer_Elapsed", Privat).Invoke(update, new object[] { null, null });
                     string mail = smtp.warteAufMail();
                     Assert.Contains("To: admin@kunde.example", mail);
                     Assert.Contains("[FEHLER]", mail);   // Betreff einer Systemnachricht über einen Fehlschlag
                 }
                 Assert.Contains("konnte nicht gestartet werden: ", neuerLogText("velveMex.log", logLaenge));
+                Assert.Contains("Nächste Update-Prüfung", neuerLogText("velveMex.log", logLaenge));   // auch nach dem Fehlschlag neu gestellt
             }
             finally
             {
+                update.start();
                 update.kundennummer = kundennummer;
                 foreach (var e in alt) prefs.setPreference(e.Key, e.Value);
             }
