@@ -119,6 +119,7 @@ namespace garmeTo {
 
             } catch(Exception ex) {
                 actBusy=false;
+                actIpUpToDate=false;
                 log(ex.Message);
 
                 if(IpUpdateFailed!=null) IpUpdateFailed(ex.Message);

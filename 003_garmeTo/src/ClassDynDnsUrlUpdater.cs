@@ -26,13 +26,13 @@ namespace garmeTo {
             string updateCall;
             string errorMessage="";
 
-            string url=updateUrlTemplate.Replace("{domain}", domain).Replace("{ipaddr}", ipAdresse).Replace("{user}", user);
+            string url=updateUrlTemplate.Replace("{domain}", domain).Replace("{ipaddr}", ipAdresse).Replace("{user}", Uri.EscapeDataString(user));
 
             //query string ohne Passwort für Logging
             updateCall=url.Replace("{password}", "******");
 
             //url mit password aufrufen
-            string passwortUrl=url.Replace("{password}", password);
+            string passwortUrl=url.Replace("{password}", Uri.EscapeDataString(password));
 
             log("Aufruf: '" + updateCall + "'");
             request=(HttpWebRequest)WebRequest.Create(passwortUrl);

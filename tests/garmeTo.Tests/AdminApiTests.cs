@@ -156,13 +156,14 @@ namespace garmeTo.Tests
             listener.Start();
             try
             {
-                string anfrage = null, anmeldung = null;
+                string anfrage = null, anmeldung = null, letzte = null;
                 var anbieter = Task.Run(() =>
                 {
-                    foreach (int status in new[] { 200, 401 })
+                    foreach (int status in new[] { 200, 401, 200 })
                     {
                         var kontext = listener.GetContext();
                         anfrage = anfrage ?? kontext.Request.Url.Query;
+                        letzte = kontext.Request.RawUrl;
                         anmeldung = anmeldung ?? kontext.Request.Headers["Authorization"];
                         kontext.Response.StatusCode = status;
                         kontext.Response.OutputStream.Write(Encoding.UTF8.GetBytes("good 203.0.113.7"), 0, 16);
@@ -180,7 +181,11 @@ namespace garmeTo.Tests
                 // Kennwort in der URL: der Anbieter weist ab (401), das Protokoll nennt die URL ohne Kennwort
                 einstellungen["dyndns_url"] = url + "update?u={user}&p={password}";
                 Assert.Contains("(401) Unauthorized", ServiceFixture.fehler(post("testSettingDynDns", sitzung, einstellungen)));
+                // ein Kennwort mit '&' und '#' kommt vollständig an
+                einstellungen["dyndns_password_sec"] = "ge&heim#1";
+                Assert.Equal("\"203.0.113.7\"", ServiceFixture.text(post("testSettingDynDns", sitzung, einstellungen)));
                 Assert.True(anbieter.Wait(5000));
+                Assert.EndsWith("update?u=nutzer&p=ge%26heim%231", letzte);
                 Assert.Contains("update?u=nutzer&p=******", File.ReadAllText(logDatei(ClassDynDNS.logFile)));
             }
             finally
