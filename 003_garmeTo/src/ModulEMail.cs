@@ -86,14 +86,14 @@ public static class ModulEMail
 
         if (!string.IsNullOrEmpty(cc))
         {
-            // MailMessage accepts a comma-separated list here; semicolon lists are split only for
-            // the validation above.
-            msg.CC.Add(cc);
+            // MailMessage accepts a comma-separated list here, so the list is split at semicolons
+            // as for the validation above.
+            msg.CC.Add(string.Join(",", cc.Split(new[] { ';' }, StringSplitOptions.RemoveEmptyEntries)));
         }
 
         if (!string.IsNullOrEmpty(bcc))
         {
-            msg.Bcc.Add(bcc);
+            msg.Bcc.Add(string.Join(",", bcc.Split(new[] { ';' }, StringSplitOptions.RemoveEmptyEntries)));
         }
 
         msg.Subject = betreff;

@@ -155,5 +155,16 @@ namespace garmeTo.Tests
                 File.Delete(datei);
             }
         }
+
+        [Fact]
+        public void sendMail_ccUndBccMitSemikolonGetrennt()
+        {
+            using (var smtp = new SmtpEmpfaenger())
+            {
+                var einstellungen = new ClassEMailEinstellungen { actEMailAbsender = "service@service.example", actSMTPHost = "127.0.0.1", actSMTPPort = smtp.port, actSMTPSSL = false };
+                ModulEMail.sendMail(einstellungen, "admin@kunde.example", "anna@kunde.example;bert@kunde.example", "chef@kunde.example;dora@kunde.example;", "Rundmail", "", "Text");
+                Assert.Contains("anna@kunde.example, bert@kunde.example", smtp.warteAufMail());
+            }
+        }
     }
 }
