@@ -54,9 +54,8 @@ namespace garmeTo
 
             string dllPath = Path.Combine(brimeVexProgrammOrdner, "aBObjectServerFX.dll");
             FileVersionInfo fInfo = FileVersionInfo.GetVersionInfo(dllPath);
-            // Both parts are checked on their own, not as one version ordering, so e.g. major 19
-            // with build 100 fails.
-            return (fInfo.FileMajorPart >= 18 && fInfo.FileBuildPart >= 7093);
+            // The build counts only for major 18: e.g. major 19 with build 100 passes.
+            return (fInfo.FileMajorPart > 18 || (fInfo.FileMajorPart == 18 && fInfo.FileBuildPart >= 7093));
         }
 
         public static void touchSettingsToDorbenex(ClassServiceEinstellungen serviceEinstellungen, int timeoutSekunden)

@@ -31,7 +31,7 @@ namespace garmeTo
         {
             ModulSetup.checkVersionssprung3Punkt1(installationsVerzeichnis);
             // velveMex starten
-            string args = "/installpath=" + installationsVerzeichnis;
+            string args = "/installpath=\"" + installationsVerzeichnis + "\"";
             args += " /kundennummer=" + kundennummer;
             args += " /seriennummer=" + seriennummer;
             if (agbAkzeptiert)
@@ -45,10 +45,10 @@ namespace garmeTo
             if (systemMeldungen)
                 args += " /systemMeldungen=1";
             if (!string.IsNullOrEmpty(nextApp))
-                args += " /nextApp=" + nextApp;
+                args += " /nextApp=\"" + nextApp + "\"";
             if (!string.IsNullOrEmpty(nextAppArguments))
                 args += " /nextAppArguments=" + nextAppArguments;
-            args += " /logfile=" + Path.Combine(ModulSystem.InstallPfad(), LogFile);
+            args += " /logfile=\"" + Path.Combine(ModulSystem.InstallPfad(), LogFile) + "\"";
 
             // 1. Zuerst alles in den Temporären Ordner downloaden
             string destination = Path.Combine(Path.GetTempPath(), SetupDatei);

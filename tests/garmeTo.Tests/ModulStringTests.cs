@@ -11,7 +11,7 @@ namespace garmeTo.Tests
         [Fact]
         public void getOption_liestOptionenDerKommandozeile()
         {
-            // so baut ModulSetup.startUpdate die Kommandozeile von velveMex: Werte ohne Anführungszeichen, Pfade mit Leerzeichen
+            // eine Kommandozeile wie die von velveMex (ModulSetup.startUpdate): Werte mit und ohne Anführungszeichen, Pfade mit Leerzeichen
             string cmd = "\"C:\\Program Files\\x\\velveMex.exe\" /installpath=C:\\Program Files\\garmeTo /kundennummer=123 /quiet=1 /Quiet=0 /nextAppArguments=/inEinstellungenSpringen=1 /logfile=\"C:\\a b\\velveMex.log\"";
             Assert.Equal("C:\\Program Files\\garmeTo", ModulString.getOption(cmd, "installpath"));
             Assert.Equal("123", ModulString.getOption(cmd, "kundennummer"));
