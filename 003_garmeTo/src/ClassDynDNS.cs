@@ -37,6 +37,11 @@ namespace garmeTo {
         /// </summary>
         private System.Timers.Timer updateTimer;
 
+        /// <summary>
+        /// true between start and stop: only then is the timer set again after a check
+        /// </summary>
+        private bool actGestartet;
+
         public delegate void DynDnsIpEvent(string ipAddr);
         
         /// <summary>
@@ -87,7 +92,7 @@ namespace garmeTo {
             } catch(Exception) {
 
             } finally {
-                updateTimer.Start();
+                if(actGestartet) updateTimer.Start();
             }
         }
 
@@ -134,6 +139,7 @@ namespace garmeTo {
         /// </summary>
         public void start() {
             if(!updateTimer.Enabled) {
+                actGestartet=true;
                 log("Client gestartet");
                 update(false);
                 updateTimer.Start();
@@ -144,6 +150,7 @@ namespace garmeTo {
         /// stop monitoring the ip address
         /// </summary>
         public void stop() {
+            actGestartet=false;
             if(updateTimer.Enabled) {
                 updateTimer.Stop();
                 log("Client gestoppt");
