@@ -595,7 +595,7 @@ namespace garmeTo
             string maske;
             foreach (ClassProperty prop in def.actProperties.Values)
                 if (!string.IsNullOrEmpty(prop.actIdAutoValue))
-                    if (ModulDatentypen.isNull(updateRecord.getValue(prop.actIdAutoValue), prop.actDatatypeUser))
+                    if (ModulDatentypen.isNull(updateRecord.getValue(prop.actDbSource), prop.actDatatypeUser))
                     {
                         // den Datensatz im Autowerte lesen
                         av = benutzer.actDatenordner.actDb.loadRecord("auto_values",

@@ -60,14 +60,14 @@ namespace garmeTo
 			Dictionary<string, ClassObject> recordTypeObjects = new Dictionary<string, ClassObject>();
 			// Objects with a property bound on system_recordTyp, plus all their derivations.
 			// objects and properties are left out because they are imported separately. A
-			// derivation reached from two such objects makes Add throw.
+			// derivation reached from two such objects is kept once.
 			foreach (ClassDbRecord record in init.actDb.loadRecords("SELECT DISTINCT idObject FROM apiproperties WHERE bound_on='system_recordTyp' AND system_delete_at IS NULL"))
 			{
 				ClassObject recordTypeObject = init.getObject(ModulDatentypen.nzStr(record.getValue("idobject")), true);
 				foreach (ClassObject ableitung in recordTypeObject.getAlleAbleitungen().Values)
 				{
 					if (ableitung.actID != "objects" && ableitung.actID != "properties")
-						recordTypeObjects.Add(ableitung.actID, ableitung);
+						recordTypeObjects[ableitung.actID] = ableitung;
 				}
 			}
 

@@ -123,6 +123,48 @@ namespace garmeTo.Tests
         }
 
         [Fact]
+        public void saveRecordEx_autowertNurFuerLeeresFeld()
+        {
+            var liste = datenordnerAnlegen("kunde3", out var einstellungen);
+            using (einstellungen)
+            using (var zugriff = liste.getDatenordnerZugriff("kunde3"))
+            {
+                var datenordner = zugriff.actDatenordner;
+                var db = datenordner.actDb;
+                db.execute("CREATE TABLE auto_values(system_id nvarchar(50) NOT NULL, next_number int, Mask nvarchar(50), PRIMARY KEY ([system_id] ASC))", true);
+                db.execute("INSERT INTO auto_values(system_id, next_number, Mask) VALUES ('dokNr', 7, 'D-#')", false);
+                db.execute("UPDATE apiproperties SET id_auto_value='dokNr' WHERE system_id='dokumente.typ'", false);
+                benutzerAnlegen(datenordner, "chef@example.org", ModulGroups.adminsGroup);
+                var chef = datenordner.getUserAndCheckPassword("chef@example.org", "geheim");
+
+                // ein angegebener Wert bleibt, nur das leere Feld bekommt den nächsten Autowert
+                var eigener = new ClassDbRecord();
+                eigener.setValue("typ", "D-1");
+                string id1 = ModulData.saveRecordEx(chef, "-8", "", eigener);
+                var ohne = new ClassDbRecord();
+                ohne.setValue("info", "ohne Typ");
+                string id2 = ModulData.saveRecordEx(chef, "-8", "", ohne);
+                Assert.Equal(new[] { "D-1", "D-7" }, new[] { id1, id2 }.Select(id => db.dLookup("data_dokumente", "typ", id)));
+                Assert.Equal(8, ModulDatentypen.nzInt(db.dLookup("auto_values", "next_number", "dokNr")));
+            }
+        }
+
+        [Fact]
+        public void systemTabellenAktualisieren_ableitungUndGruppeMitDatensatztyp()
+        {
+            var liste = datenordnerAnlegen("kunde4", out var einstellungen);
+            using (einstellungen)
+            using (var zugriff = liste.getDatenordnerZugriff("kunde4"))
+            {
+                // die Ableitung users bindet wie ihre Objektgruppe usersGroups ein Feld an system_recordTyp
+                initDb.execute("INSERT INTO apiproperties(system_id, system_idobject, system_recordTyp, idObject, sort, name, bound_on, datatype_database) " +
+                    "VALUES ('users.system_recordTyp', 'properties', 1, 'users', 909, 'Datensatztyp', 'system_recordTyp', 2)", false);
+                ModulDbUpdate.garmeToSystemTabellenAktualisieren(zugriff.actDatenordner.actDb, initDb, null, true, false, true);
+                Assert.NotNull(zugriff.actDatenordner.actDb.loadRecord("apiproperties", "users.system_recordTyp", "system_id"));
+            }
+        }
+
+        [Fact]
         public void datenordnerAnlegen_nichtLeererOrdner_wirdAbgelehnt()
         {
             string pfad = ordner + @"\belegt";
