@@ -88,9 +88,9 @@ namespace garmeTo
         public object getPreference(string IDAgentur, string IDUser, string IDPreference, typPreference typ,  object standardWert, bool saveMode)
         {
 
-            // The cache key does not contain typ or saveMode, so the same IDs with a different
-            // type share one cache entry.
-            string key = getKey(IDAgentur, IDUser, IDPreference); 
+            // The cache key contains typ but not saveMode, so the same IDs with a different
+            // saveMode share one cache entry.
+            string key = getKey(IDAgentur, IDUser, IDPreference, typ); 
             object res = false;
 
             if (actCacheEnabled)
@@ -133,7 +133,7 @@ namespace garmeTo
         public bool setPreference(string IDAgentur, string IDUser, string IDPreference, typPreference typ, object wert, dbFeldTyp datatype)
         {
 
-            string key = getKey(IDAgentur, IDUser, IDPreference);
+            string key = getKey(IDAgentur, IDUser, IDPreference, typ);
 
             if(actCacheEnabled)
             {
@@ -309,11 +309,12 @@ namespace garmeTo
         /// <param name="IDAgentur"></param>
         /// <param name="IDUser"></param>
         /// <param name="IDPreference"></param>
+        /// <param name="typ"></param>
         /// <returns></returns>
-        private string getKey(string IDAgentur, string IDUser, string IDPreference)
+        private string getKey(string IDAgentur, string IDUser, string IDPreference, typPreference typ)
         {
-            // Parts are joined with commas and empty parts are skipped, e.g. ("A", "", "p") gives
-            // "A,p", the same as ("", "A", "p").
+            // Parts are joined with commas and empty parts are skipped, e.g. ("A", "", "p", user) gives
+            // "A,p,user", the same as ("", "A", "p", user).
             string res = "";
             if (!string.IsNullOrEmpty(IDAgentur))
             {
@@ -329,7 +330,7 @@ namespace garmeTo
             }
             if (!string.IsNullOrEmpty(res))
                 res += ",";
-            res += IDPreference;
+            res += IDPreference + "," + typ;
 
             return res;
         }

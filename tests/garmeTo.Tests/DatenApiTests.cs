@@ -153,6 +153,10 @@ namespace garmeTo.Tests
             Assert.Equal("blau", (string)ergebnis(einstellung(sitzung, "getPreference", "DatenApiTest.farbe", "user", "typText")));
             ergebnis(einstellung(sitzung, "setPreference", "DatenApiTest.anzahl", "system", "typGanzeZahl", "42"));
             Assert.Equal("42", (string)ergebnis(einstellung(sitzung, "getPreference", "DatenApiTest.anzahl", "system", "typGanzeZahl")));
+            // dieselbe ID als user und global: jeder Typ behält seinen eigenen Wert
+            ergebnis(einstellung(sitzung, "setPreference", "DatenApiTest.ansicht", "user", "typText", "liste"));
+            ergebnis(einstellung(sitzung, "setPreference", "DatenApiTest.ansicht", "global", "typText", "kacheln"));
+            Assert.Equal(new[] { "liste", "kacheln" }, new[] { "user", "global" }.Select(t => (string)ergebnis(einstellung(sitzung, "getPreference", "DatenApiTest.ansicht", t, "typText"))));
 
             // application: vom Admin gesetzt, ohne Sitzung mit dem Datenordner lesbar; ein unbekannter Datenordner gibt null
             ergebnis(einstellung(sitzung, "setPreference", "DatenApiTest.titel", "application", "typText", "Portal"));
