@@ -46,6 +46,7 @@ namespace garmeTo
             actIsGroup = ModulDatentypen.nzStr(actRecord.getValue("system_idobject")) == "groups";
             actName = ModulDatentypen.nzStr(actRecord.getValue("name"));
             actIDparentUserGroup = ModulDatentypen.nzStr(actRecord.getValue("IDparent_user_group"));
+            actVaterGruppe = null;
             if (!string.IsNullOrEmpty(actIDparentUserGroup))
                 actVaterGruppe = actDatenordner.getGroup(actIDparentUserGroup, true);
 		    // True only when the folder is in brimeVex mode and an active Users_Groups row with

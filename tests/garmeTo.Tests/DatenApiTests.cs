@@ -208,6 +208,11 @@ namespace garmeTo.Tests
                 Assert.DoesNotContain(lies($"getProperties?IDSitzung={sb}&IDObject=96357322"), p => (string)p["bound_on"] == "telefon1");
                 Assert.Equal(JTokenType.Null, lies("clearCache?IDSitzung=" + chef).Type);
                 Assert.Contains(lies($"getProperties?IDSitzung={sb}&IDObject=96357322"), p => (string)p["bound_on"] == "telefon1");
+
+                // ohne Vatergruppe gehört der Benutzer nach clearCache keiner Gruppe mehr an
+                ergebnis(speichern(chef, "users", benutzer, new { IDparent_user_group = (string)null }));
+                lies("clearCache?IDSitzung=" + chef);
+                Assert.False((bool)lies($"getObject?IDSitzung={sb}&IDObject=96357322")["read_right"]);
             }
             finally
             {
