@@ -402,7 +402,7 @@ namespace garmeTo
         public ClassDbRecord getBenutzerFromIDAdresse(string IDAdresse)
         {
             // Selektion
-            string select = getLöschAuswahlSelektion(löschAuswahl.nurAktive);
+            string select = "system_idobject='users' AND " + getLöschAuswahlSelektion(löschAuswahl.nurAktive);
             // Rückgabe: Record 
             return actDb.loadRecords("apiGroups", select).Find(r => nzStr(r.getValue("IDAdresse")).Equals(IDAdresse, StringComparison.InvariantCultureIgnoreCase));
         }

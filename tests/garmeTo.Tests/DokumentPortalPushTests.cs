@@ -176,9 +176,12 @@ namespace garmeTo.Tests
         public void istGesperrt_undSperrungAufheben() => mitDatenordner(dn =>
         {
             string pfad = $"IDSitzung={anmelden()}&IDAdresse=dppMitarbeiter";
+            // eine Gruppe mit derselben Adresse zählt nicht als Benutzer
+            anlegen(dn, "apigroups", "system_id", "dppAdressGruppe", "system_idobject", "groups", "name", "Gruppe", "IDAdresse", "dppMitarbeiter");
             anlegen(dn, "apigroups", "system_id", "dppGesperrt", "system_idobject", "users", "email", "gesperrt@dpp.example", "IDAdresse", "dppMitarbeiter", "status", 0);
             Assert.Equal("true", ok("istGesperrt?" + pfad));
             ok("sperrungAufheben?" + pfad);
+            Assert.Equal((int)ModulDatenordner.typUserStatus.freigeschaltet, ModulDatentypen.nzInt(dn.actDb.dLookup("apigroups", "status", "dppGesperrt")));
             Assert.Equal("false", ok("istGesperrt?" + pfad));
             fehler("Der Benutzer ist nicht gesperrt!", s.get("sperrungAufheben?" + pfad));
         });
