@@ -112,6 +112,9 @@ namespace garmeTo
                 actFeldlänge = actFeldlänge,
                 actDatatypeDb = actDatatypeDb,
                 actDatatypeUser = actDatatypeUser,
+                actIdAutoValue = actIdAutoValue,
+                actGroupRead = actGroupRead,
+                actGroupWrite = actGroupWrite,
                 actTypAbgleichFeld = actTypAbgleichFeld,
                 actIsRTF = actIsRTF
             };

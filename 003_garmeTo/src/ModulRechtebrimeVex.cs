@@ -124,7 +124,7 @@ namespace garmeTo
 
             // Order sets the priority: explicit right over basic-object right over the forced
             // provision restriction.
-            ClassObjectRight rechtObjInkEig = rechtInclSelKombinieren(projInflussObj, rechtObj);
+            ClassObjectRight rechtObjInkEig = rechtInclSelKombinieren(rechtObj, projInflussObj);
             rechtObjInkEig = rechtInclSelKombinieren(expObj, rechtObjInkEig);
 
             //  bei root, admins - kein gruppenexpliziten Rechte (ist nicht vorhanden)

@@ -147,7 +147,7 @@ namespace garmeTo
         public typValueCompare actComparer;
         public object[] actSelectionValues;
 
-        public string actZusatzSelektion;
+        public string actZusatzSelektion = "";
         public bool actbrimeVex;
 
         public ClassObjectRight()
