@@ -462,8 +462,8 @@ namespace garmeTo
                         }
 
                         string user;
-                        // Author names are cached per user ID, including the extended-rights
-                        // suffix of the first change seen for that user.
+                        // Author names are cached per user ID; the extended-rights suffix is
+                        // added per change.
                         if (userlist.ContainsKey(change.actSave.actIDBenutzer))
                         {
                             user = userlist[change.actSave.actIDBenutzer];
@@ -480,11 +480,11 @@ namespace garmeTo
                             {
                                 user = ModulData.getKurzinfo(defUsers.getProperties(benutzer), userRecord);
                             }
-                            if (change.actSave.actErweiterteRechte)
-                            {
-                                user += " (erweiterte Rechte)";
-                            }
                             userlist.Add(change.actSave.actIDBenutzer, user);
+                        }
+                        if (change.actSave.actErweiterteRechte)
+                        {
+                            user += " (erweiterte Rechte)";
                         }
                         info.setValue("daten" + num.ToString(), v);
                         info.setValue("datentyp" + num.ToString(), propertyE.actDatatypeUser);

@@ -37,7 +37,9 @@ namespace garmeTo {
 		public void closeDatenordner(ClassDatenordner datenordner) {
 			lock (this) {
 				datenordner.close();
-				this.actDatenordnerList.Remove(datenordner.actID);
+				// nur entfernen, wenn unter der ID noch dieser Datenordner eingetragen ist
+				if (this.findDatenordner(datenordner.actID) == datenordner)
+					this.actDatenordnerList.Remove(datenordner.actID);
 			}
 		}
 
@@ -85,7 +87,7 @@ namespace garmeTo {
 
 		public IEnumerable<ClassDatenordnerZugriff> getOffeneDatenordner() {
 			lock (this) {
-				return this.actDatenordnerList.Values.Select(dao => new ClassDatenordnerZugriff(this, dao));
+				return this.actDatenordnerList.Values.Select(dao => new ClassDatenordnerZugriff(this, dao)).ToList();
 			}
 		}
 
