@@ -178,7 +178,10 @@ namespace garmeTo {
 				//die Überprüfung von IdDevice ist plausible, da der Parameter ja auch für den Zugriff auf ein Verzeichnis verwendet wird.
 				checkIdDevice(IDDevice);
 
-				return ModulRegistration.endRegisterDeviceEx(ModulServiceEx.actService.getDatenordnerZugriff(IDDatabase).actDatenordner, IDUser, key, IDDevice, info, ModulService.getClientIPAddress());
+				// den Zugriff bis zum Ende halten: sein Finalizer schließt sonst den Datenordner mitten in der Anfrage
+				using (var dnz = ModulServiceEx.actService.getDatenordnerZugriff(IDDatabase)) {
+					return ModulRegistration.endRegisterDeviceEx(dnz.actDatenordner, IDUser, key, IDDevice, info, ModulService.getClientIPAddress());
+				}
 			} catch (Exception ex) {
 				ModulService.setErrorResponse(ex);
 				return ModulServiceEx.textToHTMLStream(ex.Message);
