@@ -216,7 +216,7 @@ namespace garmeTo.Tests
             anlegen(dn, "apigroups", "system_id", "dppPush", "system_idobject", "users", "email", "push@dpp.example", "IDAdresse", "dppPushAdresse");
             anlegen(dn, "apidevices", "system_id", "dppHandy", "system_idobject", "devices", "IDUser", "dppPush", "IDDevice", "Handy", "subscription", abo);
             // mit den Platzhalter-Schlüsseln scheitert die Signatur, bevor gesendet wird; das Abonnement bleibt
-            fehler("VAPID public key must be 65 bytes long", s.get($"sendPushNotification?IDSitzung={id}&IDAdresse=dppPushAdresse&message=Hallo&title=Hallo"));
+            fehler("Vapid public key must be 65 characters long when decoded", s.get($"sendPushNotification?IDSitzung={id}&IDAdresse=dppPushAdresse&message=Hallo&title=Hallo"));
             Assert.Equal(abo, dn.actDb.dLookup("apidevices", "subscription", "dppHandy"));
         });
 

@@ -68,10 +68,11 @@ namespace garmeTo.Tests
                 Assert.False((bool)senden.Invoke(null, new object[] { subscription, "Titel", "Text", "https://service.example" }));
                 empfang.Wait();
                 Assert.Equal("POST", anfrage.HttpMethod);
-                Assert.Equal("aes128gcm", anfrage.Headers["Content-Encoding"]);
+                Assert.Equal("aesgcm", anfrage.Headers["Content-Encoding"]);
                 Assert.Equal("2419200", anfrage.Headers["TTL"]);
-                Assert.StartsWith("vapid t=", anfrage.Headers["Authorization"]);
-                Assert.True(länge > 86);   // Kopf (86 Bytes) + verschlüsselter Inhalt
+                Assert.StartsWith("WebPush ", anfrage.Headers["Authorization"]);
+                Assert.StartsWith("dh=", anfrage.Headers["Crypto-Key"]);
+                Assert.True(länge > 18);   // Auffüllung (2 Bytes) + verschlüsselter Inhalt + Tag (16 Bytes)
             }
             finally
             {
