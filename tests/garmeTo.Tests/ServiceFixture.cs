@@ -14,7 +14,7 @@ namespace garmeTo.Tests
     [CollectionDefinition("Service")]
     public class ServiceCollection : ICollectionFixture<ServiceFixture> { }
 
-    // Der Service im Testprozess, gestartet wie Dienst1.OnStart, auf freien Loopback-Ports.
+    // Der Service im Testprozess, gestartet wie garmeToService.OnStart, auf freien Loopback-Ports.
     // Einstellungen in config.db neben garmeTo.dll (InstallPfad), wie sie das Konfigurationsprogramm setzt.
     public class ServiceFixture : IDisposable
     {
