@@ -299,8 +299,8 @@ namespace garmeToServiceKonfiguration
             {
                 // If the service already exists the button uninstalls it, so the flag passed on
                 // means uninstall.
-                var ex = ModulWindowsDienst.existiertService(getDienstNameAusConfig());
-                if (!ex)
+                var existiert = ModulWindowsDienst.existiertService(getDienstNameAusConfig());
+                if (!existiert)
                 {
                     // Only on install: data folders that resolve to UNC paths cannot be reached by
                     // the Local System account, so the user is told to change the service account
@@ -308,7 +308,7 @@ namespace garmeToServiceKonfiguration
                     if (config.getDatenbankIds().Select(id => config.getDatenbank(id)?.datapathEffektiv("")).Any(dp => ModulDatei.localPathToUNCPath(dp).StartsWith(@"\\")))
                         MessageBox.Show("Dieser Service bindet mindestens einen Datenordner über das lokale Netzwerk an. Der Windows-Dienst MUSS somit unter einem anderen Benutzer als 'Lokales System' ausgeführt werden. Ändern Sie dies in den Windows-Dienst-Einstellungen manuell ab.","",MessageBoxButton.OK,MessageBoxImage.Warning);
                 }
-                await installAsync(ex);
+                await installAsync(existiert);
             }
             catch (Exception ex)
             {
