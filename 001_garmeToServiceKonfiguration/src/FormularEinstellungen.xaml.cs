@@ -916,7 +916,7 @@ namespace garmeToServiceKonfiguration
                 X509Certificate2 cert = ModulZertifikate.getAktuellesZertifikat(
                     this.getHttpsPort(), 
                     this.getDomain(),
-                    out bool thumbb, 
+                    out bool thumbprint, 
                     out bool bind, 
                     out bool dom, false);
 
@@ -971,7 +971,7 @@ namespace garmeToServiceKonfiguration
                 X509Certificate2 cert = ModulZertifikate.getAktuellesZertifikat(
                     this.getHttpsPort(),
                     this.getDomain(),
-                    out bool thumbb,
+                    out bool thumbprint,
                     out bool bind,
                     out bool dom, false);
 
