@@ -466,10 +466,10 @@ namespace garmeToServiceKonfiguration
 
 
             // ExtArrern URL
-            var url = $"https://" + this.getDomain();
+            var url = "https://" + this.getDomain();
 
             if (this.getHttpsPortExt() != 443)
-                url += string.Format($":{this.getHttpsPortExt()}");
+                url += $":{this.getHttpsPortExt()}";
 
             this.txtExterneUrl.Content = url;
             // The URL is hidden when there is no domain or the external port is not valid.
