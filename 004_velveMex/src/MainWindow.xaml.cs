@@ -331,9 +331,9 @@ namespace velveMex
                 return;
             }
 
-            String pfadSeitenaPostprocessing = txtInstallpfad.Text;
+            String installpfad = txtInstallpfad.Text;
             // This check uses the path as typed, before the conversion below.
-            if (ModulServiceImport.checkProgrammOrdner(pfadSeitenaPostprocessing))
+            if (ModulServiceImport.checkProgrammOrdner(installpfad))
             {
                 throw new Exception("Der Installationspfad darf kein brimeVex Programmordner sein.");
             }
@@ -343,7 +343,7 @@ namespace velveMex
             {
                 // Local paths that map to a share are turned into UNC paths. If the lookup fails,
                 // a notice is shown and the path stays as typed.
-                pfadSeitenaPostprocessing = ModulDatei.localPathToUNCPath(pfadSeitenaPostprocessing);
+                installpfad = ModulDatei.localPathToUNCPath(installpfad);
             }
             catch (System.Management.ManagementException ex)
             {
@@ -352,7 +352,7 @@ namespace velveMex
 
             
             //Prüfung, ob es ein UNC-Pfad ist
-            if (pfadSeitenaPostprocessing.StartsWith(@"\\"))
+            if (installpfad.StartsWith(@"\\"))
             {
                 throw new Exception("Der Installationspfad darf nicht auf einem anderen Computer liegen.");
             }
@@ -360,19 +360,19 @@ namespace velveMex
 
             // These values are saved before the empty-number check below, so the next start
             // prefills whatever was typed.
-            ModulRegistry.setGarmeToOptionGlobal("setup", "installpath", pfadSeitenaPostprocessing);
+            ModulRegistry.setGarmeToOptionGlobal("setup", "installpath", installpfad);
             ModulRegistry.setGarmeToOptionGlobal("setup", "kundennummer", txtKundennummer.Text);
             ModulRegistry.setGarmeToOptionGlobal("setup", "seriennummer", txtSeriennummer.Text);
             ModulRegistry.setGarmeToOptionGlobal("setup", "agbakzeptiert", chkAgb.IsChecked.Value);
 
             // Wenn das Installationsverzeichnis dem aktuellen Installationsverzeichnis entspricht und ein update durchgeführt werden soll, dann download aus dem aB-Setup.exe ausrufen. Sonst geht die Installation nicht!
-            if (ModulSystem.InstallPfad().TrimEnd('\\') == pfadSeitenaPostprocessing.TrimEnd('\\'))
+            if (ModulSystem.InstallPfad().TrimEnd('\\') == installpfad.TrimEnd('\\'))
             {
-                ModulSetup.startUpdate(pfadSeitenaPostprocessing, txtKundennummer.Text, txtSeriennummer.Text, chkAgb.IsChecked.Value, true, quiet, autoClose, systemMeldungen, nextAppCmdLine, nextAppArgumentsCmdLine);
+                ModulSetup.startUpdate(installpfad, txtKundennummer.Text, txtSeriennummer.Text, chkAgb.IsChecked.Value, true, quiet, autoClose, systemMeldungen, nextAppCmdLine, nextAppArgumentsCmdLine);
                 Close();
                 return;
             }
-            installationsVerzeichnis = pfadSeitenaPostprocessing;
+            installationsVerzeichnis = installpfad;
 
             // If the target folder already has a config.db, the service name is read from it;
             // otherwise the default name is used.
