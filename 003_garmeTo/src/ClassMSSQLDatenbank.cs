@@ -76,9 +76,9 @@ namespace garmeTo
                 // A connect timeout of 0 or less falls back to the general command timeout.
                 actCnnSql = ModulMSSQLDatenbank.openVerbindungSQL(connectTimeoutSec > 0 ? connectTimeoutSec : actTimeoutSekunden, actAnmeldung);
             }
-            catch (SqlException execptt)
+            catch (SqlException ex)
             {
-                addErrorZusatz(execptt, actAnmeldung);
+                addErrorZusatz(ex, actAnmeldung);
                 throw;
             }
         }
