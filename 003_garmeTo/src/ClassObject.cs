@@ -310,7 +310,7 @@ namespace garmeTo
                 {
                     // A group with no leaves must match nothing; an empty string would mean no
                     // filter at all.
-                    return "1=0";
+                    return ModulDatenbank.leereSelektion;
                 }
                 else
                 {

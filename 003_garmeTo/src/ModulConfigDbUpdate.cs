@@ -36,7 +36,7 @@ namespace garmeTo
 
             // The using block disposes the connection even if a step throws. The INI import is the
             // only step that swallows its own errors.
-            using (ClassSQLiteDatenbank configDb = new ClassSQLiteDatenbank(120, 6000, configDateiPfad, "<config-db-password>"))
+            using (ClassSQLiteDatenbank configDb = new ClassSQLiteDatenbank(ModulDatenbank.StandardTimeout, ModulDatenbank.StandardTimeoutWartung, configDateiPfad, "<config-db-password>"))
             {
                 configDb.open(10);
                 // This must run before the import and the migrations, because both write to the
