@@ -651,9 +651,8 @@ namespace garmeTo
         /// <returns>das Passwort zur Verschlüsselung; ist \p prop.id & \p IDInstanz</returns>
         public static string getPassword(string IDInstanz, ClassProperty prop)
         {
-            string sk1 = IDInstanz;
             // auch bei INSERT ist der Schlüssel auf die neue ID bezogen!
-            return prop.actID + sk1;
+            return prop.actID + IDInstanz;
         }
 
         /// <summary>
