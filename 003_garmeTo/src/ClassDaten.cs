@@ -57,10 +57,10 @@ namespace garmeTo
             string wert;
             int pos;
             string part;
-            int posEnd;
+            int saveNr;
             ClassProtokollFeld lastFeld = null;
             ClassProtokollChange change;
-            string deb;
+            string gebundenAn;
             int version;
 
 
@@ -156,17 +156,17 @@ namespace garmeTo
                     {
                         // Field keys are stored lower-case; a repeated field line appends to the
                         // same entry.
-                        deb = ModulString.StringsLeft(wert, pos - 1).ToLower();
+                        gebundenAn = ModulString.StringsLeft(wert, pos - 1).ToLower();
                         wert = ModulString.StringsMid(wert, pos + 1);
 
-                        if (actFelder.ContainsKey(deb))
+                        if (actFelder.ContainsKey(gebundenAn))
                         {
-                            lastFeld = actFelder[deb];
+                            lastFeld = actFelder[gebundenAn];
                         }
                         else
                         {
-                            lastFeld = new ClassProtokollFeld(deb);
-                            actFelder.Add(deb, lastFeld);
+                            lastFeld = new ClassProtokollFeld(gebundenAn);
+                            actFelder.Add(gebundenAn, lastFeld);
                         }
                         if (version >= 1)
                         {
@@ -191,8 +191,8 @@ namespace garmeTo
                             if (!ModulString.IsNumeric(part)) break;
                             // Save numbers are 1-based, so 1 refers to actSaves[0]; a number
                             // outside the list throws.
-                            posEnd = Convert.ToInt32(part);
-                            change.actSave = actSaves[posEnd - 1];
+                            saveNr = Convert.ToInt32(part);
+                            change.actSave = actSaves[saveNr - 1];
 
                             // Versions before 2 carry an extra column per change, which is read
                             // and dropped.
