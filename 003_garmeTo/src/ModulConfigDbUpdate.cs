@@ -287,7 +287,7 @@ namespace garmeTo
 
                 // General settings are written first, then the database logons. A failure in the
                 // first step skips the second.
-                allgmeineSettingsKonvertieren(para, prefObj);
+                allgemeineSettingsKonvertieren(para, prefObj);
                 datenbankSettingsKonvertieren(para, config);
             }
             catch (Exception) { }
@@ -298,7 +298,7 @@ namespace garmeTo
         /// missing from the INI leave the preference unset. The "aktiv" and "uhrzeit" keys occur in
         /// several sections and are told apart only by section.
         /// </summary>
-        private static void allgmeineSettingsKonvertieren(ClassParameter para, ClassPreferences config)
+        private static void allgemeineSettingsKonvertieren(ClassParameter para, ClassPreferences config)
         {
             string paraAbschnitt;
 

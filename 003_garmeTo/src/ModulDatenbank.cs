@@ -236,9 +236,9 @@ namespace garmeTo
 		}
 
 		//wandelt einen Record in JSON:
-		public static string recordToJson(ClassDbRecord json)
+		public static string recordToJson(ClassDbRecord record)
 		{
-			return JsonConvert.SerializeObject(json);
+			return JsonConvert.SerializeObject(record);
 		}
 
 		//prüft einen SQL-String auf unzulässige Anweisungen und Zeichen:
