@@ -78,7 +78,7 @@ namespace garmeTo {
 		public object /*string? error*/ startRegistration(string IDDatabase, /*JavaScriptSerializer*/string /*ClassDbRecord*/ registrierungsDaten) {
 			try {
 				var dnz = ModulServiceEx.actService.getDatenordnerZugriff(IDDatabase);
-				if (!dnz.actDatenordner.istValranorVerwaltungDb()) throw new MiteRia("Funktion wird für diese Datenbank nicht unterstützt.", HttpStatusCode.Unauthorized);
+				if (!dnz.actDatenordner.istValranorVerwaltungDb()) throw new ClassHttpException("Funktion wird für diese Datenbank nicht unterstützt.", HttpStatusCode.Unauthorized);
 
 				var record = ModulDatenbank.jsonToRecord(registrierungsDaten);
 
@@ -192,7 +192,7 @@ namespace garmeTo {
 			//ein Zeilenvorschub(LF) wird mitunter als HTML - Steuersequenz interpretiert und geht verloren  
 			//Der Device-Wert wird in Response-Status über HTML-Header transportiert  
 			if (Regex.IsMatch(IDDevice, "[^a-zA-Z0-9\\-|]")) {
-				throw new MiteRia("Ungültige Geräte-ID.", System.Net.HttpStatusCode.BadRequest);
+				throw new ClassHttpException("Ungültige Geräte-ID.", System.Net.HttpStatusCode.BadRequest);
 			}
 		}
 
@@ -211,7 +211,7 @@ namespace garmeTo {
 				bool istVerifiziert;
 				if (ModulDatenordner.deviceSupportedProtokoll() && ModulServiceEx.actService.deviceSupportedUser(user)) {
 					if (!ModulDatenordner.deviceIstVerifiziert(dnz.actDatenordner.findDevice(user.actID, IDDevice))) {
-						throw new MiteRia("Zugriff von unbekanntem Gerät entdeckt. Das Gerät muss erst am Service registriert werden.", HttpStatusCode.Forbidden);
+						throw new ClassHttpException("Zugriff von unbekanntem Gerät entdeckt. Das Gerät muss erst am Service registriert werden.", HttpStatusCode.Forbidden);
 					}
 					istVerifiziert = true;
 				} else {
@@ -263,7 +263,7 @@ namespace garmeTo {
 			try {
 				ClassDatenordnerZugriff dnz = ModulServiceEx.actService.getDatenordnerZugriff(IDDatabase);
 				if (!dnz.actDatenordner.istValranorVerwaltungDb())
-					throw new MiteRia("Zugriff wird nicht unterstützt.", HttpStatusCode.Forbidden, email);
+					throw new ClassHttpException("Zugriff wird nicht unterstützt.", HttpStatusCode.Forbidden, email);
 
 				ClassUser user = dnz.actDatenordner.getSupportUser(email, KDNR_SeriennummerHash);
 
@@ -291,7 +291,7 @@ namespace garmeTo {
 					return result;
 				}
 				else
-					throw new MiteRia(s, HttpStatusCode.Forbidden, ""); //beim Senden des Support-Requests trat ein Fehler auf --> s ist hier die Fehlermeldung
+					throw new ClassHttpException(s, HttpStatusCode.Forbidden, ""); //beim Senden des Support-Requests trat ein Fehler auf --> s ist hier die Fehlermeldung
 				
 			} catch (Exception e) {
 				return ModulService.setErrorResponse(e);
@@ -558,7 +558,7 @@ namespace garmeTo {
 
 				var fileName = ModulDatentypen.nzStr(HttpUtility.UrlDecode(header.Headers["Filename"]));
 				string extension = ModulDatei.getExtension(fileName).ToLower();
-				if (extension == "exe" || extension == "bat" || extension == "cmd") throw new MiteRia(extension + "-Dateien dürfen nicht hochgeladen werden", HttpStatusCode.Forbidden);
+				if (extension == "exe" || extension == "bat" || extension == "cmd") throw new ClassHttpException(extension + "-Dateien dürfen nicht hochgeladen werden", HttpStatusCode.Forbidden);
 								
 				var IDObject_Instanz = ModulDatentypen.nzStr(header.Headers["system_id"]);
 				var idAdresse = ModulDatentypen.nzStr(header.Headers["IDAdresse"]);
@@ -632,14 +632,14 @@ namespace garmeTo {
 			string basis = Path.GetFullPath(ordner).Replace('/', '\\').TrimEnd('\\') + "\\";
 			string voll = Path.GetFullPath(pfad).Replace('/', '\\');
 			if (!voll.StartsWith(basis, StringComparison.OrdinalIgnoreCase) || voll.Length <= basis.Length) {
-				throw new MiteRia("Ungültiger Dateiname.", HttpStatusCode.BadRequest);
+				throw new ClassHttpException("Ungültiger Dateiname.", HttpStatusCode.BadRequest);
 			}
 		}
 
 		public object /*string or record with {"Success":undefined, "Errors":""}*/kupoBenutzerAnlegenSperren(string IDSitzung, string IDAdresse, bool sperren) {
 			try {
 				if (!ModulServiceEx.actService.hatKundenportalLizenz())
-					throw new MiteRia("Das Kundenportal ist nicht freigeschaltet. Bitte setzen Sie sich mit dem Hersteller in Verbindung.", HttpStatusCode.ServiceUnavailable);
+					throw new ClassHttpException("Das Kundenportal ist nicht freigeschaltet. Bitte setzen Sie sich mit dem Hersteller in Verbindung.", HttpStatusCode.ServiceUnavailable);
 
 				var sitzung = beginProc(IDSitzung, "kupoBenutzerAnlegenSperren");
 				if (!sitzung.actUser.actKundenportalBenutzerAnlegen) throw new InvalidOperationException("Sie besitzen nicht die notwendigen Rechte, um einen Kunden für das Kundenportal freizugeben bzw. zu sperren!");

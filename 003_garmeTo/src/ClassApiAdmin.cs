@@ -33,7 +33,7 @@ namespace garmeTo
         // Die Adress-ID ist Ordnername und ID des neuen Datenordners
         if (string.IsNullOrEmpty(IDAdresse) || Regex.IsMatch(IDAdresse, "[^a-zA-Z0-9\\-]"))
         {
-          throw new MiteRia("Ungültige Adress-ID.", HttpStatusCode.BadRequest);
+          throw new ClassHttpException("Ungültige Adress-ID.", HttpStatusCode.BadRequest);
         }
 
         // Datenordner als Kopie der Init-Datenbank anlegen und in den Einstellungen des Services registrieren
@@ -79,13 +79,13 @@ namespace garmeTo
         string adminKennwortHash = (string)ModulServiceEx.actService.actSystemPreferences.getPreference("admin_kennwort");
         if (String.IsNullOrEmpty(adminKennwortHash))
         {
-          throw new MiteRia("Der System-Administratorzugang wurde noch nicht eingerichtet.", HttpStatusCode.InternalServerError);
+          throw new ClassHttpException("Der System-Administratorzugang wurde noch nicht eingerichtet.", HttpStatusCode.InternalServerError);
         }
 
         if (ModulString.sha512HashBerechnen(password) != adminKennwortHash)
         {
           ModulServiceEx.actService.failedAdminLogin();
-          throw new MiteRia("Das Kennwort ist nicht korrekt.", HttpStatusCode.Unauthorized);
+          throw new ClassHttpException("Das Kennwort ist nicht korrekt.", HttpStatusCode.Unauthorized);
         }
 
         ModulServiceEx.actService.correctAdminLogin();
@@ -346,7 +346,7 @@ namespace garmeTo
         var datenordner = ModulServiceEx.actService.actSystemPreferences.getDatenbank();
         if (!datenordner.istDorbenexDatenordner)
         {
-          throw new MiteRia("'" + datenordner.datapath + "' ist kein brimeVex Datenordner.", HttpStatusCode.InternalServerError);
+          throw new ClassHttpException("'" + datenordner.datapath + "' ist kein brimeVex Datenordner.", HttpStatusCode.InternalServerError);
         }
         var initDb = ModulDatenordner.getInitDatenbank(ModulSystem.InstallPfad());
 

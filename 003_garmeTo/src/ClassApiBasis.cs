@@ -58,7 +58,7 @@ namespace garmeTo
         }
         if (fileRequest.StartsWith(ClassApiAdmin.BasePath))
         {
-          throw new MiteRia("Der Administratorzugang ist nicht aktiviert.", HttpStatusCode.NotFound);
+          throw new ClassHttpException("Der Administratorzugang ist nicht aktiviert.", HttpStatusCode.NotFound);
         }
 
         return ModulServiceEx.actService.provideFileAPI(fileRequest);
@@ -127,7 +127,7 @@ namespace garmeTo
       var session = ModulServiceEx.actService.findSitzungID(IDSitzung);
       if (session == null)
       {
-        throw new MiteRia("Die Sitzung ist abgelaufen oder wurde auf einem anderen Gerät neu gestartet", HttpStatusCode.Gone);
+        throw new ClassHttpException("Die Sitzung ist abgelaufen oder wurde auf einem anderen Gerät neu gestartet", HttpStatusCode.Gone);
       }
 
       session.initZugriff();

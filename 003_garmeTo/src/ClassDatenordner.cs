@@ -268,7 +268,7 @@ namespace garmeTo
             if (nzStr(rec.getValue("system_archivdatum")) != "" && (compareDates(Convert.ToDateTime(rec.getValue("system_archivdatum")), DateTime.Now) < 0))
             {
                 // Archiviert
-                throw new MiteRia("Benutzer wurde archiviert. Bitte wenden Sie sich an Ihren Anbieter.", HttpStatusCode.Unauthorized);
+                throw new ClassHttpException("Benutzer wurde archiviert. Bitte wenden Sie sich an Ihren Anbieter.", HttpStatusCode.Unauthorized);
             }
             correctLogin(rec);
             string IDUser = nzStr(rec.getValue("system_id"));
@@ -301,9 +301,9 @@ namespace garmeTo
                     {
                         break;
                     }
-                    throw new MiteRia("Die Registrierung / Kennwortänderung ist noch nicht abgeschlossen. Folgen Sie den Anweisungen in der Registrierungs-E-Mail!", HttpStatusCode.Unauthorized);
+                    throw new ClassHttpException("Die Registrierung / Kennwortänderung ist noch nicht abgeschlossen. Folgen Sie den Anweisungen in der Registrierungs-E-Mail!", HttpStatusCode.Unauthorized);
                 default:
-                    throw new MiteRia("Der Account ist gesperrt. Bitte abklären.", HttpStatusCode.Unauthorized);
+                    throw new ClassHttpException("Der Account ist gesperrt. Bitte abklären.", HttpStatusCode.Unauthorized);
                 case typUserStatus.freigeschaltet:
                     break;
             }
@@ -352,7 +352,7 @@ namespace garmeTo
                 }
                 saveRecordIntern(actDb, "APIGroups", recordBenutzer, false);
             }
-            throw new MiteRia(message, HttpStatusCode.Unauthorized, zusatzProtokollInfo);
+            throw new ClassHttpException(message, HttpStatusCode.Unauthorized, zusatzProtokollInfo);
         }
 
         public void correctLogin(ClassDbRecord recordBenutzer)

@@ -569,7 +569,7 @@ namespace garmeTo
 
          // Without a licence, no session is created at all, not even a read-only one.
          if (actTypTouch == ModulDatenordner.typTouch.keineLizenz)
-            throw new MiteRia("Der Service verfügt über keine gültige Lizenz", System.Net.HttpStatusCode.ServiceUnavailable, "");
+            throw new ClassHttpException("Der Service verfügt über keine gültige Lizenz", System.Net.HttpStatusCode.ServiceUnavailable, "");
 
 
 
@@ -1217,7 +1217,7 @@ namespace garmeTo
          }
 
          // This method always throws, including after the lock is set.
-         throw new MiteRia(kennwortFalschMessage, System.Net.HttpStatusCode.Unauthorized, "");
+         throw new ClassHttpException(kennwortFalschMessage, System.Net.HttpStatusCode.Unauthorized, "");
       }
 
 
@@ -1233,7 +1233,7 @@ namespace garmeTo
          if (String.IsNullOrEmpty((string)actSystemPreferences.getPreference("admin_kennwort")) &&
             (int)actSystemPreferences.getPreference("failedlogincount") > 0)
          {
-            throw new MiteRia("Das Administratorkonto wurde aus Sicherheitsgründen gesperrt, weil zu häufig ein falsches Kennwort angegeben wurde. Starten Sie das Konfigurationsprogramm auf dem Server und vergeben Sie ein neues Kennwort.", System.Net.HttpStatusCode.InternalServerError, "");
+            throw new ClassHttpException("Das Administratorkonto wurde aus Sicherheitsgründen gesperrt, weil zu häufig ein falsches Kennwort angegeben wurde. Starten Sie das Konfigurationsprogramm auf dem Server und vergeben Sie ein neues Kennwort.", System.Net.HttpStatusCode.InternalServerError, "");
          }
       }
 

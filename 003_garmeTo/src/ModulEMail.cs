@@ -80,7 +80,7 @@ public static class ModulEMail
         // The main recipient is checked as a single address, while cc and bcc are split at
         // semicolons. One invalid address rejects the whole mail before anything is built.
         if (invalidMeils.Any())
-            throw new MiteRia($"Ungültige E-Mail Adresse", HttpStatusCode.BadRequest, "");
+            throw new ClassHttpException($"Ungültige E-Mail Adresse", HttpStatusCode.BadRequest, "");
 
         MailMessage msg = new System.Net.Mail.MailMessage(emailEinstellungen.actEMailAbsender, empfänger, betreff, plainText);
 

@@ -19,7 +19,7 @@ namespace garmeTo {
 
             //Datei gar nicht vorhanden?
             if (!ModulDatei.existDatei(datei)) {
-                throw new MiteRia("Datei '" + ModulDatei.getName(datei, @"\") + "' nicht gefunden!", HttpStatusCode.NotFound);
+                throw new ClassHttpException("Datei '" + ModulDatei.getName(datei, @"\") + "' nicht gefunden!", HttpStatusCode.NotFound);
             }
 
             //Datei ausliefern:
@@ -34,7 +34,7 @@ namespace garmeTo {
 
 			//Datei gar nicht vorhanden?
 			if (!ModulDatei.existDatei(datei)) {
-                throw new MiteRia("Datei '" + ModulDatei.getName(datei, @"\") + "' nicht gefunden!", HttpStatusCode.NotFound);
+                throw new ClassHttpException("Datei '" + ModulDatei.getName(datei, @"\") + "' nicht gefunden!", HttpStatusCode.NotFound);
             }
 
             //Datei ausliefern:

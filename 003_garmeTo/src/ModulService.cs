@@ -71,14 +71,14 @@ namespace garmeTo
         }
 
         /// <summary>
-        /// Setzt Statuscode (MiteRia.actCode, sonst 500) und Statusbeschreibung der Antwort und gibt die Fehlermeldung zurück.
+        /// Setzt Statuscode (ClassHttpException.actCode, sonst 500) und Statusbeschreibung der Antwort und gibt die Fehlermeldung zurück.
         /// </summary>
         public static string setErrorResponse(Exception e)
         {
             // Bei Named Pipes gibt es keine HTTP-Antwort
             if (WebOperationContext.Current != null && getClientProtokoll() != "net.pipe")
             {
-                WebOperationContext.Current.OutgoingResponse.StatusCode = e is MiteRia miteRia ? miteRia.actCode : HttpStatusCode.InternalServerError;
+                WebOperationContext.Current.OutgoingResponse.StatusCode = e is ClassHttpException httpException ? httpException.actCode : HttpStatusCode.InternalServerError;
                 // Die Meldung steht in der Statuszeile, dort gehen Zeilenumbrüche verloren
                 WebOperationContext.Current.OutgoingResponse.StatusDescription = new string(e.Message.Select(c => char.IsControl(c) ? ' ' : c).ToArray());
             }

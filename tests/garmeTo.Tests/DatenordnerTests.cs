@@ -87,7 +87,7 @@ namespace garmeTo.Tests
                 Assert.Single(datenordner.actDb.loadRecords("user_logins", "IDBenutzer=" + datenordner.actDb.objToSqlConst(chef.actID)));
                 Assert.Contains("{device}", ModulDatenordner.getVorlage(datenordner, "NewDevice"));
 
-                var fehler = Assert.Throws<MiteRia>(() => datenordner.getUserAndCheckPassword("chef@example.org", "falsch"));
+                var fehler = Assert.Throws<ClassHttpException>(() => datenordner.getUserAndCheckPassword("chef@example.org", "falsch"));
                 Assert.Contains("Noch 4 Versuche", fehler.Message);
             }
         }

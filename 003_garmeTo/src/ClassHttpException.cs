@@ -4,11 +4,11 @@ namespace garmeTo
 {
     using System.Net;
 
-    public class MiteRia : System.Exception
+    public class ClassHttpException : System.Exception
     {
         public HttpStatusCode actCode;
         public string actZusatzProtokollInfo;
-        public MiteRia(string message, HttpStatusCode code, string zusatzProtokollInfo = "")
+        public ClassHttpException(string message, HttpStatusCode code, string zusatzProtokollInfo = "")
             : base(message)
         {
             actCode = code;
