@@ -511,12 +511,12 @@ namespace garmeTo {
 				var value = ModulString.textErsetzen(ModulDatenordner.getVorlage(sitzung.actDatenordner, IDVorlage), "{link}", sitzung.actService.getExternURL());
 				var Agentur = sitzung.actUser.actAgentur;
 				if (Agentur == null) {
-					var séléments = "system_idobject='366304453' AND system_delete_at is null";
+					var sel = "system_idobject='366304453' AND system_delete_at is null";
 					if (sitzung.actDatenordnerZugriff.actDatenordner.actDb.checkFeldVorhanden("data_adressen", "touchstandard")) {
-						Agentur = sitzung.actDatenordnerZugriff.actDatenordner.actDb.loadRecordSel("data_adressen", séléments + " AND touchstandard=1");
+						Agentur = sitzung.actDatenordnerZugriff.actDatenordner.actDb.loadRecordSel("data_adressen", sel + " AND touchstandard=1");
 					}
 					if (Agentur==null) {
-						Agentur = sitzung.actDatenordnerZugriff.actDatenordner.actDb.loadRecordSel("data_adressen", séléments, "*", "name");
+						Agentur = sitzung.actDatenordnerZugriff.actDatenordner.actDb.loadRecordSel("data_adressen", sel, "*", "name");
 					}
 				}
 				value = ModulDatenordner.vorlagePlatzhalterErsetzen(value, sitzung.actDatenordner, sitzung.actUser.actAdresse, Agentur);

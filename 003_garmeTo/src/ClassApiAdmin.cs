@@ -290,8 +290,8 @@ namespace garmeTo
         var systemEinstellungen = ModulServiceEx.actService.actSystemPreferences;
         var settingsWeb = new ClassServiceSettingsWeb(ModulDatenbank.jsonToRecord(settingsString));
         settingsWeb.getFullDynDnsSettings(systemEinstellungen, 
-          out string api, out string name, out string passwort, out string url);
-        var updater = new ClassDynDnsUrlUpdater(url, name, passwort, api);
+          out string domain, out string name, out string passwort, out string url);
+        var updater = new ClassDynDnsUrlUpdater(url, name, passwort, domain);
         return updater.update(true);
       }
       catch (Exception e)

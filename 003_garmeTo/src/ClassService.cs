@@ -82,8 +82,8 @@ namespace garmeTo
             // Einstellungen laden
             actSystemPreferences = ClassServiceEinstellungen.getEinstellungen(ModulSystem.InstallPfad(), true);
 
-            int glocalPortHTTPS = (int)actSystemPreferences.getPreference("porthttps");
-            string gdomainExtern = (string)actSystemPreferences.getPreference("domainextern");
+            int localPortHTTPS = (int)actSystemPreferences.getPreference("porthttps");
+            string domainExtern = (string)actSystemPreferences.getPreference("domainextern");
 
             #region Zertifikat prüfen und ggf. erstellen
 
@@ -92,7 +92,7 @@ namespace garmeTo
             // valid certificate.
             try
             {
-               ModulZertifikate.checkCertificate(glocalPortHTTPS, gdomainExtern);
+               ModulZertifikate.checkCertificate(localPortHTTPS, domainExtern);
             }
             catch (Exception ex)
             {
