@@ -287,8 +287,7 @@ namespace garmeTo {
 
 				if (s.StartsWith("{") == true)
 				{
-					dynamic result = JsonConvert.DeserializeObject(s);
-					return result;
+					return JsonConvert.DeserializeObject(s);
 				}
 				else
 					throw new ClassHttpException(s, HttpStatusCode.Forbidden, ""); //beim Senden des Support-Requests trat ein Fehler auf --> s ist hier die Fehlermeldung

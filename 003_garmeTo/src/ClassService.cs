@@ -1160,7 +1160,7 @@ namespace garmeTo
 
       public ClassEMailEinstellungen getEMailEinstellungen(ClassDatenordner datenordner)
       {
-         ClassEMailEinstellungen eMailEinstellungen = new ClassEMailEinstellungen() {
+         return new ClassEMailEinstellungen() {
             actEMailAbsender = (string)getPreference(datenordner, "", "", "email_absender", ClassPreferences.typPreference.system, "", false),
             actSMTPHost = (string)getPreference(datenordner, "", "", "email_smtpserver", ClassPreferences.typPreference.system, "", false),
             actSMTPPort = ModulDatentypen.nzInt(getPreference(datenordner, "", "", "email_smtpport", ClassPreferences.typPreference.system, 0, false)),
@@ -1168,8 +1168,6 @@ namespace garmeTo
             actSMTPKennwort = (string)getPreference(datenordner, "", "", "email_smtppassword", ClassPreferences.typPreference.system, "", false),
             actSMTPSSL = ModulDatentypen.nzBool(getPreference(datenordner, "", "", "email_smtpssl", ClassPreferences.typPreference.system, true, false))
          };
-
-         return eMailEinstellungen;
       }
 
 

@@ -155,8 +155,7 @@ namespace garmeTo
             try
             {
 
-                string tmpVersion = ModulNetzwerk.downloadString(SetupUrlOrdner + VersionDatei, null).Trim();
-                return tmpVersion;
+                return ModulNetzwerk.downloadString(SetupUrlOrdner + VersionDatei, null).Trim();
             }
             catch (WebException exp)
             {
@@ -172,8 +171,7 @@ namespace garmeTo
             try
             {
 
-                string tmpVersion = ModulNetzwerk.downloadString(SetupUrlOrdner + VersionDateiWichtig, null).Trim();
-                return tmpVersion;
+                return ModulNetzwerk.downloadString(SetupUrlOrdner + VersionDateiWichtig, null).Trim();
             }
             catch (WebException exp)
             {
