@@ -271,7 +271,7 @@ namespace garmeTo
           ModulDatentypen.nzStr(settingsWeb.getValue("smtp_testEmpfaenger")), "", "",
           "Funktionstest der SMTP-Einstellungen", "",
           "Dies ist eine E-Mail, die zur Prüfung der SMTP-Einstellungen versandt wurde. Da die E-Mail angekommen ist, ist der Test erfolgreich.",
-          null, 10000);
+          null, ModulEMail.DefaultSendTimeoutMilliseconds);
           
         return null;
       }

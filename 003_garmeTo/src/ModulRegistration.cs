@@ -66,7 +66,7 @@ namespace garmeTo
             }
             try
             {
-                ModulEMail.sendMail(emailSettings, eMail, "", "", betreff, html, "", null, 10000);
+                ModulEMail.sendMail(emailSettings, eMail, "", "", betreff, html, "", null, ModulEMail.DefaultSendTimeoutMilliseconds);
             }
             catch (SmtpException smtpEx)
             {

@@ -67,7 +67,7 @@ namespace garmeTo
                         betreff = "[FEHLER] " + betreff;
                 }
 
-                ModulEMail.sendMail(ms, empfänger, "", "", betreff, "", nachricht, anhänge, 10000);
+                ModulEMail.sendMail(ms, empfänger, "", "", betreff, "", nachricht, anhänge, ModulEMail.DefaultSendTimeoutMilliseconds);
             }
             catch (Exception ex)
             {
