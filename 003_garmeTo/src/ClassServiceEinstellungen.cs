@@ -163,7 +163,7 @@ namespace garmeTo
             addProperty(new ClassServiceProperty(this, "Datum der letzten fehlgeschlagenen Anmeldung",
                 "failedloginat", ModulDatentypen.dbFeldTyp.typDatumUhrzeit
                 , neustartLevel: ServiceNeustartLevel.KeinNeustart, sichtbarInGui: false
-                , abhängigVon: actProperties["admin_kennwort"], abhängigVonConverter: o => (object)null));
+                , abhängigVon: actProperties["admin_kennwort"], abhängigVonConverter: o => null));
         }
 
         private void addProperty(ClassServiceProperty property)
