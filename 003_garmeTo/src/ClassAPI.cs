@@ -49,7 +49,7 @@ namespace garmeTo {
 				  //wird hier also nicht mit true übergeben (ohneBenutzerbezug), so wird der Lizenz-User überladen und der Kundenportal-User bekommt "null" zurück.
 				  //(also eine JSON-Exception im Kommunikationsportal)
 
-				value = datenordnerZugriff.actDatenordner.actPreferenes.getPreference(subKeyUser, IDUser, IDPreference, typ, null, ohneBenutzerbezug);
+				value = datenordnerZugriff.actDatenordner.actPreferences.getPreference(subKeyUser, IDUser, IDPreference, typ, null, ohneBenutzerbezug);
 				if (value == null) return null;
 
 				return ModulDatentypen.dataToStringNeutral(value, datatype);
@@ -67,7 +67,7 @@ namespace garmeTo {
 				string subKeyUser = ""; //nicht benutzt, steht nur für die spätere Erweiterung zur Gerätespezifischen Anwendung.
 				if (typ==ClassPreferences.typPreference.application || typ==ClassPreferences.typPreference.propertyDescription || typ==ClassPreferences.typPreference.system) if (!sitzung.actUser.istAdmin()) throw new InvalidOperationException("Änderung der System-Einstellungen nur für Admins erlaubt");
 				object value = ModulDatentypen.stringToDataNeutral(wertStr, datatype);
-				datenordner.actPreferenes.setPreference(subKeyUser, IDUser, IDPreference, typ, value, datatype);
+				datenordner.actPreferences.setPreference(subKeyUser, IDUser, IDPreference, typ, value, datatype);
 
 				return null;
 			} catch (Exception e) {

@@ -23,7 +23,7 @@ namespace garmeTo
         private ClassDbUpdate actDbUpdate;
         public string actIDApplikation;
         public string[] actApplikationen;
-        public ClassPreferences actPreferenes;
+        public ClassPreferences actPreferences;
         public string actDokuOrdner;
         public int actMaxHistorie;
         public bool actbrimeVex;
@@ -43,7 +43,7 @@ namespace garmeTo
             actIDApplikation = db.checkTabelleVorhanden("info") ? nzStr(db.dLookup("info", "IDApplication", "1", "", "ID")) : "";
             actApplikationen = getApplicationList(actDb, actIDApplikation);
             getObject("preferencesBasis", true).getAlleAbleitungen();
-            actPreferenes = new ClassPreferences(db, "APIPreferences", true);
+            actPreferences = new ClassPreferences(db, "APIPreferences", true);
             string archivOrdner;
             if (istDorbenex)
             {
@@ -53,8 +53,8 @@ namespace garmeTo
             }
             else
             {
-                archivOrdner = (string)actPreferenes.getPreference("", "", "ArchivOrdner", ClassPreferences.typPreference.system, "", false);
-                actMaxHistorie = (int)actPreferenes.getPreference("", "", "MaxHistorie", ClassPreferences.typPreference.system, 10, false);
+                archivOrdner = (string)actPreferences.getPreference("", "", "ArchivOrdner", ClassPreferences.typPreference.system, "", false);
+                actMaxHistorie = (int)actPreferences.getPreference("", "", "MaxHistorie", ClassPreferences.typPreference.system, 10, false);
             }
             if (string.IsNullOrEmpty(archivOrdner))
             {

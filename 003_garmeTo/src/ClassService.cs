@@ -199,7 +199,7 @@ namespace garmeTo
          if ((typ == ClassPreferences.typPreference.system) && (actvalraNorHosting == false))
             return actSystemPreferences.actPreferences.getPreference(IDAgentur, IDUser, IDPreference, typ, standardWert, savemode);
          else
-            return datenordner.actPreferenes.getPreference(IDAgentur, IDUser, IDPreference, typ, standardWert, savemode);
+            return datenordner.actPreferences.getPreference(IDAgentur, IDUser, IDPreference, typ, standardWert, savemode);
       }
 
 
@@ -214,7 +214,7 @@ namespace garmeTo
          if ((typ == ClassPreferences.typPreference.system) && (actvalraNorHosting == false))
             actSystemPreferences.actPreferences.setPreference(IDAgentur, IDUser, IDPreference, typ, wert, datatype);
          else
-            datenordner.actPreferenes.setPreference(IDAgentur, IDUser, IDPreference, typ, wert, datatype);
+            datenordner.actPreferences.setPreference(IDAgentur, IDUser, IDPreference, typ, wert, datatype);
       }
 
 
