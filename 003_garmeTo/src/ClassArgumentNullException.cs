@@ -7,10 +7,10 @@ namespace garmeTo
         public String actUserFriendlyName;
         public ClassArgumentNullException() : base() { }
 
-        public ClassArgumentNullException(string paramName, string userfriendyName)
-            : base(paramName, "Für '" + userfriendyName + "' wurde kein Wert angegeben.")
+        public ClassArgumentNullException(string paramName, string userFriendlyName)
+            : base(paramName, "Für '" + userFriendlyName + "' wurde kein Wert angegeben.")
         {
-            actUserFriendlyName = userfriendyName;
+            actUserFriendlyName = userFriendlyName;
         }
     }
 }

@@ -12,19 +12,19 @@ namespace garmeTo
         private object actInfoLbl;
         private object actProgbar;
 
-        public delegate void FortschrittInfoUpdatedEventHandler(string infol);
-        public delegate void FortschrittUpdatedEventHandler(long pos, long anahl);
+        public delegate void FortschrittInfoUpdatedEventHandler(string info);
+        public delegate void FortschrittUpdatedEventHandler(long pos, long anzahl);
 
         public bool actAbbruch = false;
 
         public FortschrittInfoUpdatedEventHandler FortschrittInfoUpdated;
         public FortschrittUpdatedEventHandler FortschrittPositionUpdated;
 
-        public ClassFortschritt(System.Windows.Window win, Label lbl, ProgressBar progpar)
+        public ClassFortschritt(System.Windows.Window win, Label lbl, ProgressBar progbar)
         {
             actWindow = win;
             actInfoLbl = lbl;
-            actProgbar = progpar;
+            actProgbar = progbar;
         }
 
         public void reset()

@@ -261,14 +261,14 @@ namespace garmeTo
         /// </summary>
         /// <param name="properties">Eigenschaften des Datensatzes</param>
         /// <param name="feld">Key, das gesucht wird</param>
-        /// <param name="exectionIfNotFound">wenn true wird eine InvalidOperationException ausgelöst, falls der Key (Name) nicht gefunden wird</param>
+        /// <param name="exceptionIfNotFound">wenn true wird eine InvalidOperationException ausgelöst, falls der Key (Name) nicht gefunden wird</param>
         /// <returns>wenn gefunden wird ein ClassProperty-Objekt zurückgeliefert, ansonsten null.</returns>
-        public static ClassProperty findPropertyEx(Dictionary<string, ClassProperty> properties, string feld, bool exectionIfNotFound = true)
+        public static ClassProperty findPropertyEx(Dictionary<string, ClassProperty> properties, string feld, bool exceptionIfNotFound = true)
         {
             feld = feld.ToLower();
             if (!properties.ContainsKey(feld))
             {
-                if (exectionIfNotFound)
+                if (exceptionIfNotFound)
                     throw new InvalidOperationException("Feld '" + feld + "' nicht gefunden");
                 else
                     return null;

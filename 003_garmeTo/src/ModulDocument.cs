@@ -14,7 +14,7 @@ namespace garmeTo
         /// <summary>
         /// Typen der Dateienkryptographie
         /// </summary>
-        public enum typFileCrytion
+        public enum typFileCryption
         {
             /// <summary>
             /// sha512-Hash aus IDDocu und Kennwort
@@ -80,7 +80,7 @@ namespace garmeTo
                     record.setValue("system_ArchivDatum", DateTime.Today.AddMonths(monate));
             }
 
-            password = getZIPPassword(IDDocu, password, typFileCrytion.brimeVex);
+            password = getZIPPassword(IDDocu, password, typFileCryption.brimeVex);
 
             long fileLength = stream.Length;
             insertDokumentStream(archivOrdner, datenInfo, orgDatei, stream, password);
@@ -217,7 +217,7 @@ namespace garmeTo
             currentOrdner = archivOrdner;
             currentArchivPath = currentOrdner + "\\" + datenInfo;
             localPassword = ModulDatentypen.nzStr(dokuZeile.getValue("password"));
-            localPassword = getZIPPassword(IDDocu, localPassword, typFileCrytion.brimeVex);
+            localPassword = getZIPPassword(IDDocu, localPassword, typFileCryption.brimeVex);
             Stream output;
             if (ModulDatei.getExtension(datenInfo).ToLower() == "zip")
                 output = ModulZip.unzipToStream(currentArchivPath, localPassword, ref dateiName);
@@ -313,9 +313,9 @@ namespace garmeTo
             }
         }
 
-        public static string getZIPPassword(string IDDocu, string localPassword, ModulDocument.typFileCrytion IDFileCryption)
+        public static string getZIPPassword(string IDDocu, string localPassword, ModulDocument.typFileCryption IDFileCryption)
         {
-            if (IDFileCryption == ModulDocument.typFileCrytion.brimeVex)
+            if (IDFileCryption == ModulDocument.typFileCryption.brimeVex)
                 return ModulString.konvertString(localPassword);
             else
                 return ModulString.sha512HashBerechnen(IDDocu + localPassword);

@@ -762,7 +762,7 @@ namespace garmeTo
             bool isIndependentStore = false;
 
             X509Certificate2 returnCert = null;
-            X509Certificate2 certGebunden = null, certByDoamin = null;
+            X509Certificate2 certGebunden = null, certByDomain = null;
             string thumbprintPortbasiert = "";
 
             isValid = false;
@@ -809,16 +809,16 @@ namespace garmeTo
                     // domain.
                     if (certGebunden == null || (bevorzugePassendeDomain && !giltFürDomain(certGebunden, domain)))
                     {
-                        certByDoamin = findeAktuellesZertifikat(domain, true, true, store);
-                        if (certByDoamin != null)
+                        certByDomain = findeAktuellesZertifikat(domain, true, true, store);
+                        if (certByDomain != null)
                         {
                             isValid = true;
                         }
                         else
                         {
-                            certByDoamin = findeAktuellesZertifikat(domain, true, false, store);
+                            certByDomain = findeAktuellesZertifikat(domain, true, false, store);
                             // Ein ungültiges Zertifikat der Domain ersetzt unten das gebundene: isValid gilt dann für dieses
-                            if (certByDoamin != null)
+                            if (certByDomain != null)
                             {
                                 isValid = false;
                             }
@@ -826,9 +826,9 @@ namespace garmeTo
 
                         // A domain certificate found here replaces the bound one. gebunden then
                         // becomes false because this certificate is not yet bound to the port.
-                        if (certByDoamin != null)
+                        if (certByDomain != null)
                         {
-                            certGebunden = certByDoamin;
+                            certGebunden = certByDomain;
                             gebunden = false;
                         }
                     }
