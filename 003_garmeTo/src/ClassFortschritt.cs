@@ -60,14 +60,14 @@ namespace garmeTo
         }
         private void doUpdateProgbar(long anzahl, long pos)
         {
-            ProgressBar actProgbar = (ProgressBar)this.actProgbar;
-            if (actProgbar.Maximum != anzahl)
+            ProgressBar progbar = (ProgressBar)actProgbar;
+            if (progbar.Maximum != anzahl)
             {
-                actProgbar.Maximum = anzahl;
+                progbar.Maximum = anzahl;
             }
-            if (actProgbar.Value != pos)
+            if (progbar.Value != pos)
             {
-                actProgbar.Value = pos;
+                progbar.Value = pos;
             }
         }
 

@@ -296,11 +296,11 @@ public static class ModulDatei
         public static void saveStream(string pfad, System.IO.Stream stream) 
         {
             int value;
-            using (var fileInput = new FileStream(pfad, FileMode.Create, FileAccess.Write))
+            using (var fileOutput = new FileStream(pfad, FileMode.Create, FileAccess.Write))
             {
                 while ((value = stream.ReadByte()) != -1)
                 {
-                    fileInput.WriteByte((byte)value);
+                    fileOutput.WriteByte((byte)value);
                 }
             }
         }

@@ -185,7 +185,7 @@ namespace garmeTo
         public static int compareAppVersion(string version1, string version2, bool leererStringIstNeuer = false)
         {
             string[] parts1, parts2;
-            int count;
+            int part2;
 
 
             int result = 0;
@@ -232,10 +232,10 @@ namespace garmeTo
             for (int i = 0; i < Math.Max(parts1.Length, parts2.Length); i++)
             {
                 var part1 = parts1.Length > i ? int.Parse(parts1[i]) : 0;
-                count = parts2.Length > i ? int.Parse(parts2[i]) : 0;
+                part2 = parts2.Length > i ? int.Parse(parts2[i]) : 0;
                 // The result is the difference of the first unequal parts, not just -1 or 1. For
                 // example, "3.0" against "1.0" gives 2.
-                result = part1 - count;
+                result = part1 - part2;
 
 
                 if (result != 0)
@@ -287,15 +287,15 @@ namespace garmeTo
         public static string getHttpBasicAuthHeader(string userName, string userPassword, bool inklHeaderName = true)
         {
             string authentifizierungTemp;
-            string convertisString;
+            string credentials;
 
 
-            convertisString = userName + ":" + userPassword;
+            credentials = userName + ":" + userPassword;
 
 
             //Set credentials
-            convertisString = Convert.ToBase64String(Encoding.Default.GetBytes(convertisString));
-            authentifizierungTemp = "Basic " + convertisString;
+            credentials = Convert.ToBase64String(Encoding.Default.GetBytes(credentials));
+            authentifizierungTemp = "Basic " + credentials;
             if(inklHeaderName)
             {
                 authentifizierungTemp = "Authorization: " + authentifizierungTemp;

@@ -146,14 +146,14 @@ namespace garmeTo
 
             string IDRecht;
             string IDObjekt;
-            string IDproperty;
+            string IDZielObjekt;
             DateTime? delAt;
 
             foreach (ClassDbRecord neuRecht in rightList)
             {
                 IDRecht = ModulDatentypen.nzStr(neuRecht.getValue("system_id"));
                 IDObjekt = ModulDatentypen.nzStr(neuRecht.getValue("system_idobject"));
-                IDproperty = ModulDatentypen.nzStr(neuRecht.getValue("idObject"));
+                IDZielObjekt = ModulDatentypen.nzStr(neuRecht.getValue("idObject"));
                 delAt = (DateTime?)neuRecht.getValue("system_delete_at");
 
                 filterBed = "system_id=" + db.objToSqlConst(IDRecht);
@@ -185,7 +185,7 @@ namespace garmeTo
                         objRight.setValue("system_last_change_at", changeAt);
                         // The source "idObject" column holds the target object; it goes to
                         // idObject here, not to a property.
-                        objRight.setValue("idObject", IDproperty);
+                        objRight.setValue("idObject", IDZielObjekt);
                         // The delete stamp is copied every time, so rights deleted or restored in
                         // the source follow that state.
                         objRight.setValue("system_delete_at", delAt);
@@ -195,7 +195,7 @@ namespace garmeTo
                         copyRecht(neuRecht, objRight, "change", "rightWrite");
                         copyRecht(neuRecht, objRight, "delete", "rightDelete");
 
-                        string info = ModulDatentypen.nzStr(db.dLookup("objects", "name", IDproperty));
+                        string info = ModulDatentypen.nzStr(db.dLookup("objects", "name", IDZielObjekt));
                         string sRecordInfo = benutzerInfo + "-" + info;
                         objRight.setValue("info", sRecordInfo);
                         objRight.setValue("system_recordTyp", (int)ModulDatenbank.RecordTyp.brimeVex);
@@ -232,11 +232,11 @@ namespace garmeTo
 
                         // A field with no matching property in the object chain is skipped; its
                         // stale row is then marked deleted by the cleanup below.
-                        string idProp = getIDProperty(db, IDproperty, boundOn);
+                        string idProp = getIDProperty(db, IDZielObjekt, boundOn);
                         if (!string.IsNullOrEmpty(idProp))
                         {// nur Felder übernehmen, zu denen es eine Property gibt.
                             propRight.setValue("system_last_change_at", changeAt);
-                            propRight.setValue("idObject", IDproperty);
+                            propRight.setValue("idObject", IDZielObjekt);
                             propRight.setValue("IDproperty", idProp);
                             copyRecht(neuRecht, propRight, "open", "rightRead");
                             copyRecht(neuRecht, propRight, "change", "rightWrite");
