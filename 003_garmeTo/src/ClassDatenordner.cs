@@ -378,8 +378,7 @@ namespace garmeTo
         public IEnumerable<ClassDbRecord> getPinBenutzer()
         {
             string select = "system_idobject='users' AND " + getLöschAuswahlSelektion(löschAuswahl.nurAktive) + " AND " + getArchivAuswahlSelektion(archivAuswahl.nurAktive) + " AND email='#PINUser#'";
-            List<ClassDbRecord> list = actDb.loadRecords("APIGroups", select);
-            return list;
+            return actDb.loadRecords("APIGroups", select);
         }
 
         /// <summary>

@@ -117,7 +117,7 @@ namespace garmeTo {
 				// Folders carrying this ID are skipped for initialisation and upgrade.
 				if (ModulDatenordner.getIdData(actDb) != "74fd6eb7-b3ff-4e6c-8f26-e8822cdd6c64") {
 					if (actDbIn.istDorbenexDatenordner && !ModulImport.istInitialisiert(actDb)) {
-						ModulDatenordner.datenordnerReinitialisieren(actDb, this.actInitDatenbank, actDbIn.datapathEffektiv(""), (ClassFortschritt) null);
+						ModulDatenordner.datenordnerReinitialisieren(actDb, this.actInitDatenbank, actDbIn.datapathEffektiv(""), null);
 					}
 
 					// Datenbankupdate:

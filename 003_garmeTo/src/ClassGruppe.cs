@@ -158,8 +158,7 @@ namespace garmeTo
                 ClassObject objekt = actDatenordner.getObject(IDObject, false);
                 if (objekt != null)
                 {
-                    ClassObjectRight group = new ClassObjectRight(this, objekt, record);
-                    result.Add(group);
+                    result.Add(new ClassObjectRight(this, objekt, record));
                 }
             }
             return result;
@@ -197,8 +196,7 @@ namespace garmeTo
                     if (objekt == null)
                         continue;
                 }
-                ClassPropertyRight group = new ClassPropertyRight(this, IDObject, objekt, record);
-                result.Add(group);
+                result.Add(new ClassPropertyRight(this, IDObject, objekt, record));
             }
             return result;
         }

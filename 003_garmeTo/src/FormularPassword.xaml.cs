@@ -117,7 +117,7 @@ namespace garmeTo
                     return;
                 }
                 // Setting DialogResult closes the modal dialog.
-                this.DialogResult = new bool?(true);
+                this.DialogResult = true;
             }
             catch (Exception ex)
             {
@@ -129,7 +129,7 @@ namespace garmeTo
         {
             try
             {
-                this.DialogResult = new bool?(false);
+                this.DialogResult = false;
             }
             catch (Exception ex)
             {
@@ -149,7 +149,7 @@ namespace garmeTo
         private void Window_Closed(object sender, EventArgs e)
         {
             if(!this.DialogResult.HasValue)
-                this.DialogResult = new bool?(false);
+                this.DialogResult = false;
         }
 
         /// <summary>

@@ -17,11 +17,10 @@ namespace garmeTo
         {
             // Only runs of characters above 0xFF are HTML-encoded; ASCII and Latin-1 characters,
             // markup included, pass unchanged.
-            string str = Regex.Replace(htmlText, "[^\\x00-\\xFF]+", delegate (Match m)
+            return Regex.Replace(htmlText, "[^\\x00-\\xFF]+", delegate (Match m)
             {
                 return HttpUtility.HtmlEncode(m.Value);
             });
-            return str;
         }
 
         #endregion

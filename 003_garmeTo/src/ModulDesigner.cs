@@ -64,8 +64,7 @@ namespace garmeTo
             ClassDbRecordList output = new ClassDbRecordList();
             foreach (ClassRelation relation in relationen.Values)
             {
-                ClassDbRecord record = relation.getRecord();
-                output.Add(record);
+                output.Add(relation.getRecord());
             }
             return output;
         }

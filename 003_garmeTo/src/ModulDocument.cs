@@ -158,8 +158,7 @@ namespace garmeTo
             string relOrdner = System.Convert.ToString(DateTime.Today.Year) + KW;
 
             string guid = ModulSystem.newGUID();
-            string relPfad = relOrdner + "\\" + guid + ".zip";
-            return relPfad;
+            return relOrdner + "\\" + guid + ".zip";
         }
 
         /// <summary>

@@ -110,7 +110,7 @@ namespace garmeTo
         public static IWebProxy getProxyWithStoredCredentials()
         {
             IWebProxy proxy = WebRequest.GetSystemWebProxy();
-            proxy.Credentials = (ICredentials)actProxyCredentials ?? CredentialCache.DefaultCredentials;
+            proxy.Credentials = actProxyCredentials ?? CredentialCache.DefaultCredentials;
             return proxy;
         }
 

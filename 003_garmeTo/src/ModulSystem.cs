@@ -761,7 +761,6 @@ namespace garmeTo
         {
             bool isIndependentStore = false;
 
-            X509Certificate2 returnCert = null;
             X509Certificate2 certGebunden = null, certByDomain = null;
             string thumbprintPortbasiert = "";
 
