@@ -49,12 +49,12 @@ namespace garmeTo
             {
                 ClassDbOptions optionsDb = new ClassDbOptions(db, "preferences", "id");
                 archivOrdner = nzStr(optionsDb.getOption(@"Archiv\ArchivOrdner", dbFeldTyp.typText, ""));
-                actMaxHistorie = nzInt(optionsDb.getOption(@"System\MaxHistorie", dbFeldTyp.typGanzeZahl, 10));
+                actMaxHistorie = nzInt(optionsDb.getOption(@"System\MaxHistorie", dbFeldTyp.typGanzeZahl, defaultMaxHistorie));
             }
             else
             {
                 archivOrdner = (string)actPreferences.getPreference("", "", "ArchivOrdner", ClassPreferences.typPreference.system, "", false);
-                actMaxHistorie = (int)actPreferences.getPreference("", "", "MaxHistorie", ClassPreferences.typPreference.system, 10, false);
+                actMaxHistorie = (int)actPreferences.getPreference("", "", "MaxHistorie", ClassPreferences.typPreference.system, defaultMaxHistorie, false);
             }
             if (string.IsNullOrEmpty(archivOrdner))
             {
@@ -311,7 +311,7 @@ namespace garmeTo
 
         public bool istValranorVerwaltungDb()
         {
-            return (this.actIDData == "a20126d0-7108-4d26-a8b0-0bc6edaaee23");
+            return (this.actIDData == ModulKonstanten.idDataVerwaltung);
         }
 
         public int countVollversionen()

@@ -111,11 +111,11 @@ namespace garmeTo {
 					throw new KeyNotFoundException("Ungültige Datenbank '" + IDDatabase + "'");
 				}
 
-				actDb = ModulDatenbank.getDatenbank(actDbIn, 120);
+				actDb = ModulDatenbank.getDatenbank(actDbIn, ModulDatenbank.StandardTimeout);
 				actDb.open(10);
 
 				// Folders carrying this ID are skipped for initialisation and upgrade.
-				if (ModulDatenordner.getIdData(actDb) != "74fd6eb7-b3ff-4e6c-8f26-e8822cdd6c64") {
+				if (ModulDatenordner.getIdData(actDb) != ModulKonstanten.idDataCloudApi) {
 					if (actDbIn.istDorbenexDatenordner && !ModulImport.istInitialisiert(actDb)) {
 						ModulDatenordner.datenordnerReinitialisieren(actDb, this.actInitDatenbank, actDbIn.datapathEffektiv(""), null);
 					}

@@ -518,7 +518,7 @@ namespace garmeTo
             ModulDatei.copyFile(initDbPfad, initDbZiel, true);
             ModulDatei.copyFile(initDbZiel, datenbank, true);
 
-            using (ClassSQLiteDatenbank db = new ClassSQLiteDatenbank(120, 6000, datenbank, sqlitePasswort))
+            using (ClassSQLiteDatenbank db = new ClassSQLiteDatenbank(ModulDatenbank.StandardTimeout, ModulDatenbank.StandardTimeoutWartung, datenbank, sqlitePasswort))
             {
                 db.open(10);
                 db.update("info", "id_data=" + ModulDatenbank.sqlStringKonstEx(idData) + ", idapplication=" + ModulDatenbank.sqlStringKonstEx(idApplikation), "id=1");
@@ -534,9 +534,9 @@ namespace garmeTo
             if (!anmeldung.istDorbenexDatenordner)
                 throw new Exception("'" + datenordnerPfad + "' ist kein gültiger brimeVex Datenordner ('aBOptions.ini' nicht gefunden)");
 
-            using (ClassDatenbank db = ModulDatenbank.getDatenbank(anmeldung, 120))
+            using (ClassDatenbank db = ModulDatenbank.getDatenbank(anmeldung, ModulDatenbank.StandardTimeout))
             {
-                using (ClassDatenbank initDb = ModulDatenbank.getDatenbank(initDatenbank, 120))
+                using (ClassDatenbank initDb = ModulDatenbank.getDatenbank(initDatenbank, ModulDatenbank.StandardTimeout))
                 {
                     db.open(10);
                     initDb.open(10);

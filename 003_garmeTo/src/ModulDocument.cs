@@ -35,7 +35,7 @@ namespace garmeTo
         /// <param name="typ">Dokumenttyp</param>
         public static ClassDbRecord saveDocuEx(ClassUser user, string IDAdresse, string bezugIDObjekt, string bezugIDInstanz, string info, Stream stream, string orgDatei, DateTime changeDate, string IDDocu, int dx, int dy, int orientation, string typ, Dictionary<string, object> zusatzFelder = null)
         {
-            ClassObject objekt = user.actDatenordner.getObject("-8", true);
+            ClassObject objekt = user.actDatenordner.getObject(ClassObject.IDObjektDokumente, true);
             if (objekt.actProperties == null)
                 objekt.actProperties = objekt.getProperties(user);  // Da das Doku-Objekt dynamische Spalten hat lass in dieser Funktion die Liste neu aufbauen, wenn sie noch nicht vorhanden ist
 
@@ -119,13 +119,13 @@ namespace garmeTo
                     string bezugFeldname;
                     switch (objektBezug.getRootSource().actID)
                     {
-                        case "-5":
+                        case ClassObject.IDObjektVerträge:
                             bezugFeldname = "IDVertrag";
                             break;
-                        case "-57":
+                        case ClassObject.IDObjektSchäden:
                             bezugFeldname = "IDSchaden";
                             break;
-                        case "-58":
+                        case ClassObject.IDObjektAufgabenTermine:
                             bezugFeldname = "IDAufgabeTermin";
                             break;
                         default:
@@ -184,7 +184,7 @@ namespace garmeTo
         /// </summary>
         public static Stream getDocumentEx(ClassUser benutzer, string IDDocument, int maxDx)
         {
-            var objektDoku = benutzer.actDatenordner.getObject("-8", true);
+            var objektDoku = benutzer.actDatenordner.getObject(ClassObject.IDObjektDokumente, true);
             ClassDbRecord dokuZeile = benutzer.actDatenordner.actDb.loadRecord(objektDoku.actDbSource, IDDocument, "*");
             if (dokuZeile == null)
                 return null;

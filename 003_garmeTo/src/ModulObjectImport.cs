@@ -257,7 +257,7 @@ namespace garmeTo
                         }
                         if (r.getValue("type").nzInt() == 8)
                         {
-                            tableSub = "-8";
+                            tableSub = ClassObject.IDObjektDokumente;
                         }
                         rDorbenex.setValue("idSub_Object", tableSub);
                         // hide_relation is set only for fields that have a sub-object, and is the

@@ -159,7 +159,7 @@ namespace garmeTo
                 filterBed = "system_id=" + db.objToSqlConst(IDRecht);
 
                 // Object type ID marking object rights in user_rights.
-                if (IDObjekt == "546121324")
+                if (IDObjekt == ModulImport.IDObjektObjRechte)
                 {
                     ClassDbRecord objRight = db.loadRecordSel("APIObjectRights", filterBed);
 
@@ -202,7 +202,7 @@ namespace garmeTo
                         db.update("APIObjectRights", "system_id", objRight, recordNew);
                     }
                 }
-                else if (IDObjekt == "7798dd2f-a973-434d-bc35-4f5d37948398")
+                else if (IDObjekt == ModulImport.IDObjektFeldRechte)
                 {
                     ClassDbRecord propRight = db.loadRecordSel("APIPropertyRights", filterBed);
 

@@ -172,7 +172,7 @@ namespace garmeTo
 
                 // Record type 2 marks an Dorbenex right; those are evaluated by the Dorbenex rights
                 // system.
-                actbrimeVex = ModulDatentypen.nzInt(right.getValue("system_recordtyp")) == 2;
+                actbrimeVex = ModulDatentypen.nzInt(right.getValue("system_recordtyp")) == (int)ModulDatenbank.RecordTyp.brimeVex;
 
                 string selektionField = ModulDatentypen.nzStr(right.getValue("selectionField"));
                 if (!string.IsNullOrEmpty(selektionField))
@@ -323,7 +323,7 @@ namespace garmeTo
                 actRecht.actWrite = ModulRight.doGetRecht(right, "rightWrite");
                 actRecht.actDelete = ModulRight.doGetRecht(right, "rightDelete");
 
-                actbrimeVex = ModulDatentypen.nzInt(right.getValue("system_recordtyp")) == 2;
+                actbrimeVex = ModulDatentypen.nzInt(right.getValue("system_recordtyp")) == (int)ModulDatenbank.RecordTyp.brimeVex;
             }
         }
 
