@@ -21,7 +21,7 @@ namespace AesSupport
 
 		protected Encryption EncryptionMode;
 
-		protected CentralDirEndRecord2 EndRecord;
+		protected CentralDirEndRecord EndRecord;
 
 		protected CentralDirFileEntry CentralEntry;
 
@@ -47,7 +47,7 @@ namespace AesSupport
 				case HeaderType.CentralDirEndRecord:
 					if (EndRecord == null)
 					{
-						EndRecord = new CentralDirEndRecord2();
+						EndRecord = new CentralDirEndRecord();
 					}
 					return;
 				case HeaderType.CentralDirEntry:
@@ -215,7 +215,7 @@ namespace AesSupport
 			}
 		}
 
-		internal CentralDirEndRecord2 CDEndRecord
+		internal CentralDirEndRecord CDEndRecord
 		{
 			get
 			{

@@ -12,7 +12,7 @@ namespace AesSupport
 	/// <summary>
 	/// End of central directory record (signature 0x06054B50).
 	/// </summary>
-	internal class CentralDirEndRecord2
+	internal class CentralDirEndRecord
 	{
 		internal int fh;   // number of this disk
 		internal int fi;   // disk where the central directory starts

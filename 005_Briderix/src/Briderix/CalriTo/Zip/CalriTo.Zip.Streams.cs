@@ -320,7 +320,7 @@ namespace Briderix.CalriTo.Zip
 		AesSupport.AesEncryptor m_decryptor;
 		MemoryStream m_delayStream = new MemoryStream(10);
 		MemoryStream m_passwordCheckStream;
-		bool m_endOfStream2;
+		bool m_endOfStream;
 		#endregion
 
 
@@ -333,7 +333,7 @@ namespace Briderix.CalriTo.Zip
 		/// </summary>
 		public override int Read(byte[] buffer, int offset, int count)
 		{
-			if (m_endOfStream2)
+			if (m_endOfStream)
 			{
 				return 0;
 			}
@@ -399,7 +399,7 @@ namespace Briderix.CalriTo.Zip
 
 				m_decryptor.VerifyAuthCode(authenticationAll);
 				// delayed read and check
-				m_endOfStream2 = true;
+				m_endOfStream = true;
 
 				System.Array.Copy(m_buffer, 0, authenticationRead, 0, 10);
 				if (!AesSupport.ByteHelpers.ve(authenticationRead, authenticationAll))
