@@ -441,10 +441,10 @@ namespace AesSupport
 				ownerArchive.format = Format.Zip;
 
 				ownerArchive.Comment = header.ArchiveComment;
-				int cdStartDisk = header.CDEndRecord.fi; // disk number containing the CD
-				currentVolume = header.CDEndRecord.fh; // this disk number
-				long cdOffset = header.CDEndRecord.fm; // offset of the start of the Central Dir
-				long cdSize = header.CDEndRecord.fl; // Size of the Central Dir
+				int cdStartDisk = header.CDEndRecord.centralDirStartDisk; // disk number containing the CD
+				currentVolume = header.CDEndRecord.diskNumber; // this disk number
+				long cdOffset = header.CDEndRecord.centralDirOffset; // offset of the start of the Central Dir
+				long cdSize = header.CDEndRecord.centralDirSize; // Size of the Central Dir
 
 				// If the CDEndRecord.CDStartDiskNum is greater than zero, then the start of Central
 				// Directory is not on the current stream. If CDEndRecord.DiskNumber is greater than zero,
@@ -489,7 +489,7 @@ namespace AesSupport
 				else
 				{
 					// this is not a spanned archive, so seek to the start of the Central Directory
-					innerStream.Position = header.CDEndRecord.fm;
+					innerStream.Position = header.CDEndRecord.centralDirOffset;
 				}
 
 				// the central directory size must fit in a buffer and, for a single volume,
@@ -518,7 +518,7 @@ namespace AesSupport
 				bool loaded = true;
 
 				// go through each central directory entry
-				for (int index = 0; index < header.CDEndRecord.fk; index++)
+				for (int index = 0; index < header.CDEndRecord.totalEntries; index++)
 				{
 					ZipHeader entryHeader = new ZipHeader(archive.Encoding);
 					entryHeader.HeaderType = HeaderType.CentralDirEntry;

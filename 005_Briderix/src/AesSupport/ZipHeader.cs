@@ -81,7 +81,7 @@ namespace AesSupport
 					{
 						extraLength = ArchiveCommentText.Length;
 					}
-					if (CDEndRecord.fm > uint.MaxValue || CDEndRecord.fk >= 65536 || gb)
+					if (CDEndRecord.centralDirOffset > uint.MaxValue || CDEndRecord.totalEntries >= 65536 || gb)
 					{
 						extraLength += 76;
 					}
@@ -110,15 +110,15 @@ namespace AesSupport
 						extraLength += 9 + utf8Length;
 					}
 					int zip64Length = 0;
-					if (CentralEntry.em > uint.MaxValue)
+					if (CentralEntry.uncompressedSize > uint.MaxValue)
 					{
 						zip64Length += 8;
 					}
-					if (CentralEntry.el > uint.MaxValue)
+					if (CentralEntry.compressedSize > uint.MaxValue)
 					{
 						zip64Length += 8;
 					}
-					if (CentralEntry.er > uint.MaxValue)
+					if (CentralEntry.localHeaderOffset > uint.MaxValue)
 					{
 						zip64Length += 8;
 					}
@@ -302,37 +302,37 @@ namespace AesSupport
 				int size = HeaderSize;
 				byte[] buffer = new byte[size];
 				int offset = 0;
-				if (CDEndRecord.fm > uint.MaxValue || CDEndRecord.fk >= 65536 || gb)
+				if (CDEndRecord.centralDirOffset > uint.MaxValue || CDEndRecord.totalEntries >= 65536 || gb)
 				{
 					zip64 = true;
 					ByteHelpers.ve(buffer, ref offset, 101075792L);
 					ByteHelpers.vf(buffer, ref offset, 44L);
 					ByteHelpers.ve(buffer, ref offset, 10);
 					ByteHelpers.ve(buffer, ref offset, 10);
-					ByteHelpers.ve(buffer, ref offset, (long)CDEndRecord.fh);
-					ByteHelpers.ve(buffer, ref offset, (long)CDEndRecord.fi);
-					ByteHelpers.vf(buffer, ref offset, CDEndRecord.fj);
-					ByteHelpers.vf(buffer, ref offset, CDEndRecord.fk);
-					ByteHelpers.vf(buffer, ref offset, CDEndRecord.fl);
-					ByteHelpers.vf(buffer, ref offset, CDEndRecord.fm);
+					ByteHelpers.ve(buffer, ref offset, (long)CDEndRecord.diskNumber);
+					ByteHelpers.ve(buffer, ref offset, (long)CDEndRecord.centralDirStartDisk);
+					ByteHelpers.vf(buffer, ref offset, CDEndRecord.entriesOnDisk);
+					ByteHelpers.vf(buffer, ref offset, CDEndRecord.totalEntries);
+					ByteHelpers.vf(buffer, ref offset, CDEndRecord.centralDirSize);
+					ByteHelpers.vf(buffer, ref offset, CDEndRecord.centralDirOffset);
 					ByteHelpers.ve(buffer, ref offset, 117853008L);
-					ByteHelpers.ve(buffer, ref offset, (long)CDEndRecord.fi);
-					ByteHelpers.vf(buffer, ref offset, CDEndRecord.fm + CDEndRecord.fl);
-					ByteHelpers.ve(buffer, ref offset, (long)CDEndRecord.fh);
+					ByteHelpers.ve(buffer, ref offset, (long)CDEndRecord.centralDirStartDisk);
+					ByteHelpers.vf(buffer, ref offset, CDEndRecord.centralDirOffset + CDEndRecord.centralDirSize);
+					ByteHelpers.ve(buffer, ref offset, (long)CDEndRecord.diskNumber);
 				}
 				ByteHelpers.ve(buffer, ref offset, 101010256L);
-				ByteHelpers.ve(buffer, ref offset, CDEndRecord.fh);
-				ByteHelpers.ve(buffer, ref offset, CDEndRecord.fi);
-				ByteHelpers.ve(buffer, ref offset, (int)CDEndRecord.fj);
-				ByteHelpers.ve(buffer, ref offset, (int)CDEndRecord.fk);
-				ByteHelpers.ve(buffer, ref offset, CDEndRecord.fl);
+				ByteHelpers.ve(buffer, ref offset, CDEndRecord.diskNumber);
+				ByteHelpers.ve(buffer, ref offset, CDEndRecord.centralDirStartDisk);
+				ByteHelpers.ve(buffer, ref offset, (int)CDEndRecord.entriesOnDisk);
+				ByteHelpers.ve(buffer, ref offset, (int)CDEndRecord.totalEntries);
+				ByteHelpers.ve(buffer, ref offset, CDEndRecord.centralDirSize);
 				if (zip64)
 				{
 					ByteHelpers.ve(buffer, ref offset, 4294967295L);
 				}
 				else
 				{
-					ByteHelpers.ve(buffer, ref offset, CDEndRecord.fm);
+					ByteHelpers.ve(buffer, ref offset, CDEndRecord.centralDirOffset);
 				}
 				int commentLength = ArchiveCommentText.Length;
 				ByteHelpers.ve(buffer, ref offset, commentLength);
@@ -348,7 +348,7 @@ namespace AesSupport
 				bool isAes = EncryptionMode >= Encryption.Aes128Bit && EncryptionMode <= Encryption.Aes256Bit;
 				if (isAes)
 				{
-					AesData.fr = ((EncryptionMode == Encryption.Aes128Bit) ? 1 : ((EncryptionMode == Encryption.Aes192Bit) ? 2 : 3));
+					AesData.strength = ((EncryptionMode == Encryption.Aes128Bit) ? 1 : ((EncryptionMode == Encryption.Aes192Bit) ? 2 : 3));
 				}
 				int size = HeaderSize;
 				byte[] buffer = new byte[size];
@@ -359,7 +359,7 @@ namespace AesSupport
 				ByteHelpers.ve(buffer, ref offset, versionMadeBy);
 				ByteHelpers.ve(buffer, ref offset, versionNeeded);
 				int flags = 4;
-				if (CentralEntry.em == 0L)
+				if (CentralEntry.uncompressedSize == 0L)
 				{
 					flags = 0;
 				}
@@ -368,14 +368,14 @@ namespace AesSupport
 					flags++;
 				}
 				ByteHelpers.ve(buffer, ref offset, flags);
-				int method = CentralEntry.eh;
-				if (CentralEntry.em == 0L)
+				int method = CentralEntry.compressionMethod;
+				if (CentralEntry.uncompressedSize == 0L)
 				{
 					method = 0;
 				}
 				if (isAes)
 				{
-					AesData.fs = method;
+					AesData.compressionMethod = method;
 					method = 99;
 				}
 				ByteHelpers.ve(buffer, ref offset, method);
@@ -392,29 +392,29 @@ namespace AesSupport
 				}
 				ByteHelpers.ve(buffer, ref offset, time);
 				ByteHelpers.ve(buffer, ref offset, date);
-				long crc = CentralEntry.ek;
+				long crc = CentralEntry.crc32;
 				if (isAes)
 				{
 					crc = 0L;
 				}
 				ByteHelpers.ve(buffer, ref offset, crc);
-				if (CentralEntry.el > uint.MaxValue || gb)
+				if (CentralEntry.compressedSize > uint.MaxValue || gb)
 				{
 					ByteHelpers.ve(buffer, ref offset, 4294967295L);
 					zip64 = true;
 				}
 				else
 				{
-					ByteHelpers.ve(buffer, ref offset, CentralEntry.el);
+					ByteHelpers.ve(buffer, ref offset, CentralEntry.compressedSize);
 				}
-				if (CentralEntry.em > uint.MaxValue || gb)
+				if (CentralEntry.uncompressedSize > uint.MaxValue || gb)
 				{
 					ByteHelpers.ve(buffer, ref offset, 4294967295L);
 					zip64 = true;
 				}
 				else
 				{
-					ByteHelpers.ve(buffer, ref offset, CentralEntry.em);
+					ByteHelpers.ve(buffer, ref offset, CentralEntry.uncompressedSize);
 				}
 				int length = Name.Length + Path.Length;
 				ByteHelpers.ve(buffer, ref offset, length);
@@ -429,15 +429,15 @@ namespace AesSupport
 					extraLength += 9 + utf8Length;
 				}
 				int zip64Length = 0;
-				if (CentralEntry.er > uint.MaxValue || gb)
+				if (CentralEntry.localHeaderOffset > uint.MaxValue || gb)
 				{
 					zip64Length += 8;
 				}
-				if (CentralEntry.el > uint.MaxValue || gb)
+				if (CentralEntry.compressedSize > uint.MaxValue || gb)
 				{
 					zip64Length += 8;
 				}
-				if (CentralEntry.em > uint.MaxValue || gb)
+				if (CentralEntry.uncompressedSize > uint.MaxValue || gb)
 				{
 					zip64Length += 8;
 				}
@@ -447,7 +447,7 @@ namespace AesSupport
 				}
 				ByteHelpers.ve(buffer, ref offset, extraLength);
 				ByteHelpers.ve(buffer, ref offset, (Comment != null) ? Comment.Length : 0);
-				ByteHelpers.ve(buffer, ref offset, CentralEntry.eq);
+				ByteHelpers.ve(buffer, ref offset, CentralEntry.diskNumberStart);
 				ByteHelpers.ve(buffer, ref offset, 0);
 				int dosAttributes = 0;
 				int unixMode = 33024;
@@ -484,14 +484,14 @@ namespace AesSupport
 				}
 				ByteHelpers.ve(buffer, ref offset, dosAttributes);
 				ByteHelpers.ve(buffer, ref offset, unixMode);
-				if (CentralEntry.er > uint.MaxValue || gb)
+				if (CentralEntry.localHeaderOffset > uint.MaxValue || gb)
 				{
 					ByteHelpers.ve(buffer, ref offset, 4294967295L);
 					zip64 = true;
 				}
 				else
 				{
-					ByteHelpers.ve(buffer, ref offset, CentralEntry.er);
+					ByteHelpers.ve(buffer, ref offset, CentralEntry.localHeaderOffset);
 				}
 				ByteHelpers.ve(buffer, ref offset, Path + gc, length, TextEncoding);
 				if (isAes)
@@ -522,17 +522,17 @@ namespace AesSupport
 				{
 					ByteHelpers.ve(buffer, ref offset, 1);
 					ByteHelpers.ve(buffer, ref offset, zip64Length);
-					if (CentralEntry.em > uint.MaxValue || gb)
+					if (CentralEntry.uncompressedSize > uint.MaxValue || gb)
 					{
-						ByteHelpers.vf(buffer, ref offset, CentralEntry.em);
+						ByteHelpers.vf(buffer, ref offset, CentralEntry.uncompressedSize);
 					}
-					if (CentralEntry.el > uint.MaxValue || gb)
+					if (CentralEntry.compressedSize > uint.MaxValue || gb)
 					{
-						ByteHelpers.vf(buffer, ref offset, CentralEntry.el);
+						ByteHelpers.vf(buffer, ref offset, CentralEntry.compressedSize);
 					}
-					if (CentralEntry.er > uint.MaxValue || gb)
+					if (CentralEntry.localHeaderOffset > uint.MaxValue || gb)
 					{
-						ByteHelpers.vf(buffer, ref offset, CentralEntry.er);
+						ByteHelpers.vf(buffer, ref offset, CentralEntry.localHeaderOffset);
 					}
 				}
 				if (Comment != null && Comment.Length > 0)
@@ -547,7 +547,7 @@ namespace AesSupport
 				bool isAes = EncryptionMode >= Encryption.Aes128Bit && EncryptionMode <= Encryption.Aes256Bit;
 				if (isAes)
 				{
-					AesData.fr = ((EncryptionMode == Encryption.Aes128Bit) ? 1 : ((EncryptionMode == Encryption.Aes192Bit) ? 2 : 3));
+					AesData.strength = ((EncryptionMode == Encryption.Aes128Bit) ? 1 : ((EncryptionMode == Encryption.Aes192Bit) ? 2 : 3));
 				}
 				int size = HeaderSize;
 				byte[] buffer = new byte[size];
@@ -565,14 +565,14 @@ namespace AesSupport
 					flags++;
 				}
 				ByteHelpers.ve(buffer, ref offset, flags);
-				int method = LocalHeader.ex;
+				int method = LocalHeader.compressionMethod;
 				if (Size == 0L)
 				{
 					method = 0;
 				}
 				if (isAes)
 				{
-					AesData.fs = method;
+					AesData.compressionMethod = method;
 					method = 99;
 				}
 				ByteHelpers.ve(buffer, ref offset, method);
@@ -662,17 +662,17 @@ namespace AesSupport
 
 		private void WriteAesExtraField(byte[] buffer, ref int offset)
 		{
-			AesData.fn = 39169;
-			AesData.fo = 7;
-			AesData.fp = 2;
-			Array.Copy(AesConstants.ed, 0, AesData.fq, 0, 2);
-			ByteHelpers.ve(buffer, ref offset, AesData.fn);
-			ByteHelpers.ve(buffer, ref offset, AesData.fo);
-			ByteHelpers.ve(buffer, ref offset, AesData.fp);
-			Array.Copy(AesData.fq, 0, buffer, offset, 2);
+			AesData.headerId = 39169;
+			AesData.dataSize = 7;
+			AesData.vendorVersion = 2;
+			Array.Copy(AesConstants.VendorId, 0, AesData.vendorId, 0, 2);
+			ByteHelpers.ve(buffer, ref offset, AesData.headerId);
+			ByteHelpers.ve(buffer, ref offset, AesData.dataSize);
+			ByteHelpers.ve(buffer, ref offset, AesData.vendorVersion);
+			Array.Copy(AesData.vendorId, 0, buffer, offset, 2);
 			offset += 2;
-			buffer[offset++] = (byte)AesData.fr;
-			ByteHelpers.ve(buffer, ref offset, AesData.fs);
+			buffer[offset++] = (byte)AesData.strength;
+			ByteHelpers.ve(buffer, ref offset, AesData.compressionMethod);
 		}
 
 		public override bool Load(Stream srcStream)
@@ -701,18 +701,18 @@ namespace AesSupport
 					int recordStart = offset;
 					found = true;
 					offset += 4;
-					EndRecord.fh = ByteHelpers.ve(buffer, ref offset);
-					EndRecord.fi = ByteHelpers.ve(buffer, ref offset);
-					EndRecord.fj = ByteHelpers.ve(buffer, ref offset);
-					EndRecord.fk = ByteHelpers.ve(buffer, ref offset);
-					EndRecord.fl = ByteHelpers.zc(buffer, ref offset);
-					EndRecord.fm = ByteHelpers.zc(buffer, ref offset);
+					EndRecord.diskNumber = ByteHelpers.ve(buffer, ref offset);
+					EndRecord.centralDirStartDisk = ByteHelpers.ve(buffer, ref offset);
+					EndRecord.entriesOnDisk = ByteHelpers.ve(buffer, ref offset);
+					EndRecord.totalEntries = ByteHelpers.ve(buffer, ref offset);
+					EndRecord.centralDirSize = ByteHelpers.zc(buffer, ref offset);
+					EndRecord.centralDirOffset = ByteHelpers.zc(buffer, ref offset);
 					int commentLength = ByteHelpers.ve(buffer, ref offset);
 					if (commentLength > 0)
 					{
 						ArchiveCommentText = ByteHelpers.ve(buffer, ref offset, commentLength, TextEncoding);
 					}
-					if (EndRecord.fm == uint.MaxValue)
+					if (EndRecord.centralDirOffset == uint.MaxValue)
 					{
 						offset = recordStart - 20;
 						int signature = ByteHelpers.vf(buffer, ref offset);
@@ -741,12 +741,12 @@ namespace AesSupport
 						offset = 0;
 						field = ByteHelpers.ve(buffer, ref offset);
 						field = ByteHelpers.ve(buffer, ref offset);
-						EndRecord.fh = ByteHelpers.vf(buffer, ref offset);
-						EndRecord.fi = ByteHelpers.vf(buffer, ref offset);
-						EndRecord.fj = ByteHelpers.zd(buffer, ref offset);
-						EndRecord.fk = ByteHelpers.zd(buffer, ref offset);
-						EndRecord.fl = ByteHelpers.zd(buffer, ref offset);
-						EndRecord.fm = ByteHelpers.zd(buffer, ref offset);
+						EndRecord.diskNumber = ByteHelpers.vf(buffer, ref offset);
+						EndRecord.centralDirStartDisk = ByteHelpers.vf(buffer, ref offset);
+						EndRecord.entriesOnDisk = ByteHelpers.zd(buffer, ref offset);
+						EndRecord.totalEntries = ByteHelpers.zd(buffer, ref offset);
+						EndRecord.centralDirSize = ByteHelpers.zd(buffer, ref offset);
+						EndRecord.centralDirOffset = ByteHelpers.zd(buffer, ref offset);
 					}
 				}
 				break;
@@ -759,22 +759,22 @@ namespace AesSupport
 				if (ByteHelpers.vf(buffer, ref offset) == 33639248)
 				{
 					found = true;
-					CentralEntry.ee = ByteHelpers.ve(buffer, ref offset);
-					CentralEntry.ef = ByteHelpers.ve(buffer, ref offset);
-					CentralEntry.eg = ByteHelpers.ve(buffer, ref offset);
-					CentralEntry.eh = ByteHelpers.ve(buffer, ref offset);
-					CentralEntry.ei = ByteHelpers.ve(buffer, ref offset);
-					CentralEntry.ej = ByteHelpers.ve(buffer, ref offset);
-					CentralEntry.ek = ByteHelpers.zc(buffer, ref offset);
-					CentralEntry.el = ByteHelpers.zc(buffer, ref offset);
-					CentralEntry.em = ByteHelpers.zc(buffer, ref offset);
-					CentralEntry.en = ByteHelpers.ve(buffer, ref offset);
-					CentralEntry.eo = ByteHelpers.ve(buffer, ref offset);
-					CentralEntry.ep = ByteHelpers.ve(buffer, ref offset);
-					CentralEntry.eq = ByteHelpers.ve(buffer, ref offset);
-					CentralEntry.a = ByteHelpers.ve(buffer, ref offset);
-					CentralEntry.A = ByteHelpers.vf(buffer, ref offset);
-					int externalAttributes = CentralEntry.A;
+					CentralEntry.versionMadeBy = ByteHelpers.ve(buffer, ref offset);
+					CentralEntry.versionNeeded = ByteHelpers.ve(buffer, ref offset);
+					CentralEntry.flags = ByteHelpers.ve(buffer, ref offset);
+					CentralEntry.compressionMethod = ByteHelpers.ve(buffer, ref offset);
+					CentralEntry.dosTime = ByteHelpers.ve(buffer, ref offset);
+					CentralEntry.dosDate = ByteHelpers.ve(buffer, ref offset);
+					CentralEntry.crc32 = ByteHelpers.zc(buffer, ref offset);
+					CentralEntry.compressedSize = ByteHelpers.zc(buffer, ref offset);
+					CentralEntry.uncompressedSize = ByteHelpers.zc(buffer, ref offset);
+					CentralEntry.nameLength = ByteHelpers.ve(buffer, ref offset);
+					CentralEntry.extraLength = ByteHelpers.ve(buffer, ref offset);
+					CentralEntry.commentLength = ByteHelpers.ve(buffer, ref offset);
+					CentralEntry.diskNumberStart = ByteHelpers.ve(buffer, ref offset);
+					CentralEntry.internalAttributes = ByteHelpers.ve(buffer, ref offset);
+					CentralEntry.externalAttributes = ByteHelpers.vf(buffer, ref offset);
+					int externalAttributes = CentralEntry.externalAttributes;
 					FileAttribute = 0;
 					if ((externalAttributes & 1) != 0)
 					{
@@ -792,52 +792,52 @@ namespace AesSupport
 					{
 						FileAttribute |= FileAttributes.System;
 					}
-					CentralEntry.er = ByteHelpers.zc(buffer, ref offset);
-					int variableLength = CentralEntry.en + CentralEntry.eo + CentralEntry.ep;
+					CentralEntry.localHeaderOffset = ByteHelpers.zc(buffer, ref offset);
+					int variableLength = CentralEntry.nameLength + CentralEntry.extraLength + CentralEntry.commentLength;
 					buffer = new byte[variableLength];
 					srcStream.Read(buffer, 0, variableLength);
 					offset = 0;
-					if ((CentralEntry.eg & 0x800) != 0)
+					if ((CentralEntry.flags & 0x800) != 0)
 					{
-						CentralEntry.es = ByteHelpers.ve(buffer, ref offset, CentralEntry.en, Encoding.UTF8);
+						CentralEntry.name = ByteHelpers.ve(buffer, ref offset, CentralEntry.nameLength, Encoding.UTF8);
 					}
 					else
 					{
-						CentralEntry.es = ByteHelpers.ve(buffer, ref offset, CentralEntry.en, TextEncoding);
+						CentralEntry.name = ByteHelpers.ve(buffer, ref offset, CentralEntry.nameLength, TextEncoding);
 					}
-					CentralEntry.et = new byte[CentralEntry.eo];
-					Array.Copy(buffer, offset, CentralEntry.et, 0, CentralEntry.eo);
-					offset += CentralEntry.eo;
-					if ((CentralEntry.eg & 0x800) != 0)
+					CentralEntry.extraField = new byte[CentralEntry.extraLength];
+					Array.Copy(buffer, offset, CentralEntry.extraField, 0, CentralEntry.extraLength);
+					offset += CentralEntry.extraLength;
+					if ((CentralEntry.flags & 0x800) != 0)
 					{
-						CentralEntry.eu = ByteHelpers.ve(buffer, ref offset, CentralEntry.ep, Encoding.UTF8);
-					}
-					else
-					{
-						CentralEntry.eu = ByteHelpers.ve(buffer, ref offset, CentralEntry.ep, TextEncoding);
-					}
-					if ((externalAttributes & 0x28) != 0 && CentralEntry.ei == 0 && CentralEntry.ej == 0)
-					{
-						volumeLabel = CentralEntry.es;
+						CentralEntry.comment = ByteHelpers.ve(buffer, ref offset, CentralEntry.commentLength, Encoding.UTF8);
 					}
 					else
 					{
-						ByteHelpers.ve(CentralEntry.es, ref gc, ref gd);
-						if ((CentralEntry.eg & 1) != 0)
+						CentralEntry.comment = ByteHelpers.ve(buffer, ref offset, CentralEntry.commentLength, TextEncoding);
+					}
+					if ((externalAttributes & 0x28) != 0 && CentralEntry.dosTime == 0 && CentralEntry.dosDate == 0)
+					{
+						volumeLabel = CentralEntry.name;
+					}
+					else
+					{
+						ByteHelpers.ve(CentralEntry.name, ref gc, ref gd);
+						if ((CentralEntry.flags & 1) != 0)
 						{
 							EncryptionMode = Encryption.Standard;
 						}
 						int fieldLength;
-						for (int extraOffset = 0; extraOffset < CentralEntry.eo; extraOffset += fieldLength)
+						for (int extraOffset = 0; extraOffset < CentralEntry.extraLength; extraOffset += fieldLength)
 						{
-							int fieldId = ByteHelpers.ve(CentralEntry.et, ref extraOffset);
-							fieldLength = ByteHelpers.ve(CentralEntry.et, ref extraOffset);
-							if (extraOffset + fieldLength > CentralEntry.eo)
+							int fieldId = ByteHelpers.ve(CentralEntry.extraField, ref extraOffset);
+							fieldLength = ByteHelpers.ve(CentralEntry.extraField, ref extraOffset);
+							if (extraOffset + fieldLength > CentralEntry.extraLength)
 							{
 								break;
 							}
 							byte[] field = new byte[fieldLength];
-							Array.Copy(CentralEntry.et, extraOffset, field, 0, fieldLength);
+							Array.Copy(CentralEntry.extraField, extraOffset, field, 0, fieldLength);
 							int fieldOffset = 0;
 							switch (fieldId)
 							{
@@ -847,42 +847,42 @@ namespace AesSupport
 									AesData = new AesInfo();
 								}
 								ReadAesExtraField(field, fieldLength);
-								EncryptionMode = ((AesData.fr != 1) ? ((AesData.fr != 2) ? Encryption.Aes256Bit : Encryption.Aes192Bit) : Encryption.Aes128Bit);
+								EncryptionMode = ((AesData.strength != 1) ? ((AesData.strength != 2) ? Encryption.Aes256Bit : Encryption.Aes192Bit) : Encryption.Aes128Bit);
 								break;
 							case 21838:
 							{
 								fieldOffset += 4;
 								int nameLength = ByteHelpers.vf(field, ref fieldOffset);
-								CentralEntry.es = ByteHelpers.ze(field, ref fieldOffset, nameLength);
-								ByteHelpers.ve(CentralEntry.es, ref gc, ref gd);
+								CentralEntry.name = ByteHelpers.ze(field, ref fieldOffset, nameLength);
+								ByteHelpers.ve(CentralEntry.name, ref gc, ref gd);
 								break;
 							}
 							case 28789:
 							{
 								fieldOffset++;
 								long nameCrc = ByteHelpers.zc(field, ref fieldOffset);
-								byte[] nameBytes = TextEncoding.GetBytes(CentralEntry.es);
+								byte[] nameBytes = TextEncoding.GetBytes(CentralEntry.name);
 								MemoryStream memoryStream = new MemoryStream();
 								UtilityStream utilityStream = new UtilityStream(memoryStream, true, 0L);
 								utilityStream.Write(nameBytes, 0, nameBytes.Length);
 								if (nameCrc == utilityStream.Crc)
 								{
-									CentralEntry.es = Encoding.UTF8.GetString(field, fieldOffset, fieldLength - 5);
-									ByteHelpers.ve(CentralEntry.es, ref gc, ref gd);
+									CentralEntry.name = Encoding.UTF8.GetString(field, fieldOffset, fieldLength - 5);
+									ByteHelpers.ve(CentralEntry.name, ref gc, ref gd);
 								}
 								break;
 							}
 							case 1:
-								if (CentralEntry.em == uint.MaxValue)
+								if (CentralEntry.uncompressedSize == uint.MaxValue)
 								{
 									if (fieldLength == 0)
 									{
 										field = new byte[8];
 										srcStream.Read(field, 0, 8);
 									}
-									CentralEntry.em = ByteHelpers.zd(field, ref fieldOffset);
+									CentralEntry.uncompressedSize = ByteHelpers.zd(field, ref fieldOffset);
 								}
-								if (CentralEntry.el == uint.MaxValue)
+								if (CentralEntry.compressedSize == uint.MaxValue)
 								{
 									if (fieldLength == 8)
 									{
@@ -890,24 +890,24 @@ namespace AesSupport
 										srcStream.Read(field, 0, 8);
 										fieldOffset = 0;
 									}
-									CentralEntry.el = ByteHelpers.zd(field, ref fieldOffset);
+									CentralEntry.compressedSize = ByteHelpers.zd(field, ref fieldOffset);
 								}
-								if (CentralEntry.er == uint.MaxValue)
+								if (CentralEntry.localHeaderOffset == uint.MaxValue)
 								{
-									CentralEntry.er = ByteHelpers.zd(field, ref fieldOffset);
+									CentralEntry.localHeaderOffset = ByteHelpers.zd(field, ref fieldOffset);
 								}
-								if (CentralEntry.eq == ushort.MaxValue)
+								if (CentralEntry.diskNumberStart == ushort.MaxValue)
 								{
-									CentralEntry.eq = ByteHelpers.vf(field, ref fieldOffset);
+									CentralEntry.diskNumberStart = ByteHelpers.vf(field, ref fieldOffset);
 								}
 								break;
 							}
 						}
-						base.Size = CentralEntry.em;
-						CompressedSize = CentralEntry.el;
-						gi = CentralEntry.ek;
-						VolumeIndex = CentralEntry.eq;
-						LastModified = ByteHelpers.ve(CentralEntry.ej, CentralEntry.ei);
+						base.Size = CentralEntry.uncompressedSize;
+						CompressedSize = CentralEntry.compressedSize;
+						gi = CentralEntry.crc32;
+						VolumeIndex = CentralEntry.diskNumberStart;
+						LastModified = ByteHelpers.ve(CentralEntry.dosDate, CentralEntry.dosTime);
 						if (Name.Length == 0 && base.Size == 0L && gi == 0L)
 						{
 							FileAttribute |= FileAttributes.Directory;
@@ -930,17 +930,17 @@ namespace AesSupport
 				if (ByteHelpers.vf(buffer, ref count) == 67324752)
 				{
 					found = true;
-					LocalHeader.ev = ByteHelpers.ve(buffer, ref count);
-					LocalHeader.ew = ByteHelpers.ve(buffer, ref count);
-					LocalHeader.ex = ByteHelpers.ve(buffer, ref count);
-					LocalHeader.ey = ByteHelpers.ve(buffer, ref count);
-					LocalHeader.ez = ByteHelpers.ve(buffer, ref count);
-					LocalHeader.fa = ByteHelpers.zc(buffer, ref count);
-					LocalHeader.fb = ByteHelpers.zc(buffer, ref count);
-					LocalHeader.fc = ByteHelpers.zc(buffer, ref count);
-					LocalHeader.fd = ByteHelpers.ve(buffer, ref count);
-					LocalHeader.fe = ByteHelpers.ve(buffer, ref count);
-					int variableLength = LocalHeader.fd + LocalHeader.fe;
+					LocalHeader.versionNeeded = ByteHelpers.ve(buffer, ref count);
+					LocalHeader.flags = ByteHelpers.ve(buffer, ref count);
+					LocalHeader.compressionMethod = ByteHelpers.ve(buffer, ref count);
+					LocalHeader.dosTime = ByteHelpers.ve(buffer, ref count);
+					LocalHeader.dosDate = ByteHelpers.ve(buffer, ref count);
+					LocalHeader.crc32 = ByteHelpers.zc(buffer, ref count);
+					LocalHeader.compressedSize = ByteHelpers.zc(buffer, ref count);
+					LocalHeader.uncompressedSize = ByteHelpers.zc(buffer, ref count);
+					LocalHeader.nameLength = ByteHelpers.ve(buffer, ref count);
+					LocalHeader.extraLength = ByteHelpers.ve(buffer, ref count);
+					int variableLength = LocalHeader.nameLength + LocalHeader.extraLength;
 					buffer = new byte[variableLength];
 					bytesRead = srcStream.Read(buffer, 0, variableLength);
 					if (bytesRead != variableLength)
@@ -948,30 +948,30 @@ namespace AesSupport
 						return false;
 					}
 					count = 0;
-					if ((LocalHeader.ew & 0x800) != 0)
+					if ((LocalHeader.flags & 0x800) != 0)
 					{
-						LocalHeader.ff = ByteHelpers.ve(buffer, ref count, LocalHeader.fd, Encoding.UTF8);
+						LocalHeader.name = ByteHelpers.ve(buffer, ref count, LocalHeader.nameLength, Encoding.UTF8);
 					}
 					else
 					{
-						LocalHeader.ff = ByteHelpers.ve(buffer, ref count, LocalHeader.fd, TextEncoding);
+						LocalHeader.name = ByteHelpers.ve(buffer, ref count, LocalHeader.nameLength, TextEncoding);
 					}
-					LocalHeader.fg = new byte[LocalHeader.fe];
-					Array.Copy(buffer, count, LocalHeader.fg, 0, LocalHeader.fe);
-					count += LocalHeader.fe;
-					ByteHelpers.ve(LocalHeader.ff, ref gc, ref gd);
+					LocalHeader.extraField = new byte[LocalHeader.extraLength];
+					Array.Copy(buffer, count, LocalHeader.extraField, 0, LocalHeader.extraLength);
+					count += LocalHeader.extraLength;
+					ByteHelpers.ve(LocalHeader.name, ref gc, ref gd);
 					bool hasZip64 = false;
 					int fieldLength;
-					for (int extraOffset = 0; extraOffset < LocalHeader.fe; extraOffset += fieldLength)
+					for (int extraOffset = 0; extraOffset < LocalHeader.extraLength; extraOffset += fieldLength)
 					{
-						int fieldId = ByteHelpers.ve(LocalHeader.fg, ref extraOffset);
-						fieldLength = ByteHelpers.ve(LocalHeader.fg, ref extraOffset);
-						if (extraOffset + fieldLength > LocalHeader.fe)
+						int fieldId = ByteHelpers.ve(LocalHeader.extraField, ref extraOffset);
+						fieldLength = ByteHelpers.ve(LocalHeader.extraField, ref extraOffset);
+						if (extraOffset + fieldLength > LocalHeader.extraLength)
 						{
 							break;
 						}
 						byte[] field = new byte[fieldLength];
-						Array.Copy(LocalHeader.fg, extraOffset, field, 0, fieldLength);
+						Array.Copy(LocalHeader.extraField, extraOffset, field, 0, fieldLength);
 						int fieldOffset = 0;
 						switch (fieldId)
 						{
@@ -979,23 +979,23 @@ namespace AesSupport
 						{
 							fieldOffset += 4;
 							int nameLength = ByteHelpers.ve(field, ref fieldOffset);
-							LocalHeader.ff = ByteHelpers.ze(field, ref fieldOffset, nameLength);
-							ByteHelpers.ve(LocalHeader.ff, ref gc, ref gd);
+							LocalHeader.name = ByteHelpers.ze(field, ref fieldOffset, nameLength);
+							ByteHelpers.ve(LocalHeader.name, ref gc, ref gd);
 							break;
 						}
 						case 1:
 							hasZip64 = true;
-							if (LocalHeader.fc == uint.MaxValue)
+							if (LocalHeader.uncompressedSize == uint.MaxValue)
 							{
-								LocalHeader.fc = ByteHelpers.zd(field, ref fieldOffset);
+								LocalHeader.uncompressedSize = ByteHelpers.zd(field, ref fieldOffset);
 							}
-							if (LocalHeader.fb != uint.MaxValue && LocalHeader.fb != 2147483647L)
+							if (LocalHeader.compressedSize != uint.MaxValue && LocalHeader.compressedSize != 2147483647L)
 							{
 								break;
 							}
 							try
 							{
-								LocalHeader.fb = ByteHelpers.zd(field, ref fieldOffset);
+								LocalHeader.compressedSize = ByteHelpers.zd(field, ref fieldOffset);
 							}
 							catch
 							{
@@ -1007,32 +1007,32 @@ namespace AesSupport
 							long nameCrc = ByteHelpers.zc(field, ref fieldOffset);
 							MemoryStream memoryStream = new MemoryStream();
 							UtilityStream utilityStream = new UtilityStream(memoryStream, true, 0L);
-							utilityStream.Write(buffer, 0, LocalHeader.fd);
+							utilityStream.Write(buffer, 0, LocalHeader.nameLength);
 							if (nameCrc == utilityStream.Crc)
 							{
-								LocalHeader.ff = Encoding.UTF8.GetString(field, fieldOffset, fieldLength - 5);
-								ByteHelpers.ve(LocalHeader.ff, ref gc, ref gd);
+								LocalHeader.name = Encoding.UTF8.GetString(field, fieldOffset, fieldLength - 5);
+								ByteHelpers.ve(LocalHeader.name, ref gc, ref gd);
 							}
 							break;
 						}
 						}
 					}
-					if (CurrCDEntry != null && (CurrCDEntry.eg & 8) != 0)
+					if (CurrCDEntry != null && (CurrCDEntry.flags & 8) != 0)
 					{
 						byte[] descriptor = new byte[hasZip64 ? 20 : 12];
 						long position = srcStream.Position;
-						srcStream.Position += CurrCDEntry.el + 4;
+						srcStream.Position += CurrCDEntry.compressedSize + 4;
 						srcStream.Read(descriptor, 0, hasZip64 ? 20 : 12);
 						srcStream.Position = position;
 						int descriptorOffset = 0;
-						LocalHeader.fa = ByteHelpers.zc(descriptor, ref descriptorOffset);
-						LocalHeader.fb = (hasZip64 ? ByteHelpers.zd(descriptor, ref descriptorOffset) : ByteHelpers.zc(descriptor, ref descriptorOffset));
-						LocalHeader.fc = (hasZip64 ? ByteHelpers.zd(descriptor, ref descriptorOffset) : ByteHelpers.zc(descriptor, ref descriptorOffset));
+						LocalHeader.crc32 = ByteHelpers.zc(descriptor, ref descriptorOffset);
+						LocalHeader.compressedSize = (hasZip64 ? ByteHelpers.zd(descriptor, ref descriptorOffset) : ByteHelpers.zc(descriptor, ref descriptorOffset));
+						LocalHeader.uncompressedSize = (hasZip64 ? ByteHelpers.zd(descriptor, ref descriptorOffset) : ByteHelpers.zc(descriptor, ref descriptorOffset));
 					}
-					base.Size = LocalHeader.fc;
-					CompressedSize = LocalHeader.fb;
-					gi = LocalHeader.fa;
-					LastModified = ByteHelpers.ve(LocalHeader.ez, LocalHeader.ey);
+					base.Size = LocalHeader.uncompressedSize;
+					CompressedSize = LocalHeader.compressedSize;
+					gi = LocalHeader.crc32;
+					LastModified = ByteHelpers.ve(LocalHeader.dosDate, LocalHeader.dosTime);
 					if (Name.Length == 0 && base.Size == 0L && gi == 0L)
 					{
 						FileAttribute |= FileAttributes.Directory;
@@ -1047,29 +1047,29 @@ namespace AesSupport
 		private void ReadAesExtraField(byte[] field, int length)
 		{
 			int offset = 0;
-			AesData.fn = 39169;
-			AesData.fo = length;
-			if (AesData.fo != 7)
+			AesData.headerId = 39169;
+			AesData.dataSize = length;
+			if (AesData.dataSize != 7)
 			{
 				throw new ZipException(ErrorCode.InvalidWzAESEncryptionFormat);
 			}
-			AesData.fp = ByteHelpers.ve(field, ref offset);
-			if (AesData.fp != 1 && AesData.fp != 2)
+			AesData.vendorVersion = ByteHelpers.ve(field, ref offset);
+			if (AesData.vendorVersion != 1 && AesData.vendorVersion != 2)
 			{
 				throw new ZipException(ErrorCode.InvalidWzAESEncryptionFormat);
 			}
-			Array.Copy(field, offset, AesData.fq, 0, 2);
+			Array.Copy(field, offset, AesData.vendorId, 0, 2);
 			offset += 2;
-			if (AesData.fq[0] != AesConstants.ed[0] || AesData.fq[1] != AesConstants.ed[1])
+			if (AesData.vendorId[0] != AesConstants.VendorId[0] || AesData.vendorId[1] != AesConstants.VendorId[1])
 			{
 				throw new ZipException(ErrorCode.InvalidWzAESEncryptionFormat);
 			}
-			AesData.fr = field[offset++];
-			if (AesData.fr < 1 || AesData.fr > 3)
+			AesData.strength = field[offset++];
+			if (AesData.strength < 1 || AesData.strength > 3)
 			{
 				throw new ZipException(ErrorCode.InvalidWzAESEncryptionFormat);
 			}
-			AesData.fs = ByteHelpers.ve(field, ref offset);
+			AesData.compressionMethod = ByteHelpers.ve(field, ref offset);
 		}
 
 		internal void WriteSplitHeaderFields(Stream stream, int diskNumber, int entriesOnDisk, int totalEntries, long centralDirOffset)
@@ -1100,13 +1100,13 @@ namespace AesSupport
 				HeaderType = HeaderType.CentralDirEndRecord;
 				Load(stream);
 			}
-			int diskNumber = EndRecord.fh;
+			int diskNumber = EndRecord.diskNumber;
 			if (diskNumber > 0)
 			{
 				return true;
 			}
 			byte[] array = new byte[4];
-			stream.Position = EndRecord.fm + 42;
+			stream.Position = EndRecord.centralDirOffset + 42;
 			stream.Read(array, 0, 4);
 			int offset = 0;
 			stream.Position = ByteHelpers.zc(array, ref offset);

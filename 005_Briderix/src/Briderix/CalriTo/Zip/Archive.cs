@@ -395,8 +395,8 @@ namespace Briderix.CalriTo.Zip
                     item.HeaderType = HeaderType.CentralDirEntry;
                     // The entry's offset is the running count of bytes already handed to callers,
                     // so the central directory offsets match the produced stream.
-                    item.CurrCDEntry.er = readPosition;
-                    item.CurrCDEntry.eq = 0;
+                    item.CurrCDEntry.localHeaderOffset = readPosition;
+                    item.CurrCDEntry.diskNumberStart = 0;
                     item.Encryption = Encryption.None;
 
                     readBuffer = new MemoryStream();
@@ -417,21 +417,21 @@ namespace Briderix.CalriTo.Zip
                     cdEndRecord.HeaderType = HeaderType.CentralDirEndRecord;
                     // -1 marks that the central directory start is not yet known. It is set to
                     // readPosition when the first header is emitted.
-                    cdEndRecord.CDEndRecord.fm = -1;  // to get at first byte of cdfh's
+                    cdEndRecord.CDEndRecord.centralDirOffset = -1;  // to get at first byte of cdfh's
                     cdEndRecord.ArchiveComment = comment;
 
                     foreach (ZipHeader item in readHeaders)
                     {
-                        if(cdEndRecord.CDEndRecord.fm == -1)
+                        if(cdEndRecord.CDEndRecord.centralDirOffset == -1)
                         {
-                            cdEndRecord.CDEndRecord.fm = readPosition;
+                            cdEndRecord.CDEndRecord.centralDirOffset = readPosition;
                         }
 
                         item.Build(readBuffer);
 
-                        cdEndRecord.CDEndRecord.fl += item.HeaderSize;
-                        cdEndRecord.CDEndRecord.fj++;
-                        cdEndRecord.CDEndRecord.fk++;
+                        cdEndRecord.CDEndRecord.centralDirSize += item.HeaderSize;
+                        cdEndRecord.CDEndRecord.entriesOnDisk++;
+                        cdEndRecord.CDEndRecord.totalEntries++;
                     }
 
                     // write stuff to our reader
@@ -1552,8 +1552,8 @@ namespace Briderix.CalriTo.Zip
                     cdEntry.HeaderType = HeaderType.CentralDirEntry;
                     // The entry's start position is recorded before it is written, so a failed
                     // item can be rolled back to it.
-                    cdEntry.CurrCDEntry.er = work.Position;
-                    cdEntry.CurrCDEntry.eq = 0;
+                    cdEntry.CurrCDEntry.localHeaderOffset = work.Position;
+                    cdEntry.CurrCDEntry.diskNumberStart = 0;
                     cdEntry.Encryption = Encryption.None;
 
                     result = this[i].ow(work, cdEntry);
@@ -1571,7 +1571,7 @@ namespace Briderix.CalriTo.Zip
                     {
                         // Rewinding lets the next item overwrite the partial data of the failed
                         // one, and its header is not added to the central directory.
-                        work.Position = cdEntry.CurrCDEntry.er;
+                        work.Position = cdEntry.CurrCDEntry.localHeaderOffset;
                     }
                 }
 
@@ -1585,11 +1585,11 @@ namespace Briderix.CalriTo.Zip
                 // that the start has not yet been recorded.
                 if (cdEntryHeaders.Count == 0)
                 {   // zero item archives
-                    cdEndRecord.CDEndRecord.fm = 0;
+                    cdEndRecord.CDEndRecord.centralDirOffset = 0;
                 }
                 else
                 {	// to get at first byte of cdfh's
-                    cdEndRecord.CDEndRecord.fm = -1;
+                    cdEndRecord.CDEndRecord.centralDirOffset = -1;
                 }
 
                 cdEndRecord.ArchiveComment = this.comment;
@@ -1601,42 +1601,42 @@ namespace Briderix.CalriTo.Zip
                     {   // if spanning...
                         SpanArchiveStream aStream = (SpanArchiveStream)work;
                         // A central directory header is not split across volumes. When it does not
-                        // fit, writing moves to a new volume and fj restarts at 0.
+                        // fit, writing moves to a new volume and entriesOnDisk restarts at 0.
                         if (item.HeaderSize > aStream.BytesLeftOnCurrentVolume)
                         {   // item won't fit on the current disk...start on a new disk
-                            cdEndRecord.CDEndRecord.fj = 0;
+                            cdEndRecord.CDEndRecord.entriesOnDisk = 0;
 
                             // the next call will move to the next disk
                             aStream.AdvanceVolume();
                         }
 
-                        // fi is captured only once, for the volume holding the first central
+                        // centralDirStartDisk is captured only once, for the volume holding the first central
                         // directory header.
-                        if (cdEndRecord.CDEndRecord.fm == -1)
+                        if (cdEndRecord.CDEndRecord.centralDirOffset == -1)
                         {   // starting the central dir and central dir end records
-                            cdEndRecord.CDEndRecord.fi = aStream.CurrentVolume;
+                            cdEndRecord.CDEndRecord.centralDirStartDisk = aStream.CurrentVolume;
                         }
                     }
 
                     // write the central directory file header
-                    if (cdEndRecord.CDEndRecord.fm == -1)
+                    if (cdEndRecord.CDEndRecord.centralDirOffset == -1)
                     {   // starting the central dir and central dir end records
                         // Set once, from the position just before the first header is written.
-                        cdEndRecord.CDEndRecord.fm = work.Position;
+                        cdEndRecord.CDEndRecord.centralDirOffset = work.Position;
                     }
 
                     item.Build(work);
 
                     // increment the central directory end record values
-                    cdEndRecord.CDEndRecord.fl += item.HeaderSize;
-                    cdEndRecord.CDEndRecord.fj++;
-                    cdEndRecord.CDEndRecord.fk++;
+                    cdEndRecord.CDEndRecord.centralDirSize += item.HeaderSize;
+                    cdEndRecord.CDEndRecord.entriesOnDisk++;
+                    cdEndRecord.CDEndRecord.totalEntries++;
                 }
 
                 if (work is SpanArchiveStream)
                 {
                     SpanArchiveStream aStream = (SpanArchiveStream)work;
-                    // The end record also must not straddle volumes. fh ends up holding the volume
+                    // The end record also must not straddle volumes. diskNumber ends up holding the volume
                     // it is written on.
                     if (cdEndRecord.HeaderSize > aStream.BytesLeftOnCurrentVolume)
                     {   // end record doesn't fit on the current disk...start on a 
@@ -1644,7 +1644,7 @@ namespace Briderix.CalriTo.Zip
                         aStream.AdvanceVolume();
                     }
 
-                    cdEndRecord.CDEndRecord.fh = aStream.CurrentVolume;
+                    cdEndRecord.CDEndRecord.diskNumber = aStream.CurrentVolume;
                 }
 
                 // write the central directory end record

@@ -302,7 +302,7 @@ namespace Briderix.CalriTo.Zip
                 if (copy)
                 {
                     SeekData(zipHeader);
-                    method = (zipHeader.CurrCDEntry.eh == 99) ? zipHeader.AESInfo.fs : zipHeader.CurrCDEntry.eh;
+                    method = (zipHeader.CurrCDEntry.compressionMethod == 99) ? zipHeader.AESInfo.compressionMethod : zipHeader.CurrCDEntry.compressionMethod;
                     crc = zipHeader.gi;
                     compressedSize = zipHeader.CompressedSize;
                     encryption = zipHeader.Encryption;
@@ -353,8 +353,8 @@ namespace Briderix.CalriTo.Zip
                         span.innerStream.Close();
                         span.AdvanceVolume();
                     }
-                    cdEntry.CurrCDEntry.er = span.Position;
-                    cdEntry.CurrCDEntry.eq = span.CurrentVolume;
+                    cdEntry.CurrCDEntry.localHeaderOffset = span.Position;
+                    cdEntry.CurrCDEntry.diskNumberStart = span.CurrentVolume;
                 }
 
                 local.Build(destination);
@@ -665,14 +665,14 @@ namespace Briderix.CalriTo.Zip
             zipHeader.Encryption = encryption;
             if (zipHeader.CurrLocalHeader != null)
             {
-                zipHeader.CurrLocalHeader.ex = method;
+                zipHeader.CurrLocalHeader.compressionMethod = method;
             }
             if (zipHeader.CurrCDEntry != null)
             {
-                zipHeader.CurrCDEntry.eh = method;
-                zipHeader.CurrCDEntry.ek = crc;
-                zipHeader.CurrCDEntry.el = compressedSize;
-                zipHeader.CurrCDEntry.em = size;
+                zipHeader.CurrCDEntry.compressionMethod = method;
+                zipHeader.CurrCDEntry.crc32 = crc;
+                zipHeader.CurrCDEntry.compressedSize = compressedSize;
+                zipHeader.CurrCDEntry.uncompressedSize = size;
             }
         }
 
@@ -723,11 +723,11 @@ namespace Briderix.CalriTo.Zip
         {
             if (source.Spanning)
             {
-                source.SpanConfiguration.ul(source, zipHeader.CurrCDEntry.eq, (int)zipHeader.CurrCDEntry.er, true);
+                source.SpanConfiguration.ul(source, zipHeader.CurrCDEntry.diskNumberStart, (int)zipHeader.CurrCDEntry.localHeaderOffset, true);
             }
             else
             {
-                source.Position = zipHeader.CurrCDEntry.er;
+                source.Position = zipHeader.CurrCDEntry.localHeaderOffset;
             }
 
             ZipHeader local = new ZipHeader(parentArchive.Encoding);
@@ -755,20 +755,20 @@ namespace Briderix.CalriTo.Zip
             else
             {
                 SeekData(zipHeader);
-                method = zipHeader.CurrCDEntry.eh;
+                method = zipHeader.CurrCDEntry.compressionMethod;
                 encryption = zipHeader.Encryption;
                 if (method == 99)
                 {
-                    method = zipHeader.AESInfo.fs;
-                    if (zipHeader.AESInfo.fp == 2)
+                    method = zipHeader.AESInfo.compressionMethod;
+                    if (zipHeader.AESInfo.vendorVersion == 2)
                     {
                         crc = -1;   // AE-2 stores no CRC
                     }
                 }
-                if ((zipHeader.CurrCDEntry.eg & 8) != 0)
+                if ((zipHeader.CurrCDEntry.flags & 8) != 0)
                 {
                     // With a data descriptor the PKWARE check byte is the high byte of the time.
-                    check = (long)zipHeader.CurrCDEntry.ei << 16;
+                    check = (long)zipHeader.CurrCDEntry.dosTime << 16;
                 }
             }
 
@@ -803,7 +803,7 @@ namespace Briderix.CalriTo.Zip
             local.Load(pushHeader);
 
             LocalFileHeader fields = local.CurrLocalHeader;
-            if ((fields.ew & 8) != 0)
+            if ((fields.flags & 8) != 0)
             {
                 throw new NotSupportedException("Items with a data descriptor cannot be unzipped while they are written.");
             }
@@ -814,20 +814,20 @@ namespace Briderix.CalriTo.Zip
             lastModified = local.LastModified;
             attributes = local.FileAttribute;
 
-            int method = fields.ex;
-            Encryption encryption = ((fields.ew & 1) != 0) ? Encryption.Standard : Encryption.None;
+            int method = fields.compressionMethod;
+            Encryption encryption = ((fields.flags & 1) != 0) ? Encryption.Standard : Encryption.None;
             long crc = local.gi;
             // The AES field of the local header: vendor version, "AE", strength, real method.
-            for (int index = 0; method == 99 && index + 11 <= fields.fe; )
+            for (int index = 0; method == 99 && index + 11 <= fields.extraLength; )
             {
-                int fieldId = ByteHelpers.ve(fields.fg, ref index);
-                int fieldLength = ByteHelpers.ve(fields.fg, ref index);
+                int fieldId = ByteHelpers.ve(fields.extraField, ref index);
+                int fieldLength = ByteHelpers.ve(fields.extraField, ref index);
                 if (fieldId == 39169)
                 {
-                    int version = ByteHelpers.ve(fields.fg, ref index);
-                    encryption = (Encryption)(fields.fg[index + 2] + 1);
+                    int version = ByteHelpers.ve(fields.extraField, ref index);
+                    encryption = (Encryption)(fields.extraField[index + 2] + 1);
                     index += 3;
-                    method = ByteHelpers.ve(fields.fg, ref index);
+                    method = ByteHelpers.ve(fields.extraField, ref index);
                     if (version == 2)
                     {
                         crc = -1;
