@@ -503,7 +503,7 @@ namespace Briderix.Tests
 
             ZipHeader eintragKopf = new ZipHeader(cp437);
             eintragKopf.HeaderType = HeaderType.CentralDirEntry;
-            eintragKopf.gc = "a.txt";
+            eintragKopf.name = "a.txt";
             eintragKopf.ItemComment = null;
             MemoryStream kopf = new MemoryStream();
             eintragKopf.Build(kopf);

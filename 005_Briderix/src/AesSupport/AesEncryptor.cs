@@ -231,7 +231,7 @@ namespace AesSupport
                 throw new ZipException(ErrorCode.InvalidEncryptionParameter);
             }
 
-            xa = encrypting;
+            isEncrypting = encrypting;
             // A new random salt is made, in bytes half the key length in bits divided by 8. For
             // example, 128-bit gives 8 bytes and 256-bit gives 16. It goes back to the caller
             // through ref.
@@ -320,7 +320,7 @@ namespace AesSupport
                 throw new ZipException(ErrorCode.InvalidEncryptionParameter);
             }
             // A failed End throws only when decrypting. When encrypting, its result is ignored.
-            if (!End(authCode) && !xa)
+            if (!End(authCode) && !isEncrypting)
             {
                 throw new ZipException(ErrorCode.InvalidEncryptionParameter);
             }

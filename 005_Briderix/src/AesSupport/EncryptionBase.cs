@@ -9,7 +9,7 @@ namespace AesSupport
 		/// <summary>
 		/// True while encrypting, false while decrypting.
 		/// </summary>
-		internal bool xa;
+		internal bool isEncrypting;
 
 		internal abstract void Encrypt(byte[] buffer, int offset, int count);
 

@@ -65,14 +65,14 @@ namespace AesSupport
 
 		#region internal methods
 		/// <summary>
-		/// Defaults: an empty comment means the FCOMMENT flag is not set on write, and gi starts at
+		/// Defaults: an empty comment means the FCOMMENT flag is not set on write, and crc32 starts at
 		/// 0 until a footer is read.
 		/// </summary>
 		internal GzipHeader() : base()
 		{
 			commentText = "";
 			crcValue = 0;
-			gi = 0;
+			crc32 = 0;
 		}
 
 		public override void Build(Stream headerStream)
@@ -132,11 +132,11 @@ namespace AesSupport
 			if (((ZipItem)this).Name != "")
 			{
 				// filename
-				buffer = new byte[gd.Length + gc.Length];
+				buffer = new byte[path.Length + name.Length];
 				// Code page 28591 (ISO-8859-1) maps each char to one byte, so the char count
-				// equals the byte count written. The stored name is gd followed by gc.
-				buffer = System.Text.Encoding.GetEncoding(28591).GetBytes(gd + gc);
-				output.Write(buffer, 0, gd.Length + gc.Length);
+				// equals the byte count written. The stored name is path followed by name.
+				buffer = System.Text.Encoding.GetEncoding(28591).GetBytes(path + name);
+				output.Write(buffer, 0, path.Length + name.Length);
 
 				// null terminator as per the spec
 				output.WriteByte(0);
@@ -249,7 +249,7 @@ namespace AesSupport
 						fileName = fileName + System.Convert.ToChar(nextByte);
 					} while (nextByte > 0);
 					fileName = fileName.TrimEnd('\0');
-					ByteHelpers.ve(fileName, ref gc, ref gd);
+					ByteHelpers.ve(fileName, ref name, ref path);
 				}
 				else
 				{
@@ -259,7 +259,7 @@ namespace AesSupport
 					{
 						int nameStart = ((FileStream)input).Name.LastIndexOf("\\") + 1;
 						int nameLength = ((FileStream)input).Name.LastIndexOf('.') - nameStart;
-						gc = ((FileStream)input).Name.Substring(nameStart, nameLength);
+						name = ((FileStream)input).Name.Substring(nameStart, nameLength);
 					}
 				}
 
@@ -301,13 +301,13 @@ namespace AesSupport
 		{
 			try
 			{
-				// The footer is 4 bytes read into gi, then 4 bytes read into Size. A stream
+				// The footer is 4 bytes read into crc32, then 4 bytes read into Size. A stream
 				// shorter than 8 bytes throws on the Position set, and the method returns false.
 				input.Position = input.Length - 8;
 				byte[] buffer = new byte[8];
 				int index = 0;
 				input.Read(buffer, 0, 8);
-				gi = ByteHelpers.zc(buffer, ref index);
+				crc32 = ByteHelpers.zc(buffer, ref index);
 				Size = ByteHelpers.zc(buffer, ref index);
 				return true;
 			}

@@ -22,7 +22,7 @@ namespace AesSupport
 		/// </summary>
 		internal ZipCipher(string password, long crc, byte[] header12, bool encrypting)
 		{
-			xa = encrypting;
+			isEncrypting = encrypting;
 			foreach (byte b in Encoding.UTF8.GetBytes(password))
 			{
 				UpdateKeys(b);

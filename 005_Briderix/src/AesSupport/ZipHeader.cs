@@ -81,7 +81,7 @@ namespace AesSupport
 					{
 						extraLength = ArchiveCommentText.Length;
 					}
-					if (CDEndRecord.centralDirOffset > uint.MaxValue || CDEndRecord.totalEntries >= 65536 || gb)
+					if (CDEndRecord.centralDirOffset > uint.MaxValue || CDEndRecord.totalEntries >= 65536 || forceZip64)
 					{
 						extraLength += 76;
 					}
@@ -104,7 +104,7 @@ namespace AesSupport
 					{
 						extraLength += 11;
 					}
-					if (ga)
+					if (writeUnicodePath)
 					{
 						int utf8Length = Encoding.UTF8.GetByteCount(Name + Path);
 						extraLength += 9 + utf8Length;
@@ -122,7 +122,7 @@ namespace AesSupport
 					{
 						zip64Length += 8;
 					}
-					if (gb)
+					if (forceZip64)
 					{
 						zip64Length = 24;
 					}
@@ -146,12 +146,12 @@ namespace AesSupport
 					{
 						extraLength += 11;
 					}
-					if (ga)
+					if (writeUnicodePath)
 					{
 						int utf8Length = Encoding.UTF8.GetByteCount(Name + Path);
 						extraLength += 9 + utf8Length;
 					}
-					if (Size > uint.MaxValue || CompressedSize > uint.MaxValue || gb)
+					if (Size > uint.MaxValue || CompressedSize > uint.MaxValue || forceZip64)
 					{
 						extraLength += 20;
 					}
@@ -282,7 +282,7 @@ namespace AesSupport
 			EndRecord = null;
 			Comment = "";
 			ArchiveCommentText = "";
-			gi = 0L;
+			crc32 = 0L;
 			VolumeIndex = -1;
 			EncryptionMode = Encryption.None;
 			volumeLabel = "";
@@ -302,7 +302,7 @@ namespace AesSupport
 				int size = HeaderSize;
 				byte[] buffer = new byte[size];
 				int offset = 0;
-				if (CDEndRecord.centralDirOffset > uint.MaxValue || CDEndRecord.totalEntries >= 65536 || gb)
+				if (CDEndRecord.centralDirOffset > uint.MaxValue || CDEndRecord.totalEntries >= 65536 || forceZip64)
 				{
 					zip64 = true;
 					ByteHelpers.ve(buffer, ref offset, 101075792L);
@@ -398,7 +398,7 @@ namespace AesSupport
 					crc = 0L;
 				}
 				ByteHelpers.ve(buffer, ref offset, crc);
-				if (CentralEntry.compressedSize > uint.MaxValue || gb)
+				if (CentralEntry.compressedSize > uint.MaxValue || forceZip64)
 				{
 					ByteHelpers.ve(buffer, ref offset, 4294967295L);
 					zip64 = true;
@@ -407,7 +407,7 @@ namespace AesSupport
 				{
 					ByteHelpers.ve(buffer, ref offset, CentralEntry.compressedSize);
 				}
-				if (CentralEntry.uncompressedSize > uint.MaxValue || gb)
+				if (CentralEntry.uncompressedSize > uint.MaxValue || forceZip64)
 				{
 					ByteHelpers.ve(buffer, ref offset, 4294967295L);
 					zip64 = true;
@@ -423,21 +423,21 @@ namespace AesSupport
 				{
 					extraLength = 11;
 				}
-				if (ga)
+				if (writeUnicodePath)
 				{
 					int utf8Length = Encoding.UTF8.GetByteCount(Name + Path);
 					extraLength += 9 + utf8Length;
 				}
 				int zip64Length = 0;
-				if (CentralEntry.localHeaderOffset > uint.MaxValue || gb)
+				if (CentralEntry.localHeaderOffset > uint.MaxValue || forceZip64)
 				{
 					zip64Length += 8;
 				}
-				if (CentralEntry.compressedSize > uint.MaxValue || gb)
+				if (CentralEntry.compressedSize > uint.MaxValue || forceZip64)
 				{
 					zip64Length += 8;
 				}
-				if (CentralEntry.uncompressedSize > uint.MaxValue || gb)
+				if (CentralEntry.uncompressedSize > uint.MaxValue || forceZip64)
 				{
 					zip64Length += 8;
 				}
@@ -484,7 +484,7 @@ namespace AesSupport
 				}
 				ByteHelpers.ve(buffer, ref offset, dosAttributes);
 				ByteHelpers.ve(buffer, ref offset, unixMode);
-				if (CentralEntry.localHeaderOffset > uint.MaxValue || gb)
+				if (CentralEntry.localHeaderOffset > uint.MaxValue || forceZip64)
 				{
 					ByteHelpers.ve(buffer, ref offset, 4294967295L);
 					zip64 = true;
@@ -493,17 +493,17 @@ namespace AesSupport
 				{
 					ByteHelpers.ve(buffer, ref offset, CentralEntry.localHeaderOffset);
 				}
-				ByteHelpers.ve(buffer, ref offset, Path + gc, length, TextEncoding);
+				ByteHelpers.ve(buffer, ref offset, Path + name, length, TextEncoding);
 				if (isAes)
 				{
 					WriteAesExtraField(buffer, ref offset);
 				}
-				if (ga)
+				if (writeUnicodePath)
 				{
-					byte[] utf8Name = Encoding.UTF8.GetBytes(Path + gc);
+					byte[] utf8Name = Encoding.UTF8.GetBytes(Path + name);
 					byte[] encodedName = new byte[length];
 					int encodedLength = 0;
-					ByteHelpers.ve(encodedName, ref encodedLength, Path + gc, length, TextEncoding);
+					ByteHelpers.ve(encodedName, ref encodedLength, Path + name, length, TextEncoding);
 					ByteHelpers.ve(buffer, ref offset, 28789);
 					ByteHelpers.ve(buffer, ref offset, utf8Name.Length + 5);
 					buffer[offset] = 1;
@@ -522,15 +522,15 @@ namespace AesSupport
 				{
 					ByteHelpers.ve(buffer, ref offset, 1);
 					ByteHelpers.ve(buffer, ref offset, zip64Length);
-					if (CentralEntry.uncompressedSize > uint.MaxValue || gb)
+					if (CentralEntry.uncompressedSize > uint.MaxValue || forceZip64)
 					{
 						ByteHelpers.vf(buffer, ref offset, CentralEntry.uncompressedSize);
 					}
-					if (CentralEntry.compressedSize > uint.MaxValue || gb)
+					if (CentralEntry.compressedSize > uint.MaxValue || forceZip64)
 					{
 						ByteHelpers.vf(buffer, ref offset, CentralEntry.compressedSize);
 					}
-					if (CentralEntry.localHeaderOffset > uint.MaxValue || gb)
+					if (CentralEntry.localHeaderOffset > uint.MaxValue || forceZip64)
 					{
 						ByteHelpers.vf(buffer, ref offset, CentralEntry.localHeaderOffset);
 					}
@@ -581,13 +581,13 @@ namespace AesSupport
 				ByteHelpers.ve(LastModified, ref date, ref time);
 				ByteHelpers.ve(buffer, ref offset, time);
 				ByteHelpers.ve(buffer, ref offset, date);
-				long crc = gi;
+				long crc = crc32;
 				if (isAes)
 				{
 					crc = 0L;
 				}
 				ByteHelpers.ve(buffer, ref offset, crc);
-				if (CompressedSize > uint.MaxValue || gb)
+				if (CompressedSize > uint.MaxValue || forceZip64)
 				{
 					ByteHelpers.ve(buffer, ref offset, 4294967295L);
 					zip64 = true;
@@ -596,7 +596,7 @@ namespace AesSupport
 				{
 					ByteHelpers.ve(buffer, ref offset, CompressedSize);
 				}
-				if (Size > uint.MaxValue || gb)
+				if (Size > uint.MaxValue || forceZip64)
 				{
 					ByteHelpers.ve(buffer, ref offset, 4294967295L);
 					zip64 = true;
@@ -612,7 +612,7 @@ namespace AesSupport
 				{
 					extraLength = 11;
 				}
-				if (ga)
+				if (writeUnicodePath)
 				{
 					int utf8Length = Encoding.UTF8.GetByteCount(Name + Path);
 					extraLength += 9 + utf8Length;
@@ -622,17 +622,17 @@ namespace AesSupport
 					extraLength += 20;
 				}
 				ByteHelpers.ve(buffer, ref offset, extraLength);
-				ByteHelpers.ve(buffer, ref offset, Path + gc, length, TextEncoding);
+				ByteHelpers.ve(buffer, ref offset, Path + name, length, TextEncoding);
 				if (isAes)
 				{
 					WriteAesExtraField(buffer, ref offset);
 				}
-				if (ga)
+				if (writeUnicodePath)
 				{
-					byte[] utf8Name = Encoding.UTF8.GetBytes(Path + gc);
+					byte[] utf8Name = Encoding.UTF8.GetBytes(Path + name);
 					byte[] encodedName = new byte[length];
 					int encodedLength = 0;
-					ByteHelpers.ve(encodedName, ref encodedLength, Path + gc, length, TextEncoding);
+					ByteHelpers.ve(encodedName, ref encodedLength, Path + name, length, TextEncoding);
 					ByteHelpers.ve(buffer, ref offset, 28789);
 					ByteHelpers.ve(buffer, ref offset, utf8Name.Length + 5);
 					buffer[offset] = 1;
@@ -822,7 +822,7 @@ namespace AesSupport
 					}
 					else
 					{
-						ByteHelpers.ve(CentralEntry.name, ref gc, ref gd);
+						ByteHelpers.ve(CentralEntry.name, ref name, ref path);
 						if ((CentralEntry.flags & 1) != 0)
 						{
 							EncryptionMode = Encryption.Standard;
@@ -854,7 +854,7 @@ namespace AesSupport
 								fieldOffset += 4;
 								int nameLength = ByteHelpers.vf(field, ref fieldOffset);
 								CentralEntry.name = ByteHelpers.ze(field, ref fieldOffset, nameLength);
-								ByteHelpers.ve(CentralEntry.name, ref gc, ref gd);
+								ByteHelpers.ve(CentralEntry.name, ref name, ref path);
 								break;
 							}
 							case 28789:
@@ -868,7 +868,7 @@ namespace AesSupport
 								if (nameCrc == utilityStream.Crc)
 								{
 									CentralEntry.name = Encoding.UTF8.GetString(field, fieldOffset, fieldLength - 5);
-									ByteHelpers.ve(CentralEntry.name, ref gc, ref gd);
+									ByteHelpers.ve(CentralEntry.name, ref name, ref path);
 								}
 								break;
 							}
@@ -905,10 +905,10 @@ namespace AesSupport
 						}
 						base.Size = CentralEntry.uncompressedSize;
 						CompressedSize = CentralEntry.compressedSize;
-						gi = CentralEntry.crc32;
+						crc32 = CentralEntry.crc32;
 						VolumeIndex = CentralEntry.diskNumberStart;
 						LastModified = ByteHelpers.ve(CentralEntry.dosDate, CentralEntry.dosTime);
-						if (Name.Length == 0 && base.Size == 0L && gi == 0L)
+						if (Name.Length == 0 && base.Size == 0L && crc32 == 0L)
 						{
 							FileAttribute |= FileAttributes.Directory;
 						}
@@ -959,7 +959,7 @@ namespace AesSupport
 					LocalHeader.extraField = new byte[LocalHeader.extraLength];
 					Array.Copy(buffer, count, LocalHeader.extraField, 0, LocalHeader.extraLength);
 					count += LocalHeader.extraLength;
-					ByteHelpers.ve(LocalHeader.name, ref gc, ref gd);
+					ByteHelpers.ve(LocalHeader.name, ref name, ref path);
 					bool hasZip64 = false;
 					int fieldLength;
 					for (int extraOffset = 0; extraOffset < LocalHeader.extraLength; extraOffset += fieldLength)
@@ -980,7 +980,7 @@ namespace AesSupport
 							fieldOffset += 4;
 							int nameLength = ByteHelpers.ve(field, ref fieldOffset);
 							LocalHeader.name = ByteHelpers.ze(field, ref fieldOffset, nameLength);
-							ByteHelpers.ve(LocalHeader.name, ref gc, ref gd);
+							ByteHelpers.ve(LocalHeader.name, ref name, ref path);
 							break;
 						}
 						case 1:
@@ -1011,7 +1011,7 @@ namespace AesSupport
 							if (nameCrc == utilityStream.Crc)
 							{
 								LocalHeader.name = Encoding.UTF8.GetString(field, fieldOffset, fieldLength - 5);
-								ByteHelpers.ve(LocalHeader.name, ref gc, ref gd);
+								ByteHelpers.ve(LocalHeader.name, ref name, ref path);
 							}
 							break;
 						}
@@ -1031,9 +1031,9 @@ namespace AesSupport
 					}
 					base.Size = LocalHeader.uncompressedSize;
 					CompressedSize = LocalHeader.compressedSize;
-					gi = LocalHeader.crc32;
+					crc32 = LocalHeader.crc32;
 					LastModified = ByteHelpers.ve(LocalHeader.dosDate, LocalHeader.dosTime);
-					if (Name.Length == 0 && base.Size == 0L && gi == 0L)
+					if (Name.Length == 0 && base.Size == 0L && crc32 == 0L)
 					{
 						FileAttribute |= FileAttributes.Directory;
 					}

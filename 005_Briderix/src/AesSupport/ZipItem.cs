@@ -12,36 +12,36 @@ namespace AesSupport
 		/// <summary>
 		/// File name without folder.
 		/// </summary>
-		internal string gc = "";
+		internal string name = "";
 
 		/// <summary>
 		/// Folder inside the archive, with a trailing '/', or "".
 		/// </summary>
-		internal string gd = "";
+		internal string path = "";
 
 		/// <summary>
 		/// CRC-32 of the uncompressed data.
 		/// </summary>
-		internal long gi;
+		internal long crc32;
 
 		/// <summary>
 		/// Writes the Info-ZIP Unicode path extra field (0x7075) beside the encoded name.
 		/// </summary>
-		internal bool ga;
+		internal bool writeUnicodePath;
 
 		/// <summary>
 		/// Writes the Zip64 fields even when the sizes and offsets fit in 32 bits.
 		/// </summary>
-		internal bool gb;
+		internal bool forceZip64;
 
 		public string Name
 		{
-			get { return gc; }
+			get { return name; }
 		}
 
 		public string Path
 		{
-			get { return gd; }
+			get { return path; }
 		}
 
 		public long Size { get; set; }

@@ -303,7 +303,7 @@ namespace Briderix.CalriTo.Zip
                 {
                     SeekData(zipHeader);
                     method = (zipHeader.CurrCDEntry.compressionMethod == 99) ? zipHeader.AESInfo.compressionMethod : zipHeader.CurrCDEntry.compressionMethod;
-                    crc = zipHeader.gi;
+                    crc = zipHeader.crc32;
                     compressedSize = zipHeader.CompressedSize;
                     encryption = zipHeader.Encryption;
                 }
@@ -653,13 +653,13 @@ namespace Briderix.CalriTo.Zip
 
         private void Fill(ZipHeader zipHeader, int method, Encryption encryption, long crc, long compressedSize)
         {
-            zipHeader.gc = name;
-            zipHeader.gd = path;
+            zipHeader.name = name;
+            zipHeader.path = path;
             // Names that the archive's encoding cannot hold also go into the Unicode path field.
-            zipHeader.ga = parentArchive.Encoding.GetString(parentArchive.Encoding.GetBytes(path + name)) != path + name;
+            zipHeader.writeUnicodePath = parentArchive.Encoding.GetString(parentArchive.Encoding.GetBytes(path + name)) != path + name;
             zipHeader.Size = size;
             zipHeader.CompressedSize = compressedSize;
-            zipHeader.gi = crc;
+            zipHeader.crc32 = crc;
             zipHeader.LastModified = lastModified;
             zipHeader.FileAttribute = attributes;
             zipHeader.Encryption = encryption;
@@ -744,8 +744,8 @@ namespace Briderix.CalriTo.Zip
             ZipHeader zipHeader = header as ZipHeader;
             int method = 8;
             Encryption encryption = Encryption.None;
-            long check = header.gi;
-            long crc = header.gi;
+            long check = header.crc32;
+            long crc = header.crc32;
 
             if (zipHeader == null)
             {
@@ -816,7 +816,7 @@ namespace Briderix.CalriTo.Zip
 
             int method = fields.compressionMethod;
             Encryption encryption = ((fields.flags & 1) != 0) ? Encryption.Standard : Encryption.None;
-            long crc = local.gi;
+            long crc = local.crc32;
             // The AES field of the local header: vendor version, "AE", strength, real method.
             for (int index = 0; method == 99 && index + 11 <= fields.extraLength; )
             {
@@ -838,7 +838,7 @@ namespace Briderix.CalriTo.Zip
             }
 
             pushFile = CreateTarget(parentArchive.PreservePath, parentArchive.Overwrite);
-            pushUnpacker = new Unpacker(this, (pushFile != null) ? (Stream)pushFile : Stream.Null, method, encryption, local.gi, crc, local.CompressedSize);
+            pushUnpacker = new Unpacker(this, (pushFile != null) ? (Stream)pushFile : Stream.Null, method, encryption, local.crc32, crc, local.CompressedSize);
             pushLeft = local.CompressedSize;
         }
 
