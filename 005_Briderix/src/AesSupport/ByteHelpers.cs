@@ -6,7 +6,7 @@ namespace AesSupport
 {
 	/// <summary>
 	/// Little-endian reading and writing of the header fields, DOS date and time, and the path helpers.
-	/// An int value is written as 2 bytes and a long value as 4 bytes (vf: 8 bytes), as the ZIP
+	/// An int value is written as 2 bytes and a long value as 4 bytes (WriteInt64: 8 bytes), as the ZIP
 	/// records need it. Every reader and writer advances the offset.
 	/// </summary>
 	internal static class ByteHelpers
@@ -14,7 +14,7 @@ namespace AesSupport
 		/// <summary>
 		/// Gets whether the path ends with '/' or '\'.
 		/// </summary>
-		internal static bool ve(string path)
+		internal static bool EndsWithSeparator(string path)
 		{
 			return path.EndsWith("/") || path.EndsWith("\\");
 		}
@@ -23,7 +23,7 @@ namespace AesSupport
 		/// Splits at the last '/' or '\': the file name after it (may be "") and the folder up to and
 		/// including it ("" when there is none).
 		/// </summary>
-		internal static void ve(string full, ref string fileName, ref string directory)
+		internal static void SplitPath(string full, ref string fileName, ref string directory)
 		{
 			int index = full.LastIndexOfAny(new char[] { '/', '\\' });
 			fileName = full.Substring(index + 1);
@@ -33,7 +33,7 @@ namespace AesSupport
 		/// <summary>
 		/// Opens or creates the file; null when that fails.
 		/// </summary>
-		internal static FileStream ve(string name, FileMode mode, FileAccess access, FileShare share)
+		internal static FileStream OpenFile(string name, FileMode mode, FileAccess access, FileShare share)
 		{
 			try
 			{
@@ -45,20 +45,20 @@ namespace AesSupport
 			}
 		}
 
-		internal static int ve(byte[] buffer, ref int offset)
+		internal static int ReadUInt16(byte[] buffer, ref int offset)
 		{
 			int value = buffer[offset] | (buffer[offset + 1] << 8);
 			offset += 2;
 			return value;
 		}
 
-		internal static void ve(byte[] buffer, ref int offset, int value)
+		internal static void WriteUInt16(byte[] buffer, ref int offset, int value)
 		{
 			buffer[offset++] = (byte)value;
 			buffer[offset++] = (byte)(value >> 8);
 		}
 
-		internal static void ve(byte[] buffer, ref int offset, long value)
+		internal static void WriteUInt32(byte[] buffer, ref int offset, long value)
 		{
 			for (int i = 0; i < 4; i++)
 			{
@@ -66,7 +66,7 @@ namespace AesSupport
 			}
 		}
 
-		internal static string ve(byte[] buffer, ref int offset, int length, Encoding encoding)
+		internal static string ReadString(byte[] buffer, ref int offset, int length, Encoding encoding)
 		{
 			string value = encoding.GetString(buffer, offset, length);
 			offset += length;
@@ -76,7 +76,7 @@ namespace AesSupport
 		/// <summary>
 		/// Writes exactly length bytes of the encoded text.
 		/// </summary>
-		internal static void ve(byte[] buffer, ref int offset, string value, int length, Encoding encoding)
+		internal static void WriteString(byte[] buffer, ref int offset, string value, int length, Encoding encoding)
 		{
 			byte[] bytes = encoding.GetBytes(value);
 			Array.Copy(bytes, 0, buffer, offset, Math.Min(length, bytes.Length));
@@ -86,7 +86,7 @@ namespace AesSupport
 		/// <summary>
 		/// DOS date and time; times before 1980 are written as 1980-01-01.
 		/// </summary>
-		internal static void ve(DateTime time, ref int dosDate, ref int dosTime)
+		internal static void ToDosDateTime(DateTime time, ref int dosDate, ref int dosTime)
 		{
 			if (time.Year < 1980)
 			{
@@ -99,7 +99,7 @@ namespace AesSupport
 		/// <summary>
 		/// From DOS date and time; an invalid value (such as 0/0 of a volume label) gives 1980-01-01.
 		/// </summary>
-		internal static DateTime ve(int dosDate, int dosTime)
+		internal static DateTime FromDosDateTime(int dosDate, int dosTime)
 		{
 			try
 			{
@@ -112,7 +112,7 @@ namespace AesSupport
 			}
 		}
 
-		internal static bool ve(byte[] first, byte[] second)
+		internal static bool BytesEqual(byte[] first, byte[] second)
 		{
 			if (first.Length != second.Length)
 			{
@@ -132,7 +132,7 @@ namespace AesSupport
 		/// Reads an Int32. Bytes past the end of the buffer count as 0, because Archive.Write peeks
 		/// at the next signature wherever an item ends.
 		/// </summary>
-		internal static int vf(byte[] buffer, ref int offset)
+		internal static int ReadInt32(byte[] buffer, ref int offset)
 		{
 			int value = 0;
 			for (int i = 0; i < 4; i++)
@@ -146,7 +146,7 @@ namespace AesSupport
 			return value;
 		}
 
-		internal static void vf(byte[] buffer, ref int offset, long value)
+		internal static void WriteInt64(byte[] buffer, ref int offset, long value)
 		{
 			for (int i = 0; i < 8; i++)
 			{
@@ -154,7 +154,7 @@ namespace AesSupport
 			}
 		}
 
-		internal static long zc(byte[] buffer, ref int offset)
+		internal static long ReadUInt32(byte[] buffer, ref int offset)
 		{
 			long value = (uint)(buffer[offset] | (buffer[offset + 1] << 8) | (buffer[offset + 2] << 16) | (buffer[offset + 3] << 24));
 			offset += 4;
@@ -164,7 +164,7 @@ namespace AesSupport
 		/// <summary>
 		/// Reads an Int64; throws when the buffer is too short.
 		/// </summary>
-		internal static long zd(byte[] buffer, ref int offset)
+		internal static long ReadInt64(byte[] buffer, ref int offset)
 		{
 			long value = BitConverter.ToInt64(buffer, offset);
 			offset += 8;
@@ -175,7 +175,7 @@ namespace AesSupport
 		/// Reads a name of length characters from the Xceed Unicode extra field (0x554E), which
 		/// holds it in UTF-16LE.
 		/// </summary>
-		internal static string ze(byte[] buffer, ref int offset, int length)
+		internal static string ReadUnicodeString(byte[] buffer, ref int offset, int length)
 		{
 			string value = Encoding.Unicode.GetString(buffer, offset, 2 * length);
 			offset += 2 * length;

@@ -120,7 +120,7 @@ namespace AesSupport
 			// one day after the epoch gives 86400. Only 4 bytes are written, so only the low 32
 			// bits are stored.
 			long seconds = (((ZipItem)this).LastModified.Ticks - epoch.Ticks) / 10000000;
-			ByteHelpers.ve(buffer, ref index, seconds);
+			ByteHelpers.WriteUInt32(buffer, ref index, seconds);
 			output.Write(buffer, 0, 4);
 
 			// XFL
@@ -212,7 +212,7 @@ namespace AesSupport
 				byte[] buffer = new byte[4];
 				int index = 0;
 				input.Read(buffer, 0, 4);
-				long seconds = ByteHelpers.zc(buffer, ref index);
+				long seconds = ByteHelpers.ReadUInt32(buffer, ref index);
 
 				System.DateTime epoch = new System.DateTime(1970, 1, 1, 0, 0, 0);
 				LastModified = new System.DateTime(epoch.Ticks + (seconds * 10000000));
@@ -230,7 +230,7 @@ namespace AesSupport
 					buffer = new byte[2];
 					index = 0;
 					input.Read(buffer, 0, 2);
-					extraLength = ByteHelpers.ve(buffer, ref index);
+					extraLength = ByteHelpers.ReadUInt16(buffer, ref index);
 					input.Position = input.Position + extraLength;
 				}
 
@@ -249,7 +249,7 @@ namespace AesSupport
 						fileName = fileName + System.Convert.ToChar(nextByte);
 					} while (nextByte > 0);
 					fileName = fileName.TrimEnd('\0');
-					ByteHelpers.ve(fileName, ref name, ref path);
+					ByteHelpers.SplitPath(fileName, ref name, ref path);
 				}
 				else
 				{
@@ -283,7 +283,7 @@ namespace AesSupport
 					buffer = new byte[2];
 					index = 0;
 					input.Read(buffer, 0, 2);
-					crcValue = ByteHelpers.ve(buffer, ref index);
+					crcValue = ByteHelpers.ReadUInt16(buffer, ref index);
 				}
 
 				// The compressed data runs from here up to the 8-byte footer.
@@ -307,8 +307,8 @@ namespace AesSupport
 				byte[] buffer = new byte[8];
 				int index = 0;
 				input.Read(buffer, 0, 8);
-				crc32 = ByteHelpers.zc(buffer, ref index);
-				Size = ByteHelpers.zc(buffer, ref index);
+				crc32 = ByteHelpers.ReadUInt32(buffer, ref index);
+				Size = ByteHelpers.ReadUInt32(buffer, ref index);
 				return true;
 			}
 			catch
@@ -413,7 +413,7 @@ namespace AesSupport
 				AdvanceVolume();
 				byte[] buffer = new byte[4];
 				int index = 0;
-				ByteHelpers.ve(buffer, ref index, 0x30304b50L); // write a span signature
+				ByteHelpers.WriteUInt32(buffer, ref index, 0x30304b50L); // write a span signature
 				innerStream.Write(buffer, 0, 4);
 			}
 		}
@@ -767,7 +767,7 @@ namespace AesSupport
 				extension = extension + volume;
 				volumeName = volumeName + extension;
 
-				innerStream = ByteHelpers.ve(volumeName, FileMode.Create, FileAccess.Write, FileShare.None);
+				innerStream = ByteHelpers.OpenFile(volumeName, FileMode.Create, FileAccess.Write, FileShare.None);
 
 				if (innerStream == null)
 				{

@@ -305,40 +305,40 @@ namespace AesSupport
 				if (CDEndRecord.centralDirOffset > uint.MaxValue || CDEndRecord.totalEntries >= 65536 || forceZip64)
 				{
 					zip64 = true;
-					ByteHelpers.ve(buffer, ref offset, 101075792L);
-					ByteHelpers.vf(buffer, ref offset, 44L);
-					ByteHelpers.ve(buffer, ref offset, 10);
-					ByteHelpers.ve(buffer, ref offset, 10);
-					ByteHelpers.ve(buffer, ref offset, (long)CDEndRecord.diskNumber);
-					ByteHelpers.ve(buffer, ref offset, (long)CDEndRecord.centralDirStartDisk);
-					ByteHelpers.vf(buffer, ref offset, CDEndRecord.entriesOnDisk);
-					ByteHelpers.vf(buffer, ref offset, CDEndRecord.totalEntries);
-					ByteHelpers.vf(buffer, ref offset, CDEndRecord.centralDirSize);
-					ByteHelpers.vf(buffer, ref offset, CDEndRecord.centralDirOffset);
-					ByteHelpers.ve(buffer, ref offset, 117853008L);
-					ByteHelpers.ve(buffer, ref offset, (long)CDEndRecord.centralDirStartDisk);
-					ByteHelpers.vf(buffer, ref offset, CDEndRecord.centralDirOffset + CDEndRecord.centralDirSize);
-					ByteHelpers.ve(buffer, ref offset, (long)CDEndRecord.diskNumber);
+					ByteHelpers.WriteUInt32(buffer, ref offset, 101075792L);
+					ByteHelpers.WriteInt64(buffer, ref offset, 44L);
+					ByteHelpers.WriteUInt16(buffer, ref offset, 10);
+					ByteHelpers.WriteUInt16(buffer, ref offset, 10);
+					ByteHelpers.WriteUInt32(buffer, ref offset, (long)CDEndRecord.diskNumber);
+					ByteHelpers.WriteUInt32(buffer, ref offset, (long)CDEndRecord.centralDirStartDisk);
+					ByteHelpers.WriteInt64(buffer, ref offset, CDEndRecord.entriesOnDisk);
+					ByteHelpers.WriteInt64(buffer, ref offset, CDEndRecord.totalEntries);
+					ByteHelpers.WriteInt64(buffer, ref offset, CDEndRecord.centralDirSize);
+					ByteHelpers.WriteInt64(buffer, ref offset, CDEndRecord.centralDirOffset);
+					ByteHelpers.WriteUInt32(buffer, ref offset, 117853008L);
+					ByteHelpers.WriteUInt32(buffer, ref offset, (long)CDEndRecord.centralDirStartDisk);
+					ByteHelpers.WriteInt64(buffer, ref offset, CDEndRecord.centralDirOffset + CDEndRecord.centralDirSize);
+					ByteHelpers.WriteUInt32(buffer, ref offset, (long)CDEndRecord.diskNumber);
 				}
-				ByteHelpers.ve(buffer, ref offset, 101010256L);
-				ByteHelpers.ve(buffer, ref offset, CDEndRecord.diskNumber);
-				ByteHelpers.ve(buffer, ref offset, CDEndRecord.centralDirStartDisk);
-				ByteHelpers.ve(buffer, ref offset, (int)CDEndRecord.entriesOnDisk);
-				ByteHelpers.ve(buffer, ref offset, (int)CDEndRecord.totalEntries);
-				ByteHelpers.ve(buffer, ref offset, CDEndRecord.centralDirSize);
+				ByteHelpers.WriteUInt32(buffer, ref offset, 101010256L);
+				ByteHelpers.WriteUInt16(buffer, ref offset, CDEndRecord.diskNumber);
+				ByteHelpers.WriteUInt16(buffer, ref offset, CDEndRecord.centralDirStartDisk);
+				ByteHelpers.WriteUInt16(buffer, ref offset, (int)CDEndRecord.entriesOnDisk);
+				ByteHelpers.WriteUInt16(buffer, ref offset, (int)CDEndRecord.totalEntries);
+				ByteHelpers.WriteUInt32(buffer, ref offset, CDEndRecord.centralDirSize);
 				if (zip64)
 				{
-					ByteHelpers.ve(buffer, ref offset, 4294967295L);
+					ByteHelpers.WriteUInt32(buffer, ref offset, 4294967295L);
 				}
 				else
 				{
-					ByteHelpers.ve(buffer, ref offset, CDEndRecord.centralDirOffset);
+					ByteHelpers.WriteUInt32(buffer, ref offset, CDEndRecord.centralDirOffset);
 				}
 				int commentLength = ArchiveCommentText.Length;
-				ByteHelpers.ve(buffer, ref offset, commentLength);
+				ByteHelpers.WriteUInt16(buffer, ref offset, commentLength);
 				if (commentLength > 0)
 				{
-					ByteHelpers.ve(buffer, ref offset, ArchiveCommentText, commentLength, TextEncoding);
+					ByteHelpers.WriteString(buffer, ref offset, ArchiveCommentText, commentLength, TextEncoding);
 				}
 				headerStream.Write(buffer, 0, size);
 				return;
@@ -355,9 +355,9 @@ namespace AesSupport
 				int versionNeeded = 10;
 				int versionMadeBy = 10;
 				int offset = 0;
-				ByteHelpers.ve(buffer, ref offset, 33639248L);
-				ByteHelpers.ve(buffer, ref offset, versionMadeBy);
-				ByteHelpers.ve(buffer, ref offset, versionNeeded);
+				ByteHelpers.WriteUInt32(buffer, ref offset, 33639248L);
+				ByteHelpers.WriteUInt16(buffer, ref offset, versionMadeBy);
+				ByteHelpers.WriteUInt16(buffer, ref offset, versionNeeded);
 				int flags = 4;
 				if (CentralEntry.uncompressedSize == 0L)
 				{
@@ -367,7 +367,7 @@ namespace AesSupport
 				{
 					flags++;
 				}
-				ByteHelpers.ve(buffer, ref offset, flags);
+				ByteHelpers.WriteUInt16(buffer, ref offset, flags);
 				int method = CentralEntry.compressionMethod;
 				if (CentralEntry.uncompressedSize == 0L)
 				{
@@ -378,7 +378,7 @@ namespace AesSupport
 					AesData.compressionMethod = method;
 					method = 99;
 				}
-				ByteHelpers.ve(buffer, ref offset, method);
+				ByteHelpers.WriteUInt16(buffer, ref offset, method);
 				int time = 0;
 				int date = 0;
 				if (FileAttribute == VolumeLabelAttributes)
@@ -388,36 +388,36 @@ namespace AesSupport
 				}
 				else
 				{
-					ByteHelpers.ve(LastModified, ref date, ref time);
+					ByteHelpers.ToDosDateTime(LastModified, ref date, ref time);
 				}
-				ByteHelpers.ve(buffer, ref offset, time);
-				ByteHelpers.ve(buffer, ref offset, date);
+				ByteHelpers.WriteUInt16(buffer, ref offset, time);
+				ByteHelpers.WriteUInt16(buffer, ref offset, date);
 				long crc = CentralEntry.crc32;
 				if (isAes)
 				{
 					crc = 0L;
 				}
-				ByteHelpers.ve(buffer, ref offset, crc);
+				ByteHelpers.WriteUInt32(buffer, ref offset, crc);
 				if (CentralEntry.compressedSize > uint.MaxValue || forceZip64)
 				{
-					ByteHelpers.ve(buffer, ref offset, 4294967295L);
+					ByteHelpers.WriteUInt32(buffer, ref offset, 4294967295L);
 					zip64 = true;
 				}
 				else
 				{
-					ByteHelpers.ve(buffer, ref offset, CentralEntry.compressedSize);
+					ByteHelpers.WriteUInt32(buffer, ref offset, CentralEntry.compressedSize);
 				}
 				if (CentralEntry.uncompressedSize > uint.MaxValue || forceZip64)
 				{
-					ByteHelpers.ve(buffer, ref offset, 4294967295L);
+					ByteHelpers.WriteUInt32(buffer, ref offset, 4294967295L);
 					zip64 = true;
 				}
 				else
 				{
-					ByteHelpers.ve(buffer, ref offset, CentralEntry.uncompressedSize);
+					ByteHelpers.WriteUInt32(buffer, ref offset, CentralEntry.uncompressedSize);
 				}
 				int length = Name.Length + Path.Length;
-				ByteHelpers.ve(buffer, ref offset, length);
+				ByteHelpers.WriteUInt16(buffer, ref offset, length);
 				int extraLength = 0;
 				if (isAes)
 				{
@@ -445,10 +445,10 @@ namespace AesSupport
 				{
 					extraLength += zip64Length + 4;
 				}
-				ByteHelpers.ve(buffer, ref offset, extraLength);
-				ByteHelpers.ve(buffer, ref offset, (Comment != null) ? Comment.Length : 0);
-				ByteHelpers.ve(buffer, ref offset, CentralEntry.diskNumberStart);
-				ByteHelpers.ve(buffer, ref offset, 0);
+				ByteHelpers.WriteUInt16(buffer, ref offset, extraLength);
+				ByteHelpers.WriteUInt16(buffer, ref offset, (Comment != null) ? Comment.Length : 0);
+				ByteHelpers.WriteUInt16(buffer, ref offset, CentralEntry.diskNumberStart);
+				ByteHelpers.WriteUInt16(buffer, ref offset, 0);
 				int dosAttributes = 0;
 				int unixMode = 33024;
 				if ((FileAttribute & FileAttributes.ReadOnly) == FileAttributes.ReadOnly)
@@ -482,18 +482,18 @@ namespace AesSupport
 					dosAttributes = 40;
 					unixMode = 0;
 				}
-				ByteHelpers.ve(buffer, ref offset, dosAttributes);
-				ByteHelpers.ve(buffer, ref offset, unixMode);
+				ByteHelpers.WriteUInt16(buffer, ref offset, dosAttributes);
+				ByteHelpers.WriteUInt16(buffer, ref offset, unixMode);
 				if (CentralEntry.localHeaderOffset > uint.MaxValue || forceZip64)
 				{
-					ByteHelpers.ve(buffer, ref offset, 4294967295L);
+					ByteHelpers.WriteUInt32(buffer, ref offset, 4294967295L);
 					zip64 = true;
 				}
 				else
 				{
-					ByteHelpers.ve(buffer, ref offset, CentralEntry.localHeaderOffset);
+					ByteHelpers.WriteUInt32(buffer, ref offset, CentralEntry.localHeaderOffset);
 				}
-				ByteHelpers.ve(buffer, ref offset, Path + name, length, TextEncoding);
+				ByteHelpers.WriteString(buffer, ref offset, Path + name, length, TextEncoding);
 				if (isAes)
 				{
 					WriteAesExtraField(buffer, ref offset);
@@ -503,15 +503,15 @@ namespace AesSupport
 					byte[] utf8Name = Encoding.UTF8.GetBytes(Path + name);
 					byte[] encodedName = new byte[length];
 					int encodedLength = 0;
-					ByteHelpers.ve(encodedName, ref encodedLength, Path + name, length, TextEncoding);
-					ByteHelpers.ve(buffer, ref offset, 28789);
-					ByteHelpers.ve(buffer, ref offset, utf8Name.Length + 5);
+					ByteHelpers.WriteString(encodedName, ref encodedLength, Path + name, length, TextEncoding);
+					ByteHelpers.WriteUInt16(buffer, ref offset, 28789);
+					ByteHelpers.WriteUInt16(buffer, ref offset, utf8Name.Length + 5);
 					buffer[offset] = 1;
 					offset++;
 					MemoryStream memoryStream = new MemoryStream();
 					UtilityStream utilityStream = new UtilityStream(memoryStream, true, 0L);
 					utilityStream.Write(encodedName, 0, encodedLength);
-					ByteHelpers.ve(buffer, ref offset, utilityStream.Crc);
+					ByteHelpers.WriteUInt32(buffer, ref offset, utilityStream.Crc);
 					for (int i = 0; i < utf8Name.Length; i++)
 					{
 						buffer[offset + i] = utf8Name[i];
@@ -520,24 +520,24 @@ namespace AesSupport
 				}
 				if (zip64)
 				{
-					ByteHelpers.ve(buffer, ref offset, 1);
-					ByteHelpers.ve(buffer, ref offset, zip64Length);
+					ByteHelpers.WriteUInt16(buffer, ref offset, 1);
+					ByteHelpers.WriteUInt16(buffer, ref offset, zip64Length);
 					if (CentralEntry.uncompressedSize > uint.MaxValue || forceZip64)
 					{
-						ByteHelpers.vf(buffer, ref offset, CentralEntry.uncompressedSize);
+						ByteHelpers.WriteInt64(buffer, ref offset, CentralEntry.uncompressedSize);
 					}
 					if (CentralEntry.compressedSize > uint.MaxValue || forceZip64)
 					{
-						ByteHelpers.vf(buffer, ref offset, CentralEntry.compressedSize);
+						ByteHelpers.WriteInt64(buffer, ref offset, CentralEntry.compressedSize);
 					}
 					if (CentralEntry.localHeaderOffset > uint.MaxValue || forceZip64)
 					{
-						ByteHelpers.vf(buffer, ref offset, CentralEntry.localHeaderOffset);
+						ByteHelpers.WriteInt64(buffer, ref offset, CentralEntry.localHeaderOffset);
 					}
 				}
 				if (Comment != null && Comment.Length > 0)
 				{
-					ByteHelpers.ve(buffer, ref offset, Comment, Comment.Length, TextEncoding);
+					ByteHelpers.WriteString(buffer, ref offset, Comment, Comment.Length, TextEncoding);
 				}
 				headerStream.Write(buffer, 0, size);
 				return;
@@ -553,8 +553,8 @@ namespace AesSupport
 				byte[] buffer = new byte[size];
 				int versionNeeded = 10;
 				int offset = 0;
-				ByteHelpers.ve(buffer, ref offset, 67324752L);
-				ByteHelpers.ve(buffer, ref offset, versionNeeded);
+				ByteHelpers.WriteUInt32(buffer, ref offset, 67324752L);
+				ByteHelpers.WriteUInt16(buffer, ref offset, versionNeeded);
 				int flags = 4;
 				if (Size == 0L)
 				{
@@ -564,7 +564,7 @@ namespace AesSupport
 				{
 					flags++;
 				}
-				ByteHelpers.ve(buffer, ref offset, flags);
+				ByteHelpers.WriteUInt16(buffer, ref offset, flags);
 				int method = LocalHeader.compressionMethod;
 				if (Size == 0L)
 				{
@@ -575,38 +575,38 @@ namespace AesSupport
 					AesData.compressionMethod = method;
 					method = 99;
 				}
-				ByteHelpers.ve(buffer, ref offset, method);
+				ByteHelpers.WriteUInt16(buffer, ref offset, method);
 				int time = 0;
 				int date = 0;
-				ByteHelpers.ve(LastModified, ref date, ref time);
-				ByteHelpers.ve(buffer, ref offset, time);
-				ByteHelpers.ve(buffer, ref offset, date);
+				ByteHelpers.ToDosDateTime(LastModified, ref date, ref time);
+				ByteHelpers.WriteUInt16(buffer, ref offset, time);
+				ByteHelpers.WriteUInt16(buffer, ref offset, date);
 				long crc = crc32;
 				if (isAes)
 				{
 					crc = 0L;
 				}
-				ByteHelpers.ve(buffer, ref offset, crc);
+				ByteHelpers.WriteUInt32(buffer, ref offset, crc);
 				if (CompressedSize > uint.MaxValue || forceZip64)
 				{
-					ByteHelpers.ve(buffer, ref offset, 4294967295L);
+					ByteHelpers.WriteUInt32(buffer, ref offset, 4294967295L);
 					zip64 = true;
 				}
 				else
 				{
-					ByteHelpers.ve(buffer, ref offset, CompressedSize);
+					ByteHelpers.WriteUInt32(buffer, ref offset, CompressedSize);
 				}
 				if (Size > uint.MaxValue || forceZip64)
 				{
-					ByteHelpers.ve(buffer, ref offset, 4294967295L);
+					ByteHelpers.WriteUInt32(buffer, ref offset, 4294967295L);
 					zip64 = true;
 				}
 				else
 				{
-					ByteHelpers.ve(buffer, ref offset, Size);
+					ByteHelpers.WriteUInt32(buffer, ref offset, Size);
 				}
 				int length = Name.Length + Path.Length;
-				ByteHelpers.ve(buffer, ref offset, length);
+				ByteHelpers.WriteUInt16(buffer, ref offset, length);
 				int extraLength = 0;
 				if (isAes)
 				{
@@ -621,8 +621,8 @@ namespace AesSupport
 				{
 					extraLength += 20;
 				}
-				ByteHelpers.ve(buffer, ref offset, extraLength);
-				ByteHelpers.ve(buffer, ref offset, Path + name, length, TextEncoding);
+				ByteHelpers.WriteUInt16(buffer, ref offset, extraLength);
+				ByteHelpers.WriteString(buffer, ref offset, Path + name, length, TextEncoding);
 				if (isAes)
 				{
 					WriteAesExtraField(buffer, ref offset);
@@ -632,15 +632,15 @@ namespace AesSupport
 					byte[] utf8Name = Encoding.UTF8.GetBytes(Path + name);
 					byte[] encodedName = new byte[length];
 					int encodedLength = 0;
-					ByteHelpers.ve(encodedName, ref encodedLength, Path + name, length, TextEncoding);
-					ByteHelpers.ve(buffer, ref offset, 28789);
-					ByteHelpers.ve(buffer, ref offset, utf8Name.Length + 5);
+					ByteHelpers.WriteString(encodedName, ref encodedLength, Path + name, length, TextEncoding);
+					ByteHelpers.WriteUInt16(buffer, ref offset, 28789);
+					ByteHelpers.WriteUInt16(buffer, ref offset, utf8Name.Length + 5);
 					buffer[offset] = 1;
 					offset++;
 					MemoryStream memoryStream = new MemoryStream();
 					UtilityStream utilityStream = new UtilityStream(memoryStream, true, 0L);
 					utilityStream.Write(encodedName, 0, encodedName.Length);
-					ByteHelpers.ve(buffer, ref offset, utilityStream.Crc);
+					ByteHelpers.WriteUInt32(buffer, ref offset, utilityStream.Crc);
 					for (int i = 0; i < utf8Name.Length; i++)
 					{
 						buffer[offset + i] = utf8Name[i];
@@ -649,10 +649,10 @@ namespace AesSupport
 				}
 				if (zip64)
 				{
-					ByteHelpers.ve(buffer, ref offset, 1);
-					ByteHelpers.ve(buffer, ref offset, 16);
-					ByteHelpers.vf(buffer, ref offset, Size);
-					ByteHelpers.vf(buffer, ref offset, CompressedSize);
+					ByteHelpers.WriteUInt16(buffer, ref offset, 1);
+					ByteHelpers.WriteUInt16(buffer, ref offset, 16);
+					ByteHelpers.WriteInt64(buffer, ref offset, Size);
+					ByteHelpers.WriteInt64(buffer, ref offset, CompressedSize);
 				}
 				headerStream.Write(buffer, 0, size);
 				return;
@@ -666,13 +666,13 @@ namespace AesSupport
 			AesData.dataSize = 7;
 			AesData.vendorVersion = 2;
 			Array.Copy(AesConstants.VendorId, 0, AesData.vendorId, 0, 2);
-			ByteHelpers.ve(buffer, ref offset, AesData.headerId);
-			ByteHelpers.ve(buffer, ref offset, AesData.dataSize);
-			ByteHelpers.ve(buffer, ref offset, AesData.vendorVersion);
+			ByteHelpers.WriteUInt16(buffer, ref offset, AesData.headerId);
+			ByteHelpers.WriteUInt16(buffer, ref offset, AesData.dataSize);
+			ByteHelpers.WriteUInt16(buffer, ref offset, AesData.vendorVersion);
 			Array.Copy(AesData.vendorId, 0, buffer, offset, 2);
 			offset += 2;
 			buffer[offset++] = (byte)AesData.strength;
-			ByteHelpers.ve(buffer, ref offset, AesData.compressionMethod);
+			ByteHelpers.WriteUInt16(buffer, ref offset, AesData.compressionMethod);
 		}
 
 		public override bool Load(Stream srcStream)
@@ -701,37 +701,37 @@ namespace AesSupport
 					int recordStart = offset;
 					found = true;
 					offset += 4;
-					EndRecord.diskNumber = ByteHelpers.ve(buffer, ref offset);
-					EndRecord.centralDirStartDisk = ByteHelpers.ve(buffer, ref offset);
-					EndRecord.entriesOnDisk = ByteHelpers.ve(buffer, ref offset);
-					EndRecord.totalEntries = ByteHelpers.ve(buffer, ref offset);
-					EndRecord.centralDirSize = ByteHelpers.zc(buffer, ref offset);
-					EndRecord.centralDirOffset = ByteHelpers.zc(buffer, ref offset);
-					int commentLength = ByteHelpers.ve(buffer, ref offset);
+					EndRecord.diskNumber = ByteHelpers.ReadUInt16(buffer, ref offset);
+					EndRecord.centralDirStartDisk = ByteHelpers.ReadUInt16(buffer, ref offset);
+					EndRecord.entriesOnDisk = ByteHelpers.ReadUInt16(buffer, ref offset);
+					EndRecord.totalEntries = ByteHelpers.ReadUInt16(buffer, ref offset);
+					EndRecord.centralDirSize = ByteHelpers.ReadUInt32(buffer, ref offset);
+					EndRecord.centralDirOffset = ByteHelpers.ReadUInt32(buffer, ref offset);
+					int commentLength = ByteHelpers.ReadUInt16(buffer, ref offset);
 					if (commentLength > 0)
 					{
-						ArchiveCommentText = ByteHelpers.ve(buffer, ref offset, commentLength, TextEncoding);
+						ArchiveCommentText = ByteHelpers.ReadString(buffer, ref offset, commentLength, TextEncoding);
 					}
 					if (EndRecord.centralDirOffset == uint.MaxValue)
 					{
 						offset = recordStart - 20;
-						int signature = ByteHelpers.vf(buffer, ref offset);
+						int signature = ByteHelpers.ReadInt32(buffer, ref offset);
 						if (signature != 117853008)
 						{
 							throw new Exception("Proper Zip64 Central Directory Locator signature not found where it was expected.");
 						}
-						signature = ByteHelpers.vf(buffer, ref offset);
-						long value = ByteHelpers.zd(buffer, ref offset);
-						int field = ByteHelpers.vf(buffer, ref offset);
+						signature = ByteHelpers.ReadInt32(buffer, ref offset);
+						long value = ByteHelpers.ReadInt64(buffer, ref offset);
+						int field = ByteHelpers.ReadInt32(buffer, ref offset);
 						srcStream.Position = value;
 						offset = 0;
 						srcStream.Read(buffer, offset, 12);
-						field = ByteHelpers.vf(buffer, ref offset);
+						field = ByteHelpers.ReadInt32(buffer, ref offset);
 						if (field != 101075792)
 						{
 							throw new Exception("Proper Zip64 Central Directory End signature not found where it was expected.");
 						}
-						value = ByteHelpers.zd(buffer, ref offset);
+						value = ByteHelpers.ReadInt64(buffer, ref offset);
 						if (value < 44 || value > srcStream.Length - srcStream.Position)
 						{
 							throw new Exception("Zip64 Central Directory End record size is not valid.");
@@ -739,14 +739,14 @@ namespace AesSupport
 						buffer = new byte[value];
 						srcStream.Read(buffer, 0, (int)value);
 						offset = 0;
-						field = ByteHelpers.ve(buffer, ref offset);
-						field = ByteHelpers.ve(buffer, ref offset);
-						EndRecord.diskNumber = ByteHelpers.vf(buffer, ref offset);
-						EndRecord.centralDirStartDisk = ByteHelpers.vf(buffer, ref offset);
-						EndRecord.entriesOnDisk = ByteHelpers.zd(buffer, ref offset);
-						EndRecord.totalEntries = ByteHelpers.zd(buffer, ref offset);
-						EndRecord.centralDirSize = ByteHelpers.zd(buffer, ref offset);
-						EndRecord.centralDirOffset = ByteHelpers.zd(buffer, ref offset);
+						field = ByteHelpers.ReadUInt16(buffer, ref offset);
+						field = ByteHelpers.ReadUInt16(buffer, ref offset);
+						EndRecord.diskNumber = ByteHelpers.ReadInt32(buffer, ref offset);
+						EndRecord.centralDirStartDisk = ByteHelpers.ReadInt32(buffer, ref offset);
+						EndRecord.entriesOnDisk = ByteHelpers.ReadInt64(buffer, ref offset);
+						EndRecord.totalEntries = ByteHelpers.ReadInt64(buffer, ref offset);
+						EndRecord.centralDirSize = ByteHelpers.ReadInt64(buffer, ref offset);
+						EndRecord.centralDirOffset = ByteHelpers.ReadInt64(buffer, ref offset);
 					}
 				}
 				break;
@@ -756,24 +756,24 @@ namespace AesSupport
 				byte[] buffer = new byte[46];
 				srcStream.Read(buffer, 0, 46);
 				int offset = 0;
-				if (ByteHelpers.vf(buffer, ref offset) == 33639248)
+				if (ByteHelpers.ReadInt32(buffer, ref offset) == 33639248)
 				{
 					found = true;
-					CentralEntry.versionMadeBy = ByteHelpers.ve(buffer, ref offset);
-					CentralEntry.versionNeeded = ByteHelpers.ve(buffer, ref offset);
-					CentralEntry.flags = ByteHelpers.ve(buffer, ref offset);
-					CentralEntry.compressionMethod = ByteHelpers.ve(buffer, ref offset);
-					CentralEntry.dosTime = ByteHelpers.ve(buffer, ref offset);
-					CentralEntry.dosDate = ByteHelpers.ve(buffer, ref offset);
-					CentralEntry.crc32 = ByteHelpers.zc(buffer, ref offset);
-					CentralEntry.compressedSize = ByteHelpers.zc(buffer, ref offset);
-					CentralEntry.uncompressedSize = ByteHelpers.zc(buffer, ref offset);
-					CentralEntry.nameLength = ByteHelpers.ve(buffer, ref offset);
-					CentralEntry.extraLength = ByteHelpers.ve(buffer, ref offset);
-					CentralEntry.commentLength = ByteHelpers.ve(buffer, ref offset);
-					CentralEntry.diskNumberStart = ByteHelpers.ve(buffer, ref offset);
-					CentralEntry.internalAttributes = ByteHelpers.ve(buffer, ref offset);
-					CentralEntry.externalAttributes = ByteHelpers.vf(buffer, ref offset);
+					CentralEntry.versionMadeBy = ByteHelpers.ReadUInt16(buffer, ref offset);
+					CentralEntry.versionNeeded = ByteHelpers.ReadUInt16(buffer, ref offset);
+					CentralEntry.flags = ByteHelpers.ReadUInt16(buffer, ref offset);
+					CentralEntry.compressionMethod = ByteHelpers.ReadUInt16(buffer, ref offset);
+					CentralEntry.dosTime = ByteHelpers.ReadUInt16(buffer, ref offset);
+					CentralEntry.dosDate = ByteHelpers.ReadUInt16(buffer, ref offset);
+					CentralEntry.crc32 = ByteHelpers.ReadUInt32(buffer, ref offset);
+					CentralEntry.compressedSize = ByteHelpers.ReadUInt32(buffer, ref offset);
+					CentralEntry.uncompressedSize = ByteHelpers.ReadUInt32(buffer, ref offset);
+					CentralEntry.nameLength = ByteHelpers.ReadUInt16(buffer, ref offset);
+					CentralEntry.extraLength = ByteHelpers.ReadUInt16(buffer, ref offset);
+					CentralEntry.commentLength = ByteHelpers.ReadUInt16(buffer, ref offset);
+					CentralEntry.diskNumberStart = ByteHelpers.ReadUInt16(buffer, ref offset);
+					CentralEntry.internalAttributes = ByteHelpers.ReadUInt16(buffer, ref offset);
+					CentralEntry.externalAttributes = ByteHelpers.ReadInt32(buffer, ref offset);
 					int externalAttributes = CentralEntry.externalAttributes;
 					FileAttribute = 0;
 					if ((externalAttributes & 1) != 0)
@@ -792,29 +792,29 @@ namespace AesSupport
 					{
 						FileAttribute |= FileAttributes.System;
 					}
-					CentralEntry.localHeaderOffset = ByteHelpers.zc(buffer, ref offset);
+					CentralEntry.localHeaderOffset = ByteHelpers.ReadUInt32(buffer, ref offset);
 					int variableLength = CentralEntry.nameLength + CentralEntry.extraLength + CentralEntry.commentLength;
 					buffer = new byte[variableLength];
 					srcStream.Read(buffer, 0, variableLength);
 					offset = 0;
 					if ((CentralEntry.flags & 0x800) != 0)
 					{
-						CentralEntry.name = ByteHelpers.ve(buffer, ref offset, CentralEntry.nameLength, Encoding.UTF8);
+						CentralEntry.name = ByteHelpers.ReadString(buffer, ref offset, CentralEntry.nameLength, Encoding.UTF8);
 					}
 					else
 					{
-						CentralEntry.name = ByteHelpers.ve(buffer, ref offset, CentralEntry.nameLength, TextEncoding);
+						CentralEntry.name = ByteHelpers.ReadString(buffer, ref offset, CentralEntry.nameLength, TextEncoding);
 					}
 					CentralEntry.extraField = new byte[CentralEntry.extraLength];
 					Array.Copy(buffer, offset, CentralEntry.extraField, 0, CentralEntry.extraLength);
 					offset += CentralEntry.extraLength;
 					if ((CentralEntry.flags & 0x800) != 0)
 					{
-						CentralEntry.comment = ByteHelpers.ve(buffer, ref offset, CentralEntry.commentLength, Encoding.UTF8);
+						CentralEntry.comment = ByteHelpers.ReadString(buffer, ref offset, CentralEntry.commentLength, Encoding.UTF8);
 					}
 					else
 					{
-						CentralEntry.comment = ByteHelpers.ve(buffer, ref offset, CentralEntry.commentLength, TextEncoding);
+						CentralEntry.comment = ByteHelpers.ReadString(buffer, ref offset, CentralEntry.commentLength, TextEncoding);
 					}
 					if ((externalAttributes & 0x28) != 0 && CentralEntry.dosTime == 0 && CentralEntry.dosDate == 0)
 					{
@@ -822,7 +822,7 @@ namespace AesSupport
 					}
 					else
 					{
-						ByteHelpers.ve(CentralEntry.name, ref name, ref path);
+						ByteHelpers.SplitPath(CentralEntry.name, ref name, ref path);
 						if ((CentralEntry.flags & 1) != 0)
 						{
 							EncryptionMode = Encryption.Standard;
@@ -830,8 +830,8 @@ namespace AesSupport
 						int fieldLength;
 						for (int extraOffset = 0; extraOffset < CentralEntry.extraLength; extraOffset += fieldLength)
 						{
-							int fieldId = ByteHelpers.ve(CentralEntry.extraField, ref extraOffset);
-							fieldLength = ByteHelpers.ve(CentralEntry.extraField, ref extraOffset);
+							int fieldId = ByteHelpers.ReadUInt16(CentralEntry.extraField, ref extraOffset);
+							fieldLength = ByteHelpers.ReadUInt16(CentralEntry.extraField, ref extraOffset);
 							if (extraOffset + fieldLength > CentralEntry.extraLength)
 							{
 								break;
@@ -852,15 +852,15 @@ namespace AesSupport
 							case 21838:
 							{
 								fieldOffset += 4;
-								int nameLength = ByteHelpers.vf(field, ref fieldOffset);
-								CentralEntry.name = ByteHelpers.ze(field, ref fieldOffset, nameLength);
-								ByteHelpers.ve(CentralEntry.name, ref name, ref path);
+								int nameLength = ByteHelpers.ReadInt32(field, ref fieldOffset);
+								CentralEntry.name = ByteHelpers.ReadUnicodeString(field, ref fieldOffset, nameLength);
+								ByteHelpers.SplitPath(CentralEntry.name, ref name, ref path);
 								break;
 							}
 							case 28789:
 							{
 								fieldOffset++;
-								long nameCrc = ByteHelpers.zc(field, ref fieldOffset);
+								long nameCrc = ByteHelpers.ReadUInt32(field, ref fieldOffset);
 								byte[] nameBytes = TextEncoding.GetBytes(CentralEntry.name);
 								MemoryStream memoryStream = new MemoryStream();
 								UtilityStream utilityStream = new UtilityStream(memoryStream, true, 0L);
@@ -868,7 +868,7 @@ namespace AesSupport
 								if (nameCrc == utilityStream.Crc)
 								{
 									CentralEntry.name = Encoding.UTF8.GetString(field, fieldOffset, fieldLength - 5);
-									ByteHelpers.ve(CentralEntry.name, ref name, ref path);
+									ByteHelpers.SplitPath(CentralEntry.name, ref name, ref path);
 								}
 								break;
 							}
@@ -880,7 +880,7 @@ namespace AesSupport
 										field = new byte[8];
 										srcStream.Read(field, 0, 8);
 									}
-									CentralEntry.uncompressedSize = ByteHelpers.zd(field, ref fieldOffset);
+									CentralEntry.uncompressedSize = ByteHelpers.ReadInt64(field, ref fieldOffset);
 								}
 								if (CentralEntry.compressedSize == uint.MaxValue)
 								{
@@ -890,15 +890,15 @@ namespace AesSupport
 										srcStream.Read(field, 0, 8);
 										fieldOffset = 0;
 									}
-									CentralEntry.compressedSize = ByteHelpers.zd(field, ref fieldOffset);
+									CentralEntry.compressedSize = ByteHelpers.ReadInt64(field, ref fieldOffset);
 								}
 								if (CentralEntry.localHeaderOffset == uint.MaxValue)
 								{
-									CentralEntry.localHeaderOffset = ByteHelpers.zd(field, ref fieldOffset);
+									CentralEntry.localHeaderOffset = ByteHelpers.ReadInt64(field, ref fieldOffset);
 								}
 								if (CentralEntry.diskNumberStart == ushort.MaxValue)
 								{
-									CentralEntry.diskNumberStart = ByteHelpers.vf(field, ref fieldOffset);
+									CentralEntry.diskNumberStart = ByteHelpers.ReadInt32(field, ref fieldOffset);
 								}
 								break;
 							}
@@ -907,7 +907,7 @@ namespace AesSupport
 						CompressedSize = CentralEntry.compressedSize;
 						crc32 = CentralEntry.crc32;
 						VolumeIndex = CentralEntry.diskNumberStart;
-						LastModified = ByteHelpers.ve(CentralEntry.dosDate, CentralEntry.dosTime);
+						LastModified = ByteHelpers.FromDosDateTime(CentralEntry.dosDate, CentralEntry.dosTime);
 						if (Name.Length == 0 && base.Size == 0L && crc32 == 0L)
 						{
 							FileAttribute |= FileAttributes.Directory;
@@ -927,19 +927,19 @@ namespace AesSupport
 				{
 					return false;
 				}
-				if (ByteHelpers.vf(buffer, ref count) == 67324752)
+				if (ByteHelpers.ReadInt32(buffer, ref count) == 67324752)
 				{
 					found = true;
-					LocalHeader.versionNeeded = ByteHelpers.ve(buffer, ref count);
-					LocalHeader.flags = ByteHelpers.ve(buffer, ref count);
-					LocalHeader.compressionMethod = ByteHelpers.ve(buffer, ref count);
-					LocalHeader.dosTime = ByteHelpers.ve(buffer, ref count);
-					LocalHeader.dosDate = ByteHelpers.ve(buffer, ref count);
-					LocalHeader.crc32 = ByteHelpers.zc(buffer, ref count);
-					LocalHeader.compressedSize = ByteHelpers.zc(buffer, ref count);
-					LocalHeader.uncompressedSize = ByteHelpers.zc(buffer, ref count);
-					LocalHeader.nameLength = ByteHelpers.ve(buffer, ref count);
-					LocalHeader.extraLength = ByteHelpers.ve(buffer, ref count);
+					LocalHeader.versionNeeded = ByteHelpers.ReadUInt16(buffer, ref count);
+					LocalHeader.flags = ByteHelpers.ReadUInt16(buffer, ref count);
+					LocalHeader.compressionMethod = ByteHelpers.ReadUInt16(buffer, ref count);
+					LocalHeader.dosTime = ByteHelpers.ReadUInt16(buffer, ref count);
+					LocalHeader.dosDate = ByteHelpers.ReadUInt16(buffer, ref count);
+					LocalHeader.crc32 = ByteHelpers.ReadUInt32(buffer, ref count);
+					LocalHeader.compressedSize = ByteHelpers.ReadUInt32(buffer, ref count);
+					LocalHeader.uncompressedSize = ByteHelpers.ReadUInt32(buffer, ref count);
+					LocalHeader.nameLength = ByteHelpers.ReadUInt16(buffer, ref count);
+					LocalHeader.extraLength = ByteHelpers.ReadUInt16(buffer, ref count);
 					int variableLength = LocalHeader.nameLength + LocalHeader.extraLength;
 					buffer = new byte[variableLength];
 					bytesRead = srcStream.Read(buffer, 0, variableLength);
@@ -950,22 +950,22 @@ namespace AesSupport
 					count = 0;
 					if ((LocalHeader.flags & 0x800) != 0)
 					{
-						LocalHeader.name = ByteHelpers.ve(buffer, ref count, LocalHeader.nameLength, Encoding.UTF8);
+						LocalHeader.name = ByteHelpers.ReadString(buffer, ref count, LocalHeader.nameLength, Encoding.UTF8);
 					}
 					else
 					{
-						LocalHeader.name = ByteHelpers.ve(buffer, ref count, LocalHeader.nameLength, TextEncoding);
+						LocalHeader.name = ByteHelpers.ReadString(buffer, ref count, LocalHeader.nameLength, TextEncoding);
 					}
 					LocalHeader.extraField = new byte[LocalHeader.extraLength];
 					Array.Copy(buffer, count, LocalHeader.extraField, 0, LocalHeader.extraLength);
 					count += LocalHeader.extraLength;
-					ByteHelpers.ve(LocalHeader.name, ref name, ref path);
+					ByteHelpers.SplitPath(LocalHeader.name, ref name, ref path);
 					bool hasZip64 = false;
 					int fieldLength;
 					for (int extraOffset = 0; extraOffset < LocalHeader.extraLength; extraOffset += fieldLength)
 					{
-						int fieldId = ByteHelpers.ve(LocalHeader.extraField, ref extraOffset);
-						fieldLength = ByteHelpers.ve(LocalHeader.extraField, ref extraOffset);
+						int fieldId = ByteHelpers.ReadUInt16(LocalHeader.extraField, ref extraOffset);
+						fieldLength = ByteHelpers.ReadUInt16(LocalHeader.extraField, ref extraOffset);
 						if (extraOffset + fieldLength > LocalHeader.extraLength)
 						{
 							break;
@@ -978,16 +978,16 @@ namespace AesSupport
 						case 21838:
 						{
 							fieldOffset += 4;
-							int nameLength = ByteHelpers.ve(field, ref fieldOffset);
-							LocalHeader.name = ByteHelpers.ze(field, ref fieldOffset, nameLength);
-							ByteHelpers.ve(LocalHeader.name, ref name, ref path);
+							int nameLength = ByteHelpers.ReadUInt16(field, ref fieldOffset);
+							LocalHeader.name = ByteHelpers.ReadUnicodeString(field, ref fieldOffset, nameLength);
+							ByteHelpers.SplitPath(LocalHeader.name, ref name, ref path);
 							break;
 						}
 						case 1:
 							hasZip64 = true;
 							if (LocalHeader.uncompressedSize == uint.MaxValue)
 							{
-								LocalHeader.uncompressedSize = ByteHelpers.zd(field, ref fieldOffset);
+								LocalHeader.uncompressedSize = ByteHelpers.ReadInt64(field, ref fieldOffset);
 							}
 							if (LocalHeader.compressedSize != uint.MaxValue && LocalHeader.compressedSize != 2147483647L)
 							{
@@ -995,7 +995,7 @@ namespace AesSupport
 							}
 							try
 							{
-								LocalHeader.compressedSize = ByteHelpers.zd(field, ref fieldOffset);
+								LocalHeader.compressedSize = ByteHelpers.ReadInt64(field, ref fieldOffset);
 							}
 							catch
 							{
@@ -1004,14 +1004,14 @@ namespace AesSupport
 						case 28789:
 						{
 							fieldOffset++;
-							long nameCrc = ByteHelpers.zc(field, ref fieldOffset);
+							long nameCrc = ByteHelpers.ReadUInt32(field, ref fieldOffset);
 							MemoryStream memoryStream = new MemoryStream();
 							UtilityStream utilityStream = new UtilityStream(memoryStream, true, 0L);
 							utilityStream.Write(buffer, 0, LocalHeader.nameLength);
 							if (nameCrc == utilityStream.Crc)
 							{
 								LocalHeader.name = Encoding.UTF8.GetString(field, fieldOffset, fieldLength - 5);
-								ByteHelpers.ve(LocalHeader.name, ref name, ref path);
+								ByteHelpers.SplitPath(LocalHeader.name, ref name, ref path);
 							}
 							break;
 						}
@@ -1025,14 +1025,14 @@ namespace AesSupport
 						srcStream.Read(descriptor, 0, hasZip64 ? 20 : 12);
 						srcStream.Position = position;
 						int descriptorOffset = 0;
-						LocalHeader.crc32 = ByteHelpers.zc(descriptor, ref descriptorOffset);
-						LocalHeader.compressedSize = (hasZip64 ? ByteHelpers.zd(descriptor, ref descriptorOffset) : ByteHelpers.zc(descriptor, ref descriptorOffset));
-						LocalHeader.uncompressedSize = (hasZip64 ? ByteHelpers.zd(descriptor, ref descriptorOffset) : ByteHelpers.zc(descriptor, ref descriptorOffset));
+						LocalHeader.crc32 = ByteHelpers.ReadUInt32(descriptor, ref descriptorOffset);
+						LocalHeader.compressedSize = (hasZip64 ? ByteHelpers.ReadInt64(descriptor, ref descriptorOffset) : ByteHelpers.ReadUInt32(descriptor, ref descriptorOffset));
+						LocalHeader.uncompressedSize = (hasZip64 ? ByteHelpers.ReadInt64(descriptor, ref descriptorOffset) : ByteHelpers.ReadUInt32(descriptor, ref descriptorOffset));
 					}
 					base.Size = LocalHeader.uncompressedSize;
 					CompressedSize = LocalHeader.compressedSize;
 					crc32 = LocalHeader.crc32;
-					LastModified = ByteHelpers.ve(LocalHeader.dosDate, LocalHeader.dosTime);
+					LastModified = ByteHelpers.FromDosDateTime(LocalHeader.dosDate, LocalHeader.dosTime);
 					if (Name.Length == 0 && base.Size == 0L && crc32 == 0L)
 					{
 						FileAttribute |= FileAttributes.Directory;
@@ -1053,7 +1053,7 @@ namespace AesSupport
 			{
 				throw new ZipException(ErrorCode.InvalidWzAESEncryptionFormat);
 			}
-			AesData.vendorVersion = ByteHelpers.ve(field, ref offset);
+			AesData.vendorVersion = ByteHelpers.ReadUInt16(field, ref offset);
 			if (AesData.vendorVersion != 1 && AesData.vendorVersion != 2)
 			{
 				throw new ZipException(ErrorCode.InvalidWzAESEncryptionFormat);
@@ -1069,7 +1069,7 @@ namespace AesSupport
 			{
 				throw new ZipException(ErrorCode.InvalidWzAESEncryptionFormat);
 			}
-			AesData.compressionMethod = ByteHelpers.ve(field, ref offset);
+			AesData.compressionMethod = ByteHelpers.ReadUInt16(field, ref offset);
 		}
 
 		internal void WriteSplitHeaderFields(Stream stream, int diskNumber, int entriesOnDisk, int totalEntries, long centralDirOffset)
@@ -1077,17 +1077,17 @@ namespace AesSupport
 			byte[] array = new byte[4];
 			int offset = 0;
 			stream.Position += 4L;
-			ByteHelpers.ve(array, ref offset, diskNumber);
+			ByteHelpers.WriteUInt16(array, ref offset, diskNumber);
 			stream.Write(array, 0, 2);
 			offset = 0;
-			ByteHelpers.ve(array, ref offset, totalEntries);
+			ByteHelpers.WriteUInt16(array, ref offset, totalEntries);
 			stream.Write(array, 0, 2);
 			offset = 0;
-			ByteHelpers.ve(array, ref offset, entriesOnDisk);
+			ByteHelpers.WriteUInt16(array, ref offset, entriesOnDisk);
 			stream.Write(array, 0, 2);
 			offset = 0;
 			stream.Position += 6L;
-			ByteHelpers.ve(array, ref offset, centralDirOffset);
+			ByteHelpers.WriteUInt32(array, ref offset, centralDirOffset);
 			stream.Write(array, 0, 4);
 		}
 
@@ -1109,13 +1109,13 @@ namespace AesSupport
 			stream.Position = EndRecord.centralDirOffset + 42;
 			stream.Read(array, 0, 4);
 			int offset = 0;
-			stream.Position = ByteHelpers.zc(array, ref offset);
+			stream.Position = ByteHelpers.ReadUInt32(array, ref offset);
 			if (stream.Position >= 4)
 			{
 				stream.Position -= 4L;
 				stream.Read(array, 0, 4);
 				offset = 0;
-				int signature = ByteHelpers.vf(array, ref offset);
+				int signature = ByteHelpers.ReadInt32(array, ref offset);
 				if (signature == 134695760 || signature == 808471376)
 				{
 					result = true;
@@ -1130,7 +1130,7 @@ namespace AesSupport
 			for (int i = startIndex; i >= 0; i--)
 			{
 				int offset = i;
-				if (ByteHelpers.vf(buffer, ref offset) == signature)
+				if (ByteHelpers.ReadInt32(buffer, ref offset) == signature)
 				{
 					offset = i;
 					return offset;

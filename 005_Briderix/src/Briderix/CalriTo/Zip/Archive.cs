@@ -202,7 +202,7 @@ namespace Briderix.CalriTo.Zip
 
                     // A '/' is added on one branch so that GetTempFileName can append a file name
                     // directly.
-                    if (!ByteHelpers.ve(str))
+                    if (!ByteHelpers.EndsWithSeparator(str))
                     {
                         tempFileDirectory = str + '/';
                     }
@@ -495,7 +495,7 @@ namespace Briderix.CalriTo.Zip
                     // The next four bytes are only peeked at, using a copy of the offset, when
                     // this call holds them. The value 0x02014B50 is the ZIP central directory header
                     // signature, and seeing it means all entries have been received.
-                    archiveEnded = count >= 4 && ByteHelpers.vf(buffer, ref test_offset) == CentralDirSignature;
+                    archiveEnded = count >= 4 && ByteHelpers.ReadInt32(buffer, ref test_offset) == CentralDirSignature;
 
                     if (archiveEnded && this.Count > 0)
                     {
@@ -1067,12 +1067,12 @@ namespace Briderix.CalriTo.Zip
 							directory = fn;
 							// A bare existing directory is taken as all of its files ("*"), with a
 							// trailing backslash added when needed.
-							if(! ByteHelpers.ve(fn) ) directory += "\\";
+							if(! ByteHelpers.EndsWithSeparator(fn) ) directory += "\\";
 							filename_spec = "*";
 						}
 						else
 						{
-							ByteHelpers.ve(fn, ref filename_spec, ref directory);
+							ByteHelpers.SplitPath(fn, ref filename_spec, ref directory);
 							if (filename_spec == null) filename_spec = "*";
 							// A wildcard spec without a folder part is searched in the current
 							// directory.
@@ -1087,7 +1087,7 @@ namespace Briderix.CalriTo.Zip
 				{
 					// If probing the path throws, the spec is split into folder and pattern
 					// anyway. The directory check below then reports an invalid folder.
-					ByteHelpers.ve(fn, ref filename_spec, ref directory);
+					ByteHelpers.SplitPath(fn, ref filename_spec, ref directory);
 					if (filename_spec == null) filename_spec = "*";
 				}
 
@@ -1154,7 +1154,7 @@ namespace Briderix.CalriTo.Zip
 					string par = dirs;
 					// Each subfolder is added as its own entry, with a trailing separator, before
 					// its contents, so a directory entry always comes before its files.
-					if(! ByteHelpers.ve(par) ) par += "\\";
+					if(! ByteHelpers.EndsWithSeparator(par) ) par += "\\";
 					AddFile(par, preservePath, includeSubs, path, ref idx);
 
 					AddDirectory(dirs, pattern, includeSubs, excludePattern, preservePath, path, ref idx);   // recursively add all other directories      
@@ -1170,7 +1170,7 @@ namespace Briderix.CalriTo.Zip
 			string newFilename = "";
 
 			// get the filename and extend to include whole path
-			ByteHelpers.ve(filename, ref newFilename, ref fullpath);
+			ByteHelpers.SplitPath(filename, ref newFilename, ref fullpath);
 			ArchiveItem item = new ArchiveItem(this);
 			item.SrcName = item.nr = newFilename;
 
@@ -1189,7 +1189,7 @@ namespace Briderix.CalriTo.Zip
 				path = path.Replace('\\', '/');
 				tpath = "";
 				String tpath1 = "";
-				ByteHelpers.ve(path, ref tpath1, ref tpath);
+				ByteHelpers.SplitPath(path, ref tpath1, ref tpath);
 				index = fullpath.IndexOf(tpath);
 				if (index >= 0)
 				{
@@ -1508,11 +1508,11 @@ namespace Briderix.CalriTo.Zip
                 else if (header.Length > 0)
                 {
                     temp_name = this.GetTempFileName(Path.GetFileName(header));
-                    work = ByteHelpers.ve(temp_name, FileMode.Create, FileAccess.ReadWrite, FileShare.None);
+                    work = ByteHelpers.OpenFile(temp_name, FileMode.Create, FileAccess.ReadWrite, FileShare.None);
                 }
                 else
                 {
-                    work = ByteHelpers.ve(this.GetTempFileName("stream"), FileMode.CreateNew, FileAccess.ReadWrite, FileShare.None);
+                    work = ByteHelpers.OpenFile(this.GetTempFileName("stream"), FileMode.CreateNew, FileAccess.ReadWrite, FileShare.None);
                 }
 
                 // Add self-extracting executable to beginning of file.
@@ -1694,7 +1694,7 @@ namespace Briderix.CalriTo.Zip
                         {   // move the file to the destination directory
                             string directory = "";
                             string filename = "";
-                            ByteHelpers.ve(header, ref filename, ref directory);
+                            ByteHelpers.SplitPath(header, ref filename, ref directory);
 
                             // A missing destination folder is created. Otherwise any existing file
                             // of that name is deleted first, because File.Move does not overwrite.

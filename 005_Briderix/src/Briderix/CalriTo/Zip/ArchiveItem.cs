@@ -71,7 +71,7 @@ namespace Briderix.CalriTo.Zip
             this.header = header;
             this.source = source;
             // A gzip name may carry the folder of the file it came from; only its name is kept.
-            ByteHelpers.ve(header.Name, ref name, ref directory);
+            ByteHelpers.SplitPath(header.Name, ref name, ref directory);
             path = header.Path;
             size = header.Size;
             lastModified = header.LastModified;
@@ -84,7 +84,7 @@ namespace Briderix.CalriTo.Zip
         public ArchiveItem(string fileName) : this((Archive)null)
         {
             string full = System.IO.Path.GetFullPath(fileName).Replace('\\', '/');
-            ByteHelpers.ve(full, ref nr, ref nt);
+            ByteHelpers.SplitPath(full, ref nr, ref nt);
             name = nr;
             ox(fileName);
         }
@@ -438,7 +438,7 @@ namespace Briderix.CalriTo.Zip
                 int have = (int)pushHeader.Length;
                 int need = 30;
                 int index = 0;
-                if (have >= 4 && ByteHelpers.vf(bytes, ref index) != LocalFileSignature)
+                if (have >= 4 && ByteHelpers.ReadInt32(bytes, ref index) != LocalFileSignature)
                 {
                     EndOfItems();
                     offset += count;
@@ -448,8 +448,8 @@ namespace Briderix.CalriTo.Zip
                 if (have >= 30)
                 {
                     index = 26;
-                    need += ByteHelpers.ve(bytes, ref index);
-                    need += ByteHelpers.ve(bytes, ref index);
+                    need += ByteHelpers.ReadUInt16(bytes, ref index);
+                    need += ByteHelpers.ReadUInt16(bytes, ref index);
                 }
                 if (have == need)
                 {
@@ -820,14 +820,14 @@ namespace Briderix.CalriTo.Zip
             // The AES field of the local header: vendor version, "AE", strength, real method.
             for (int index = 0; method == 99 && index + 11 <= fields.extraLength; )
             {
-                int fieldId = ByteHelpers.ve(fields.extraField, ref index);
-                int fieldLength = ByteHelpers.ve(fields.extraField, ref index);
+                int fieldId = ByteHelpers.ReadUInt16(fields.extraField, ref index);
+                int fieldLength = ByteHelpers.ReadUInt16(fields.extraField, ref index);
                 if (fieldId == 39169)
                 {
-                    int version = ByteHelpers.ve(fields.extraField, ref index);
+                    int version = ByteHelpers.ReadUInt16(fields.extraField, ref index);
                     encryption = (Encryption)(fields.extraField[index + 2] + 1);
                     index += 3;
-                    method = ByteHelpers.ve(fields.extraField, ref index);
+                    method = ByteHelpers.ReadUInt16(fields.extraField, ref index);
                     if (version == 2)
                     {
                         crc = -1;
@@ -864,7 +864,7 @@ namespace Briderix.CalriTo.Zip
         private FileStream CreateTarget(bool preservePath, Overwrite overwrite)
         {
             string directory = parentArchive.DestinationDirectory;
-            if (!ByteHelpers.ve(directory))
+            if (!ByteHelpers.EndsWithSeparator(directory))
             {
                 directory += "/";
             }
@@ -1036,7 +1036,7 @@ namespace Briderix.CalriTo.Zip
                 {
                     byte[] expected = new byte[10];
                     ((AesEncryptor)cipher).VerifyAuthCode(expected);
-                    if (!ByteHelpers.ve(expected, authenticationCode))
+                    if (!ByteHelpers.BytesEqual(expected, authenticationCode))
                     {
                         throw new ZipException(ErrorCode.AESAuthenticationCodeMismatch);
                     }

@@ -361,7 +361,7 @@ namespace Briderix.CalriTo.Zip
 
 				m_decryptor = new AesSupport.AesEncryptor(m_password, passwordToVerify, ref decyptKey, false, m_encryption);
 
-				if (!AesSupport.ByteHelpers.ve(passwordToVerify, passwordVerifier))
+				if (!AesSupport.ByteHelpers.BytesEqual(passwordToVerify, passwordVerifier))
 				{
 					throw new ZipException(ErrorCode.InvalidPassword);
 				}
@@ -402,7 +402,7 @@ namespace Briderix.CalriTo.Zip
 				m_endOfStream = true;
 
 				System.Array.Copy(m_buffer, 0, authenticationRead, 0, 10);
-				if (!AesSupport.ByteHelpers.ve(authenticationRead, authenticationAll))
+				if (!AesSupport.ByteHelpers.BytesEqual(authenticationRead, authenticationAll))
 				{
 					throw new ZipException(ErrorCode.AESAuthenticationCodeMismatch);
 				}
@@ -474,7 +474,7 @@ namespace Briderix.CalriTo.Zip
 				System.Array.Copy(m_passwordCheckStream.GetBuffer(), iPasswordVerifierLength, pwVerify, 0, pwVerify.Length);
 
 				m_decryptor = new AesSupport.AesEncryptor(m_password, pwToVerify, ref decryptKey, false, m_encryption);
-				if (!AesSupport.ByteHelpers.ve(pwToVerify, pwVerify))
+				if (!AesSupport.ByteHelpers.BytesEqual(pwToVerify, pwVerify))
 				{
 					throw new ZipException(ErrorCode.InvalidPassword);
 				}
@@ -521,7 +521,7 @@ namespace Briderix.CalriTo.Zip
 			byte[] authenticationAll = new byte[10];
 			m_decryptor.VerifyAuthCode(authenticationAll);
 			byte[] authentication = m_delayStream.GetBuffer();
-			if (!AesSupport.ByteHelpers.ve(authentication, authenticationAll))
+			if (!AesSupport.ByteHelpers.BytesEqual(authentication, authenticationAll))
 			{
 				throw new ZipException(ErrorCode.AESAuthenticationCodeMismatch);
 			}

@@ -152,7 +152,7 @@ namespace Briderix.CalriTo.Zip
                 return 0;
             }
 
-            inner = ByteHelpers.ve(fileName, FileMode.Create, FileAccess.Write, FileShare.None);
+            inner = ByteHelpers.OpenFile(fileName, FileMode.Create, FileAccess.Write, FileShare.None);
             if (inner == null)
             {
                 throw new ZipException(ErrorCode.FileCreationFailed);
