@@ -32,11 +32,11 @@ namespace AesSupport
 			{
 				new RNGCryptoServiceProvider().GetBytes(header12);
 				header12[11] = (byte)(crc >> 24);
-				LXMRdZ(header12, 0, 12);
+				EncryptBytes(header12, 0, 12);
 			}
 			else
 			{
-				xc(header12, 0, 12);
+				DecryptBytes(header12, 0, 12);
 				passwordMightBeInvalid = header12[11] != (byte)(crc >> 24);
 			}
 		}
@@ -53,7 +53,7 @@ namespace AesSupport
 		/// <summary>
 		/// Encrypts in place.
 		/// </summary>
-		internal void LXMRdZ(byte[] buffer, int offset, int count)
+		internal void EncryptBytes(byte[] buffer, int offset, int count)
 		{
 			for (int i = offset; i < offset + count; i++)
 			{
@@ -66,7 +66,7 @@ namespace AesSupport
 		/// <summary>
 		/// Decrypts in place.
 		/// </summary>
-		internal void xc(byte[] buffer, int offset, int count)
+		internal void DecryptBytes(byte[] buffer, int offset, int count)
 		{
 			for (int i = offset; i < offset + count; i++)
 			{
@@ -76,12 +76,12 @@ namespace AesSupport
 
 		internal override void Encrypt(byte[] buffer, int offset, int count)
 		{
-			LXMRdZ(buffer, offset, count);
+			EncryptBytes(buffer, offset, count);
 		}
 
 		internal override void Decrypt(byte[] buffer, int offset, int count)
 		{
-			xc(buffer, offset, count);
+			DecryptBytes(buffer, offset, count);
 		}
 
 		internal override void DecryptByte(ref byte value)

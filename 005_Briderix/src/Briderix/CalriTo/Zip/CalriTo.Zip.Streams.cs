@@ -590,7 +590,7 @@ namespace Briderix.CalriTo.Zip
 			}
 
 			encryptionHeaderLength = InnerStream.Read(buffer, offset, count);
-			m_encrypter.LXMRdZ(buffer, offset, encryptionHeaderLength);
+			m_encrypter.EncryptBytes(buffer, offset, encryptionHeaderLength);
 			return encryptionHeaderLength;
 		}
 
@@ -605,7 +605,7 @@ namespace Briderix.CalriTo.Zip
 			}
 
 			// The stream support compress/encrypt simutaneously
-			m_encrypter.LXMRdZ(buffer, offset, count);
+			m_encrypter.EncryptBytes(buffer, offset, count);
 			InnerStream.Write(buffer, offset, count);
 		}
 		#endregion
@@ -663,7 +663,7 @@ namespace Briderix.CalriTo.Zip
 			}
 
 			int readCount = InnerStream.Read(buffer, offset, count);
-			m_decryptor.xc(buffer, offset, readCount);
+			m_decryptor.DecryptBytes(buffer, offset, readCount);
 
 			return readCount;
 		}
@@ -693,7 +693,7 @@ namespace Briderix.CalriTo.Zip
 				m_passwordCheckStream = null;
 			}
 
-			m_decryptor.xc(buffer, offset, count);
+			m_decryptor.DecryptBytes(buffer, offset, count);
 			try
 			{
 				InnerStream.Write(buffer, offset, count);
