@@ -562,7 +562,7 @@ namespace AesSupport
 					{
 						ownerArchive.format = Format.Gzip;
 						ArchiveItem gzipItem = new ArchiveItem(gzipHeader, this, ownerArchive);
-						gzipItem.nr = gzipHeader.Name;
+						gzipItem.sourceFileName = gzipHeader.Name;
 
 						ownerArchive.itemList.Add(gzipItem);
 					}

@@ -400,7 +400,7 @@ namespace Briderix.CalriTo.Zip
                     item.Encryption = Encryption.None;
 
                     readBuffer = new MemoryStream();
-                    this[readItemIndex++].ow(readBuffer, item);
+                    this[readItemIndex++].Zip(readBuffer, item);
                     readBuffer.Position = 0;
 
                     readHeaders.Add(item);
@@ -440,7 +440,7 @@ namespace Briderix.CalriTo.Zip
                     readBuffer.Position = 0; // reset for reading
 
                     if (this.Count != 0)
-                        this[this.Count-1].ow(new ProgressEventArgs(Status.EndZip, this[this.Count-1], this[this.Count-1].Size));
+                        this[this.Count-1].RaiseProgress(new ProgressEventArgs(Status.EndZip, this[this.Count-1], this[this.Count-1].Size));
                 }
                 else
                 {
@@ -489,7 +489,7 @@ namespace Briderix.CalriTo.Zip
             {
                 ArchiveItem item = (ArchiveItem) this[this.itemList.Count-1];
 
-                if(item.ow(buffer, ref offset, ref count))
+                if(item.Push(buffer, ref offset, ref count))
                 {
                     int test_offset = offset;
                     // The next four bytes are only peeked at, using a copy of the offset, when
@@ -499,7 +499,7 @@ namespace Briderix.CalriTo.Zip
 
                     if (archiveEnded && this.Count > 0)
                     {
-                        item.ow(new ProgressEventArgs(Status.EndUnzip, item, item.Size));
+                        item.RaiseProgress(new ProgressEventArgs(Status.EndUnzip, item, item.Size));
                     }
                     else if (count > 0 && !archiveEnded)
                     {
@@ -797,7 +797,7 @@ namespace Briderix.CalriTo.Zip
 		{
 			for (int i = 0; i < Count; i++)
 			{
-				this[i].oy();
+				this[i].Abort();
 			}
 		}
 
@@ -866,10 +866,10 @@ namespace Briderix.CalriTo.Zip
         [Description("To clear the items in the current collection without resetting the other properties.")]
 		public void Clear() 
 		{ 
-			// Each slot is nulled after yx is called and before the list itself is cleared.
+			// Each slot is nulled after ReleaseStreams is called and before the list itself is cleared.
 			for (int i = 0; i < Count; i++)
 			{
-				this[i].yx();
+				this[i].ReleaseStreams();
 				this[i] = null;
 			}
 
@@ -898,7 +898,7 @@ namespace Briderix.CalriTo.Zip
 			// a new one.
 			for (int i = 0; i < Count; i++)
 			{
-				this[i].yx();
+				this[i].ReleaseStreams();
 			}
 
 			itemList.Clear();    // clear the array list
@@ -1172,7 +1172,7 @@ namespace Briderix.CalriTo.Zip
 			// get the filename and extend to include whole path
 			ByteHelpers.SplitPath(filename, ref newFilename, ref fullpath);
 			ArchiveItem item = new ArchiveItem(this);
-			item.SrcName = item.nr = newFilename;
+			item.SrcName = item.sourceFileName = newFilename;
 
 			// test the source path
 			string tpath;
@@ -1202,15 +1202,15 @@ namespace Briderix.CalriTo.Zip
 
 			if(fullpath == "")
 			{
-				item.nt = System.IO.Directory.GetCurrentDirectory() + "\\";
+				item.sourceFolder = System.IO.Directory.GetCurrentDirectory() + "\\";
 			}
 			else
 			{
-				item.nt = System.IO.Path.GetFullPath(fullpath);
+				item.sourceFolder = System.IO.Path.GetFullPath(fullpath);
 			}
 
 			// Paths are kept with forward slashes.
-			item.nt = item.nt.Replace('\\','/');
+			item.sourceFolder = item.sourceFolder.Replace('\\','/');
 
 			try
 			{
@@ -1228,7 +1228,7 @@ namespace Briderix.CalriTo.Zip
 				return;
 			}
 
-			item.ox(filename);
+			item.ReadFileInfo(filename);
 			// idx advances with each insertion, so a multi-file add keeps its files in order at
 			// the requested position.
 			itemList.Insert(idx++, item);
@@ -1556,7 +1556,7 @@ namespace Briderix.CalriTo.Zip
                     cdEntry.CurrCDEntry.diskNumberStart = 0;
                     cdEntry.Encryption = Encryption.None;
 
-                    result = this[i].ow(work, cdEntry);
+                    result = this[i].Zip(work, cdEntry);
 
                     // An abort ends the whole operation, while any other non-OK result only drops
                     // that one item.
@@ -1576,7 +1576,7 @@ namespace Briderix.CalriTo.Zip
                 }
 
                 if (this.Count != 0)
-                    this[this.Count - 1].ow(new ProgressEventArgs(Status.EndZip, this[this.Count - 1], this[this.Count - 1].Size));
+                    this[this.Count - 1].RaiseProgress(new ProgressEventArgs(Status.EndZip, this[this.Count - 1], this[this.Count - 1].Size));
 
                 ZipHeader cdEndRecord = new ZipHeader(Encoding);
                 cdEndRecord.HeaderType = HeaderType.CentralDirEndRecord;
@@ -1904,7 +1904,7 @@ namespace Briderix.CalriTo.Zip
                 // next item.
                 try
                 {
-                    this[i].ow(this.preservePath, this.overwrite, null);
+                    this[i].Unzip(this.preservePath, this.overwrite, null);
                 }
                 catch (Exception e)
                 {
@@ -1913,7 +1913,7 @@ namespace Briderix.CalriTo.Zip
             }
 
             if (Count != 0)
-                this[Count - 1].ow(new ProgressEventArgs(Status.EndUnzip, this[Count - 1], this[Count - 1].Size));
+                this[Count - 1].RaiseProgress(new ProgressEventArgs(Status.EndUnzip, this[Count - 1], this[Count - 1].Size));
 
             if (zipArchiveName.Length > 0 || zipArchiveStream != null)
             {

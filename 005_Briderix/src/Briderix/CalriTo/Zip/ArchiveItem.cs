@@ -41,12 +41,12 @@ namespace Briderix.CalriTo.Zip
         /// <summary>
         /// Name of the source file, as it was given.
         /// </summary>
-        internal string nr;
+        internal string sourceFileName;
 
         /// <summary>
         /// Absolute folder of the source file, with '/' and a trailing '/'.
         /// </summary>
-        internal string nt;
+        internal string sourceFolder;
 
         /// <summary>
         /// Password of this item; when empty the archive's Password is used.
@@ -84,9 +84,9 @@ namespace Briderix.CalriTo.Zip
         public ArchiveItem(string fileName) : this((Archive)null)
         {
             string full = System.IO.Path.GetFullPath(fileName).Replace('\\', '/');
-            ByteHelpers.SplitPath(full, ref nr, ref nt);
-            name = nr;
-            ox(fileName);
+            ByteHelpers.SplitPath(full, ref sourceFileName, ref sourceFolder);
+            name = sourceFileName;
+            ReadFileInfo(fileName);
         }
 
         /// <summary>
@@ -215,7 +215,7 @@ namespace Briderix.CalriTo.Zip
         /// </summary>
         public void Unzip(Stream destination)
         {
-            ow(parentArchive.PreservePath, parentArchive.Overwrite, destination);
+            Unzip(parentArchive.PreservePath, parentArchive.Overwrite, destination);
         }
 
         #endregion
@@ -225,7 +225,7 @@ namespace Briderix.CalriTo.Zip
         /// <summary>
         /// Takes size, time and attributes of the source file or folder.
         /// </summary>
-        internal void ox(string fileName)
+        internal void ReadFileInfo(string fileName)
         {
             if (Directory.Exists(fileName))
             {
@@ -245,7 +245,7 @@ namespace Briderix.CalriTo.Zip
         /// <summary>
         /// Asks the running operation to stop.
         /// </summary>
-        internal void oy()
+        internal void Abort()
         {
             if (parentArchive != null)
             {
@@ -256,7 +256,7 @@ namespace Briderix.CalriTo.Zip
         /// <summary>
         /// Lets go of the streams of the item.
         /// </summary>
-        internal void yx()
+        internal void ReleaseStreams()
         {
             if (pushFile != null)
             {
@@ -272,7 +272,7 @@ namespace Briderix.CalriTo.Zip
         /// <summary>
         /// Raises the Progress event of the archive.
         /// </summary>
-        internal void ow(ProgressEventArgs args)
+        internal void RaiseProgress(ProgressEventArgs args)
         {
             if (parentArchive != null)
             {
@@ -286,7 +286,7 @@ namespace Briderix.CalriTo.Zip
         /// (into memory, or a temporary file when larger than MaxMemoryStreamSize), because the header
         /// carries its CRC and size. An item of an opened archive is copied as it is.
         /// </summary>
-        internal ErrorCode ow(Stream destination, ZipHeader cdEntry)
+        internal ErrorCode Zip(Stream destination, ZipHeader cdEntry)
         {
             ZipHeader zipHeader = header as ZipHeader;
             bool copy = zipHeader != null && source != null && size > 0;
@@ -366,7 +366,7 @@ namespace Briderix.CalriTo.Zip
                 {
                     WritePacked(pack, destination, encryption, crc);
                 }
-                ow(new ProgressEventArgs(Status.Zipping, this, size));
+                RaiseProgress(new ProgressEventArgs(Status.Zipping, this, size));
                 return ErrorCode.OK;
             }
             finally
@@ -387,7 +387,7 @@ namespace Briderix.CalriTo.Zip
         /// archive (with the item's folder when preservePath is set), keeping or replacing a file
         /// that exists as overwrite says.
         /// </summary>
-        internal void ow(bool preservePath, Overwrite overwrite, Stream destination)
+        internal void Unzip(bool preservePath, Overwrite overwrite, Stream destination)
         {
             if (header == null || source == null)
             {
@@ -421,7 +421,7 @@ namespace Briderix.CalriTo.Zip
         /// data, which is unzipped as it comes into the DestinationDirectory of the archive. Returns
         /// true once the item is complete.
         /// </summary>
-        internal bool ow(byte[] buffer, ref int offset, ref int count)
+        internal bool Push(byte[] buffer, ref int offset, ref int count)
         {
             if (pushDone)
             {
@@ -478,7 +478,7 @@ namespace Briderix.CalriTo.Zip
                     return false;
                 }
                 pushUnpacker.End();
-                ow(new ProgressEventArgs(Status.Unzipping, this, size));
+                RaiseProgress(new ProgressEventArgs(Status.Unzipping, this, size));
             }
             catch
             {
@@ -513,11 +513,11 @@ namespace Briderix.CalriTo.Zip
                 }
                 return uncompressedData;
             }
-            if (nr == null || nt == null || (attributes & FileAttributes.Directory) == FileAttributes.Directory)
+            if (sourceFileName == null || sourceFolder == null || (attributes & FileAttributes.Directory) == FileAttributes.Directory)
             {
                 return null;
             }
-            return new FileStream(nt + nr, FileMode.Open, FileAccess.Read, FileShare.Read);
+            return new FileStream(sourceFolder + sourceFileName, FileMode.Open, FileAccess.Read, FileShare.Read);
         }
 
         private Stream NewPackStream()
@@ -557,7 +557,7 @@ namespace Briderix.CalriTo.Zip
             reportedBytes = 0;
             if (size > 0)
             {
-                ow(new ProgressEventArgs(Status.Zipping, this, 0));
+                RaiseProgress(new ProgressEventArgs(Status.Zipping, this, 0));
             }
             while ((count = reader.Read(buffer, 0, buffer.Length)) > 0)
             {
@@ -775,7 +775,7 @@ namespace Briderix.CalriTo.Zip
             Unpacker unpacker = new Unpacker(this, destination, method, encryption, check, crc, header.CompressedSize);
             if (size > 0)
             {
-                ow(new ProgressEventArgs(Status.Unzipping, this, 0));
+                RaiseProgress(new ProgressEventArgs(Status.Unzipping, this, 0));
             }
             byte[] buffer = new byte[BufferSize];
             for (long left = header.CompressedSize; left > 0; )
@@ -789,7 +789,7 @@ namespace Briderix.CalriTo.Zip
                 left -= read;
             }
             unpacker.End();
-            ow(new ProgressEventArgs(Status.Unzipping, this, size));
+            RaiseProgress(new ProgressEventArgs(Status.Unzipping, this, size));
         }
 
         /// <summary>
@@ -852,7 +852,7 @@ namespace Briderix.CalriTo.Zip
             if (parentArchive.Count > 0)
             {
                 ArchiveItem last = parentArchive[parentArchive.Count - 1];
-                last.ow(new ProgressEventArgs(Status.EndUnzip, last, last.Size));
+                last.RaiseProgress(new ProgressEventArgs(Status.EndUnzip, last, last.Size));
             }
         }
 
@@ -919,7 +919,7 @@ namespace Briderix.CalriTo.Zip
             if (done < size && done - reportedBytes >= parentArchive.ProgressSize * 1024L)
             {
                 reportedBytes = done;
-                ow(new ProgressEventArgs(status, this, done));
+                RaiseProgress(new ProgressEventArgs(status, this, done));
             }
         }
 
