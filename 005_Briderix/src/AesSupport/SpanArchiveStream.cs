@@ -363,7 +363,7 @@ namespace AesSupport
 		{
 			get
 			{
-				return spanConfig.ul(innerStream, currentVolume);
+				return spanConfig.BytesLeft(innerStream, currentVolume);
 			}
 		}
 
@@ -469,7 +469,7 @@ namespace AesSupport
 					{
 						string path = ((FileStream)zipStream).Name;
 						string drive = path.Substring(0, 1) + ":\\";
-						spanConfig.IsRemovableMedia = spanConfig.za(drive);
+						spanConfig.IsRemovableMedia = spanConfig.IsRemovableDrive(drive);
 					}
 
 					diskHandler = new DiskProgressCallback(archive.RaiseDiskFromSender);
@@ -481,7 +481,7 @@ namespace AesSupport
 					spanConfig.LastVolumeNum = currentVolume;
 
 					// position the zip stream to the start of the Central Dir
-					spanConfig.ul(this, cdStartDisk, (int)cdOffset, true);
+					spanConfig.SeekVolume(this, cdStartDisk, (int)cdOffset, true);
 					// After positioning, the volume that holds the central directory start is the
 					// current one.
 					currentVolume = cdStartDisk;
@@ -510,7 +510,7 @@ namespace AesSupport
 				}
 				else
 				{
-					spanConfig.zb(ref innerStream, ref currentVolume, cdBuffer, 0, (int)cdSize);
+					spanConfig.Read(ref innerStream, ref currentVolume, cdBuffer, 0, (int)cdSize);
 				}
 
 				cdStream.Write(cdBuffer, 0, (int)cdSize);
@@ -546,7 +546,7 @@ namespace AesSupport
 				{
 					// Move back to volume 0 once the directory has been read, so both branches
 					// leave currentVolume at 0.
-					spanConfig.ul(this, 0, 0, true);
+					spanConfig.SeekVolume(this, 0, 0, true);
 				}
 				currentVolume = 0;
 			}
@@ -608,7 +608,7 @@ namespace AesSupport
 		{
 			if (spanning)
 			{
-				return spanConfig.zb(ref innerStream, ref currentVolume, buffer, offset, count);
+				return spanConfig.Read(ref innerStream, ref currentVolume, buffer, offset, count);
 			}
 			else
 			{
@@ -620,7 +620,7 @@ namespace AesSupport
 		{
 			// internally handle writing creating extra volumes for a spanning archive
 
-			SpanConfiguration.ul(ref innerStream, ref currentVolume, buffer, offset, count);
+			SpanConfiguration.Write(ref innerStream, ref currentVolume, buffer, offset, count);
 		}
 
 		public override void Flush()
@@ -754,7 +754,7 @@ namespace AesSupport
 			}
 			if (spanConfig.IsRemovableMedia)
 			{
-				volumeSize = spanConfig.ul(ref innerStream, fileName, volume, false);
+				volumeSize = spanConfig.OpenRemovableVolume(ref innerStream, fileName, volume, false);
 			}
 			else
 			{

@@ -723,7 +723,7 @@ namespace Briderix.CalriTo.Zip
         {
             if (source.Spanning)
             {
-                source.SpanConfiguration.ul(source, zipHeader.CurrCDEntry.diskNumberStart, (int)zipHeader.CurrCDEntry.localHeaderOffset, true);
+                source.SpanConfiguration.SeekVolume(source, zipHeader.CurrCDEntry.diskNumberStart, (int)zipHeader.CurrCDEntry.localHeaderOffset, true);
             }
             else
             {

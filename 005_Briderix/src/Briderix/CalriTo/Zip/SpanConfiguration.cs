@@ -69,7 +69,7 @@ namespace Briderix.CalriTo.Zip
         /// <summary>
         /// Gets the bytes still free on the volume being written.
         /// </summary>
-        internal long ul(Stream inner, int currentVolume)
+        internal long BytesLeft(Stream inner, int currentVolume)
         {
             long volumeSize = partSize;
             if (isRemovableMedia)
@@ -86,7 +86,7 @@ namespace Briderix.CalriTo.Zip
         /// <summary>
         /// Positions the reading stream at offset in the given volume.
         /// </summary>
-        internal void ul(SpanArchiveStream stream, int volume, int offset, bool closeCurrent)
+        internal void SeekVolume(SpanArchiveStream stream, int volume, int offset, bool closeCurrent)
         {
             if (archiveName == null)
             {
@@ -104,11 +104,11 @@ namespace Briderix.CalriTo.Zip
         /// <summary>
         /// Writes count bytes of buffer from offset, going on in a new volume when the current one is full.
         /// </summary>
-        internal void ul(ref Stream inner, ref int currentVolume, byte[] buffer, int offset, int count)
+        internal void Write(ref Stream inner, ref int currentVolume, byte[] buffer, int offset, int count)
         {
             while (count > 0)
             {
-                long left = ul(inner, currentVolume);
+                long left = BytesLeft(inner, currentVolume);
                 if (left <= 0)
                 {
                     string name = ((FileStream)inner).Name;
@@ -116,7 +116,7 @@ namespace Briderix.CalriTo.Zip
                     currentVolume++;
                     if (isRemovableMedia)
                     {
-                        mediaSize = ul(ref inner, name, currentVolume + 1, false);
+                        mediaSize = OpenRemovableVolume(ref inner, name, currentVolume + 1, false);
                     }
                     else
                     {
@@ -139,7 +139,7 @@ namespace Briderix.CalriTo.Zip
         /// Asks for the removable medium of volume (1 for the first) and opens fileName on it, for
         /// writing or for reading. Returns the free space of the medium.
         /// </summary>
-        internal long ul(ref Stream inner, string fileName, int volume, bool reading)
+        internal long OpenRemovableVolume(ref Stream inner, string fileName, int volume, bool reading)
         {
             if (RaiseDiskEventEvent != null)
             {
@@ -164,7 +164,7 @@ namespace Briderix.CalriTo.Zip
         /// <summary>
         /// Reads up to count bytes into buffer from offset, going on in the next volume at the end of one.
         /// </summary>
-        internal int zb(ref Stream inner, ref int currentVolume, byte[] buffer, int offset, int count)
+        internal int Read(ref Stream inner, ref int currentVolume, byte[] buffer, int offset, int count)
         {
             int done = 0;
             while (done < count)
@@ -189,7 +189,7 @@ namespace Briderix.CalriTo.Zip
         /// <summary>
         /// Gets whether drive (such as "A:\") is a removable drive.
         /// </summary>
-        internal bool za(string drive)
+        internal bool IsRemovableDrive(string drive)
         {
             try
             {
@@ -206,7 +206,7 @@ namespace Briderix.CalriTo.Zip
             Stream stream = null;
             if (isRemovableMedia)
             {
-                ul(ref stream, archiveName, volume + 1, true);
+                OpenRemovableVolume(ref stream, archiveName, volume + 1, true);
             }
             else
             {
