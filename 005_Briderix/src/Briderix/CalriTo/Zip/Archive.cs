@@ -803,59 +803,59 @@ namespace Briderix.CalriTo.Zip
 
 		/// <summary>Synchronously zips the given source to the specified stream.</summary>
         [Description("To compress a given source, wildcard")]
-		public void QuickZip(string source, Stream destination) { runner.dp(new ZipCallback(this.ZipItems), new object[] { source, "", destination }); }
+		public void QuickZip(string source, Stream destination) { runner.Run(new ZipCallback(this.ZipItems), new object[] { source, "", destination }); }
 
 		/// <summary>Asynchronously zips the given source to the specified stream.</summary>
         [Description("Begins an asynchronous Zip operation, zip a given source to a stream.")]
-		public IAsyncResult BeginQuickZip(string source, Stream destination, object state) { if (this.endZipHandler == null) throw new InvalidOperationException("BeginZip() used without providing an event handler."); return runner.dn(new ZipCallback(this.ZipItems), new EndZipCallback(this.RaiseEndZip), state, new object[] { source, "", destination }); }
+		public IAsyncResult BeginQuickZip(string source, Stream destination, object state) { if (this.endZipHandler == null) throw new InvalidOperationException("BeginZip() used without providing an event handler."); return runner.BeginRun(new ZipCallback(this.ZipItems), new EndZipCallback(this.RaiseEndZip), state, new object[] { source, "", destination }); }
 
 		/// <summary>Synchronously zips the given source to the specified file.</summary>
         [Description("To compress a given source with wildcard to a file")]
-		public void QuickZip(string source, string destination) { runner.dp(new ZipCallback(this.ZipItems), new object[] { source, destination, null }); }
+		public void QuickZip(string source, string destination) { runner.Run(new ZipCallback(this.ZipItems), new object[] { source, destination, null }); }
 
 		/// <summary>Asynchronously zips the given source to the specified file.</summary>
         [Description("Begins an asynchronous Zip operation, zip a given source to a file.")]
-		public IAsyncResult BeginQuickZip(string source, string destination, object state) { if (this.endZipHandler == null) throw new InvalidOperationException("BeginZip() used without providing an event handler."); return runner.dn(new ZipCallback(this.ZipItems), new EndZipCallback(this.RaiseEndZip), state, new object[] { source, destination, null }); }
+		public IAsyncResult BeginQuickZip(string source, string destination, object state) { if (this.endZipHandler == null) throw new InvalidOperationException("BeginZip() used without providing an event handler."); return runner.BeginRun(new ZipCallback(this.ZipItems), new EndZipCallback(this.RaiseEndZip), state, new object[] { source, destination, null }); }
 		
 		/// <summary>Synchronously zips the items in the current collection to the specified stream.</summary>
         [Description("To compress the current collection to a stream")]
-		public void Zip(Stream destination) { runner.dp(new ZipCallback(this.ZipItems), new object[] { "", "", destination }); }
+		public void Zip(Stream destination) { runner.Run(new ZipCallback(this.ZipItems), new object[] { "", "", destination }); }
 
 		/// <summary>Asynchronously zips the items in the current collection to the specified stream.</summary>
         [Description("Begins an asynchronous Zip operation.")]
-		public IAsyncResult BeginZip(Stream destination, object state) { if (this.endZipHandler == null) throw new InvalidOperationException("BeginZip() used without providing an event handler."); return runner.dn(new ZipCallback(this.ZipItems), new EndZipCallback(this.RaiseEndZip), state, new object[] { "", "", destination }); }
+		public IAsyncResult BeginZip(Stream destination, object state) { if (this.endZipHandler == null) throw new InvalidOperationException("BeginZip() used without providing an event handler."); return runner.BeginRun(new ZipCallback(this.ZipItems), new EndZipCallback(this.RaiseEndZip), state, new object[] { "", "", destination }); }
 
 		/// <summary>Synchronously zips the items in the current collection to the specified file.</summary>
         [Description("To compress the current collection to a zip file")]
-		public void Zip(string destination) { runner.dp(new ZipCallback(this.ZipItems), new object[] { "", destination, null }); }
+		public void Zip(string destination) { runner.Run(new ZipCallback(this.ZipItems), new object[] { "", destination, null }); }
 
 		/// <summary>Asynchronously zips the items in the current collection to the specified file.</summary>
         [Description("Begins an asynchronous Zip operation, zip to a file.")]
-		public IAsyncResult BeginZip(string destination, object state) { if (this.endZipHandler == null) throw new InvalidOperationException("BeginZip() used without providing an event handler."); return runner.dn(new ZipCallback(this.ZipItems), new EndZipCallback(this.RaiseEndZip), state, new object[] { "", destination, null }); }
+		public IAsyncResult BeginZip(string destination, object state) { if (this.endZipHandler == null) throw new InvalidOperationException("BeginZip() used without providing an event handler."); return runner.BeginRun(new ZipCallback(this.ZipItems), new EndZipCallback(this.RaiseEndZip), state, new object[] { "", destination, null }); }
 
 		/// <summary>Synchronously unzips the items in the specified zip file to the specified destination directory.</summary>
         [Description("To unzip a given zip file to a specified directory.")]
-		public void QuickUnzip(string source, string destination) { DestinationDirectory = destination; runner.dp(new UnzipCallback(this.UnzipItems), new object[] { source, null }); }
+		public void QuickUnzip(string source, string destination) { DestinationDirectory = destination; runner.Run(new UnzipCallback(this.UnzipItems), new object[] { source, null }); }
 
 		/// <summary>Asynchronously unzips the items in the specified zip file to the specified destination directory.</summary>
         [Description("Begins an asynchronous Unzip operation, to unzip a given zip file to a specified directory.")]
-		public IAsyncResult BeginQuickUnzip(string source, string destination, object state) { if (this.endUnzipHandler == null) throw new InvalidOperationException("BeginUnzip() used without providing an event handler."); DestinationDirectory = destination; return runner.dn(new UnzipCallback(this.UnzipItems), new EndUnzipCallback(this.RaiseEndUnzip), state, new object[] { source, null }); }
+		public IAsyncResult BeginQuickUnzip(string source, string destination, object state) { if (this.endUnzipHandler == null) throw new InvalidOperationException("BeginUnzip() used without providing an event handler."); DestinationDirectory = destination; return runner.BeginRun(new UnzipCallback(this.UnzipItems), new EndUnzipCallback(this.RaiseEndUnzip), state, new object[] { source, null }); }
 
 		/// <summary>Synchronously unzips the items in the specified stream to the specified destination directory.</summary>
         [Description("To load the source stream and decompress it")]
-		public void QuickUnzip(Stream source, string destination) { DestinationDirectory = destination; runner.dp(new UnzipCallback(this.UnzipItems), new object[] { "", source }); }
+		public void QuickUnzip(Stream source, string destination) { DestinationDirectory = destination; runner.Run(new UnzipCallback(this.UnzipItems), new object[] { "", source }); }
 
 		/// <summary>Asynchronously unzips the items in the specified stream to the specified destination directory.</summary>
         [Description("Begins an asynchronous Unzip operation.")]
-		public IAsyncResult BeginQuickUnzip(Stream source, string destination, object state) { if (this.endUnzipHandler == null) throw new InvalidOperationException("BeginUnzip() used without providing an event handler."); DestinationDirectory = destination; return runner.dn(new UnzipCallback(this.UnzipItems), new EndUnzipCallback(this.RaiseEndUnzip), state, new object[] { "", source }); }
+		public IAsyncResult BeginQuickUnzip(Stream source, string destination, object state) { if (this.endUnzipHandler == null) throw new InvalidOperationException("BeginUnzip() used without providing an event handler."); DestinationDirectory = destination; return runner.BeginRun(new UnzipCallback(this.UnzipItems), new EndUnzipCallback(this.RaiseEndUnzip), state, new object[] { "", source }); }
 
 		/// <summary>Synchronously unzips the items in the current collection to the specified destination directory.</summary>
         [Description("To decompress the items in the current collection to a destination directory")]
-		public void Unzip(string destination) { DestinationDirectory = destination; runner.dp(new UnzipCallback(this.UnzipItems), new object[] { "", null }); }
+		public void Unzip(string destination) { DestinationDirectory = destination; runner.Run(new UnzipCallback(this.UnzipItems), new object[] { "", null }); }
 
 		/// <summary>Asynchronously unzips the items in the current collection to the specified destination directory.</summary>
         [Description("Begins an asynchronous Unzip operation.")]
-		public IAsyncResult BeginUnzip(string destination, object state) { if (this.endUnzipHandler == null) throw new InvalidOperationException("BeginUnzip() used without providing an event handler."); DestinationDirectory = destination; return runner.dn(new UnzipCallback(this.UnzipItems), new EndUnzipCallback(this.RaiseEndUnzip), state, new object[] { "", null }); }
+		public IAsyncResult BeginUnzip(string destination, object state) { if (this.endUnzipHandler == null) throw new InvalidOperationException("BeginUnzip() used without providing an event handler."); DestinationDirectory = destination; return runner.BeginRun(new UnzipCallback(this.UnzipItems), new EndUnzipCallback(this.RaiseEndUnzip), state, new object[] { "", null }); }
 
         // Clear
 
@@ -919,7 +919,7 @@ namespace Briderix.CalriTo.Zip
 			{
 				ThrowError(ErrorCode.SourceEmpty);
 			}
-			runner.dp(new OpenArchiveCallback(this.OpenArchive), new object[] { zipArchive, null });
+			runner.Run(new OpenArchiveCallback(this.OpenArchive), new object[] { zipArchive, null });
 		}
 
 
@@ -935,7 +935,7 @@ namespace Briderix.CalriTo.Zip
 				ThrowError(ErrorCode.SourceEmpty);
 			}
 
-			this.runner.dp(new OpenArchiveCallback(this.OpenArchive), new object[] { "", zipArchive });
+			this.runner.Run(new OpenArchiveCallback(this.OpenArchive), new object[] { "", zipArchive });
 		}
 
 		private void OpenArchive(string zipArchiveName, Stream zipArchiveStream)
@@ -977,7 +977,7 @@ namespace Briderix.CalriTo.Zip
 				ThrowError(ErrorCode.SourceEmpty);
 			}
 
-            this.runner.dp(new AddItemsCallback(this.AddItems), new object[] { source, null, null, includeSubs,
+            this.runner.Run(new AddItemsCallback(this.AddItems), new object[] { source, null, null, includeSubs,
                             excludePattern, preservePath, this.Count });
         }
 
@@ -993,7 +993,7 @@ namespace Briderix.CalriTo.Zip
                 ThrowError(ErrorCode.SourceEmpty);
             }
 
-            this.runner.dp(new AddItemsCallback(this.AddItems), new object[] { "", source, null, false, "", false, Count });
+            this.runner.Run(new AddItemsCallback(this.AddItems), new object[] { "", source, null, false, "", false, Count });
         }
 
 
@@ -1008,7 +1008,7 @@ namespace Briderix.CalriTo.Zip
                 ThrowError(ErrorCode.SourceEmpty);
             }
 
-            this.runner.dp(new AddItemsCallback(this.AddItems), new object[] { "", null, value, false, "", false, this.Count });
+            this.runner.Run(new AddItemsCallback(this.AddItems), new object[] { "", null, value, false, "", false, this.Count });
         }
 
 		private void AddItems(string source, Stream srcStream, ArchiveItem srcItem, bool includeSubs, string excludePattern, bool preservePath, int startIndex)
@@ -1277,7 +1277,7 @@ namespace Briderix.CalriTo.Zip
 				ThrowError(ErrorCode.SourceEmpty);
 			}
 
-            this.runner.dp(new AddItemsCallback(this.AddItems), new object[] { source, null, null, includeSubs,
+            this.runner.Run(new AddItemsCallback(this.AddItems), new object[] { source, null, null, includeSubs,
                             excludePattern, preservePath, index });
         }
 
@@ -1295,7 +1295,7 @@ namespace Briderix.CalriTo.Zip
                 ThrowError(ErrorCode.SourceEmpty);
             }
 
-            this.runner.dp(new AddItemsCallback(this.AddItems), new object[] { "", source, null, false, "", false, index });
+            this.runner.Run(new AddItemsCallback(this.AddItems), new object[] { "", source, null, false, "", false, index });
         }
 
 
@@ -1315,7 +1315,7 @@ namespace Briderix.CalriTo.Zip
                 ThrowError(ErrorCode.SourceEmpty);
             }
 
-            this.runner.dp(new AddItemsCallback(this.AddItems), new object[] { "", null, value, false, "", false, index });
+            this.runner.Run(new AddItemsCallback(this.AddItems), new object[] { "", null, value, false, "", false, index });
         }
 
 		/////
@@ -1340,7 +1340,7 @@ namespace Briderix.CalriTo.Zip
 				ThrowError(ErrorCode.ItemIndexOutOfRange);
 			}
 
-			runner.dp(new RemoveRangeCallback(this.RemoveItems), new object[] { index, count });
+			runner.Run(new RemoveRangeCallback(this.RemoveItems), new object[] { index, count });
 		} 
 
 		private void RemoveItems(int index, int count)
@@ -1874,7 +1874,7 @@ namespace Briderix.CalriTo.Zip
 
         // EndZip() wraper
         private void RaiseEndZip(object state, object call, ZipException error)
-		{ this.runner.dn(endZipHandler, new EndEventArgs(error, call), true); }
+		{ this.runner.RaiseEvent(endZipHandler, new EndEventArgs(error, call), true); }
 
 
         // Archive.Unzip method helper class
@@ -1924,7 +1924,7 @@ namespace Briderix.CalriTo.Zip
 
         // EndUnzip() wraper
         internal void RaiseEndUnzip(object state, object call, ZipException error) 
-        { this.runner.dn(this.endUnzipHandler, new EndEventArgs(error, call), true); }
+        { this.runner.RaiseEvent(this.endUnzipHandler, new EndEventArgs(error, call), true); }
 
         #endregion ///// Archive.Unzip method helper class
 
@@ -1972,12 +1972,12 @@ namespace Briderix.CalriTo.Zip
 			}
 
 			// The final argument is true only for the End statuses.
-			this.runner.dn(progressHandler, args, args.Status == Status.EndUnzip || args.Status == Status.EndZip);
+			this.runner.RaiseEvent(progressHandler, args, args.Status == Status.EndUnzip || args.Status == Status.EndZip);
 		} 
 
 
-        internal void RaiseDisk(DiskEventArgs args) { this.runner.dn(diskHandler, args, true); }
-        internal void RaiseException(int idx, System.Exception e) { runner.dn(exceptionHandler, new ExceptionEventArgs(idx, e), true); }
+        internal void RaiseDisk(DiskEventArgs args) { this.runner.RaiseEvent(diskHandler, args, true); }
+        internal void RaiseException(int idx, System.Exception e) { runner.RaiseEvent(exceptionHandler, new ExceptionEventArgs(idx, e), true); }
         internal void RaiseDiskFromSender(object state, DiskEventArgs args) { this.RaiseDisk(args); }
 
         internal int IndexOfItem(ArchiveItem item)

@@ -8,8 +8,8 @@ using System.Windows.Forms;
 namespace Briderix.CalriTo.Zip
 {
     /// <summary>
-    /// Runs the operations of an Archive, one at a time: synchronously (dp) or on a worker thread
-    /// with an End callback (dn), and raises the archive's events, through the SynchronizingObject
+    /// Runs the operations of an Archive, one at a time: synchronously (Run) or on a worker thread
+    /// with an End callback (BeginRun), and raises the archive's events, through the SynchronizingObject
     /// when one is set.
     /// </summary>
     internal class OperationRunner
@@ -63,7 +63,7 @@ namespace Briderix.CalriTo.Zip
         /// <summary>
         /// Runs method synchronously. The exceptions of method reach the caller unchanged.
         /// </summary>
-        internal void dp(Delegate method, object[] args)
+        internal void Run(Delegate method, object[] args)
         {
             SetBusy(true);
             try
@@ -84,7 +84,7 @@ namespace Briderix.CalriTo.Zip
         /// Runs method on a worker thread. Afterwards endCallback is called with (null, state, error),
         /// error being null or the ZipException that ended the operation.
         /// </summary>
-        internal IAsyncResult dn(Delegate method, Delegate endCallback, object state, object[] args)
+        internal IAsyncResult BeginRun(Delegate method, Delegate endCallback, object state, object[] args)
         {
             SetBusy(true);
             return Task.Factory.StartNew(delegate(object callState)
@@ -114,7 +114,7 @@ namespace Briderix.CalriTo.Zip
         /// Raises an event of the owner. Through the SynchronizingObject the handler runs on its
         /// thread, waited for when sync is true.
         /// </summary>
-        internal void dn(Delegate handler, EventArgs args, bool sync)
+        internal void RaiseEvent(Delegate handler, EventArgs args, bool sync)
         {
             // Application.DoEvents needs a message loop (and under Mono a display), so it is only
             // called on a thread that runs one.
@@ -166,7 +166,7 @@ namespace Briderix.CalriTo.Zip
                     aborting = false;
                 }
             }
-            dn(BusyChanged, EventArgs.Empty, true);
+            RaiseEvent(BusyChanged, EventArgs.Empty, true);
         }
     }
 }
