@@ -196,11 +196,11 @@ namespace AesSupport
                             new FileStream(AesFileName,
                                 FileMode.Create, FileAccess.Write))
                         {
-                            int num = manifestResourceStream.Read(buffer, 0,
+                            int bytesRead = manifestResourceStream.Read(buffer, 0,
                                 buffer.Length);
-                            for (; num > 0; num = manifestResourceStream.Read(buffer, 0, buffer.Length))
+                            for (; bytesRead > 0; bytesRead = manifestResourceStream.Read(buffer, 0, buffer.Length))
                             {
-                                fileStream.Write(buffer, 0, num);
+                                fileStream.Write(buffer, 0, bytesRead);
                             }
                         }
                     }
@@ -259,26 +259,25 @@ namespace AesSupport
             }
             // The password is handed to the native code as UTF-8 bytes.
             byte[] bytes = Encoding.UTF8.GetBytes(password);
-            int num2;
+            int mode;
             // The native Init takes mode 1, 2 or 3 for 128, 192 or 256 bits.
             switch (encryption)
             {
                 case Encryption.Aes192Bit:
-                    num2 = 2;
+                    mode = 2;
                     break;
                 case Encryption.Aes128Bit:
-                    num2 = 1;
+                    mode = 1;
                     break;
                 default:
-                    num2 = 3;
+                    mode = 3;
                     break;
             }
-            int num3 = num2;
             // The state buffer is sized by the native library and must exist before Init fills it.
             // The result of Init is not checked here.
             int size = GetInternalStructSize();
             internalState = new byte[size];
-            Init(num3, bytes, bytes.Length, salt, salt.Length, passwordVerifier);
+            Init(mode, bytes, bytes.Length, salt, salt.Length, passwordVerifier);
         }
 
         internal override void Encrypt(byte[] buffer, int offset, int count)
