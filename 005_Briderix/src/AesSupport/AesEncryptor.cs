@@ -225,7 +225,7 @@ namespace AesSupport
                 ((!encrypting) && (encryption == Encryption.Aes192Bit) && (salt.Length != 12)) ||
                 ((!encrypting) && (encryption == Encryption.Aes128Bit) && (salt.Length != 8)) ||
                 ((!encrypting) && (encryption == Encryption.Aes256Bit) && (salt.Length != 16)) ||
-                (((int) encryption < 2) || ((int) encryption > 4))
+                ((encryption < Encryption.Aes128Bit) || (encryption > Encryption.Aes256Bit))
                 )
             {
                 throw new ZipException(ErrorCode.InvalidEncryptionParameter);
