@@ -101,7 +101,7 @@ namespace AesSupport
 			int flags = 0;
 			// Flag bits follow the table above: a name adds 8 (FNAME) and a comment adds 16
 			// (FCOMMENT), so both give 24. FTEXT, FHCRC and FEXTRA are never set when writing.
-			if (((ZipItem)this).Name != "")
+			if (Name != "")
 			{
 				flags = flags + 8;
 			}
@@ -119,7 +119,7 @@ namespace AesSupport
 			// Ticks are 100 ns units, so dividing by 10,000,000 gives whole seconds since 1970;
 			// one day after the epoch gives 86400. Only 4 bytes are written, so only the low 32
 			// bits are stored.
-			long seconds = (((ZipItem)this).LastModified.Ticks - epoch.Ticks) / 10000000;
+			long seconds = (LastModified.Ticks - epoch.Ticks) / 10000000;
 			ByteHelpers.WriteUInt32(buffer, ref index, seconds);
 			output.Write(buffer, 0, 4);
 
@@ -129,7 +129,7 @@ namespace AesSupport
 			// OS
 			output.WriteByte(0);
 
-			if (((ZipItem)this).Name != "")
+			if (Name != "")
 			{
 				// filename
 				buffer = new byte[path.Length + name.Length];

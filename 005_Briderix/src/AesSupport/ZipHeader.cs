@@ -309,16 +309,16 @@ namespace AesSupport
 					ByteHelpers.WriteInt64(buffer, ref offset, 44L);
 					ByteHelpers.WriteUInt16(buffer, ref offset, 10);
 					ByteHelpers.WriteUInt16(buffer, ref offset, 10);
-					ByteHelpers.WriteUInt32(buffer, ref offset, (long)CDEndRecord.diskNumber);
-					ByteHelpers.WriteUInt32(buffer, ref offset, (long)CDEndRecord.centralDirStartDisk);
+					ByteHelpers.WriteUInt32(buffer, ref offset, CDEndRecord.diskNumber);
+					ByteHelpers.WriteUInt32(buffer, ref offset, CDEndRecord.centralDirStartDisk);
 					ByteHelpers.WriteInt64(buffer, ref offset, CDEndRecord.entriesOnDisk);
 					ByteHelpers.WriteInt64(buffer, ref offset, CDEndRecord.totalEntries);
 					ByteHelpers.WriteInt64(buffer, ref offset, CDEndRecord.centralDirSize);
 					ByteHelpers.WriteInt64(buffer, ref offset, CDEndRecord.centralDirOffset);
 					ByteHelpers.WriteUInt32(buffer, ref offset, 117853008L);
-					ByteHelpers.WriteUInt32(buffer, ref offset, (long)CDEndRecord.centralDirStartDisk);
+					ByteHelpers.WriteUInt32(buffer, ref offset, CDEndRecord.centralDirStartDisk);
 					ByteHelpers.WriteInt64(buffer, ref offset, CDEndRecord.centralDirOffset + CDEndRecord.centralDirSize);
-					ByteHelpers.WriteUInt32(buffer, ref offset, (long)CDEndRecord.diskNumber);
+					ByteHelpers.WriteUInt32(buffer, ref offset, CDEndRecord.diskNumber);
 				}
 				ByteHelpers.WriteUInt32(buffer, ref offset, 101010256L);
 				ByteHelpers.WriteUInt16(buffer, ref offset, CDEndRecord.diskNumber);
