@@ -18,7 +18,7 @@ namespace AesSupport
 
         [DllImport("Briderix.CalriTo.Aes32.dll", EntryPoint = "G_DeriveKey")]
         private static extern bool
-            DeriveKey32(byte[] p0, int p1, byte[] p2, int p3, int p4, byte[] p5, int p6);
+            DeriveKey32(byte[] password, int passwordLength, byte[] salt, int saltLength, int iterations, byte[] output, int outputLength);
 
         [DllImport("Briderix.CalriTo.Aes32.dll", EntryPoint = "G_GetInternalStructSize")]
         private static extern int
@@ -26,23 +26,23 @@ namespace AesSupport
 
         [DllImport("Briderix.CalriTo.Aes32.dll", EntryPoint = "G_Init")]
         private static extern bool
-            Init32(int p0, byte[] p1, int p2, byte[] p3, int p4, byte[] p5,
-                [In] [Out] byte[] p6);
+            Init32(int mode, byte[] password, int passwordLength, byte[] salt, int saltLength, byte[] passwordVerifier,
+                [In] [Out] byte[] internalState);
 
         [DllImport("Briderix.CalriTo.Aes32.dll", EntryPoint = "G_EncryptBuffer")]
         private static extern bool
             EncryptBuffer32
-                ([In] [Out] byte[] p0, int p1, int p2, [In] [Out] byte[] p3);
+                ([In] [Out] byte[] buffer, int offset, int count, [In] [Out] byte[] internalState);
 
         [DllImport("Briderix.CalriTo.Aes32.dll", EntryPoint = "G_DecryptBuffer")]
         private static extern bool
             DecryptBuffer32
-                ([In] [Out] byte[] p0, int p1, int p2, [In] [Out] byte[] p3);
+                ([In] [Out] byte[] buffer, int offset, int count, [In] [Out] byte[] internalState);
 
         [DllImport("Briderix.CalriTo.Aes32.dll", EntryPoint = "G_End")]
         private static extern bool
-            End32([In] [Out] byte[] p0,
-                [In] [Out] byte[] p1);
+            End32([In] [Out] byte[] authCode,
+                [In] [Out] byte[] internalState);
 
         #endregion
 
@@ -50,7 +50,7 @@ namespace AesSupport
 
         [DllImport("Briderix.CalriTo.Aes64.dll", EntryPoint = "G_DeriveKey")]
         private static extern bool
-            DeriveKey64(byte[] p0, int p1, byte[] p2, int p3, int p4, byte[] p5, int p6);
+            DeriveKey64(byte[] password, int passwordLength, byte[] salt, int saltLength, int iterations, byte[] output, int outputLength);
 
         [DllImport("Briderix.CalriTo.Aes64.dll", EntryPoint = "G_GetInternalStructSize")]
         private static extern int
@@ -58,23 +58,23 @@ namespace AesSupport
 
         [DllImport("Briderix.CalriTo.Aes64.dll", EntryPoint = "G_Init")]
         private static extern bool
-            Init64(int p0, byte[] p1, int p2, byte[] p3, int p4, byte[] p5,
-                [In] [Out] byte[] p6);
+            Init64(int mode, byte[] password, int passwordLength, byte[] salt, int saltLength, byte[] passwordVerifier,
+                [In] [Out] byte[] internalState);
 
         [DllImport("Briderix.CalriTo.Aes64.dll", EntryPoint = "G_EncryptBuffer")]
         private static extern bool
             EncryptBuffer64
-                ([In] [Out] byte[] p0, int p1, int p2, [In] [Out] byte[] p3);
+                ([In] [Out] byte[] buffer, int offset, int count, [In] [Out] byte[] internalState);
 
         [DllImport("Briderix.CalriTo.Aes64.dll", EntryPoint = "G_DecryptBuffer")]
         private static extern bool
             DecryptBuffer64
-                ([In] [Out] byte[] p0, int p1, int p2, [In] [Out] byte[] p3);
+                ([In] [Out] byte[] buffer, int offset, int count, [In] [Out] byte[] internalState);
 
         [DllImport("Briderix.CalriTo.Aes64.dll", EntryPoint = "G_End")]
         private static extern bool
-            End64([In] [Out] byte[] p0,
-                [In] [Out] byte[] p1);
+            End64([In] [Out] byte[] authCode,
+                [In] [Out] byte[] internalState);
 
         #endregion
 
