@@ -1132,8 +1132,7 @@ namespace AesSupport
 				int offset = i;
 				if (ByteHelpers.ReadInt32(buffer, ref offset) == signature)
 				{
-					offset = i;
-					return offset;
+					return i;
 				}
 			}
 			return -1;
