@@ -228,14 +228,14 @@ namespace garmeTo {
 
 					//Es wird geprüft, ob ein Kundenportal-Benutzer auch der Standard-Adressentabelle zugeordnet ist.
 					//Man könnte zwar mehr Prüfungen machen, aber dies wäre dann zu hart.
-					if (adrObject.actBasicObject == null || adrObject.actBasicObject.actID != "-6")
+					if (adrObject.actBasicObject == null || adrObject.actBasicObject.actID != ModulData.IDObjektStandardadressen)
 						throw new InvalidOperationException("Erwarte Standardadressen-Zuordnung");
 				} else {
 					//Benutzer ist kein Portal-Benutzer, kann aber trotzdem eine Adresse sein
 
 					if (user.actAdresse != null) {
 						var idAdrObjekt = ModulDatentypen.nzStr(user.actAdresse.getValue("system_idobject"));
-						if (idAdrObjekt != "253453361" && idAdrObjekt != "366304453")
+						if (idAdrObjekt != ModulData.IDObjektAktiveMitarbeiter && idAdrObjekt != ModulData.IDObjektAktiveAgenturen)
 							throw new InvalidOperationException("Erwarte Mitarbeiter-Zuordnung");
 					}
 				}
@@ -587,7 +587,7 @@ namespace garmeTo {
 				
 				var record = ModulDocument.saveDocuEx(sitzung.actUser, idAdresse, bezugIDObjekt, bezugIDInstanz, info, bytes, fileName, changeDate, IDObject_Instanz, width, height, orientation, typ);
 
-				var objDoc = sitzung.actDatenordner.getObject("-8", true);
+				var objDoc = sitzung.actDatenordner.getObject(ClassObject.IDObjektDokumente, true);
 				var details = new Dictionary<string, string>();
 				
 				return ModulData.konvertRecord(sitzung.actUser, objDoc, record, true, false, null, details, false, false);
@@ -658,7 +658,7 @@ namespace garmeTo {
 				ClassUser user;
 				string vorname, name;
 
-				var recs = ModulData.loadRecordsEx(sitzung.actUser, "-6", "name,vorname,webUser", "system_id=" + ModulDatenbank.sqlStringKonstEx(IDAdresse, "'", false, false), "", 1, false, false, false, archivAuswahl.nurAktive);
+				var recs = ModulData.loadRecordsEx(sitzung.actUser, ModulData.IDObjektStandardadressen, "name,vorname,webUser", "system_id=" + ModulDatenbank.sqlStringKonstEx(IDAdresse, "'", false, false), "", 1, false, false, false, archivAuswahl.nurAktive);
 				if (recs.Count == 0) {
 					throw new InvalidOperationException("Sie besitzen nicht die notwendigen Rechte, um den Kundenportal-Login anzulegen");
 				}

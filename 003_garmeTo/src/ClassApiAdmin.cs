@@ -238,7 +238,7 @@ namespace garmeTo
         }
 
         var isHauptbestand = false;
-        using (var db = ModulDatenbank.getDatenbank(new ClassDbAnmeldung(datenordner, ClassDbAnmeldung.typAnmeldung.unbekannt, "default"), 120))
+        using (var db = ModulDatenbank.getDatenbank(new ClassDbAnmeldung(datenordner, ClassDbAnmeldung.typAnmeldung.unbekannt, "default"), ModulDatenbank.StandardTimeout))
         {
           db.open(10);
           // Nach dem Öffnen am besten noch den Connectiontester ziehen

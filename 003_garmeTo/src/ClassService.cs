@@ -102,7 +102,7 @@ namespace garmeTo
             #endregion Zertifikat prüfen und ggf. erstellen
 
             // Init-Datenbank öffnen
-            actInitDatenbank = ModulDatenbank.getDatenbank(ModulDatenordner.getInitDatenbank(ModulSystem.InstallPfad()), 120);
+            actInitDatenbank = ModulDatenbank.getDatenbank(ModulDatenordner.getInitDatenbank(ModulSystem.InstallPfad()), ModulDatenbank.StandardTimeout);
             // The database is opened before the licence data is read and before the data folder
             // list is created, because the list is constructed with this open database.
             actInitDatenbank.open(10);

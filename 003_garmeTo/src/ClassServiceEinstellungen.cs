@@ -292,7 +292,7 @@ namespace garmeTo
                 var dbPath = Path.Combine(programmPfad, "config.db");
                 // Timeouts and password are passed through to the SQLite wrapper; the config
                 // schema is upgraded before opening.
-                datenbank = new ClassSQLiteDatenbank(120, 6000, dbPath, "<config-db-password>");
+                datenbank = new ClassSQLiteDatenbank(ModulDatenbank.StandardTimeout, ModulDatenbank.StandardTimeoutWartung, dbPath, "<config-db-password>");
                 datenbank.open(10);
 
                 return new ClassServiceEinstellungen(datenbank, preferenceCacheEnabled);

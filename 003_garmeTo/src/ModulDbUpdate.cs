@@ -46,7 +46,7 @@ namespace garmeTo
 			{
 				// This check runs before anything is written, so that data folder is left
 				// untouched.
-				if (ModulDatentypen.nzStr(ziel.dLookup("info", "id_data", "1", "", "id")) == "74fd6eb7-b3ff-4e6c-8f26-e8822cdd6c64")
+				if (ModulDatentypen.nzStr(ziel.dLookup("info", "id_data", "1", "", "id")) == ModulKonstanten.idDataCloudApi)
 					throw new Exception("Die Systemtabellen dürfen im \"CloupApi\" Datenordner nicht aktualisiert werden!");
 				ziel_idApplication = ModulDatentypen.nzStr(ziel.dLookup("info", "idapplication", "1", "", "id"));
 

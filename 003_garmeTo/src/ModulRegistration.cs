@@ -26,7 +26,7 @@ namespace garmeTo
             {
                 String ck1;
                 String ck2;
-                if (ModulDatentypen.nzStr(recordAdresse.getValue("system_idobject")) == "253453361")
+                if (ModulDatentypen.nzStr(recordAdresse.getValue("system_idobject")) == ModulData.IDObjektAktiveMitarbeiter)
                 {
                     // für Firma mit E-Mail aus der Firma, falls leer mit E-Mail aus dem Kontakt
                     ck1 = "emailfirma";

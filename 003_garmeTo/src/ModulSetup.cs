@@ -113,7 +113,7 @@ namespace garmeTo
                         if (db == null || db.istDorbenexDatenordner == false)
                             throw new Exception(string.Format("Der Standard-Datenordner '{0}' existiert nicht oder ist kein gültiger brimeVex Datenordner.", serviceSettings.getPreference(ModulServiceConfigKonstanten.KeyStandardDbId)));
                     }
-                    using (ClassDatenbank dbDorbenex = ModulDatenbank.getDatenbank(db, 120))
+                    using (ClassDatenbank dbDorbenex = ModulDatenbank.getDatenbank(db, ModulDatenbank.StandardTimeout))
                     {
                         dbDorbenex.open(10);
                         dorbenexDbVersion = (DateTime)dbDorbenex.dLookupSel("info", "database_version", "", null, "");
