@@ -221,7 +221,7 @@ namespace garmeTo
                 if ((rec == null) || !rec.existFeld(name))
                 {
                     if (db != null)
-                        return "1=0";   // im SQL-Modus wird eine nie erfüllte Bedingung geliefert
+                        return ModulDatenbank.leereSelektion;   // im SQL-Modus wird eine nie erfüllte Bedingung geliefert
 
                     if (!fortfahren)
                         throw new InvalidOperationException("Ungültiges Feld '" + name + "'");

@@ -24,7 +24,7 @@ namespace garmeTo
                 if (r.getRecht(aktion) == ClassRight.typRecht.erlaubt)
                     s = r.getSelektion(benutzer);
                 else
-                    s = "1=0";
+                    s = ModulDatenbank.leereSelektion;
                 // Each clause is tied to its own object ID so that the OR of all clauses cannot
                 // leak rows of another object type.
                 s = ModulDatenbank.appendBedingung(s, "system_idobject=" + ModulDatenbank.sqlStringKonstEx(def.actID), "AND");
@@ -383,7 +383,7 @@ namespace garmeTo
             if (benutzer.actBesitzerListen == null)
                 return "";
             if (benutzer.actBesitzerListen.Length == 0)
-                return "1=0";
+                return ModulDatenbank.leereSelektion;
             string listIN = "";
             for (int i = 0; i < benutzer.actBesitzerListen.Length; i++)
             {

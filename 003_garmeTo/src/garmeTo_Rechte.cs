@@ -11,8 +11,8 @@ namespace garmeTo
         /// <summary>
         /// Both filters start as "1=0" (nothing); an empty string means everything.
         /// </summary>
-        public string actSelektionErlaubt = "1=0";
-        public string actSelektionVerboten = "1=0";
+        public string actSelektionErlaubt = ModulDatenbank.leereSelektion;
+        public string actSelektionVerboten = ModulDatenbank.leereSelektion;
 
         public ClassObjectRightGesamt(ClassUser benutzer, ClassObject objekt, ClassRight.typRechteTyp rechtAuswahl)
         {
@@ -50,14 +50,14 @@ namespace garmeTo
             // gesamte selektion erstellen
             if (!istErlaubt())
             {
-                return "1=0";
+                return ModulDatenbank.leereSelektion;
             }
             else
             {
                 string selektion = actSelektionErlaubt;
 
                 // Verbotene Selektion abziehen
-                if (actSelektionVerboten != "1=0")
+                if (actSelektionVerboten != ModulDatenbank.leereSelektion)
                 {
                     // Wrapped in parentheses so the NOT covers the whole OR-joined filter.
                     selektion = ModulDatenbank.appendBedingung(selektion, "NOT (" + actSelektionVerboten + ")", "AND");
@@ -103,7 +103,7 @@ namespace garmeTo
                         {
                             // Portal users never get archived records, so the filter matches
                             // nothing.
-                            selektion = "1=0";
+                            selektion = ModulDatenbank.leereSelektion;
                         }
                         else if (!istPortalBenutzer)
                         {
@@ -130,7 +130,7 @@ namespace garmeTo
         public bool istErlaubt()
         {
             // Allowed only if something is allowed and not everything is forbidden.
-            return !istSchonAllesVerboten() && actSelektionErlaubt != "1=0";
+            return !istSchonAllesVerboten() && actSelektionErlaubt != ModulDatenbank.leereSelektion;
         }
     }
 
@@ -208,7 +208,7 @@ namespace garmeTo
                 // A selection field with no values matches no record.
                 if (actSelectionValues.Length == 0)
                 {
-                    return "1=0";
+                    return ModulDatenbank.leereSelektion;
                 }
                 else
                 {
@@ -228,7 +228,7 @@ namespace garmeTo
                             selektion = actSelectionProp.actDbSource + " in (" + s + ")";
                             break;
                         default:
-                            selektion = "1=0";
+                            selektion = ModulDatenbank.leereSelektion;
                             break;
                     }
                 }

@@ -180,8 +180,8 @@ namespace garmeTo
         /// </summary>
         public static string appendRechteSel(string sel1, string sel2)
         {
-            if (sel1 == "1=0") return sel2;
-            if (sel2 == "1=0") return sel1;
+            if (sel1 == ModulDatenbank.leereSelektion) return sel2;
+            if (sel2 == ModulDatenbank.leereSelektion) return sel1;
             if (string.IsNullOrEmpty(sel1) || string.IsNullOrEmpty(sel2))
             {
                 return "";
