@@ -120,11 +120,12 @@ CREATE TABLE user_logins(system_id nvarchar(50) NOT NULL, system_changes nvarcha
   IDBenutzer nvarchar(50), Datum datetime, WebApp bit NOT NULL DEFAULT ((0)), vonUhrzeit datetime, bisUhrzeit datetime,
   PRIMARY KEY ([system_id] ASC));
 
--- Adressen (Objekt "-6" mit Agenturen, Mitarbeitern, Kunden und Interessenten)
+-- Adressen (Objekt "-6" mit Agenturen, Mitarbeitern, Kunden und Interessenten); system_IDUserGroupOwner ist die
+-- Besitzerliste des Datensatzes, nach der ModulRechtebrimeVex Benutzer mit Besitzerfilter (keinBenutzerFilter=0) filtert
 CREATE TABLE data_adressen(system_id nvarchar(50) NOT NULL, system_changes nvarchar,
   system_idobject nvarchar(50), system_created_at datetime, system_created_iduser nvarchar(50),
   system_last_change_at datetime, system_last_change_IDUser nvarchar(50), system_delete_at datetime,
-  system_ArchivDatum datetime,
+  system_ArchivDatum datetime, system_IDUserGroupOwner nvarchar(50),
   anrede nvarchar(50), vorname nvarchar(255), name nvarchar(255), zusatz1 nvarchar(255), straße nvarchar(255),
   plz nvarchar(50), ort nvarchar(255), land nvarchar(255), telefon1 nvarchar(255), eMail nvarchar(255),
   emailfirma nvarchar(255), ansprechpartner nvarchar(255), briefanrede nvarchar(255), Kundennummer nvarchar(50),
@@ -134,14 +135,20 @@ CREATE TABLE data_adressen(system_id nvarchar(50) NOT NULL, system_changes nvarc
   system_portalGesperrtAm datetime, system_last_change_info nvarchar(255),
   PRIMARY KEY ([system_id] ASC));
 
--- Dokumente (Objekt "-8")
+-- Dokumente (Objekt "-8"; system_IDUserGroupOwner wie bei den Adressen)
 CREATE TABLE data_dokumente(system_id nvarchar(50) NOT NULL, system_changes nvarchar,
   system_idobject nvarchar(50), system_created_at datetime, system_created_iduser nvarchar(50),
   system_last_change_at datetime, system_last_change_IDUser nvarchar(50), system_delete_at datetime,
-  system_ArchivDatum datetime,
+  system_ArchivDatum datetime, system_IDUserGroupOwner nvarchar(50),
   datum datetime, info nvarchar(255), typ nvarchar(50), IDAdresse nvarchar(50), bezugIDObjekt nvarchar(50),
   bezugIDInstanz nvarchar(50), statusDatum datetime, orgFilename nvarchar(255), DateiGröße float, dx int, dy int,
   orientation int, KundenportalGelesenAm datetime, datenInfo nvarchar(255), password nvarchar(50),
+  PRIMARY KEY ([system_id] ASC));
+
+-- Besitzerlisten der Benutzer und Gruppen (ModulRechtebrimeVex.defBesitzerListe bei der Anmeldung eines Benutzers mit
+-- Besitzerfilter): ohne Eintrag sieht er in den Objekten mit Benutzerfilter keine Datensätze
+CREATE TABLE BesitzerListeneinträge(system_id nvarchar(50) NOT NULL, system_delete_at datetime,
+  IDBesitzerListe nvarchar(50), IDBenutzerGruppe nvarchar(50),
   PRIMARY KEY ([system_id] ASC));
 
 -- Optionen (ModulImport.getOption, z.B. System\documentsInArchiveMonths beim Speichern eines Dokuments)

@@ -39,20 +39,25 @@ namespace garmeTo.Tests
         // die Sitzungen der Tests schließen (getSitzungen anderer Tests zählt sie)
         public void Dispose() => s.service.closeSitzungen(sitzung => sitzung.actDatenordner?.actID == Db);
 
-        private void speichern(string tabelle, params object[] feldWerte)
+        private static ClassDbRecord satz(params object[] feldWerte)
         {
             var record = new ClassDbRecord();
             for (int i = 0; i < feldWerte.Length; i += 2) record.setValue((string)feldWerte[i], feldWerte[i + 1]);
-            using (var zugriff = s.service.getDatenordnerZugriff(Db)) ModulData.saveRecordIntern(zugriff.actDatenordner.actDb, tabelle, record, true);
+            return record;
+        }
+
+        private void speichern(string tabelle, params object[] feldWerte)
+        {
+            using (var zugriff = s.service.getDatenordnerZugriff(Db)) ModulData.saveRecordIntern(zugriff.actDatenordner.actDb, tabelle, satz(feldWerte), true);
         }
 
         // Benutzer mit Adresse (Mitarbeiter oder Kunde der Agentur); gibt seine E-Mail zurück
-        private string benutzer(bool vollversion = false, string adressObjekt = "253453361", string gruppe = "standard")
+        private string benutzer(bool vollversion = false, string adressObjekt = "253453361", string gruppe = "standard", bool besitzerFilter = false)
         {
             string id = Guid.NewGuid().ToString("N"), eMail = id.Substring(0, 10) + "@kunde.example";
             speichern("data_adressen", "system_id", id, "system_idobject", adressObjekt, "briefanrede", "Sehr geehrter Herr Muster,", "email", eMail, "IDAgentur", Agentur);
             speichern("APIGroups", "system_id", id, "system_idobject", "users", "email", eMail, "password", ModulString.sha512HashBerechnen(Kennwort),
-                "IDparent_user_group", gruppe, "IDAdresse", id, "useAdressFilter", gruppe == "kundenportal", "keinBenutzerFilter", true,
+                "IDparent_user_group", gruppe, "IDAdresse", id, "useAdressFilter", gruppe == "kundenportal", "keinBenutzerFilter", !besitzerFilter,
                 "status", ModulDatenordner.typUserStatus.freigeschaltet, "touchVollversion", vollversion);
             return eMail;
         }
@@ -147,6 +152,30 @@ namespace garmeTo.Tests
             };
             client.logAnmeldung(false, 1);
             Assert.Equal(6, (int)JObject.Parse((string)JObject.Parse(gespeichert.Single())["changes"])["daten4"]);
+        }
+
+        [Fact]
+        public void login_mitBesitzerfilter_zeigtNurAdressenSeinerBesitzerlistenUndOhneBesitzer()
+        {
+            // keinBenutzerFilter=0 wie voreingestellt: ohne Eintrag in BesitzerListeneinträge sieht er keine Adresse
+            string eMail = benutzer(besitzerFilter: true), adressen = "loadRecords?IDObject=-6&felder=system_id&sel=&sort=&maxRecords=0&klartext=false&arcAuswahl=0&IDSitzung=";
+            var record = sitzung(eMail);
+            string IDBenutzer = (string)record["iduser"];
+            Assert.Equal("[]", text(s.get(adressen + record["idsitzung"])));
+
+            // Besitzerliste "team" für den Benutzer und showRecordsWithoutUser; wirkt ab der nächsten Anmeldung
+            speichern("data_adressen", "system_id", "besTeam", "system_idobject", "96357322", "system_IDUserGroupOwner", "team");
+            speichern("data_adressen", "system_id", "besFremd", "system_idobject", "96357322", "system_IDUserGroupOwner", "fremd");
+            using (var zugriff = s.service.getDatenordnerZugriff(Db))
+            {
+                var db = zugriff.actDatenordner.actDb;
+                db.update("BesitzerListeneinträge", "system_id", satz("system_id", "besEintrag", "IDBesitzerListe", "team", "IDBenutzerGruppe", IDBenutzer), true);
+                ModulData.saveRecordIntern(db, "APIGroups", satz("system_id", IDBenutzer, "showRecordsWithoutUser", true), false);
+            }
+            var ids = JArray.Parse(text(s.get(adressen + sitzung(eMail)["idsitzung"]))).Select(a => (string)a["system_id"]).ToList();
+            Assert.Contains("besTeam", ids);
+            Assert.Contains(Agentur, ids);   // ohne Besitzer
+            Assert.DoesNotContain("besFremd", ids);
         }
 
         [Fact]
