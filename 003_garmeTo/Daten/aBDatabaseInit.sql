@@ -151,6 +151,12 @@ CREATE TABLE BesitzerListeneinträge(system_id nvarchar(50) NOT NULL, system_del
   IDBesitzerListe nvarchar(50), IDBenutzerGruppe nvarchar(50),
   PRIMARY KEY ([system_id] ASC));
 
+-- Produkte der Kunden (Verträge, system_idobject '-5') in der Herstellerdatenbank: ClassDatenordner.getSupportUser
+-- prüft den Hash aus Kundennummer und Seriennummer eines aktiven Produkts (ModulGroups.getProdukteSel)
+CREATE TABLE data_produkte(system_id nvarchar(50) NOT NULL, system_idobject nvarchar(50), system_ArchivDatum datetime,
+  IDAdresse nvarchar(50), seriennummer nvarchar(50), Ablauf datetime,
+  PRIMARY KEY ([system_id] ASC));
+
 -- Optionen (ModulImport.getOption, z.B. System\documentsInArchiveMonths beim Speichern eines Dokuments)
 CREATE TABLE preferences(id nvarchar(255) NOT NULL, value nvarchar, PRIMARY KEY ([id] ASC));
 
@@ -369,11 +375,13 @@ INSERT INTO apiproperties(system_id, idObject, sort, name, bound_on, datatype_da
 UPDATE apiproperties SET system_idobject='properties', system_recordTyp=1;
 UPDATE apiproperties SET show_in_brief_info=1, showInList=1 WHERE bound_on IN ('name', 'vorname', 'email', 'info', 'propID', 'IDDevice');
 
--- Gruppen: Administratoren erben die Rechte der Standard-Gruppe
+-- Gruppen: Administratoren erben die Rechte der Standard-Gruppe. supportUser ist der Gastbenutzer der Support-Sitzung
+-- (ClassDatenordner.getSupportUser setzt Adresse und Name des Kunden ein)
 INSERT INTO apigroups(system_id, system_idobject, system_recordTyp, name, IDparent_user_group) VALUES
   ('standard', 'groups', 1, 'Standard', NULL),
   ('admins', 'groups', 1, 'Administratoren', 'standard'),
-  ('kundenportal', 'groups', 1, 'Kundenportal', NULL);
+  ('kundenportal', 'groups', 1, 'Kundenportal', NULL),
+  ('supportUser', 'users', 1, 'Support', 'standard');
 
 -- Eigenschaftsrechte: die Standard-Gruppe darf alle Eigenschaften lesen und schreiben
 INSERT INTO apipropertyrights(system_id, system_idobject, system_recordTyp, idGroup, idObject, IDProperty, rightRead, rightWrite, info) VALUES

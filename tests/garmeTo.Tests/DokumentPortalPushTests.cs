@@ -59,9 +59,8 @@ namespace garmeTo.Tests
                     dn.actIDApplikation = applikation;
                     var db = dn.actDb;
                     db.execute("UPDATE apigroups SET kundenportalBenutzerAnlegenSperren=0", false);
-                    db.execute("DROP TABLE IF EXISTS data_produkte", true);
-                    db.deleteRecords("apigroups", "system_id LIKE 'dpp%' OR IDAdresse LIKE 'dpp%' OR system_id='supportUser'");
-                    foreach (string tabelle in new[] { "data_adressen", "data_dokumente", "apidevices" })
+                    db.deleteRecords("apigroups", "system_id LIKE 'dpp%' OR IDAdresse LIKE 'dpp%'");
+                    foreach (string tabelle in new[] { "data_adressen", "data_dokumente", "apidevices", "data_produkte" })
                         db.deleteRecords(tabelle, "system_id LIKE 'dpp%'");
                     Directory.Delete(archiv, true);
                     Directory.CreateDirectory(archiv);   // leer, wie createDatabase es anlegt
@@ -224,13 +223,13 @@ namespace garmeTo.Tests
         public void createSupportIDSitzung_nurInDerHerstellerDatenbank() => mitDatenordner(dn =>
         {
             fehler("Zugriff wird nicht unterstützt.", s.get($"createSupportIDSitzung?IDDatabase={s.datenordner()}&email=x@dpp.example&KDNR_SeriennummerHash=x"), HttpStatusCode.Forbidden);
-            // der Testordner als Herstellerdatenbank: Kunde, Benutzer, Produkt, Gastbenutzer supportUser
+            // der Testordner als Herstellerdatenbank: Kunde, Benutzer, Produkt (Tabelle data_produkte und Gastbenutzer supportUser aus der Init-Datenbank)
             dn.actIDData = "a20126d0-7108-4d26-a8b0-0bc6edaaee23";
-            dn.actDb.execute("CREATE TABLE data_produkte(system_id, system_idobject, IDAdresse, seriennummer, Ablauf datetime, system_ArchivDatum datetime)", true);
             dn.actDb.execute("INSERT INTO data_produkte(system_id, system_idobject, IDAdresse, seriennummer) VALUES ('dppProdukt', '-5', 'dppLizenznehmer', 'TEST-0001')", false);
             anlegen(dn, "data_adressen", "system_id", "dppLizenznehmer", "system_idobject", "96357322", "name", "Lizenznehmer", "Kundennummer", "4711");
             anlegen(dn, "apigroups", "system_id", "dppSupportKunde", "system_idobject", "users", "email", "support@dpp.example", "IDAdresse", "dppLizenznehmer", "status", 3);
-            anlegen(dn, "apigroups", "system_id", "supportUser", "system_idobject", "users", "name", "Support", "IDparent_user_group", "standard", "keinBenutzerFilter", true);
+            // ein falscher Hash ist ein Fehlversuch des Kunden
+            fehler("Ungültiger Benutzer oder ungültiges Kennwort. (Noch 4 Versuche)", s.get($"createSupportIDSitzung?IDDatabase={s.datenordner()}&email=support@dpp.example&KDNR_SeriennummerHash=falsch"), HttpStatusCode.Unauthorized);
 
             var sitzung = JObject.Parse(ok($"createSupportIDSitzung?IDDatabase={s.datenordner()}&email=support@dpp.example&KDNR_SeriennummerHash={lizenzHash}"));
             Assert.Equal("supportUser dppLizenznehmer", $"{sitzung["iduser"]} {sitzung["idadresse"]}");
